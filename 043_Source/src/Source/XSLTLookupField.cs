@@ -1,0 +1,145 @@
+using System;
+using System.ComponentModel;
+using System.Data;
+using System.IO;
+using Microsoft.SharePoint;
+using Microsoft.SharePoint.WebControls;
+using Microsoft.SharePoint.Utilities;
+using System.Xml.Xsl;
+using System.Web;
+using System.Web.UI;
+using System.Web.UI.WebControls;
+using System.Collections.Generic;
+using System.Collections.Specialized;
+using System.Security.Principal;
+
+namespace XSLTLookupField
+{
+	[DefaultProperty("FieldName"), 
+		ToolboxData("<{0}:XSLTLookupField runat=server></{0}:XSLTLookupField>"), 
+		Bindable(false), 
+		NonVisualControl, 
+		ParseChildren(true, ChildrenAsProperties = true), 
+		PersistChildren(false)]
+	public class XSLTLookupField : LookupField
+	{
+		private string xslt_link;
+		private string displayoutput =null;
+		private ParameterCollection _Parameters = new ParameterCollection();
+		[DefaultValue(""), 
+			Localizable(false), 
+			Bindable(true), 
+			Category("Advanced")]
+		public String XSLTLink
+		{
+			get { return xslt_link; }
+			set { xslt_link = value; }
+		}
+		[PersistenceMode(PersistenceMode.InnerProperty)]
+		[DefaultValue(null)]
+		public System.Web.UI.WebControls.ParameterCollection Parameters
+		{
+			get
+			{
+				return _Parameters;
+			}
+		}
+		#region Private Methods
+		private void GetOutput()
+		{
+			SPSite elevatedSite = null;
+			SPSite site = null;
+			SPWeb web = null;
+
+			try
+			{
+				elevatedSite = new SPSite(SPContext.Current.Site.ID);
+
+				//Retrieve XSLT from XSLT Link
+				String XSLT = null;
+				String xsltPath = SPUrlUtility.CombineUrl(elevatedSite.RootWeb.RootFolder.ServerRelativeUrl, 
+															this.XSLTLink);
+				SPFolder xsltFolder = elevatedSite.RootWeb.GetFolder(xsltPath);
+				XSLT = xsltFolder.ParentWeb.GetFileAsString(xsltPath);
+				
+				//Retrieve item(s)
+				List<SPListItem> listitems = new List<SPListItem>();
+				SPFieldLookup field = (SPFieldLookup)this.Field;
+				using (SPWeb LookupWeb = SPContext.Current.Site.OpenWeb(field.LookupWebId))
+				{
+					SPList Lookuplist = null;
+
+					Guid parsedListId = Guid.Empty;
+					try
+					{
+						parsedListId = new Guid(field.LookupList);
+					}
+					catch
+					{
+						parsedListId = Guid.Empty;
+					}
+
+					if (parsedListId != Guid.Empty)
+					{
+						Lookuplist = LookupWeb.Lists[parsedListId];
+					}
+					else
+					{
+						Lookuplist = LookupWeb.Lists[field.LookupList];
+					}
+					SPFieldLookupValueCollection ItemWithLookupValue = new SPFieldLookupValueCollection((string)this.ItemFieldValue);
+
+					foreach (SPFieldLookupValue ItemWithLookupValue_currentValue in ItemWithLookupValue)
+					{
+						listitems.Add(Lookuplist.GetItemById(ItemWithLookupValue_currentValue.LookupId));
+					}
+				}
+
+				//Apply the XSL transformation
+				if (!String.IsNullOrEmpty(XSLT))
+				{
+					StringWriter output = new StringWriter();
+					XsltArgumentList args = new XsltArgumentList();
+					IOrderedDictionary param = Parameters.GetValues(HttpContext.Current, this);
+					foreach (Parameter param_parameter in Parameters)
+					{
+						if ((param_parameter.Direction == ParameterDirection.InputOutput) || (param_parameter.Direction == ParameterDirection.Input))
+						{
+							args.AddParam(param_parameter.Name, string.Empty, param[param_parameter.Name]);
+						}
+					}
+					XSLTHelper.Transform(XSLT, listitems, args, output);
+					displayoutput = output.ToString();
+				}
+			}
+			catch (Exception ex)
+			{
+				displayoutput = ex.ToString();
+				
+			}
+			finally
+			{
+				if (web != null) { web.Dispose(); }
+				if (site != null) {  site.Dispose(); }
+				if (elevatedSite != null) {  elevatedSite.Dispose(); }
+				
+			}
+		}
+		#endregion
+		protected override void RenderFieldForDisplay(HtmlTextWriter output)
+		{
+			if (!String.IsNullOrEmpty(XSLTLink) && (this.Field != null) && (SPContext.Current != null) && (this.ItemFieldValue != null))
+			{
+				displayoutput = null;
+				SPSecurity.CodeToRunElevated elevated = new SPSecurity.CodeToRunElevated(GetOutput);
+				SPSecurity.RunWithElevatedPrivileges(new SPSecurity.CodeToRunElevated(GetOutput));
+
+				if (displayoutput != null) { output.Write(displayoutput); }
+			}
+			else
+			{
+				base.RenderFieldForDisplay(output);
+			}
+		}
+    }
+}
