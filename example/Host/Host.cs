@@ -1,0 +1,255 @@
+// The host example: plays SharePoint's part for the Weltevik solutions on the stand-in farm.
+// mono Host.exe <content.xml> <command> ...   (see README.md)
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading;
+using System.Web;
+using System.Web.Caching;
+using System.Web.Hosting;
+using Microsoft.SharePoint.Administration;
+
+namespace Weltevik.Host
+{
+    public class Host : MarshalByRefObject
+    {
+        static readonly string HostFolder = AppDomain.CurrentDomain.BaseDirectory;
+
+        public static int Main(string[] args)
+        {
+            if (args.Length < 2)
+            {
+                Console.WriteLine("usage: Host.exe <content.xml> get|post <url> [name=value ...]");
+                return 2;
+            }
+            string contentFile = Path.GetFullPath(args[0]);
+            SPFarm farm = SPFarm.Open(contentFile);
+            switch (args[1])
+            {
+                case "get":
+                case "post":
+                    return Request(farm, args[1], new Uri(args[2]), args);
+            }
+            Console.WriteLine("Unknown command: " + args[1]);
+            return 2;
+        }
+
+        // One request through ASP.NET, in its own application domain on the web application's folder.
+        static int Request(SPFarm farm, string verb, Uri url, string[] args)
+        {
+            SPWebApplication webApp = SPWebApplication.Lookup(url);
+            if (webApp == null)
+            {
+                Console.WriteLine("No web application at " + url);
+                return 1;
+            }
+            string folder = webApp.IisSettings[SPUrlZone.Default].Path.FullName;
+            Deploy(folder);
+            Host host = (Host)ApplicationHost.CreateApplicationHost(typeof(Host), "/", folder);
+            host.Start(farm.ContentFile, Path.Combine(HostFolder, "hive"));
+            string cookies = "";
+            Response response = host.Process("GET", url, null, cookies);
+            if (verb == "post")
+            {
+                StringBuilder body = new StringBuilder();
+                foreach (Match input in Regex.Matches(response.Body, "<input[^>]*type=\"hidden\"[^>]*>"))
+                {
+                    string name = Regex.Match(input.Value, "name=\"([^\"]*)\"").Groups[1].Value;
+                    string value = Regex.Match(input.Value, "value=\"([^\"]*)\"").Groups[1].Value;
+                    body.Append(HttpUtility.UrlEncode(name) + "=" + HttpUtility.UrlEncode(HttpUtility.HtmlDecode(value)) + "&");
+                }
+                for (int i = 3; i < args.Length; i++)
+                {
+                    string[] pair = args[i].Split(new char[] { '=' }, 2);
+                    body.Append(HttpUtility.UrlEncode(pair[0]) + "=" + HttpUtility.UrlEncode(pair.Length > 1 ? pair[1] : "") + "&");
+                }
+                response = host.Process("POST", url, body.ToString(), response.Cookies);
+            }
+            Console.WriteLine("HTTP " + response.Status + " " + response.StatusText);
+            foreach (string header in response.Headers)
+                Console.WriteLine(header);
+            Console.WriteLine();
+            Console.WriteLine(response.Body);
+            return 0;
+        }
+
+        // Puts the solution's assemblies into the web application's bin, as a solution deployment does.
+        static void Deploy(string folder)
+        {
+            string bin = Path.Combine(folder, "bin");
+            Directory.CreateDirectory(bin);
+            foreach (string file in Directory.GetFiles(HostFolder))
+            {
+                if (!file.EndsWith(".dll") && !file.EndsWith(".exe")) continue;
+                string target = Path.Combine(bin, Path.GetFileName(file));
+                if (!File.Exists(target) || File.GetLastWriteTimeUtc(target) != File.GetLastWriteTimeUtc(file))
+                    File.Copy(file, target, true);
+            }
+        }
+
+        // In the ASP.NET domain from here on.
+        string hive;
+
+        public override object InitializeLifetimeService() { return null; }
+
+        public void Start(string contentFile, string hiveFolder)
+        {
+            hive = hiveFolder;
+            SPFarm.Open(contentFile);
+            HostingEnvironment.RegisterVirtualPathProvider(new HivePathProvider(hive));
+        }
+
+        public Response Process(string verb, Uri url, string body, string cookies)
+        {
+            Worker worker = new Worker(verb, url, body, cookies, hive);
+            HttpRuntime.ProcessRequest(worker);
+            worker.Done.WaitOne();
+            SPFarm.Local.Save();
+            return worker.Response;
+        }
+
+        // Maps a virtual path to the hive, as SharePoint's /_layouts/ and /_controltemplates/ virtual folders do.
+        internal static string MapToHive(string hive, string virtualPath)
+        {
+            string[][] folders = { new[] { "/_layouts/", "LAYOUTS" }, new[] { "/_controltemplates/", "CONTROLTEMPLATES" } };
+            foreach (string[] folder in folders)
+                if (virtualPath.StartsWith(folder[0], StringComparison.OrdinalIgnoreCase))
+                    return Path.Combine(Path.Combine(Path.Combine(hive, "TEMPLATE"), folder[1]), virtualPath.Substring(folder[0].Length).TrimStart('/'));
+            return null;
+        }
+    }
+
+    [Serializable]
+    public class Response
+    {
+        public int Status;
+        public string StatusText;
+        public List<string> Headers = new List<string>();
+        public string Cookies = "";
+        public string Body;
+    }
+
+    class Worker : SimpleWorkerRequest
+    {
+        readonly string verb, page, cookies, hive;
+        readonly Uri url;
+        readonly byte[] body;
+        readonly MemoryStream output = new MemoryStream();
+        public readonly Response Response = new Response();
+        public readonly ManualResetEvent Done = new ManualResetEvent(false);
+
+        public Worker(string verb, Uri url, string body, string cookies, string hive)
+            : base(url.AbsolutePath.TrimStart('/'), url.Query.TrimStart('?'), TextWriter.Null)
+        {
+            this.verb = verb;
+            this.url = url;
+            this.page = url.AbsolutePath.TrimStart('/');
+            this.body = body == null ? new byte[0] : Encoding.UTF8.GetBytes(body);
+            this.cookies = cookies;
+            this.hive = hive;
+        }
+
+        public override string GetUriPath() { return "/" + page; }
+        public override string GetFilePath() { return "/" + page; }
+        public override string GetPathInfo() { return ""; }
+        public override string GetHttpVerbName() { return verb; }
+        public override string GetServerName() { return url.Host; }
+        public override int GetLocalPort() { return url.Port; }
+        public override bool IsSecure() { return url.Scheme == Uri.UriSchemeHttps; }
+        public override byte[] GetPreloadedEntityBody() { return body; }
+        public override bool IsEntireEntityBodyIsPreloaded() { return true; }
+
+        public override string GetFilePathTranslated()
+        {
+            return Host.MapToHive(hive, "/" + page) ?? Path.Combine(GetAppPathTranslated(), page);
+        }
+
+        public override string GetKnownRequestHeader(int index)
+        {
+            switch (index)
+            {
+                case HeaderUserAgent: return "Mozilla/5.0 (Weltevik Host)";
+                case HeaderHost: return url.Authority;
+                case HeaderCookie: return cookies;
+                case HeaderContentType: return verb == "POST" ? "application/x-www-form-urlencoded" : null;
+                case HeaderContentLength: return verb == "POST" ? body.Length.ToString() : null;
+            }
+            return null;
+        }
+
+        public override void SendStatus(int statusCode, string statusDescription)
+        {
+            Response.Status = statusCode;
+            Response.StatusText = statusDescription;
+        }
+
+        public override void SendKnownResponseHeader(int index, string value)
+        {
+            SendUnknownResponseHeader(GetKnownResponseHeaderName(index), value);
+        }
+
+        public override void SendUnknownResponseHeader(string name, string value)
+        {
+            Response.Headers.Add(name + ": " + value);
+            if (name == "Set-Cookie")
+                Response.Cookies += value.Split(';')[0] + "; ";
+        }
+
+        public override void SendResponseFromMemory(byte[] data, int length) { output.Write(data, 0, length); }
+
+        public override void SendResponseFromFile(string filename, long offset, long length)
+        {
+            byte[] data = File.ReadAllBytes(filename);
+            output.Write(data, (int)offset, (int)(length < 0 ? data.Length - offset : length));
+        }
+
+        public override void EndOfRequest()
+        {
+            Response.Body = Encoding.UTF8.GetString(output.ToArray());
+            Done.Set();
+        }
+    }
+
+    class HivePathProvider : VirtualPathProvider
+    {
+        readonly string hive;
+
+        public HivePathProvider(string hive) { this.hive = hive; }
+
+        public override bool FileExists(string virtualPath)
+        {
+            string path = Host.MapToHive(hive, VirtualPathUtility.ToAbsolute(virtualPath));
+            return path != null ? File.Exists(path) : Previous.FileExists(virtualPath);
+        }
+
+        public override bool DirectoryExists(string virtualDir)
+        {
+            string path = Host.MapToHive(hive, VirtualPathUtility.ToAbsolute(virtualDir));
+            return path != null ? Directory.Exists(path) : Previous.DirectoryExists(virtualDir);
+        }
+
+        public override VirtualFile GetFile(string virtualPath)
+        {
+            string path = Host.MapToHive(hive, VirtualPathUtility.ToAbsolute(virtualPath));
+            return path != null ? new HiveFile(virtualPath, path) : Previous.GetFile(virtualPath);
+        }
+
+        public override CacheDependency GetCacheDependency(string virtualPath, System.Collections.IEnumerable virtualPathDependencies, DateTime utcStart)
+        {
+            foreach (string dependency in virtualPathDependencies)
+                if (Host.MapToHive(hive, VirtualPathUtility.ToAbsolute(dependency)) != null) return null;
+            return Previous.GetCacheDependency(virtualPath, virtualPathDependencies, utcStart);
+        }
+    }
+
+    class HiveFile : VirtualFile
+    {
+        readonly string path;
+
+        public HiveFile(string virtualPath, string path) : base(virtualPath) { this.path = path; }
+
+        public override Stream Open() { return File.OpenRead(path); }
+    }
+}

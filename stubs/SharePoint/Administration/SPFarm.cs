@@ -1,0 +1,58 @@
+// Stand-in for SharePoint's farm: the whole in-memory content, loaded from and saved to one XML file.
+using System;
+using System.IO;
+using System.Xml.Linq;
+
+namespace Microsoft.SharePoint.Administration
+{
+    public class SPFarm : SPPersistedObject
+    {
+        private static SPFarm local;
+        private readonly SPServiceCollection services = new SPServiceCollection();
+
+        public static SPFarm Local
+        {
+            get
+            {
+                if (local == null)
+                    Open(Environment.GetEnvironmentVariable("SHAREPOINT_CONTENT"));
+                return local;
+            }
+        }
+
+        /// <summary>The content file this farm was loaded from.</summary>
+        public string ContentFile { get; private set; }
+
+        public SPServiceCollection Services { get { return services; } }
+
+        /// <summary>Loads the farm from a content file (stand-in only; SharePoint has its configuration database).</summary>
+        public static SPFarm Open(string contentFile)
+        {
+            if (string.IsNullOrEmpty(contentFile))
+                throw new InvalidOperationException("No farm content file: set SHAREPOINT_CONTENT.");
+            SPFarm farm = new SPFarm();
+            farm.ContentFile = Path.GetFullPath(contentFile);
+            local = farm;
+            SPWebService contentService = new SPWebService(farm);
+            farm.services.Add(contentService);
+            XElement root = XElement.Load(farm.ContentFile);
+            foreach (XElement element in root.Elements("WebApplication"))
+                contentService.WebApplications.Add(SPWebApplication.Load(element, contentService));
+            return farm;
+        }
+
+        /// <summary>Saves the farm to its content file.</summary>
+        public void Save()
+        {
+            XElement root = new XElement("Farm");
+            foreach (SPWebApplication webApp in SPWebService.ContentService.WebApplications)
+                root.Add(webApp.Save());
+            root.Save(ContentFile);
+        }
+
+        internal string ResolvePath(string path)
+        {
+            return Path.GetFullPath(Path.Combine(Path.GetDirectoryName(ContentFile), path));
+        }
+    }
+}

@@ -1,0 +1,70 @@
+// Stand-in for SharePoint's web application: its URL and the IIS folder of each zone.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Xml.Linq;
+
+namespace Microsoft.SharePoint.Administration
+{
+    public enum SPUrlZone { Default, Intranet, Internet, Custom, Extranet }
+
+    public class SPIisSettings
+    {
+        internal string RawPath;
+        public DirectoryInfo Path { get; internal set; }
+    }
+
+    public class SPWebApplication : SPPersistedObject
+    {
+        private readonly Dictionary<SPUrlZone, SPIisSettings> iisSettings = new Dictionary<SPUrlZone, SPIisSettings>();
+
+        public Dictionary<SPUrlZone, SPIisSettings> IisSettings { get { return iisSettings; } }
+
+        /// <summary>The URL of the Default zone.</summary>
+        public string Url { get; private set; }
+
+        public SPWebService WebService { get { return (SPWebService)Parent; } }
+
+        public static SPWebApplication Lookup(Uri requestUri)
+        {
+            foreach (SPWebApplication webApp in SPWebService.ContentService.WebApplications)
+                if (Uri.Compare(new Uri(webApp.Url), requestUri, UriComponents.SchemeAndServer, UriFormat.Unescaped, StringComparison.OrdinalIgnoreCase) == 0)
+                    return webApp;
+            return null;
+        }
+
+        internal static SPWebApplication Load(XElement element, SPWebService service)
+        {
+            SPWebApplication webApp = new SPWebApplication();
+            webApp.Parent = service;
+            webApp.Id = new Guid((string)element.Attribute("Id"));
+            webApp.Name = (string)element.Attribute("Name");
+            webApp.Url = (string)element.Attribute("Url");
+            foreach (XElement zone in element.Elements("IisSettings"))
+            {
+                SPIisSettings settings = new SPIisSettings();
+                settings.RawPath = (string)zone.Attribute("Path");
+                settings.Path = new DirectoryInfo(SPFarm.Local.ResolvePath(settings.RawPath));
+                webApp.iisSettings[(SPUrlZone)Enum.Parse(typeof(SPUrlZone), (string)zone.Attribute("Zone"))] = settings;
+            }
+            return webApp;
+        }
+
+        internal XElement Save()
+        {
+            XElement element = new XElement("WebApplication",
+                new XAttribute("Id", Id), new XAttribute("Name", Name ?? ""), new XAttribute("Url", Url));
+            foreach (KeyValuePair<SPUrlZone, SPIisSettings> zone in iisSettings)
+                element.Add(new XElement("IisSettings", new XAttribute("Zone", zone.Key), new XAttribute("Path", zone.Value.RawPath)));
+            return element;
+        }
+    }
+
+    public class SPWebApplicationCollection : List<SPWebApplication>
+    {
+        public SPWebApplication this[Guid id]
+        {
+            get { return Find(delegate(SPWebApplication w) { return w.Id == id; }); }
+        }
+    }
+}
