@@ -2,13 +2,17 @@
 // mono Host.exe <content.xml> <command> ...   (see README.md)
 using System;
 using System.Collections.Generic;
+using System.Collections.Specialized;
 using System.IO;
+using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Web;
 using System.Web.Caching;
 using System.Web.Hosting;
+using System.Xml.Linq;
+using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
 
 namespace Weltevik.Host
@@ -21,7 +25,7 @@ namespace Weltevik.Host
         {
             if (args.Length < 2)
             {
-                Console.WriteLine("usage: Host.exe <content.xml> get|post <url> [name=value ...]");
+                Console.WriteLine("usage: Host.exe <content.xml> get|post <url> [name=value ...] | stsadm -o <operation> [-key value ...]");
                 return 2;
             }
             string contentFile = Path.GetFullPath(args[0]);
@@ -31,6 +35,8 @@ namespace Weltevik.Host
                 case "get":
                 case "post":
                     return Request(farm, args[1], new Uri(args[2]), args);
+                case "stsadm":
+                    return Stsadm(farm, args);
             }
             Console.WriteLine("Unknown command: " + args[1]);
             return 2;
@@ -73,6 +79,49 @@ namespace Weltevik.Host
             Console.WriteLine();
             Console.WriteLine(response.Body);
             return 0;
+        }
+
+        // stsadm -o <operation> -key value ...: the built-in feature operations.
+        static int Stsadm(SPFarm farm, string[] args)
+        {
+            string operation = null;
+            StringDictionary keyValues = new StringDictionary();
+            for (int i = 2; i < args.Length; i++)
+            {
+                if (!args[i].StartsWith("-")) continue;
+                string key = args[i].Substring(1);
+                string value = i + 1 < args.Length && !args[i + 1].StartsWith("-") ? args[++i] : "";
+                if (key == "o") operation = value;
+                else keyValues[key] = value;
+            }
+            if (operation == "activatefeature" || operation == "deactivatefeature")
+            {
+                XElement feature = XElement.Load(Path.Combine(HostFolder, "hive/TEMPLATE/FEATURES/" + keyValues["name"] + "/feature.xml"));
+                Type receiverType = Assembly.Load((string)feature.Attribute("ReceiverAssembly")).GetType((string)feature.Attribute("ReceiverClass"), true);
+                SPFeatureReceiver receiver = (SPFeatureReceiver)Activator.CreateInstance(receiverType, true);
+                SPFeatureReceiverProperties properties = new SPFeatureReceiverProperties();
+                properties.Feature = new SPFeature(FeatureParent((string)feature.Attribute("Scope"), keyValues["url"]));
+                if (operation == "activatefeature")
+                    receiver.FeatureActivated(properties);
+                else
+                    receiver.FeatureDeactivating(properties);
+                farm.Save();
+                Console.WriteLine("Operation completed successfully.");
+                return 0;
+            }
+            Console.WriteLine("Command line error. Unknown operation: " + operation);
+            return 1;
+        }
+
+        static object FeatureParent(string scope, string url)
+        {
+            switch (scope)
+            {
+                case "Farm": return SPFarm.Local;
+                case "WebApplication": return SPWebApplication.Lookup(new Uri(url));
+                case "Site": return new SPSite(url);
+                default: return new SPSite(url).OpenWeb();
+            }
         }
 
         // Puts the solution's assemblies into the web application's bin, as a solution deployment does.

@@ -38,5 +38,18 @@ namespace Microsoft.SharePoint.Administration
         }
 
         public SPWebApplicationCollection WebApplications { get { return webApplications; } }
+
+        /// <summary>Applies each web application's modifications to the web.config of each of its zones.</summary>
+        public void ApplyWebConfigModifications()
+        {
+            foreach (SPWebApplication webApp in webApplications)
+            {
+                foreach (SPIisSettings settings in webApp.IisSettings.Values)
+                    SPWebConfigModification.Apply(settings.Path.FullName, webApp.AppliedWebConfigModifications, webApp.WebConfigModifications);
+                webApp.AppliedWebConfigModifications.Clear();
+                foreach (SPWebConfigModification modification in webApp.WebConfigModifications)
+                    webApp.AppliedWebConfigModifications.Add(modification.Copy());
+            }
+        }
     }
 }

@@ -1,6 +1,7 @@
 // Stand-in for SharePoint's web application: its URL and the IIS folder of each zone.
 using System;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.IO;
 using System.Xml.Linq;
 
@@ -17,8 +18,13 @@ namespace Microsoft.SharePoint.Administration
     public class SPWebApplication : SPPersistedObject
     {
         private readonly Dictionary<SPUrlZone, SPIisSettings> iisSettings = new Dictionary<SPUrlZone, SPIisSettings>();
+        private readonly Collection<SPWebConfigModification> webConfigModifications = new Collection<SPWebConfigModification>();
+        internal readonly List<SPWebConfigModification> AppliedWebConfigModifications = new List<SPWebConfigModification>();
+        internal readonly List<SPSite> SiteCollections = new List<SPSite>();
 
         public Dictionary<SPUrlZone, SPIisSettings> IisSettings { get { return iisSettings; } }
+
+        public Collection<SPWebConfigModification> WebConfigModifications { get { return webConfigModifications; } }
 
         /// <summary>The URL of the Default zone.</summary>
         public string Url { get; private set; }
@@ -47,6 +53,12 @@ namespace Microsoft.SharePoint.Administration
                 settings.Path = new DirectoryInfo(SPFarm.Local.ResolvePath(settings.RawPath));
                 webApp.iisSettings[(SPUrlZone)Enum.Parse(typeof(SPUrlZone), (string)zone.Attribute("Zone"))] = settings;
             }
+            foreach (XElement modification in element.Elements("WebConfigModification"))
+                webApp.webConfigModifications.Add(SPWebConfigModification.Load(modification));
+            foreach (XElement modification in element.Elements("Applied"))
+                webApp.AppliedWebConfigModifications.Add(SPWebConfigModification.Load(modification));
+            foreach (XElement site in element.Elements("Site"))
+                webApp.SiteCollections.Add(SPSite.Load(site, webApp));
             return webApp;
         }
 
@@ -56,6 +68,12 @@ namespace Microsoft.SharePoint.Administration
                 new XAttribute("Id", Id), new XAttribute("Name", Name ?? ""), new XAttribute("Url", Url));
             foreach (KeyValuePair<SPUrlZone, SPIisSettings> zone in iisSettings)
                 element.Add(new XElement("IisSettings", new XAttribute("Zone", zone.Key), new XAttribute("Path", zone.Value.RawPath)));
+            foreach (SPWebConfigModification modification in webConfigModifications)
+                element.Add(modification.Save("WebConfigModification"));
+            foreach (SPWebConfigModification modification in AppliedWebConfigModifications)
+                element.Add(modification.Save("Applied"));
+            foreach (SPSite site in SiteCollections)
+                element.Add(site.Save());
             return element;
         }
     }

@@ -1,0 +1,96 @@
+// Stand-in for SharePoint's site collection. Each SPSite is a handle; the webs it hands out are the farm's own.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Xml.Linq;
+using Microsoft.SharePoint.Administration;
+
+namespace Microsoft.SharePoint
+{
+    public class SPSite : IDisposable
+    {
+        private Guid id;
+        private string serverRelativeUrl;
+        private SPWebApplication webApplication;
+        private string requestPath;
+        internal List<SPWeb> Webs;
+
+        private SPSite() { }
+
+        /// <summary>The site collection that holds the URL; FileNotFoundException outside the farm.</summary>
+        public SPSite(string requestUrl)
+        {
+            Uri uri = new Uri(requestUrl);
+            SPWebApplication webApp = SPWebApplication.Lookup(uri);
+            SPSite found = null;
+            if (webApp != null)
+                foreach (SPSite site in webApp.SiteCollections)
+                    if (IsBelow(uri.AbsolutePath, site.serverRelativeUrl) && (found == null || site.serverRelativeUrl.Length > found.serverRelativeUrl.Length))
+                        found = site;
+            if (found == null)
+                throw new FileNotFoundException("The site " + requestUrl + " could not be found in the Web application.");
+            CopyFrom(found);
+            requestPath = uri.AbsolutePath;
+        }
+
+        private void CopyFrom(SPSite site)
+        {
+            id = site.id;
+            serverRelativeUrl = site.serverRelativeUrl;
+            webApplication = site.webApplication;
+            Webs = site.Webs;
+        }
+
+        internal static bool IsBelow(string path, string folder)
+        {
+            string trimmed = folder.TrimEnd('/');
+            return path.Equals(trimmed, StringComparison.OrdinalIgnoreCase) || path.StartsWith(trimmed + "/", StringComparison.OrdinalIgnoreCase);
+        }
+
+        public Guid ID { get { return id; } }
+        public string ServerRelativeUrl { get { return serverRelativeUrl; } }
+        public string Url { get { return webApplication.Url.TrimEnd('/') + serverRelativeUrl.TrimEnd('/'); } }
+        public SPWebApplication WebApplication { get { return webApplication; } }
+        public SPWeb RootWeb { get { return Webs[0]; } }
+
+        /// <summary>The deepest web of this site collection that holds the URL this site was opened with.</summary>
+        public SPWeb OpenWeb()
+        {
+            SPWeb found = RootWeb;
+            foreach (SPWeb web in Webs)
+                if (requestPath != null && IsBelow(requestPath, web.ServerRelativeUrl) && web.ServerRelativeUrl.Length > found.ServerRelativeUrl.Length)
+                    found = web;
+            return found;
+        }
+
+        public SPWeb OpenWeb(string serverRelativeWebUrl)
+        {
+            foreach (SPWeb web in Webs)
+                if (string.Equals(web.ServerRelativeUrl.TrimEnd('/'), serverRelativeWebUrl.TrimEnd('/'), StringComparison.OrdinalIgnoreCase))
+                    return web;
+            return null;
+        }
+
+        public void Dispose() { }
+
+        internal static SPSite Load(XElement element, SPWebApplication webApp)
+        {
+            SPSite site = new SPSite();
+            site.id = new Guid((string)element.Attribute("Id"));
+            site.serverRelativeUrl = (string)element.Attribute("Url");
+            site.webApplication = webApp;
+            site.Webs = new List<SPWeb>();
+            foreach (XElement web in element.Elements("Web"))
+                site.Webs.Add(SPWeb.Load(web, site));
+            return site;
+        }
+
+        internal XElement Save()
+        {
+            XElement element = new XElement("Site", new XAttribute("Id", id), new XAttribute("Url", serverRelativeUrl));
+            foreach (SPWeb web in Webs)
+                element.Add(web.Save());
+            return element;
+        }
+    }
+}
