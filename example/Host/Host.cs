@@ -9,7 +9,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Web;
-using System.Web.Caching;
+using System.Web.Configuration;
 using System.Web.Hosting;
 using System.Xml.Linq;
 using Microsoft.SharePoint;
@@ -37,6 +37,8 @@ namespace Weltevik.Host
                     return Request(farm, args[1], new Uri(args[2]), args);
                 case "stsadm":
                     return Stsadm(farm, args);
+                case "timer":
+                    return Timer(farm);
             }
             Console.WriteLine("Unknown command: " + args[1]);
             return 2;
@@ -124,6 +126,24 @@ namespace Weltevik.Host
             }
         }
 
+        // timer: runs every due job once, as the timer service does; a one-time job is done after its run.
+        static int Timer(SPFarm farm)
+        {
+            foreach (SPWebApplication webApp in SPWebService.ContentService.WebApplications)
+                foreach (SPJobDefinition job in webApp.JobDefinitions)
+                {
+                    DateTime now = DateTime.Now;
+                    if (job.Schedule == null || !job.Schedule.IsDue(job.LastRunTime, now)) continue;
+                    Console.WriteLine("Running " + job.Name + " (" + job.Title + ")");
+                    job.Execute(Guid.Empty);
+                    job.LastRunTime = now;
+                    if (job.Schedule is SPOneTimeSchedule)
+                        job.Delete();
+                }
+            farm.Save();
+            return 0;
+        }
+
         // Puts the solution's assemblies into the web application's bin, as a solution deployment does.
         static void Deploy(string folder)
         {
@@ -147,7 +167,10 @@ namespace Weltevik.Host
         {
             hive = hiveFolder;
             SPFarm.Open(contentFile);
-            HostingEnvironment.RegisterVirtualPathProvider(new HivePathProvider(hive));
+            // Mono's own provider drops the control adapters of App_Browsers; this one keeps them.
+            HttpCapabilitiesBase.BrowserCapabilitiesProvider = new BrowserCapabilities();
+            // SharePoint runs each request in the culture of the web's locale, 1033 unless set.
+            System.Globalization.CultureInfo.DefaultThreadCurrentCulture = new System.Globalization.CultureInfo(1033);
         }
 
         public Response Process(string verb, Uri url, string body, string cookies)
@@ -210,6 +233,11 @@ namespace Weltevik.Host
         public override byte[] GetPreloadedEntityBody() { return body; }
         public override bool IsEntireEntityBodyIsPreloaded() { return true; }
 
+        public override string MapPath(string virtualPath)
+        {
+            return Host.MapToHive(hive, virtualPath) ?? base.MapPath(virtualPath);
+        }
+
         public override string GetFilePathTranslated()
         {
             return Host.MapToHive(hive, "/" + page) ?? Path.Combine(GetAppPathTranslated(), page);
@@ -261,44 +289,11 @@ namespace Weltevik.Host
         }
     }
 
-    class HivePathProvider : VirtualPathProvider
+    class BrowserCapabilities : HttpCapabilitiesProvider
     {
-        readonly string hive;
-
-        public HivePathProvider(string hive) { this.hive = hive; }
-
-        public override bool FileExists(string virtualPath)
+        public override HttpBrowserCapabilities GetBrowserCapabilities(HttpRequest request)
         {
-            string path = Host.MapToHive(hive, VirtualPathUtility.ToAbsolute(virtualPath));
-            return path != null ? File.Exists(path) : Previous.FileExists(virtualPath);
+            return (HttpBrowserCapabilities)HttpCapabilitiesBase.GetConfigCapabilities(null, request);
         }
-
-        public override bool DirectoryExists(string virtualDir)
-        {
-            string path = Host.MapToHive(hive, VirtualPathUtility.ToAbsolute(virtualDir));
-            return path != null ? Directory.Exists(path) : Previous.DirectoryExists(virtualDir);
-        }
-
-        public override VirtualFile GetFile(string virtualPath)
-        {
-            string path = Host.MapToHive(hive, VirtualPathUtility.ToAbsolute(virtualPath));
-            return path != null ? new HiveFile(virtualPath, path) : Previous.GetFile(virtualPath);
-        }
-
-        public override CacheDependency GetCacheDependency(string virtualPath, System.Collections.IEnumerable virtualPathDependencies, DateTime utcStart)
-        {
-            foreach (string dependency in virtualPathDependencies)
-                if (Host.MapToHive(hive, VirtualPathUtility.ToAbsolute(dependency)) != null) return null;
-            return Previous.GetCacheDependency(virtualPath, virtualPathDependencies, utcStart);
-        }
-    }
-
-    class HiveFile : VirtualFile
-    {
-        readonly string path;
-
-        public HiveFile(string virtualPath, string path) : base(virtualPath) { this.path = path; }
-
-        public override Stream Open() { return File.OpenRead(path); }
     }
 }

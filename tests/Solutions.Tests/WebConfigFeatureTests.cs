@@ -79,7 +79,7 @@ namespace Solutions.Tests
             properties.Feature = new SPFeature(site);
             receiver.FeatureActivated(properties);
             Assert.Empty(site.WebApplication.WebConfigModifications);
-            Assert.False(File.Exists(host.Web("web.config")));
+            Assert.DoesNotContain("<trust", File.ReadAllText(host.Web("web.config")));
         }
     }
 }

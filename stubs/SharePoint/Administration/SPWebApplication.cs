@@ -21,6 +21,9 @@ namespace Microsoft.SharePoint.Administration
         private readonly Collection<SPWebConfigModification> webConfigModifications = new Collection<SPWebConfigModification>();
         internal readonly List<SPWebConfigModification> AppliedWebConfigModifications = new List<SPWebConfigModification>();
         internal readonly List<SPSite> SiteCollections = new List<SPSite>();
+        private readonly SPJobDefinitionCollection jobDefinitions = new SPJobDefinitionCollection();
+
+        public SPJobDefinitionCollection JobDefinitions { get { return jobDefinitions; } }
 
         public Dictionary<SPUrlZone, SPIisSettings> IisSettings { get { return iisSettings; } }
 
@@ -51,6 +54,7 @@ namespace Microsoft.SharePoint.Administration
                 SPIisSettings settings = new SPIisSettings();
                 settings.RawPath = (string)zone.Attribute("Path");
                 settings.Path = new DirectoryInfo(SPFarm.Local.ResolvePath(settings.RawPath));
+                SPWebConfigModification.Provision(settings.Path.FullName);
                 webApp.iisSettings[(SPUrlZone)Enum.Parse(typeof(SPUrlZone), (string)zone.Attribute("Zone"))] = settings;
             }
             foreach (XElement modification in element.Elements("WebConfigModification"))
@@ -59,6 +63,8 @@ namespace Microsoft.SharePoint.Administration
                 webApp.AppliedWebConfigModifications.Add(SPWebConfigModification.Load(modification));
             foreach (XElement site in element.Elements("Site"))
                 webApp.SiteCollections.Add(SPSite.Load(site, webApp));
+            foreach (XElement job in element.Elements("JobDefinition"))
+                webApp.jobDefinitions.Add(SPJobDefinition.Load(job, webApp));
             return webApp;
         }
 
@@ -74,6 +80,8 @@ namespace Microsoft.SharePoint.Administration
                 element.Add(modification.Save("Applied"));
             foreach (SPSite site in SiteCollections)
                 element.Add(site.Save());
+            foreach (SPJobDefinition job in jobDefinitions)
+                element.Add(job.Save());
             return element;
         }
     }

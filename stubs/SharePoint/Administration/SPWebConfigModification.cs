@@ -66,13 +66,19 @@ namespace Microsoft.SharePoint.Administration
   <system.web />
 </configuration>";
 
+        /// <summary>Makes a zone's folder as SharePoint makes it for a new web application: web.config and App_Browsers.</summary>
+        internal static void Provision(string folder)
+        {
+            Directory.CreateDirectory(System.IO.Path.Combine(folder, "App_Browsers"));
+            string file = System.IO.Path.Combine(folder, "web.config");
+            if (!File.Exists(file))
+                File.WriteAllText(file, NewWebConfig);
+        }
+
         /// <summary>Takes out what was applied before and is gone now, then ensures each modification, in the web.config of a folder.</summary>
         internal static void Apply(string folder, IList<SPWebConfigModification> applied, Collection<SPWebConfigModification> modifications)
         {
             string file = System.IO.Path.Combine(folder, "web.config");
-            Directory.CreateDirectory(folder);
-            if (!File.Exists(file))
-                File.WriteAllText(file, NewWebConfig);
             XmlDocument config = new XmlDocument();
             config.PreserveWhitespace = true;
             config.Load(file);

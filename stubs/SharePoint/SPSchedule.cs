@@ -1,0 +1,39 @@
+// Stand-in for SharePoint's timer job schedules: when a job is due.
+using System;
+using System.Globalization;
+
+namespace Microsoft.SharePoint
+{
+    public abstract class SPSchedule
+    {
+        /// <summary>Whether a job last run at lastRun is due at now (stand-in only; the timer service decides this).</summary>
+        public abstract bool IsDue(DateTime lastRun, DateTime now);
+
+        internal static SPSchedule FromString(string value)
+        {
+            string[] parts = value.Split('|');
+            switch (parts[0])
+            {
+                case "OneTime": return new SPOneTimeSchedule(DateTime.Parse(parts[1], CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind));
+            }
+            throw new FormatException("Unknown schedule: " + value);
+        }
+    }
+
+    public class SPOneTimeSchedule : SPSchedule
+    {
+        private readonly DateTime time;
+
+        public SPOneTimeSchedule(DateTime time) { this.time = time; }
+
+        public override bool IsDue(DateTime lastRun, DateTime now)
+        {
+            return lastRun == DateTime.MinValue && time <= now;
+        }
+
+        public override string ToString()
+        {
+            return "OneTime|" + time.ToString("o", CultureInfo.InvariantCulture);
+        }
+    }
+}
