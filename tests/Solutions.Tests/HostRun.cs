@@ -15,7 +15,10 @@ namespace Solutions.Tests
             File.WriteAllText(Path.Combine(Folder, "farm.xml"), "<Farm>" + webApplications + "</Farm>");
         }
 
-        public HostRun() : this("<WebApplication Id='" + Guid.NewGuid() + "' Name='SharePoint - 80' Url='http://localhost/'><IisSettings Zone='Default' Path='web' /></WebApplication>") { }
+        /// <summary>A web application at http://localhost/ (also http://www.weltevik.example/) with a root site collection.</summary>
+        public HostRun() : this("<WebApplication Id='" + Guid.NewGuid() + "' Name='SharePoint - 80' Url='http://localhost/'>"
+            + "<AlternateUrl Url='http://www.weltevik.example/' Zone='Internet' /><IisSettings Zone='Default' Path='web' />"
+            + "<Site Id='" + Guid.NewGuid() + "' Url='/'><Web Id='" + Guid.NewGuid() + "' Url='/' Title='Weltevik' /></Site></WebApplication>") { }
 
         public string Web(string file) { return Path.Combine(Folder, "web", file); }
 

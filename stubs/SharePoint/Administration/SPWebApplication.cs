@@ -15,8 +15,23 @@ namespace Microsoft.SharePoint.Administration
         public DirectoryInfo Path { get; internal set; }
     }
 
+    /// <summary>An alternate access mapping: a URL that reaches the web application in a zone.</summary>
+    public class SPAlternateUrl
+    {
+        internal SPAlternateUrl(string url, SPUrlZone zone) { Uri = new Uri(url); UrlZone = zone; }
+
+        public Uri Uri { get; private set; }
+        public string IncomingUrl { get { return Uri.ToString().TrimEnd('/'); } }
+        public SPUrlZone UrlZone { get; private set; }
+    }
+
     public class SPWebApplication : SPPersistedObject
     {
+        private readonly List<SPAlternateUrl> alternateUrls = new List<SPAlternateUrl>();
+
+        /// <summary>The Default zone's URL first, then the others.</summary>
+        public List<SPAlternateUrl> AlternateUrls { get { return alternateUrls; } }
+
         private readonly Dictionary<SPUrlZone, SPIisSettings> iisSettings = new Dictionary<SPUrlZone, SPIisSettings>();
         private readonly Collection<SPWebConfigModification> webConfigModifications = new Collection<SPWebConfigModification>();
         internal readonly List<SPWebConfigModification> AppliedWebConfigModifications = new List<SPWebConfigModification>();
@@ -37,8 +52,9 @@ namespace Microsoft.SharePoint.Administration
         public static SPWebApplication Lookup(Uri requestUri)
         {
             foreach (SPWebApplication webApp in SPWebService.ContentService.WebApplications)
-                if (Uri.Compare(new Uri(webApp.Url), requestUri, UriComponents.SchemeAndServer, UriFormat.Unescaped, StringComparison.OrdinalIgnoreCase) == 0)
-                    return webApp;
+                foreach (SPAlternateUrl alternateUrl in webApp.alternateUrls)
+                    if (Uri.Compare(alternateUrl.Uri, requestUri, UriComponents.SchemeAndServer, UriFormat.Unescaped, StringComparison.OrdinalIgnoreCase) == 0)
+                        return webApp;
             return null;
         }
 
@@ -49,6 +65,9 @@ namespace Microsoft.SharePoint.Administration
             webApp.Id = new Guid((string)element.Attribute("Id"));
             webApp.Name = (string)element.Attribute("Name");
             webApp.Url = (string)element.Attribute("Url");
+            webApp.alternateUrls.Add(new SPAlternateUrl(webApp.Url, SPUrlZone.Default));
+            foreach (XElement alternateUrl in element.Elements("AlternateUrl"))
+                webApp.alternateUrls.Add(new SPAlternateUrl((string)alternateUrl.Attribute("Url"), (SPUrlZone)Enum.Parse(typeof(SPUrlZone), (string)alternateUrl.Attribute("Zone"))));
             foreach (XElement zone in element.Elements("IisSettings"))
             {
                 SPIisSettings settings = new SPIisSettings();
@@ -72,6 +91,8 @@ namespace Microsoft.SharePoint.Administration
         {
             XElement element = new XElement("WebApplication",
                 new XAttribute("Id", Id), new XAttribute("Name", Name ?? ""), new XAttribute("Url", Url));
+            foreach (SPAlternateUrl alternateUrl in alternateUrls.GetRange(1, alternateUrls.Count - 1))
+                element.Add(new XElement("AlternateUrl", new XAttribute("Url", alternateUrl.Uri), new XAttribute("Zone", alternateUrl.UrlZone)));
             foreach (KeyValuePair<SPUrlZone, SPIisSettings> zone in iisSettings)
                 element.Add(new XElement("IisSettings", new XAttribute("Zone", zone.Key), new XAttribute("Path", zone.Value.RawPath)));
             foreach (SPWebConfigModification modification in webConfigModifications)

@@ -13,6 +13,8 @@ namespace Microsoft.SharePoint.WebControls
         private SPControlMode controlMode = SPControlMode.Display;
 
         public string FieldName { get; set; }
+        public SPField Field { get; protected set; }
+        public object ItemFieldValue { get; set; }
 
         public SPControlMode ControlMode
         {
