@@ -14,6 +14,7 @@ using System.Web.Hosting;
 using System.Xml.Linq;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
+using Microsoft.SharePoint.StsAdmin;
 
 namespace Weltevik.Host
 {
@@ -61,18 +62,20 @@ namespace Weltevik.Host
             Response response = host.Process("GET", url, null, cookies);
             if (verb == "post")
             {
-                StringBuilder body = new StringBuilder();
+                NameValueCollection fields = new NameValueCollection();
                 foreach (Match input in Regex.Matches(response.Body, "<input[^>]*type=\"hidden\"[^>]*>"))
                 {
                     string name = Regex.Match(input.Value, "name=\"([^\"]*)\"").Groups[1].Value;
-                    string value = Regex.Match(input.Value, "value=\"([^\"]*)\"").Groups[1].Value;
-                    body.Append(HttpUtility.UrlEncode(name) + "=" + HttpUtility.UrlEncode(HttpUtility.HtmlDecode(value)) + "&");
+                    fields[name] = HttpUtility.HtmlDecode(Regex.Match(input.Value, "value=\"([^\"]*)\"").Groups[1].Value);
                 }
                 for (int i = 3; i < args.Length; i++)
                 {
                     string[] pair = args[i].Split(new char[] { '=' }, 2);
-                    body.Append(HttpUtility.UrlEncode(pair[0]) + "=" + HttpUtility.UrlEncode(pair.Length > 1 ? pair[1] : "") + "&");
+                    fields[pair[0]] = pair.Length > 1 ? pair[1] : "";
                 }
+                StringBuilder body = new StringBuilder();
+                foreach (string name in fields)
+                    body.Append(HttpUtility.UrlEncode(name) + "=" + HttpUtility.UrlEncode(fields[name]) + "&");
                 response = host.Process("POST", url, body.ToString(), response.Cookies);
             }
             Console.WriteLine("HTTP " + response.Status + " " + response.StatusText);
@@ -111,6 +114,18 @@ namespace Weltevik.Host
                 Console.WriteLine("Operation completed successfully.");
                 return 0;
             }
+            foreach (string file in Directory.GetFiles(Path.Combine(HostFolder, "hive/CONFIG"), "stsadmcommands.*.xml"))
+                foreach (XElement command in XElement.Load(file).Elements("command"))
+                    if ((string)command.Attribute("name") == operation)
+                    {
+                        ISPStsadmCommand extension = (ISPStsadmCommand)Activator.CreateInstance(Type.GetType((string)command.Attribute("class"), true));
+                        string output;
+                        int result = extension.Run(operation, keyValues, out output);
+                        Console.WriteLine(output);
+                        Console.WriteLine("Return code: " + result);
+                        farm.Save();
+                        return result == 0 ? 0 : 1;
+                    }
             Console.WriteLine("Command line error. Unknown operation: " + operation);
             return 1;
         }
@@ -151,7 +166,8 @@ namespace Weltevik.Host
             Directory.CreateDirectory(bin);
             foreach (string file in Directory.GetFiles(HostFolder))
             {
-                if (!file.EndsWith(".dll") && !file.EndsWith(".exe")) continue;
+                // SharePoint keeps the application pages' assembly in _app_bin, not bin.
+                if (!file.EndsWith(".dll") && !file.EndsWith(".exe") || file.EndsWith(SPWebConfigModification.ApplicationPagesAssembly)) continue;
                 string target = Path.Combine(bin, Path.GetFileName(file));
                 if (!File.Exists(target) || File.GetLastWriteTimeUtc(target) != File.GetLastWriteTimeUtc(file))
                     File.Copy(file, target, true);
@@ -182,10 +198,10 @@ namespace Weltevik.Host
             return worker.Response;
         }
 
-        // Maps a virtual path to the hive, as SharePoint's /_layouts/ and /_controltemplates/ virtual folders do.
+        // Maps a virtual path to the hive, as SharePoint's /_layouts/, /_controltemplates/ and /_admin/ virtual folders do.
         internal static string MapToHive(string hive, string virtualPath)
         {
-            string[][] folders = { new[] { "/_layouts/", "LAYOUTS" }, new[] { "/_controltemplates/", "CONTROLTEMPLATES" } };
+            string[][] folders = { new[] { "/_layouts/", "LAYOUTS" }, new[] { "/_controltemplates/", "CONTROLTEMPLATES" }, new[] { "/_admin/", "ADMIN" } };
             foreach (string[] folder in folders)
                 if (virtualPath.StartsWith(folder[0], StringComparison.OrdinalIgnoreCase))
                     return Path.Combine(Path.Combine(Path.Combine(hive, "TEMPLATE"), folder[1]), virtualPath.Substring(folder[0].Length).TrimStart('/'));

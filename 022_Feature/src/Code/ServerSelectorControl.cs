@@ -121,6 +121,10 @@ namespace Weltevik.Moss2007.TimerJobServerSelectorSolution
                 {
                     cbServerSelected.Checked = true;
                 }
+                else if (string.IsNullOrEmpty(HttpContext.Current.Request.Params["ServerId"]))
+                {
+                    cbServerSelected.Checked = false;
+                }
 
                 if (HttpContext.Current.Request.Params["__EVENTTARGET"] != null && HttpContext.Current.Request.Params["__EVENTTARGET"].Contains("BtnEditJob"))
                 {

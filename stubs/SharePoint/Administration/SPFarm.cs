@@ -9,6 +9,9 @@ namespace Microsoft.SharePoint.Administration
     {
         private static SPFarm local;
         private readonly SPServiceCollection services = new SPServiceCollection();
+        private readonly SPServerCollection servers = new SPServerCollection();
+
+        public SPServerCollection Servers { get { return servers; } }
 
         public static SPFarm Local
         {
@@ -36,6 +39,13 @@ namespace Microsoft.SharePoint.Administration
             SPWebService contentService = new SPWebService(farm);
             farm.services.Add(contentService);
             XElement root = XElement.Load(farm.ContentFile);
+            foreach (XElement element in root.Elements("Server"))
+            {
+                SPServer server = new SPServer();
+                server.Id = new Guid((string)element.Attribute("Id"));
+                server.Name = (string)element.Attribute("Name");
+                farm.servers.Add(server);
+            }
             foreach (XElement element in root.Elements("WebApplication"))
                 contentService.WebApplications.Add(SPWebApplication.Load(element, contentService));
             return farm;
@@ -45,6 +55,8 @@ namespace Microsoft.SharePoint.Administration
         public void Save()
         {
             XElement root = new XElement("Farm");
+            foreach (SPServer server in servers)
+                root.Add(new XElement("Server", new XAttribute("Id", server.Id), new XAttribute("Name", server.Name)));
             foreach (SPWebApplication webApp in SPWebService.ContentService.WebApplications)
                 root.Add(webApp.Save());
             root.Save(ContentFile);

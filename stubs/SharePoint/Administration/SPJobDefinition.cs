@@ -9,17 +9,31 @@ namespace Microsoft.SharePoint.Administration
 {
     public enum SPJobLockType { None, ContentDatabase, Job }
 
+    /// <summary>A server of the farm.</summary>
     public class SPServer : SPPersistedObject
     {
     }
 
+    public class SPServerCollection : List<SPServer>
+    {
+        public SPServer this[Guid id]
+        {
+            get { return Find(delegate(SPServer server) { return server.Id == id; }); }
+        }
+    }
+
     public class SPJobDefinition : SPPersistedObject
     {
+        private SPServer m_Server;
+
         public SPJobDefinition() { }
 
-        public SPJobDefinition(string name, SPService service, SPServer server, SPJobLockType lockType) : base(name, service) { }
+        public SPJobDefinition(string name, SPService service, SPServer server, SPJobLockType lockType) : base(name, service) { m_Server = server; }
 
-        public SPJobDefinition(string name, SPWebApplication webApplication, SPServer server, SPJobLockType lockType) : base(name, webApplication) { }
+        public SPJobDefinition(string name, SPWebApplication webApplication, SPServer server, SPJobLockType lockType) : base(name, webApplication) { m_Server = server; }
+
+        /// <summary>The server the job runs on; null for any.</summary>
+        public SPServer Server { get { return m_Server; } }
 
         public string Title { get; set; }
         public SPSchedule Schedule { get; set; }
@@ -54,7 +68,9 @@ namespace Microsoft.SharePoint.Administration
             job.Id = new Guid((string)element.Attribute("Id"));
             job.Name = (string)element.Attribute("Name");
             job.Title = (string)element.Attribute("Title");
-            job.LastRunTime = (DateTime)element.Attribute("LastRunTime");
+            job.LastRunTime = (DateTime?)element.Attribute("LastRunTime") ?? DateTime.MinValue;
+            if (element.Attribute("Server") != null)
+                job.m_Server = SPFarm.Local.Servers[new Guid((string)element.Attribute("Server"))];
             if (element.Attribute("Schedule") != null)
                 job.Schedule = SPSchedule.FromString((string)element.Attribute("Schedule"));
             foreach (XElement property in element.Elements("Property"))
@@ -68,6 +84,8 @@ namespace Microsoft.SharePoint.Administration
                 new XAttribute("Name", Name ?? ""), new XAttribute("Title", Title ?? ""), new XAttribute("LastRunTime", LastRunTime));
             if (Schedule != null)
                 element.Add(new XAttribute("Schedule", Schedule.ToString()));
+            if (m_Server != null)
+                element.Add(new XAttribute("Server", m_Server.Id));
             foreach (DictionaryEntry property in Properties)
                 element.Add(new XElement("Property", new XAttribute("Name", property.Key), new XAttribute("Type", property.Value.GetType().FullName),
                     new XAttribute("Value", Convert.ToString(property.Value, CultureInfo.InvariantCulture))));

@@ -48,6 +48,8 @@ namespace Microsoft.SharePoint.Administration
                 new XAttribute("Sequence", Sequence), new XAttribute("Type", Type), new XAttribute("Value", Value ?? ""));
         }
 
+        public const string ApplicationPagesAssembly = "Microsoft.SharePoint.ApplicationPages.Administration.dll";
+
         // The web.config of a new web application: the SharePoint sections declared, so ASP.NET accepts them.
         const string NewWebConfig = @"<?xml version=""1.0"" encoding=""utf-8""?>
 <configuration>
@@ -66,10 +68,17 @@ namespace Microsoft.SharePoint.Administration
   <system.web />
 </configuration>";
 
-        /// <summary>Makes a zone's folder as SharePoint makes it for a new web application: web.config and App_Browsers.</summary>
+        /// <summary>Makes a zone's folder as SharePoint makes it for a new web application: web.config, App_Browsers, bin,
+        /// and _app_bin with the application pages' assembly, when it is installed beside this one.</summary>
         internal static void Provision(string folder)
         {
             Directory.CreateDirectory(System.IO.Path.Combine(folder, "App_Browsers"));
+            Directory.CreateDirectory(System.IO.Path.Combine(folder, "bin"));
+            string pages = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(typeof(SPFarm).Assembly.Location), ApplicationPagesAssembly);
+            string appBin = System.IO.Path.Combine(folder, "_app_bin");
+            Directory.CreateDirectory(appBin);
+            if (File.Exists(pages) && !File.Exists(System.IO.Path.Combine(appBin, ApplicationPagesAssembly)))
+                File.Copy(pages, System.IO.Path.Combine(appBin, ApplicationPagesAssembly));
             string file = System.IO.Path.Combine(folder, "web.config");
             if (!File.Exists(file))
                 File.WriteAllText(file, NewWebConfig);

@@ -56,3 +56,29 @@ namespace Microsoft.SharePoint.WebControls
         }
     }
 }
+
+namespace Microsoft.SharePoint.WebControls
+{
+    /// <summary>Central Administration's server picker: a select of the farm's servers, by id.</summary>
+    public class ServerSelector : Control
+    {
+        private string currentId;
+
+        public string CurrentId
+        {
+            get { return currentId ?? Context.Request.Form[UniqueID]; }
+            set { currentId = value; }
+        }
+
+        protected override void Render(HtmlTextWriter writer)
+        {
+            writer.Write("<select name=\"" + UniqueID + "\">");
+            foreach (Microsoft.SharePoint.Administration.SPServer server in Microsoft.SharePoint.Administration.SPFarm.Local.Servers)
+            {
+                string id = server.Id.ToString();
+                writer.Write("<option value=\"" + id + "\"" + (id == CurrentId ? " selected=\"selected\"" : "") + ">" + HttpUtility.HtmlEncode(server.Name) + "</option>");
+            }
+            writer.Write("</select>");
+        }
+    }
+}
