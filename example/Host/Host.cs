@@ -60,7 +60,8 @@ namespace Weltevik.Host
             host.Start(farm.ContentFile, Path.Combine(HostFolder, "hive"));
             string cookies = "";
             Response response = host.Process("GET", url, null, cookies);
-            if (verb == "post")
+            // Each step ("+" between them) posts the last page's hidden fields back with the given ones.
+            for (int i = 3; verb == "post" && i <= args.Length; i++)
             {
                 NameValueCollection fields = new NameValueCollection();
                 foreach (Match input in Regex.Matches(response.Body, "<input[^>]*type=\"hidden\"[^>]*>"))
@@ -68,15 +69,12 @@ namespace Weltevik.Host
                     string name = Regex.Match(input.Value, "name=\"([^\"]*)\"").Groups[1].Value;
                     fields[name] = HttpUtility.HtmlDecode(Regex.Match(input.Value, "value=\"([^\"]*)\"").Groups[1].Value);
                 }
-                for (int i = 3; i < args.Length; i++)
+                for (; i < args.Length && args[i] != "+"; i++)
                 {
                     string[] pair = args[i].Split(new char[] { '=' }, 2);
                     fields[pair[0]] = pair.Length > 1 ? pair[1] : "";
                 }
-                StringBuilder body = new StringBuilder();
-                foreach (string name in fields)
-                    body.Append(HttpUtility.UrlEncode(name) + "=" + HttpUtility.UrlEncode(fields[name]) + "&");
-                response = host.Process("POST", url, body.ToString(), response.Cookies);
+                response = host.Process("POST", url, Form(fields), response.Cookies);
             }
             Console.WriteLine("HTTP " + response.Status + " " + response.StatusText);
             foreach (string header in response.Headers)
@@ -84,6 +82,42 @@ namespace Weltevik.Host
             Console.WriteLine();
             Console.WriteLine(response.Body);
             return 0;
+        }
+
+        // The form as a browser sends it: urlencoded, or multipart when a field names a file (name=@path; name=@ for no file).
+        static Form Form(NameValueCollection fields)
+        {
+            bool files = false;
+            foreach (string name in fields)
+                files |= fields[name].StartsWith("@");
+            MemoryStream body = new MemoryStream();
+            string boundary = "----WeltevikHost" + Guid.NewGuid().ToString("N");
+            foreach (string name in fields)
+            {
+                string value = fields[name];
+                if (!files)
+                    Write(body, HttpUtility.UrlEncode(name) + "=" + HttpUtility.UrlEncode(value) + "&");
+                else if (!value.StartsWith("@"))
+                    Write(body, "--" + boundary + "\r\nContent-Disposition: form-data; name=\"" + name + "\"\r\n\r\n" + value + "\r\n");
+                else
+                {
+                    string path = value.Substring(1);
+                    Write(body, "--" + boundary + "\r\nContent-Disposition: form-data; name=\"" + name + "\"; filename=\"" + Path.GetFileName(path)
+                        + "\"\r\nContent-Type: application/octet-stream\r\n\r\n");
+                    if (path.Length > 0)
+                        body.Write(File.ReadAllBytes(path), 0, (int)new FileInfo(path).Length);
+                    Write(body, "\r\n");
+                }
+            }
+            if (files)
+                Write(body, "--" + boundary + "--\r\n");
+            return new Form(body.ToArray(), files ? "multipart/form-data; boundary=" + boundary : "application/x-www-form-urlencoded");
+        }
+
+        static void Write(Stream stream, string text)
+        {
+            byte[] bytes = Encoding.UTF8.GetBytes(text);
+            stream.Write(bytes, 0, bytes.Length);
         }
 
         // stsadm -o <operation> -key value ...: the built-in feature operations.
@@ -189,7 +223,7 @@ namespace Weltevik.Host
             System.Globalization.CultureInfo.DefaultThreadCurrentCulture = new System.Globalization.CultureInfo(1033);
         }
 
-        public Response Process(string verb, Uri url, string body, string cookies)
+        public Response Process(string verb, Uri url, Form body, string cookies)
         {
             Worker worker = new Worker(verb, url, body, cookies, hive);
             HttpRuntime.ProcessRequest(worker);
@@ -203,10 +237,23 @@ namespace Weltevik.Host
         {
             string[][] folders = { new[] { "/_layouts/", "LAYOUTS" }, new[] { "/_controltemplates/", "CONTROLTEMPLATES" }, new[] { "/_admin/", "ADMIN" } };
             foreach (string[] folder in folders)
-                if (virtualPath.StartsWith(folder[0], StringComparison.OrdinalIgnoreCase))
-                    return Path.Combine(Path.Combine(Path.Combine(hive, "TEMPLATE"), folder[1]), virtualPath.Substring(folder[0].Length).TrimStart('/'));
+            {
+                // Under every web: /sub/_layouts/ is the hive's LAYOUTS too.
+                int at = virtualPath.IndexOf(folder[0], StringComparison.OrdinalIgnoreCase);
+                if (at >= 0)
+                    return Path.Combine(Path.Combine(Path.Combine(hive, "TEMPLATE"), folder[1]), virtualPath.Substring(at + folder[0].Length).TrimStart('/'));
+            }
             return null;
         }
+    }
+
+    [Serializable]
+    public class Form
+    {
+        public Form(byte[] body, string contentType) { Body = body; ContentType = contentType; }
+
+        public readonly byte[] Body;
+        public readonly string ContentType;
     }
 
     [Serializable]
@@ -223,18 +270,18 @@ namespace Weltevik.Host
     {
         readonly string verb, page, cookies, hive;
         readonly Uri url;
-        readonly byte[] body;
+        readonly Form body;
         readonly MemoryStream output = new MemoryStream();
         public readonly Response Response = new Response();
         public readonly ManualResetEvent Done = new ManualResetEvent(false);
 
-        public Worker(string verb, Uri url, string body, string cookies, string hive)
+        public Worker(string verb, Uri url, Form body, string cookies, string hive)
             : base(url.AbsolutePath.TrimStart('/'), url.Query.TrimStart('?'), TextWriter.Null)
         {
             this.verb = verb;
             this.url = url;
             this.page = url.AbsolutePath.TrimStart('/');
-            this.body = body == null ? new byte[0] : Encoding.UTF8.GetBytes(body);
+            this.body = body ?? new Form(new byte[0], null);
             this.cookies = cookies;
             this.hive = hive;
         }
@@ -246,7 +293,7 @@ namespace Weltevik.Host
         public override string GetServerName() { return url.Host; }
         public override int GetLocalPort() { return url.Port; }
         public override bool IsSecure() { return url.Scheme == Uri.UriSchemeHttps; }
-        public override byte[] GetPreloadedEntityBody() { return body; }
+        public override byte[] GetPreloadedEntityBody() { return body.Body; }
         public override bool IsEntireEntityBodyIsPreloaded() { return true; }
 
         public override string MapPath(string virtualPath)
@@ -266,8 +313,8 @@ namespace Weltevik.Host
                 case HeaderUserAgent: return "Mozilla/5.0 (Weltevik Host)";
                 case HeaderHost: return url.Authority;
                 case HeaderCookie: return cookies;
-                case HeaderContentType: return verb == "POST" ? "application/x-www-form-urlencoded" : null;
-                case HeaderContentLength: return verb == "POST" ? body.Length.ToString() : null;
+                case HeaderContentType: return body.ContentType;
+                case HeaderContentLength: return verb == "POST" ? body.Body.Length.ToString() : null;
             }
             return null;
         }

@@ -1,4 +1,5 @@
-// Stand-in for SharePoint's request context: one per request; the form mode comes from the ControlMode query parameter.
+// Stand-in for SharePoint's request context: one per request, the site collection and web of the request's URL;
+// the form mode comes from the ControlMode query parameter.
 using System;
 using System.Web;
 using Microsoft.SharePoint.WebControls;
@@ -19,6 +20,14 @@ namespace Microsoft.SharePoint
                 if (context == null)
                 {
                     context = new SPContext();
+                    try
+                    {
+                        context.site = new SPSite(http.Request.Url.ToString());
+                        context.web = context.site.OpenWeb();
+                    }
+                    catch (System.IO.FileNotFoundException)
+                    {
+                    }
                     string mode = http.Request.QueryString["ControlMode"];
                     if (!string.IsNullOrEmpty(mode))
                         context.formContext.FormMode = (SPControlMode)Enum.Parse(typeof(SPControlMode), mode, true);
@@ -28,7 +37,12 @@ namespace Microsoft.SharePoint
             }
         }
 
+        private SPSite site;
+        private SPWeb web;
+
         public SPFormContext FormContext { get { return formContext; } }
+        public SPSite Site { get { return site; } }
+        public SPWeb Web { get { return web; } }
     }
 
     public class SPFormContext

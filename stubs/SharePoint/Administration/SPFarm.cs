@@ -11,7 +11,10 @@ namespace Microsoft.SharePoint.Administration
         private readonly SPServiceCollection services = new SPServiceCollection();
         private readonly SPServerCollection servers = new SPServerCollection();
 
+        private readonly SPSolutionCollection solutions = new SPSolutionCollection();
+
         public SPServerCollection Servers { get { return servers; } }
+        public SPSolutionCollection Solutions { get { return solutions; } }
 
         public static SPFarm Local
         {
@@ -46,6 +49,8 @@ namespace Microsoft.SharePoint.Administration
                 server.Name = (string)element.Attribute("Name");
                 farm.servers.Add(server);
             }
+            foreach (XElement element in root.Elements("Solution"))
+                farm.solutions.Add(SPSolution.Load(element));
             foreach (XElement element in root.Elements("WebApplication"))
                 contentService.WebApplications.Add(SPWebApplication.Load(element, contentService));
             return farm;
@@ -57,6 +62,8 @@ namespace Microsoft.SharePoint.Administration
             XElement root = new XElement("Farm");
             foreach (SPServer server in servers)
                 root.Add(new XElement("Server", new XAttribute("Id", server.Id), new XAttribute("Name", server.Name)));
+            foreach (SPSolution solution in solutions)
+                root.Add(solution.Save());
             foreach (SPWebApplication webApp in SPWebService.ContentService.WebApplications)
                 root.Add(webApp.Save());
             root.Save(ContentFile);

@@ -12,6 +12,8 @@ namespace ContentTypeUsageSolution
 {
     public partial class ViewUsage : LayoutsPageBase
     {
+        protected Repeater Repeater1;
+
         protected override void OnLoad(EventArgs e)
         {
             
