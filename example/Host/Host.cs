@@ -7,6 +7,7 @@ using System.IO;
 using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Net;
 using System.Threading;
 using System.Web;
 using System.Web.Configuration;
@@ -40,6 +41,8 @@ namespace Weltevik.Host
                     return Stsadm(farm, args);
                 case "timer":
                     return Timer(farm);
+                case "serve":
+                    return Serve(farm, int.Parse(args[2]));
             }
             Console.WriteLine("Unknown command: " + args[1]);
             return 2;
@@ -54,12 +57,8 @@ namespace Weltevik.Host
                 Console.WriteLine("No web application at " + url);
                 return 1;
             }
-            string folder = webApp.IisSettings[SPUrlZone.Default].Path.FullName;
-            Deploy(folder);
-            Host host = (Host)ApplicationHost.CreateApplicationHost(typeof(Host), "/", folder);
-            host.Start(farm.ContentFile, Path.Combine(HostFolder, "hive"));
-            string cookies = "";
-            Response response = host.Process("GET", url, null, cookies);
+            Host host = Start(farm, webApp);
+            Response response = host.Process("GET", url, null, "");
             // Each step ("+" between them) posts the last page's hidden fields back with the given ones.
             for (int i = 3; verb == "post" && i <= args.Length; i++)
             {
@@ -140,6 +139,10 @@ namespace Weltevik.Host
                 SPFeatureReceiver receiver = (SPFeatureReceiver)Activator.CreateInstance(receiverType, true);
                 SPFeatureReceiverProperties properties = new SPFeatureReceiverProperties();
                 properties.Feature = new SPFeature(FeatureParent((string)feature.Attribute("Scope"), keyValues["url"]));
+                SPWeb web = properties.Feature.Parent is SPSite ? ((SPSite)properties.Feature.Parent).RootWeb : properties.Feature.Parent as SPWeb;
+                foreach (XElement manifest in feature.Descendants(feature.Name.Namespace + "ElementManifest"))
+                    if (operation == "activatefeature" && web != null)
+                        web.ProvisionElements(XElement.Load(Path.Combine(HostFolder, "hive/TEMPLATE/FEATURES/" + keyValues["name"] + "/" + (string)manifest.Attribute("Location"))));
                 if (operation == "activatefeature")
                     receiver.FeatureActivated(properties);
                 else
@@ -193,6 +196,76 @@ namespace Weltevik.Host
             return 0;
         }
 
+        // serve <port>: the farm's requests over HTTP on 127.0.0.1, one at a time, until stopped.
+        static int Serve(SPFarm farm, int port)
+        {
+            HttpListener listener = new HttpListener();
+            listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
+            listener.Start();
+            Dictionary<SPWebApplication, Host> hosts = new Dictionary<SPWebApplication, Host>();
+            Console.WriteLine("Serving on http://127.0.0.1:" + port + "/");
+            while (true)
+            {
+                HttpListenerContext context = listener.GetContext();
+                try
+                {
+                    SPWebApplication webApp = SPWebApplication.Lookup(context.Request.Url);
+                    if (webApp == null)
+                    {
+                        context.Response.StatusCode = 404;
+                        continue;
+                    }
+                    if (!hosts.ContainsKey(webApp))
+                        hosts[webApp] = Start(farm, webApp);
+                    MemoryStream input = new MemoryStream();
+                    context.Request.InputStream.CopyTo(input);
+                    Form form = new Form(input.ToArray(), context.Request.ContentType);
+                    foreach (string name in context.Request.Headers)
+                        if (name != "Content-Type" && name != "Content-Length" && name != "Host")
+                            form.Headers[name] = context.Request.Headers[name];
+                    Response response;
+                    try
+                    {
+                        response = hosts[webApp].Process(context.Request.HttpMethod, context.Request.Url, form, context.Request.Headers["Cookie"] ?? "");
+                    }
+                    catch (AppDomainUnloadedException)
+                    {
+                        // ASP.NET restarts the application when its bin or web.config changes.
+                        hosts[webApp] = Start(farm, webApp);
+                        response = hosts[webApp].Process(context.Request.HttpMethod, context.Request.Url, form, context.Request.Headers["Cookie"] ?? "");
+                    }
+                    context.Response.StatusCode = response.Status;
+                    foreach (string header in response.Headers)
+                    {
+                        string[] pair = header.Split(new[] { ": " }, 2, StringSplitOptions.None);
+                        if (pair[0] == "Content-Type") context.Response.ContentType = pair[1];
+                        else if (pair[0] == "Location") context.Response.RedirectLocation = pair[1];
+                        else if (pair[0] != "Content-Length") context.Response.Headers.Add(pair[0], pair[1]);
+                    }
+                    context.Response.OutputStream.Write(response.Data, 0, response.Data.Length);
+                }
+                catch (Exception e)
+                {
+                    Console.WriteLine(e);
+                    context.Response.StatusCode = 500;
+                }
+                finally
+                {
+                    context.Response.Close();
+                }
+            }
+        }
+
+        // The web application's ASP.NET, in its own application domain on its folder.
+        static Host Start(SPFarm farm, SPWebApplication webApp)
+        {
+            string folder = webApp.IisSettings[SPUrlZone.Default].Path.FullName;
+            Deploy(folder);
+            Host host = (Host)ApplicationHost.CreateApplicationHost(typeof(Host), "/", folder);
+            host.Start(farm.ContentFile, Path.Combine(HostFolder, "hive"));
+            return host;
+        }
+
         // Puts the solution's assemblies into the web application's bin, as a solution deployment does.
         static void Deploy(string folder)
         {
@@ -209,44 +282,65 @@ namespace Weltevik.Host
         }
 
         // In the ASP.NET domain from here on.
-        string hive;
+        string hive, contentFile;
 
         public override object InitializeLifetimeService() { return null; }
 
         public void Start(string contentFile, string hiveFolder)
         {
             hive = hiveFolder;
-            SPFarm.Open(contentFile);
+            this.contentFile = contentFile;
             // Mono's own provider drops the control adapters of App_Browsers; this one keeps them.
             HttpCapabilitiesBase.BrowserCapabilitiesProvider = new BrowserCapabilities();
             // SharePoint runs each request in the culture of the web's locale, 1033 unless set.
             System.Globalization.CultureInfo.DefaultThreadCurrentCulture = new System.Globalization.CultureInfo(1033);
         }
 
+        // One request on the farm as the content file holds it now; a file stored in the farm is sent as it is.
         public Response Process(string verb, Uri url, Form body, string cookies)
         {
-            Worker worker = new Worker(verb, url, body, cookies, hive);
+            SPFarm farm = SPFarm.Open(contentFile);
+            Response response = new Response();
+            try
+            {
+                SPFile file = new SPSite(url.ToString()).OpenWeb().GetFile(Uri.UnescapeDataString(url.AbsolutePath));
+                if (file.Exists && !file.Name.EndsWith(".aspx", StringComparison.OrdinalIgnoreCase))
+                {
+                    response.Status = 200;
+                    response.StatusText = "OK";
+                    response.Headers.Add("Content-Type: " + MimeMapping.GetMimeMapping(file.Name));
+                    response.Data = file.OpenBinary();
+                    response.Body = Encoding.UTF8.GetString(response.Data);
+                    return response;
+                }
+            }
+            catch (FileNotFoundException)
+            {
+            }
+            Worker worker = new Worker(verb, url, body, cookies, hive, response);
             HttpRuntime.ProcessRequest(worker);
             worker.Done.WaitOne();
-            SPFarm.Local.Save();
-            return worker.Response;
+            farm.Save();
+            return response;
         }
 
-        // Maps a virtual path to the hive, as SharePoint's /_layouts/, /_controltemplates/ and /_admin/ virtual folders do.
+        // Maps a virtual path to the hive, as SharePoint's /_layouts/, /_controltemplates/, /_admin/ and /_vti_bin/ virtual folders do.
         internal static string MapToHive(string hive, string virtualPath)
         {
-            string[][] folders = { new[] { "/_layouts/", "LAYOUTS" }, new[] { "/_controltemplates/", "CONTROLTEMPLATES" }, new[] { "/_admin/", "ADMIN" } };
+            string[][] folders = { new[] { "/_layouts/", "TEMPLATE/LAYOUTS" }, new[] { "/_controltemplates/", "TEMPLATE/CONTROLTEMPLATES" },
+                new[] { "/_admin/", "TEMPLATE/ADMIN" }, new[] { "/_vti_bin/", "ISAPI" } };
             foreach (string[] folder in folders)
             {
                 // Under every web: /sub/_layouts/ is the hive's LAYOUTS too.
                 int at = virtualPath.IndexOf(folder[0], StringComparison.OrdinalIgnoreCase);
                 if (at >= 0)
-                    return Path.Combine(Path.Combine(Path.Combine(hive, "TEMPLATE"), folder[1]), virtualPath.Substring(at + folder[0].Length).TrimStart('/'));
+                    return Path.Combine(Path.Combine(hive, folder[1]), virtualPath.Substring(at + folder[0].Length).TrimStart('/'));
             }
             return null;
         }
     }
 
+    /// <summary>What a request sends besides its URL: the body, its content type, and other headers.</summary>
     [Serializable]
     public class Form
     {
@@ -254,6 +348,7 @@ namespace Weltevik.Host
 
         public readonly byte[] Body;
         public readonly string ContentType;
+        public readonly Dictionary<string, string> Headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
     }
 
     [Serializable]
@@ -264,6 +359,7 @@ namespace Weltevik.Host
         public List<string> Headers = new List<string>();
         public string Cookies = "";
         public string Body;
+        public byte[] Data;
     }
 
     class Worker : SimpleWorkerRequest
@@ -272,18 +368,20 @@ namespace Weltevik.Host
         readonly Uri url;
         readonly Form body;
         readonly MemoryStream output = new MemoryStream();
-        public readonly Response Response = new Response();
+        public readonly Response Response;
         public readonly ManualResetEvent Done = new ManualResetEvent(false);
 
-        public Worker(string verb, Uri url, Form body, string cookies, string hive)
+        public Worker(string verb, Uri url, Form body, string cookies, string hive, Response response)
             : base(url.AbsolutePath.TrimStart('/'), url.Query.TrimStart('?'), TextWriter.Null)
         {
             this.verb = verb;
             this.url = url;
-            this.page = url.AbsolutePath.TrimStart('/');
+            // A folder's default document, as IIS serves it.
+            this.page = url.AbsolutePath.TrimStart('/') + (url.AbsolutePath.EndsWith("/") ? "default.aspx" : "");
             this.body = body ?? new Form(new byte[0], null);
             this.cookies = cookies;
             this.hive = hive;
+            Response = response;
         }
 
         public override string GetUriPath() { return "/" + page; }
@@ -306,8 +404,26 @@ namespace Weltevik.Host
             return Host.MapToHive(hive, "/" + page) ?? Path.Combine(GetAppPathTranslated(), page);
         }
 
+        public override string GetUnknownRequestHeader(string name)
+        {
+            string value;
+            return body.Headers.TryGetValue(name, out value) ? value : null;
+        }
+
+        public override string[][] GetUnknownRequestHeaders()
+        {
+            List<string[]> headers = new List<string[]>();
+            foreach (KeyValuePair<string, string> header in body.Headers)
+                if (GetKnownRequestHeaderIndex(header.Key) < 0)
+                    headers.Add(new[] { header.Key, header.Value });
+            return headers.ToArray();
+        }
+
         public override string GetKnownRequestHeader(int index)
         {
+            string value;
+            if (body.Headers.TryGetValue(GetKnownRequestHeaderName(index), out value))
+                return value;
             switch (index)
             {
                 case HeaderUserAgent: return "Mozilla/5.0 (Weltevik Host)";
@@ -347,7 +463,8 @@ namespace Weltevik.Host
 
         public override void EndOfRequest()
         {
-            Response.Body = Encoding.UTF8.GetString(output.ToArray());
+            Response.Data = output.ToArray();
+            Response.Body = Encoding.UTF8.GetString(Response.Data);
             Done.Set();
         }
     }

@@ -1,6 +1,9 @@
-// Stand-in for SharePoint's files and folders: a web's files, by their web-relative URL, with their bytes.
+// Stand-in for SharePoint's files and folders: a web's files, by their web-relative URL, with their bytes and
+// properties; a file in a document library has its list item, with its moderation status.
 using System;
+using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Text;
 using System.Web;
@@ -13,6 +16,7 @@ namespace Microsoft.SharePoint
         internal SPUser(string name) { Name = name; }
 
         public string Name { get; private set; }
+        public SPUserToken UserToken { get { return new SPUserToken(); } }
 
         /// <summary>The user of the current request, or the system account outside one.</summary>
         internal static SPUser Current
@@ -27,9 +31,16 @@ namespace Microsoft.SharePoint
         }
     }
 
+    public class SPUserToken
+    {
+    }
+
     public class SPFile
     {
+        public enum SPCheckOutStatus { None, ShortTerm, LongTerm }
+
         internal byte[] Content;
+        private readonly Hashtable properties = new Hashtable();
 
         internal SPFile(SPWeb web, string url) { Web = web; Url = url; }
 
@@ -39,10 +50,63 @@ namespace Microsoft.SharePoint
         public string Url { get; private set; }
         public string Name { get { return Url.Substring(Url.LastIndexOf('/') + 1); } }
         public string ServerRelativeUrl { get { return Web.ServerRelativeUrl.TrimEnd('/') + "/" + Url; } }
-        public DateTime TimeLastModified { get; internal set; }
-        public SPUser ModifiedBy { get; internal set; }
+        public bool Exists { get { return Content != null; } }
+        public Hashtable Properties { get { return properties; } }
+        public SPCheckOutStatus CheckOutStatus { get; private set; }
+        public SPFolder ParentFolder { get { return new SPFolder(Web, Url.Substring(0, Math.Max(0, Url.LastIndexOf('/')))); } }
 
-        public byte[] OpenBinary() { return (byte[])Content.Clone(); }
+        private DateTime timeLastModified;
+        public DateTime TimeLastModified
+        {
+            get { EnsureExists(); return timeLastModified; }
+            internal set { timeLastModified = value; }
+        }
+
+        private SPUser modifiedBy;
+        public SPUser ModifiedBy
+        {
+            get { EnsureExists(); return modifiedBy; }
+            internal set { modifiedBy = value; }
+        }
+
+        /// <summary>The document library item of this file; null outside a library.</summary>
+        public SPListItem Item
+        {
+            get
+            {
+                foreach (SPList list in Web.Lists)
+                    foreach (SPListItem item in list.StoredItems)
+                        if (string.Equals(item.FileUrl, Url, StringComparison.OrdinalIgnoreCase))
+                            return item;
+                return null;
+            }
+        }
+
+        private void EnsureExists()
+        {
+            if (!Exists)
+                throw new FileNotFoundException("The file " + ServerRelativeUrl + " does not exist.");
+        }
+
+        public byte[] OpenBinary() { EnsureExists(); return (byte[])Content.Clone(); }
+
+        public void Update() { }
+
+        public void CheckOut() { CheckOutStatus = SPCheckOutStatus.LongTerm; }
+
+        public void CheckIn(string comment) { CheckOutStatus = SPCheckOutStatus.None; }
+
+        public void Approve(string comment)
+        {
+            if (Item != null) Item["_ModerationStatus"] = 0;
+        }
+
+        /// <summary>Publishes the major version; in a moderated library it then waits for approval unless approved.</summary>
+        public void Publish(string comment)
+        {
+            if (Item != null && Item.ParentList.EnableModeration && !Equals(Item["_ModerationStatus"], 0))
+                Item["_ModerationStatus"] = 2;
+        }
 
         internal static SPFile Load(XElement element, SPWeb web)
         {
@@ -50,13 +114,19 @@ namespace Microsoft.SharePoint
             file.TimeLastModified = (DateTime?)element.Attribute("TimeLastModified") ?? DateTime.Now;
             file.ModifiedBy = new SPUser((string)element.Attribute("ModifiedBy") ?? "System Account");
             file.Content = element.Attribute("Text") != null ? Encoding.UTF8.GetBytes((string)element.Attribute("Text")) : Convert.FromBase64String(element.Value);
+            foreach (XElement property in element.Elements("Property"))
+                file.properties[(string)property.Attribute("Name")] = Convert.ChangeType((string)property.Attribute("Value"), Type.GetType((string)property.Attribute("Type")), CultureInfo.InvariantCulture);
             return file;
         }
 
         internal XElement Save()
         {
-            return new XElement("File", new XAttribute("Url", Url), new XAttribute("TimeLastModified", TimeLastModified),
+            XElement element = new XElement("File", new XAttribute("Url", Url), new XAttribute("TimeLastModified", TimeLastModified),
                 new XAttribute("ModifiedBy", ModifiedBy.Name), Convert.ToBase64String(Content));
+            foreach (DictionaryEntry property in properties)
+                element.Add(new XElement("Property", new XAttribute("Name", property.Key), new XAttribute("Type", property.Value.GetType().FullName),
+                    new XAttribute("Value", Convert.ToString(property.Value, CultureInfo.InvariantCulture))));
+            return element;
         }
     }
 
@@ -68,8 +138,41 @@ namespace Microsoft.SharePoint
 
         /// <summary>The URL relative to its web; "" for the root folder.</summary>
         public string Url { get; private set; }
+        public string Name { get { return Url.Substring(Url.LastIndexOf('/') + 1); } }
         public string ServerRelativeUrl { get { return web.ServerRelativeUrl.TrimEnd('/') + "/" + Url; } }
         public SPFileCollection Files { get; private set; }
+        public SPFolderCollection SubFolders { get { return new SPFolderCollection(web, Url); } }
+
+        public bool Exists
+        {
+            get
+            {
+                if (Url.Length == 0 || web.Folders.Contains(Url.ToLowerInvariant())) return true;
+                foreach (SPList list in web.Lists)
+                    if (string.Equals(list.RootFolder.Url, Url, StringComparison.OrdinalIgnoreCase)) return true;
+                return false;
+            }
+        }
+
+        public SPFolder ParentFolder
+        {
+            get { return Url.Length == 0 ? null : new SPFolder(web, Url.Substring(0, Math.Max(0, Url.LastIndexOf('/')))); }
+        }
+    }
+
+    public class SPFolderCollection
+    {
+        private readonly SPWeb web;
+        private readonly string folder;
+
+        internal SPFolderCollection(SPWeb web, string folder) { this.web = web; this.folder = folder; }
+
+        public SPFolder Add(string url)
+        {
+            string added = (folder.Length > 0 ? folder + "/" : "") + url;
+            web.Folders.Add(added.ToLowerInvariant());
+            return new SPFolder(web, added);
+        }
     }
 
     public class SPFileCollection : IEnumerable<SPFile>
@@ -86,9 +189,10 @@ namespace Microsoft.SharePoint
             return Add(urlOfFile, content.ToArray(), overwrite);
         }
 
+        /// <summary>Adds the file (a name in this folder, or a server-relative URL); in a document library it gets its item.</summary>
         public SPFile Add(string urlOfFile, byte[] file, bool overwrite)
         {
-            string url = (folder.Length > 0 ? folder + "/" : "") + urlOfFile;
+            string url = urlOfFile.StartsWith("/") ? web.WebRelative(urlOfFile) : (folder.Length > 0 ? folder + "/" : "") + urlOfFile;
             SPFile existing = web.FindFile(url);
             if (existing != null && !overwrite)
                 throw new SPException("A file with the name " + url + " already exists.");
@@ -98,7 +202,22 @@ namespace Microsoft.SharePoint
             added.Content = (byte[])file.Clone();
             added.TimeLastModified = DateTime.Now;
             added.ModifiedBy = SPUser.Current;
+            if (existing != null)
+                foreach (DictionaryEntry property in existing.Properties)
+                    added.Properties[property.Key] = property.Value;
             web.StoredFiles.Add(added);
+            foreach (SPList list in web.Lists)
+                if (list.BaseTemplate == SPListTemplateType.DocumentLibrary && url.StartsWith(list.RootFolder.Url + "/", StringComparison.OrdinalIgnoreCase))
+                {
+                    SPListItem item = added.Item;
+                    if (item == null)
+                    {
+                        item = new SPListItem(list);
+                        item.FileUrl = url;
+                    }
+                    item["_ModerationStatus"] = list.EnableModeration ? 2 : 0;
+                    item.Update();
+                }
             return added;
         }
 
@@ -111,7 +230,7 @@ namespace Microsoft.SharePoint
             return files.GetEnumerator();
         }
 
-        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() { return GetEnumerator(); }
+        IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
     }
 
     public class SPException : Exception

@@ -1,52 +1,267 @@
-// Stand-in for SharePoint's lists: a web's lists with their root folder and content types.
+// Stand-in for SharePoint's lists: a web's lists with their fields, content types and items; a document library's
+// items hold its files.
 using System;
+using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
 using System.Xml.Linq;
 
 namespace Microsoft.SharePoint
 {
+    public enum SPListTemplateType { GenericList = 100, DocumentLibrary = 101 }
+
     public class SPList
     {
-        private readonly SPContentTypeCollection contentTypes = new SPContentTypeCollection();
+        private SPContentTypeCollection contentTypes;
+        private SPFieldCollection fields;
+        internal readonly List<SPListItem> StoredItems = new List<SPListItem>();
+        internal int NextId = 1;
+
+        private SPList() { }
+
+        internal SPList(SPWeb web, string title, string description, SPListTemplateType template)
+        {
+            ID = Guid.NewGuid();
+            Title = title;
+            Description = description;
+            BaseTemplate = template;
+            ParentWeb = web;
+            RootFolder = new SPFolder(web, (template == SPListTemplateType.DocumentLibrary ? "" : "Lists/") + title);
+            contentTypes = new SPContentTypeCollection(web, this);
+            fields = new SPFieldCollection();
+            fields.Add("Title", SPFieldType.Text, template == SPListTemplateType.GenericList);
+            contentTypes.Add(new SPContentType(new SPContentTypeId(template == SPListTemplateType.DocumentLibrary ? "0x0101" : "0x01"),
+                template == SPListTemplateType.DocumentLibrary ? "Document" : "Item", web));
+        }
 
         public Guid ID { get; private set; }
         public string Title { get; set; }
+        public string Description { get; set; }
+        public SPListTemplateType BaseTemplate { get; private set; }
         public SPWeb ParentWeb { get; private set; }
         public SPFolder RootFolder { get; private set; }
         public SPContentTypeCollection ContentTypes { get { return contentTypes; } }
+        public SPFieldCollection Fields { get { return fields; } }
+        public bool EnableModeration { get; set; }
+        public int ItemCount { get { return StoredItems.Count; } }
+        public SPListItemCollection Items { get { return new SPListItemCollection(this, StoredItems); } }
+
+        public string DefaultViewUrl
+        {
+            get { return RootFolder.ServerRelativeUrl + (BaseTemplate == SPListTemplateType.DocumentLibrary ? "/Forms" : "") + "/AllItems.aspx"; }
+        }
+
+        /// <summary>The items the query's Where (Eq, Neq, And, Or on field values) selects, at most RowLimit of them.</summary>
+        public SPListItemCollection GetItems(SPQuery query)
+        {
+            List<SPListItem> items = new List<SPListItem>();
+            XElement where = string.IsNullOrEmpty(query.Query) ? null : XElement.Parse("<Query>" + query.Query + "</Query>").Element("Where");
+            foreach (SPListItem item in StoredItems)
+                if ((where == null || Matches(where.Elements().GetEnumerator(), item)) && (query.RowLimit == 0 || items.Count < query.RowLimit))
+                    items.Add(item);
+            return new SPListItemCollection(this, items);
+        }
+
+        private static bool Matches(IEnumerator<XElement> conditions, SPListItem item)
+        {
+            conditions.MoveNext();
+            return Matches(conditions.Current, item);
+        }
+
+        private static bool Matches(XElement condition, SPListItem item)
+        {
+            List<XElement> parts = new List<XElement>(condition.Elements());
+            switch (condition.Name.LocalName)
+            {
+                case "And": return Matches(parts[0], item) && Matches(parts[1], item);
+                case "Or": return Matches(parts[0], item) || Matches(parts[1], item);
+            }
+            object value = item[(string)condition.Element("FieldRef").Attribute("Name")];
+            string text = value is bool ? ((bool)value ? "1" : "0") : Convert.ToString(value, CultureInfo.InvariantCulture);
+            bool equal = string.Equals(text ?? "", (string)condition.Element("Value") ?? "", StringComparison.OrdinalIgnoreCase);
+            return condition.Name.LocalName == "Eq" ? equal : !equal;
+        }
+
+        public void Update() { }
+
+        public void Delete()
+        {
+            ParentWeb.Lists.Remove(this);
+        }
 
         internal static SPList Load(XElement element, SPWeb web)
         {
             SPList list = new SPList();
             list.ID = new Guid((string)element.Attribute("Id"));
             list.Title = (string)element.Attribute("Title");
+            list.Description = (string)element.Attribute("Description");
+            list.BaseTemplate = (SPListTemplateType)Enum.Parse(typeof(SPListTemplateType), (string)element.Attribute("Template") ?? "GenericList");
+            list.EnableModeration = (bool?)element.Attribute("EnableModeration") ?? false;
             list.ParentWeb = web;
             list.RootFolder = new SPFolder(web, (string)element.Attribute("Url"));
+            list.contentTypes = new SPContentTypeCollection(web, list);
+            list.fields = new SPFieldCollection();
+            foreach (XElement field in element.Elements("Field"))
+                list.fields.Add(SPField.Load(field));
             foreach (XElement type in element.Elements("ContentType"))
-                list.contentTypes.Add(SPContentType.Load(type, web));
+                list.contentTypes.Load(type);
+            foreach (XElement item in element.Elements("Item"))
+                list.StoredItems.Add(SPListItem.Load(item, list));
+            foreach (SPListItem item in list.StoredItems)
+                list.NextId = Math.Max(list.NextId, item.ID + 1);
             return list;
         }
 
         internal XElement Save()
         {
-            XElement element = new XElement("List", new XAttribute("Id", ID), new XAttribute("Title", Title), new XAttribute("Url", RootFolder.Url));
+            XElement element = new XElement("List", new XAttribute("Id", ID), new XAttribute("Title", Title), new XAttribute("Description", Description ?? ""),
+                new XAttribute("Url", RootFolder.Url), new XAttribute("Template", BaseTemplate), new XAttribute("EnableModeration", EnableModeration));
+            foreach (SPField field in fields)
+                element.Add(field.Save());
             foreach (SPContentType type in contentTypes)
                 element.Add(type.Save());
+            foreach (SPListItem item in StoredItems)
+                element.Add(item.Save());
             return element;
         }
     }
 
     public class SPListCollection : List<SPList>
     {
+        private readonly SPWeb web;
+
+        internal SPListCollection(SPWeb web) { this.web = web; }
+
         public SPList this[string title]
         {
             get
             {
                 SPList list = Find(delegate(SPList l) { return string.Equals(l.Title, title, StringComparison.OrdinalIgnoreCase); });
                 if (list == null)
-                    throw new ArgumentException("List '" + title + "' does not exist at this web.");
+                    throw new ArgumentException("List '" + title + "' does not exist at site with URL '" + web.Url + "'.");
                 return list;
             }
         }
+
+        public SPList this[Guid id]
+        {
+            get
+            {
+                SPList list = Find(delegate(SPList l) { return l.ID == id; });
+                if (list == null)
+                    throw new SPException("List does not exist.");
+                return list;
+            }
+        }
+
+        public Guid Add(string title, string description, SPListTemplateType templateType)
+        {
+            SPList list = new SPList(web, title, description, templateType);
+            Add(list);
+            return list.ID;
+        }
+    }
+
+    /// <summary>An item: its field values, and in a document library its file.</summary>
+    public class SPListItem
+    {
+        private readonly Dictionary<string, object> values = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+        internal string FileUrl;
+
+        // Fields every list has.
+        private static readonly string[] BuiltInFields = { "Title", "Created", "Modified", "_ModerationStatus" };
+
+        internal SPListItem(SPList list) { ParentList = list; }
+
+        public int ID { get; private set; }
+        public SPList ParentList { get; private set; }
+        public string Title { get { return (string)this["Title"]; } }
+
+        public object this[string fieldName]
+        {
+            get
+            {
+                object value;
+                if (values.TryGetValue(fieldName, out value)) return value;
+                if (fieldName == "ID") return ID;
+                if (fieldName == "FileRef") return File == null ? null : File.ServerRelativeUrl;
+                SPField field = ParentList.Fields.Find(delegate(SPField f) { return f.Title == fieldName || f.InternalName == fieldName; });
+                if (field == null && Array.IndexOf(BuiltInFields, fieldName) < 0)
+                    throw new ArgumentException("Value does not fall within the expected range.");
+                return field != null && (values.TryGetValue(field.InternalName, out value) || values.TryGetValue(field.Title, out value)) ? value : null;
+            }
+            set { values[fieldName] = value; }
+        }
+
+        /// <summary>The file of a document library item; null in other lists.</summary>
+        public SPFile File
+        {
+            get { return FileUrl == null ? null : ParentList.ParentWeb.FindFile(FileUrl); }
+        }
+
+        public void Update()
+        {
+            if (ID == 0)
+            {
+                ID = ParentList.NextId++;
+                ParentList.StoredItems.Add(this);
+            }
+            values["Modified"] = DateTime.Now;
+        }
+
+        public void Delete()
+        {
+            ParentList.StoredItems.Remove(this);
+        }
+
+        internal static SPListItem Load(XElement element, SPList list)
+        {
+            SPListItem item = new SPListItem(list);
+            item.ID = (int)element.Attribute("ID");
+            item.FileUrl = (string)element.Attribute("File");
+            foreach (XElement value in element.Elements("Value"))
+                item.values[(string)value.Attribute("Name")] = Convert.ChangeType((string)value, Type.GetType((string)value.Attribute("Type") ?? "System.String"), CultureInfo.InvariantCulture);
+            return item;
+        }
+
+        internal XElement Save()
+        {
+            XElement element = new XElement("Item", new XAttribute("ID", ID));
+            if (FileUrl != null)
+                element.Add(new XAttribute("File", FileUrl));
+            foreach (KeyValuePair<string, object> value in values)
+                if (value.Value != null)
+                    element.Add(new XElement("Value", new XAttribute("Name", value.Key), new XAttribute("Type", value.Value.GetType().FullName),
+                        Convert.ToString(value.Value, CultureInfo.InvariantCulture)));
+            return element;
+        }
+    }
+
+    public class SPListItemCollection : IEnumerable<SPListItem>
+    {
+        private readonly SPList list;
+        private readonly List<SPListItem> items;
+
+        internal SPListItemCollection(SPList list, List<SPListItem> items)
+        {
+            this.list = list;
+            this.items = new List<SPListItem>(items);
+        }
+
+        public int Count { get { return items.Count; } }
+        public SPListItem this[int index] { get { return items[index]; } }
+
+        /// <summary>A new item, in the list once it is updated.</summary>
+        public SPListItem Add() { return new SPListItem(list); }
+
+        public IEnumerator<SPListItem> GetEnumerator() { return items.GetEnumerator(); }
+        IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
+    }
+
+    public class SPQuery
+    {
+        public string Query { get; set; }
+        public uint RowLimit { get; set; }
     }
 }

@@ -29,6 +29,13 @@ namespace Microsoft.SharePoint
             HttpContext.Current.ApplicationInstance.CompleteRequest();
         }
 
+        /// <summary>Ends at the URL; with UseSource at the Source query parameter when the request has one.</summary>
+        public void End(string strRedirectPage, Microsoft.SharePoint.Utilities.SPRedirectFlags rgfRedirect, HttpContext context, string strQueryString)
+        {
+            string source = context.Request.QueryString["Source"];
+            End((rgfRedirect & Microsoft.SharePoint.Utilities.SPRedirectFlags.UseSource) != 0 && !string.IsNullOrEmpty(source) ? source : strRedirectPage);
+        }
+
         void IDisposable.Dispose() { }
     }
 }

@@ -15,6 +15,10 @@ namespace Microsoft.SharePoint
             switch (parts[0])
             {
                 case "OneTime": return new SPOneTimeSchedule(DateTime.Parse(parts[1], CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind));
+                case "Minute":
+                    SPMinuteSchedule schedule = new SPMinuteSchedule();
+                    schedule.Interval = int.Parse(parts[1], CultureInfo.InvariantCulture);
+                    return schedule;
             }
             throw new FormatException("Unknown schedule: " + value);
         }
@@ -34,6 +38,24 @@ namespace Microsoft.SharePoint
         public override string ToString()
         {
             return "OneTime|" + time.ToString("o", CultureInfo.InvariantCulture);
+        }
+    }
+
+    /// <summary>Every Interval minutes.</summary>
+    public class SPMinuteSchedule : SPSchedule
+    {
+        public int BeginSecond { get; set; }
+        public int EndSecond { get; set; }
+        public int Interval { get; set; }
+
+        public override bool IsDue(DateTime lastRun, DateTime now)
+        {
+            return lastRun.AddMinutes(Interval) <= now;
+        }
+
+        public override string ToString()
+        {
+            return "Minute|" + Interval.ToString(CultureInfo.InvariantCulture);
         }
     }
 }

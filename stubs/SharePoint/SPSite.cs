@@ -7,6 +7,13 @@ using Microsoft.SharePoint.Administration;
 
 namespace Microsoft.SharePoint
 {
+    public class SPContentDatabase
+    {
+        internal SPContentDatabase(Guid id) { Id = id; }
+
+        public Guid Id { get; private set; }
+    }
+
     public class SPSite : IDisposable
     {
         private Guid id;
@@ -33,6 +40,19 @@ namespace Microsoft.SharePoint
             requestPath = uri.AbsolutePath;
         }
 
+        /// <summary>The site collection with that id, opened as the token's user.</summary>
+        public SPSite(Guid id, SPUserToken userToken)
+        {
+            foreach (SPWebApplication webApp in SPWebService.ContentService.WebApplications)
+                foreach (SPSite site in webApp.SiteCollections)
+                    if (site.id == id)
+                    {
+                        CopyFrom(site);
+                        return;
+                    }
+            throw new FileNotFoundException("The site with the id " + id + " could not be found.");
+        }
+
         private void CopyFrom(SPSite site)
         {
             id = site.id;
@@ -52,6 +72,10 @@ namespace Microsoft.SharePoint
         public string Url { get { return webApplication.Url.TrimEnd('/') + serverRelativeUrl.TrimEnd('/'); } }
         public SPWebApplication WebApplication { get { return webApplication; } }
         public SPWeb RootWeb { get { return Webs[0]; } }
+        public SPUser SystemAccount { get { return new SPUser("System Account"); } }
+
+        /// <summary>The content database: one per site collection here, with the site collection's id.</summary>
+        public SPContentDatabase ContentDatabase { get { return new SPContentDatabase(id); } }
 
         /// <summary>The deepest web of this site collection that holds the URL this site was opened with.</summary>
         public SPWeb OpenWeb()

@@ -13,9 +13,17 @@ namespace Microsoft.SharePoint
     {
         private readonly Hashtable allProperties = new Hashtable();
         private readonly SPPropertyBag properties = new SPPropertyBag();
-        private readonly SPContentTypeCollection contentTypes = new SPContentTypeCollection();
-        private readonly SPListCollection lists = new SPListCollection();
+        private readonly SPContentTypeCollection contentTypes;
+        private readonly SPListCollection lists;
+        private readonly SPFieldCollection fields = new SPFieldCollection();
         internal readonly List<SPFile> StoredFiles = new List<SPFile>();
+        internal readonly List<string> Folders = new List<string>();
+
+        private SPWeb()
+        {
+            contentTypes = new SPContentTypeCollection(this, null);
+            lists = new SPListCollection(this);
+        }
 
         public Guid ID { get; private set; }
         public string Title { get; set; }
@@ -26,6 +34,8 @@ namespace Microsoft.SharePoint
 
         public SPContentTypeCollection ContentTypes { get { return contentTypes; } }
         public SPListCollection Lists { get { return lists; } }
+        public SPFieldCollection Fields { get { return fields; } }
+        public bool AllowUnsafeUpdates { get; set; }
         public SPFolder RootFolder { get { return new SPFolder(this, ""); } }
 
         public string Url
@@ -46,6 +56,49 @@ namespace Microsoft.SharePoint
             }
         }
 
+        /// <summary>The list whose root folder is at the server-relative URL; FileNotFoundException when there is none.</summary>
+        public SPList GetList(string strUrl)
+        {
+            foreach (SPList list in lists)
+                if (string.Equals(list.RootFolder.ServerRelativeUrl, strUrl.TrimEnd('/'), StringComparison.OrdinalIgnoreCase))
+                    return list;
+            throw new FileNotFoundException("The list " + strUrl + " does not exist.");
+        }
+
+        /// <summary>Stand-in only: what SharePoint does with a feature's element manifest on this web, its site columns and content types.</summary>
+        public void ProvisionElements(XElement elements)
+        {
+            XNamespace sp = "http://schemas.microsoft.com/sharepoint/";
+            foreach (XElement field in elements.Elements(sp + "Field"))
+                if (!fields.ContainsField((string)field.Attribute("Name")))
+                    fields.Add(SPField.Load(field));
+            foreach (XElement type in elements.Elements(sp + "ContentType"))
+                if (contentTypes[(string)type.Attribute("Name")] == null)
+                {
+                    SPContentType contentType = new SPContentType(new SPContentTypeId((string)type.Attribute("ID")), (string)type.Attribute("Name"), this);
+                    foreach (XElement field in type.Descendants(sp + "FieldRef"))
+                        contentType.FieldRefs.Add((string)field.Attribute("Name"));
+                    contentTypes.Add(contentType);
+                }
+        }
+
+        // A site column of this web or a parent web.
+        internal SPField FindSiteColumn(string name)
+        {
+            for (SPWeb web = this; web != null; web = web.ParentWeb)
+                if (web.fields.ContainsField(name))
+                    return web.fields[name];
+            throw new ArgumentException("Field " + name + " does not exist.");
+        }
+
+        internal SPContentType FindSiteContentType(SPContentTypeId id)
+        {
+            for (SPWeb web = this; web != null; web = web.ParentWeb)
+                if (web.contentTypes[id] != null)
+                    return web.contentTypes[id];
+            return null;
+        }
+
         internal SPFile FindFile(string url)
         {
             url = WebRelative(url);
@@ -53,24 +106,21 @@ namespace Microsoft.SharePoint
         }
 
         // A web-relative URL from a web-relative or server-relative one.
-        private string WebRelative(string url)
+        internal string WebRelative(string url)
         {
             string web = ServerRelativeUrl.TrimEnd('/') + "/";
             return url.StartsWith(web, StringComparison.OrdinalIgnoreCase) ? url.Substring(web.Length) : url.TrimStart('/');
         }
 
-        /// <summary>The file at the URL (web-relative or server-relative).</summary>
+        /// <summary>The file at the URL (web-relative or server-relative); one that is not there has Exists false.</summary>
         public SPFile GetFile(string strUrl)
         {
-            SPFile file = FindFile(strUrl);
-            if (file == null)
-                throw new FileNotFoundException("The file " + strUrl + " does not exist.");
-            return file;
+            return FindFile(strUrl) ?? new SPFile(this, WebRelative(strUrl));
         }
 
         public string GetFileAsString(string strUrl)
         {
-            return Encoding.UTF8.GetString(GetFile(strUrl).Content);
+            return Encoding.UTF8.GetString(GetFile(strUrl).OpenBinary());
         }
 
         public void Update() { }
@@ -88,8 +138,12 @@ namespace Microsoft.SharePoint
                 web.allProperties[(string)property.Attribute("Name")] = (string)property.Attribute("Value");
             foreach (XElement property in element.Elements("BagProperty"))
                 web.properties[(string)property.Attribute("Name")] = (string)property.Attribute("Value");
+            foreach (XElement field in element.Elements("Field"))
+                web.fields.Add(SPField.Load(field));
             foreach (XElement type in element.Elements("ContentType"))
-                web.contentTypes.Add(SPContentType.Load(type, web));
+                web.contentTypes.Load(type);
+            foreach (XElement folder in element.Elements("Folder"))
+                web.Folders.Add(((string)folder.Attribute("Url")).ToLowerInvariant());
             foreach (XElement list in element.Elements("List"))
                 web.lists.Add(SPList.Load(list, web));
             foreach (XElement file in element.Elements("File"))
@@ -104,8 +158,12 @@ namespace Microsoft.SharePoint
                 element.Add(new XElement("Property", new XAttribute("Name", property.Key), new XAttribute("Value", property.Value ?? "")));
             foreach (DictionaryEntry property in properties)
                 element.Add(new XElement("BagProperty", new XAttribute("Name", property.Key), new XAttribute("Value", property.Value ?? "")));
+            foreach (SPField field in fields)
+                element.Add(field.Save());
             foreach (SPContentType type in contentTypes)
                 element.Add(type.Save());
+            foreach (string folder in Folders)
+                element.Add(new XElement("Folder", new XAttribute("Url", folder)));
             foreach (SPList list in lists)
                 element.Add(list.Save());
             foreach (SPFile file in StoredFiles)

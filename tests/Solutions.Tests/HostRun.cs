@@ -1,6 +1,9 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Xml.Linq;
 
 namespace Solutions.Tests
 {
@@ -24,16 +27,56 @@ namespace Solutions.Tests
 
         public string Run(params string[] args)
         {
-            string host = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Host.exe");
-            ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + host + "\" \"" + Path.Combine(Folder, "farm.xml") + "\" " + string.Join(" ", Array.ConvertAll(args, a => "\"" + a + "\"")));
-            start.UseShellExecute = false;
-            start.RedirectStandardOutput = true;
-            using (Process process = Process.Start(start))
+            using (Process process = Process.Start(Start(args)))
             {
                 string output = process.StandardOutput.ReadToEnd();
                 process.WaitForExit();
                 return output;
             }
+        }
+
+        ProcessStartInfo Start(string[] args)
+        {
+            string host = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Host.exe");
+            ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + host + "\" \"" + Path.Combine(Folder, "farm.xml") + "\" " + string.Join(" ", Array.ConvertAll(args, a => "\"" + a + "\"")));
+            start.UseShellExecute = false;
+            start.RedirectStandardOutput = true;
+            return start;
+        }
+
+        /// <summary>A free port on 127.0.0.1.</summary>
+        public static int FreePort()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        /// <summary>The host's serve command on the port, until disposed.</summary>
+        public IDisposable Serve(int port)
+        {
+            Process process = Process.Start(Start(new[] { "serve", port.ToString() }));
+            process.StandardOutput.ReadLine();
+            return new Server(process);
+        }
+
+        class Server : IDisposable
+        {
+            readonly Process process;
+            public Server(Process process) { this.process = process; }
+            public void Dispose() { process.Kill(); process.WaitForExit(); }
+        }
+
+        public string Farm { get { return File.ReadAllText(Path.Combine(Folder, "farm.xml")); } }
+
+        /// <summary>Changes the content file, as SharePoint's own screens would change the content.</summary>
+        public void Change(Action<XElement> change)
+        {
+            XElement farm = XElement.Load(Path.Combine(Folder, "farm.xml"));
+            change(farm);
+            farm.Save(Path.Combine(Folder, "farm.xml"));
         }
     }
 }

@@ -43,6 +43,7 @@ namespace Microsoft.SharePoint.Administration
         public Dictionary<SPUrlZone, SPIisSettings> IisSettings { get { return iisSettings; } }
 
         public Collection<SPWebConfigModification> WebConfigModifications { get { return webConfigModifications; } }
+        public SPSiteCollection Sites { get { return new SPSiteCollection(SiteCollections); } }
 
         /// <summary>The URL of the Default zone.</summary>
         public string Url { get; private set; }
@@ -105,6 +106,11 @@ namespace Microsoft.SharePoint.Administration
                 element.Add(job.Save());
             return element;
         }
+    }
+
+    public class SPSiteCollection : List<SPSite>
+    {
+        internal SPSiteCollection(List<SPSite> sites) : base(sites) { }
     }
 
     public class SPWebApplicationCollection : List<SPWebApplication>

@@ -5,6 +5,9 @@ namespace Microsoft.SharePoint.WebControls
 {
     public class UnsecuredLayoutsPageBase : Page
     {
+        /// <summary>The site collection and web of the request.</summary>
+        protected new SPSite Site { get { return SPContext.Current.Site; } }
+        protected SPWeb Web { get { return SPContext.Current.Web; } }
     }
 
     public class LayoutsPageBase : UnsecuredLayoutsPageBase

@@ -176,6 +176,7 @@ namespace Weltevik.Moss2007.ContentCopySolution
 						System.IO.StreamWriter writer = new System.IO.StreamWriter(memoryStream);
 						writer.Write(reader.ReadToEnd());
 						writer.Flush();
+						memoryStream.Position = 0;
 
 						SPFile spfile = destWeb.GetFile(ows_FileRef_parts[1]);
 						if (spfile.Exists)

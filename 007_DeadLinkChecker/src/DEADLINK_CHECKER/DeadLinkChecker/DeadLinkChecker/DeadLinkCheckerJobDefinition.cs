@@ -425,6 +425,7 @@ namespace DeadLinkChecker
                 }
                 else
                 {  
+                    problem = response.StatusDescription;
                     ReportProblem(link, bllist, problem);
 
                     SPSecurity.RunWithElevatedPrivileges(delegate()
