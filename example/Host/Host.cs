@@ -139,6 +139,8 @@ namespace Weltevik.Host
                 SPFeatureReceiver receiver = (SPFeatureReceiver)Activator.CreateInstance(receiverType, true);
                 SPFeatureReceiverProperties properties = new SPFeatureReceiverProperties();
                 properties.Feature = new SPFeature(FeatureParent((string)feature.Attribute("Scope"), keyValues["url"]));
+                properties.Definition = new SPFeatureDefinition();
+                properties.Definition.RootDirectory = Path.Combine(HostFolder, "hive/TEMPLATE/FEATURES/" + keyValues["name"]);
                 SPWeb web = properties.Feature.Parent is SPSite ? ((SPSite)properties.Feature.Parent).RootWeb : properties.Feature.Parent as SPWeb;
                 foreach (XElement manifest in feature.Descendants(feature.Name.Namespace + "ElementManifest"))
                     if (operation == "activatefeature" && web != null)
@@ -292,8 +294,6 @@ namespace Weltevik.Host
             this.contentFile = contentFile;
             // Mono's own provider drops the control adapters of App_Browsers; this one keeps them.
             HttpCapabilitiesBase.BrowserCapabilitiesProvider = new BrowserCapabilities();
-            // SharePoint runs each request in the culture of the web's locale, 1033 unless set.
-            System.Globalization.CultureInfo.DefaultThreadCurrentCulture = new System.Globalization.CultureInfo(1033);
         }
 
         // One request on the farm as the content file holds it now; a file stored in the farm is sent as it is.
@@ -301,9 +301,13 @@ namespace Weltevik.Host
         {
             SPFarm farm = SPFarm.Open(contentFile);
             Response response = new Response();
+            // SharePoint runs each request in the culture of its web's locale.
+            System.Globalization.CultureInfo.DefaultThreadCurrentCulture = new System.Globalization.CultureInfo(1033);
             try
             {
-                SPFile file = new SPSite(url.ToString()).OpenWeb().GetFile(Uri.UnescapeDataString(url.AbsolutePath));
+                SPWeb web = new SPSite(url.ToString()).OpenWeb();
+                System.Globalization.CultureInfo.DefaultThreadCurrentCulture = web.Locale;
+                SPFile file = web.GetFile(Uri.UnescapeDataString(url.AbsolutePath));
                 if (file.Exists && !file.Name.EndsWith(".aspx", StringComparison.OrdinalIgnoreCase))
                 {
                     response.Status = 200;

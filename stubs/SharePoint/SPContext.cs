@@ -24,6 +24,7 @@ namespace Microsoft.SharePoint
                     {
                         context.site = new SPSite(http.Request.Url.ToString());
                         context.web = context.site.OpenWeb();
+                        context.FindListItem(http.Request);
                     }
                     catch (System.IO.FileNotFoundException)
                     {
@@ -43,6 +44,27 @@ namespace Microsoft.SharePoint
         public SPFormContext FormContext { get { return formContext; } }
         public SPSite Site { get { return site; } }
         public SPWeb Web { get { return web; } }
+        public SPList List { get; private set; }
+
+        /// <summary>The item of a list form (the list's URL with ?ID=) or of a page stored in a library.</summary>
+        public SPListItem ListItem { get; private set; }
+
+        private void FindListItem(HttpRequest request)
+        {
+            string path = request.Url.AbsolutePath;
+            foreach (SPList list in web.Lists)
+                if (SPSite.IsBelow(path, list.RootFolder.ServerRelativeUrl))
+                {
+                    List = list;
+                    SPFile file = web.GetFile(path);
+                    if (file.Exists)
+                        ListItem = file.Item;
+                    else if (request.QueryString["ID"] != null)
+                        foreach (SPListItem item in list.Items)
+                            if (item.ID.ToString() == request.QueryString["ID"])
+                                ListItem = item;
+                }
+        }
     }
 
     public class SPFormContext

@@ -14,6 +14,13 @@ namespace Microsoft.SharePoint
     public class SPFeatureReceiverProperties
     {
         public SPFeature Feature { get; set; }
+        public SPFeatureDefinition Definition { get; set; }
+    }
+
+    public class SPFeatureDefinition
+    {
+        /// <summary>The feature's folder in the hive.</summary>
+        public string RootDirectory { get; set; }
     }
 
     public class SPFeature

@@ -14,15 +14,17 @@ namespace Microsoft.SharePoint
 
         internal SPField(string title, SPFieldType type, bool required)
         {
+            Id = Guid.NewGuid();
             Title = title;
             InternalName = title.Replace(" ", "_x0020_");
             Type = type;
             Required = required;
         }
 
+        public Guid Id { get; internal set; }
         public string Title { get; set; }
-        public string InternalName { get; private set; }
-        public SPFieldType Type { get; private set; }
+        public string InternalName { get; internal set; }
+        public SPFieldType Type { get; internal set; }
         public bool Required { get; set; }
 
         public virtual string GetFieldValueAsHtml(object value)
@@ -32,16 +34,39 @@ namespace Microsoft.SharePoint
 
         internal static SPField Load(XElement element)
         {
-            SPField field = new SPField((string)element.Attribute("DisplayName") ?? (string)element.Attribute("Name"),
-                (SPFieldType)Enum.Parse(typeof(SPFieldType), (string)element.Attribute("Type") ?? "Text"), string.Equals((string)element.Attribute("Required"), "true", StringComparison.OrdinalIgnoreCase));
+            SPFieldType type = (SPFieldType)Enum.Parse(typeof(SPFieldType), (string)element.Attribute("Type") ?? "Text");
+            SPField field = type == SPFieldType.Lookup ? new SPFieldLookup() : new SPField();
+            field.Title = (string)element.Attribute("DisplayName") ?? (string)element.Attribute("Name");
             field.InternalName = (string)element.Attribute("Name");
+            field.Type = type;
+            field.Required = string.Equals((string)element.Attribute("Required"), "true", StringComparison.OrdinalIgnoreCase);
+            field.Id = element.Attribute("ID") != null ? new Guid((string)element.Attribute("ID")) : Guid.NewGuid();
             return field;
         }
 
-        internal XElement Save()
+        internal virtual XElement Save()
         {
-            return new XElement("Field", new XAttribute("Name", InternalName), new XAttribute("DisplayName", Title), new XAttribute("Type", Type), new XAttribute("Required", Required));
+            return new XElement("Field", new XAttribute("ID", Id), new XAttribute("Name", InternalName), new XAttribute("DisplayName", Title),
+                new XAttribute("Type", Type), new XAttribute("Required", Required));
         }
+    }
+
+    /// <summary>A lookup field: its values are "id;#text".</summary>
+    public class SPFieldLookup : SPField
+    {
+    }
+
+    public class SPFieldLookupValue
+    {
+        public SPFieldLookupValue(string fieldValue)
+        {
+            string[] parts = fieldValue.Split(new[] { ";#" }, 2, StringSplitOptions.None);
+            LookupId = int.Parse(parts[0]);
+            LookupValue = parts.Length > 1 ? parts[1] : "";
+        }
+
+        public int LookupId { get; private set; }
+        public string LookupValue { get; private set; }
     }
 
     public class SPFieldCollection : List<SPField>

@@ -90,7 +90,24 @@ namespace Microsoft.SharePoint
 
         public byte[] OpenBinary() { EnsureExists(); return (byte[])Content.Clone(); }
 
+        /// <summary>The file's id: the same for every object of this file.</summary>
+        public Guid UniqueId
+        {
+            get
+            {
+                using (System.Security.Cryptography.MD5 md5 = System.Security.Cryptography.MD5.Create())
+                    return new Guid(md5.ComputeHash(Encoding.UTF8.GetBytes(Web.ID + "/" + Url.ToLowerInvariant())));
+            }
+        }
+
         public void Update() { }
+
+        public void Delete()
+        {
+            SPListItem item = Item;
+            if (item != null) item.Delete();
+            Web.StoredFiles.Remove(Web.FindFile(Url));
+        }
 
         public void CheckOut() { CheckOutStatus = SPCheckOutStatus.LongTerm; }
 
@@ -143,6 +160,15 @@ namespace Microsoft.SharePoint
         public SPFileCollection Files { get; private set; }
         public SPFolderCollection SubFolders { get { return new SPFolderCollection(web, Url); } }
 
+        /// <summary>The page the folder opens with (the root folder's is the web's welcome page).</summary>
+        public string WelcomePage
+        {
+            get { return Url.Length == 0 ? web.WelcomePage : null; }
+            set { if (Url.Length == 0) web.WelcomePage = value; }
+        }
+
+        public void Update() { }
+
         public bool Exists
         {
             get
@@ -181,6 +207,18 @@ namespace Microsoft.SharePoint
         private readonly string folder;
 
         internal SPFileCollection(SPWeb web, string folder) { this.web = web; this.folder = folder; }
+
+        /// <summary>The file of this folder with that name; ArgumentException when there is none.</summary>
+        public SPFile this[string urlOfFile]
+        {
+            get
+            {
+                SPFile file = web.FindFile((folder.Length > 0 ? folder + "/" : "") + urlOfFile);
+                if (file == null)
+                    throw new ArgumentException("The file " + urlOfFile + " does not exist.");
+                return file;
+            }
+        }
 
         public SPFile Add(string urlOfFile, Stream file, bool overwrite)
         {

@@ -177,6 +177,13 @@ namespace Microsoft.SharePoint
         public int ID { get; private set; }
         public SPList ParentList { get; private set; }
         public string Title { get { return (string)this["Title"]; } }
+        public SPFieldCollection Fields { get { return ParentList.Fields; } }
+
+        public object this[Guid fieldId]
+        {
+            get { return this[ParentList.Fields.Find(delegate(SPField f) { return f.Id == fieldId; }).InternalName]; }
+            set { this[ParentList.Fields.Find(delegate(SPField f) { return f.Id == fieldId; }).InternalName] = value; }
+        }
 
         public object this[string fieldName]
         {

@@ -40,6 +40,8 @@ namespace Microsoft.SharePoint
             requestPath = uri.AbsolutePath;
         }
 
+        public SPSite(Guid id) : this(id, null) { }
+
         /// <summary>The site collection with that id, opened as the token's user.</summary>
         public SPSite(Guid id, SPUserToken userToken)
         {
@@ -85,6 +87,14 @@ namespace Microsoft.SharePoint
                 if (requestPath != null && IsBelow(requestPath, web.ServerRelativeUrl) && web.ServerRelativeUrl.Length > found.ServerRelativeUrl.Length)
                     found = web;
             return found;
+        }
+
+        public SPWeb OpenWeb(Guid gWebId)
+        {
+            SPWeb web = Webs.Find(delegate(SPWeb w) { return w.ID == gWebId; });
+            if (web == null)
+                throw new FileNotFoundException("The web with the id " + gWebId + " could not be found.");
+            return web;
         }
 
         public SPWeb OpenWeb(string serverRelativeWebUrl)

@@ -3,6 +3,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Collections.Specialized;
+using System.Globalization;
 using System.IO;
 using System.Text;
 using System.Xml.Linq;
@@ -19,7 +20,7 @@ namespace Microsoft.SharePoint
         internal readonly List<SPFile> StoredFiles = new List<SPFile>();
         internal readonly List<string> Folders = new List<string>();
 
-        private SPWeb()
+        internal SPWeb()
         {
             contentTypes = new SPContentTypeCollection(this, null);
             lists = new SPListCollection(this);
@@ -37,6 +38,38 @@ namespace Microsoft.SharePoint
         public SPFieldCollection Fields { get { return fields; } }
         public bool AllowUnsafeUpdates { get; set; }
         public SPFolder RootFolder { get { return new SPFolder(this, ""); } }
+
+        /// <summary>The last part of the web's URL; "" for the root web.</summary>
+        public string Name { get { return ServerRelativeUrl.TrimEnd('/').Substring(ServerRelativeUrl.TrimEnd('/').LastIndexOf('/') + 1); } }
+        public bool Exists { get { return Site != null; } }
+        public bool AllowAnonymousAccess { get; set; }
+
+        /// <summary>The authentication mode of the web application's web.config.</summary>
+        public System.Web.Configuration.AuthenticationMode AuthenticationMode
+        {
+            get { return ((System.Web.Configuration.AuthenticationSection)System.Web.Configuration.WebConfigurationManager.GetSection("system.web/authentication")).Mode; }
+        }
+        internal string WelcomePage;
+        private CultureInfo locale = new CultureInfo(1033);
+
+        public CultureInfo Locale
+        {
+            get { return locale; }
+            set { locale = value; }
+        }
+
+        /// <summary>The webs directly below this one.</summary>
+        public SPWebCollection Webs
+        {
+            get
+            {
+                SPWebCollection webs = new SPWebCollection(this);
+                foreach (SPWeb web in Site.Webs)
+                    if (web.ParentWeb == this)
+                        webs.Add(web);
+                return webs;
+            }
+        }
 
         public string Url
         {
@@ -134,6 +167,10 @@ namespace Microsoft.SharePoint
             web.ID = new Guid((string)element.Attribute("Id"));
             web.ServerRelativeUrl = (string)element.Attribute("Url");
             web.Title = (string)element.Attribute("Title");
+            web.WelcomePage = (string)element.Attribute("WelcomePage");
+            web.AllowAnonymousAccess = (bool?)element.Attribute("AllowAnonymousAccess") ?? false;
+            if (element.Attribute("Locale") != null)
+                web.locale = new CultureInfo((int)element.Attribute("Locale"));
             foreach (XElement property in element.Elements("Property"))
                 web.allProperties[(string)property.Attribute("Name")] = (string)property.Attribute("Value");
             foreach (XElement property in element.Elements("BagProperty"))
@@ -153,7 +190,12 @@ namespace Microsoft.SharePoint
 
         internal XElement Save()
         {
-            XElement element = new XElement("Web", new XAttribute("Id", ID), new XAttribute("Url", ServerRelativeUrl), new XAttribute("Title", Title ?? ""));
+            XElement element = new XElement("Web", new XAttribute("Id", ID), new XAttribute("Url", ServerRelativeUrl), new XAttribute("Title", Title ?? ""),
+                new XAttribute("Locale", locale.LCID));
+            if (WelcomePage != null)
+                element.Add(new XAttribute("WelcomePage", WelcomePage));
+            if (AllowAnonymousAccess)
+                element.Add(new XAttribute("AllowAnonymousAccess", true));
             foreach (DictionaryEntry property in allProperties)
                 element.Add(new XElement("Property", new XAttribute("Name", property.Key), new XAttribute("Value", property.Value ?? "")));
             foreach (DictionaryEntry property in properties)
@@ -172,8 +214,28 @@ namespace Microsoft.SharePoint
         }
     }
 
+    /// <summary>A web's sub-webs; an unknown name gives a web whose Exists is false.</summary>
+    public class SPWebCollection : List<SPWeb>
+    {
+        private readonly SPWeb parent;
+
+        internal SPWebCollection(SPWeb parent) { this.parent = parent; }
+
+        public SPWeb this[string name]
+        {
+            get { return Find(delegate(SPWeb web) { return string.Equals(web.Name, name, StringComparison.OrdinalIgnoreCase); }) ?? new SPWeb(); }
+        }
+    }
+
     public class SPPropertyBag : StringDictionary
     {
+        /// <summary>Setting null takes the property out, as SharePoint does on Update.</summary>
+        public override string this[string key]
+        {
+            get { return base[key]; }
+            set { if (value == null) Remove(key); else base[key] = value; }
+        }
+
         public void Update() { }
     }
 }

@@ -10,7 +10,7 @@ namespace LanguageConfigurationSolution
 {
 	public class ManageLanguageConfiguration : LayoutsPageBase
 	{
-		protected LanguageConfigurationListSelector.LanguageConfigurationListSelector LCListSelector1;
+		protected LanguageConfigurationSolution.LanguageConfigurationListSelector LCListSelector1;
 		
 		protected DropDownList DdlDefaultSubWeb;
 		

@@ -1,0 +1,43 @@
+// Stand-in for MOSS Publishing's asset picker: a text box for the URL (the browse dialog is the browser's part).
+using System;
+using System.Web.UI;
+using System.Web.UI.WebControls;
+
+namespace Microsoft.SharePoint.Publishing.WebControls
+{
+    public class AssetUrlSelector : Control, IPostBackDataHandler
+    {
+        public string AssetUrl { get; set; }
+        public string DefaultOpenLocationUrl { get; set; }
+        public bool UseImageAssetPicker { get; set; }
+        public string PickerButtonText { get; set; }
+        public bool AssetPickerButtonVisible { get; set; }
+        public bool AllowExternalUrls { get; set; }
+
+        public event EventHandler AssetUrlChanged;
+
+        protected override void OnInit(EventArgs e)
+        {
+            base.OnInit(e);
+            Page.RegisterRequiresPostBack(this);
+        }
+
+        protected override void Render(HtmlTextWriter writer)
+        {
+            writer.Write("<input type=\"text\" name=\"" + UniqueID + "\" value=\"" + System.Web.HttpUtility.HtmlAttributeEncode(AssetUrl) + "\" />");
+        }
+
+        bool IPostBackDataHandler.LoadPostData(string postDataKey, System.Collections.Specialized.NameValueCollection postCollection)
+        {
+            string posted = postCollection[postDataKey];
+            if (posted == null || posted == AssetUrl) return false;
+            AssetUrl = posted;
+            return true;
+        }
+
+        void IPostBackDataHandler.RaisePostDataChangedEvent()
+        {
+            if (AssetUrlChanged != null) AssetUrlChanged(this, EventArgs.Empty);
+        }
+    }
+}
