@@ -58,7 +58,23 @@ namespace Weltevik.Host
                 return 1;
             }
             Host host = Start(farm, webApp);
-            Response response = host.Process("GET", url, null, "");
+            // Arguments "Name: value" are request headers, as a browser sends them.
+            Dictionary<string, string> headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            List<string> rest = new List<string>();
+            foreach (string arg in args)
+            {
+                Match header = Regex.Match(arg, "^([A-Za-z][A-Za-z-]*): (.*)$");
+                if (header.Success) headers[header.Groups[1].Value] = header.Groups[2].Value;
+                else rest.Add(arg);
+            }
+            args = rest.ToArray();
+            string cookies;
+            headers.TryGetValue("Cookie", out cookies);
+            headers.Remove("Cookie");
+            Form get = new Form(new byte[0], null);
+            foreach (KeyValuePair<string, string> header in headers)
+                get.Headers[header.Key] = header.Value;
+            Response response = host.Process("GET", url, get, cookies ?? "");
             // Each step ("+" between them) posts the last page's hidden fields back with the given ones.
             for (int i = 3; verb == "post" && i <= args.Length; i++)
             {
@@ -73,7 +89,10 @@ namespace Weltevik.Host
                     string[] pair = args[i].Split(new char[] { '=' }, 2);
                     fields[pair[0]] = pair.Length > 1 ? pair[1] : "";
                 }
-                response = host.Process("POST", url, Form(fields), response.Cookies);
+                Form form = Form(fields);
+                foreach (KeyValuePair<string, string> header in headers)
+                    form.Headers[header.Key] = header.Value;
+                response = host.Process("POST", url, form, (cookies == null ? "" : cookies + "; ") + response.Cookies);
             }
             Console.WriteLine("HTTP " + response.Status + " " + response.StatusText);
             foreach (string header in response.Headers)
@@ -307,6 +326,9 @@ namespace Weltevik.Host
             {
                 SPWeb web = new SPSite(url.ToString()).OpenWeb();
                 System.Globalization.CultureInfo.DefaultThreadCurrentCulture = web.Locale;
+                // A web's URL opens its welcome page.
+                if (url.AbsolutePath.TrimEnd('/') == web.ServerRelativeUrl.TrimEnd('/') && web.RootFolder.WelcomePage != null)
+                    url = new Uri(url, web.ServerRelativeUrl.TrimEnd('/') + "/" + web.RootFolder.WelcomePage + url.Query);
                 SPFile file = web.GetFile(Uri.UnescapeDataString(url.AbsolutePath));
                 if (file.Exists && !file.Name.EndsWith(".aspx", StringComparison.OrdinalIgnoreCase))
                 {
@@ -321,11 +343,33 @@ namespace Weltevik.Host
             catch (FileNotFoundException)
             {
             }
-            Worker worker = new Worker(verb, url, body, cookies, hive, response);
+            Worker worker = new Worker(verb, url, body, cookies, hive, response, this);
             HttpRuntime.ProcessRequest(worker);
             worker.Done.WaitOne();
             farm.Save();
             return response;
+        }
+
+        // A page stored in the farm, written to a folder of its own so that ASP.NET compiles it as a file; null when there is none.
+        internal string MapToFarm(Uri url, string virtualPath)
+        {
+            try
+            {
+                SPFile file = new SPSite(new Uri(url, virtualPath).ToString()).OpenWeb().GetFile(virtualPath);
+                if (!file.Exists) return null;
+                string path = Path.Combine(Path.Combine(Path.GetTempPath(), "weltevik-farm-pages"), (HttpRuntime.AppDomainAppPath.GetHashCode() & 0x7fffffff) + virtualPath);
+                byte[] content = file.OpenBinary();
+                if (!File.Exists(path) || !((System.Collections.IStructuralEquatable)content).Equals(File.ReadAllBytes(path), EqualityComparer<byte>.Default))
+                {
+                    Directory.CreateDirectory(Path.GetDirectoryName(path));
+                    File.WriteAllBytes(path, content);
+                }
+                return path;
+            }
+            catch (FileNotFoundException)
+            {
+                return null;
+            }
         }
 
         // Maps a virtual path to the hive, as SharePoint's /_layouts/, /_controltemplates/, /_admin/ and /_vti_bin/ virtual folders do.
@@ -375,7 +419,9 @@ namespace Weltevik.Host
         public readonly Response Response;
         public readonly ManualResetEvent Done = new ManualResetEvent(false);
 
-        public Worker(string verb, Uri url, Form body, string cookies, string hive, Response response)
+        readonly Host host;
+
+        public Worker(string verb, Uri url, Form body, string cookies, string hive, Response response, Host host)
             : base(url.AbsolutePath.TrimStart('/'), url.Query.TrimStart('?'), TextWriter.Null)
         {
             this.verb = verb;
@@ -386,6 +432,7 @@ namespace Weltevik.Host
             this.cookies = cookies;
             this.hive = hive;
             Response = response;
+            this.host = host;
         }
 
         public override string GetUriPath() { return "/" + page; }
@@ -400,12 +447,12 @@ namespace Weltevik.Host
 
         public override string MapPath(string virtualPath)
         {
-            return Host.MapToHive(hive, virtualPath) ?? base.MapPath(virtualPath);
+            return Host.MapToHive(hive, virtualPath) ?? host.MapToFarm(url, virtualPath) ?? base.MapPath(virtualPath);
         }
 
         public override string GetFilePathTranslated()
         {
-            return Host.MapToHive(hive, "/" + page) ?? Path.Combine(GetAppPathTranslated(), page);
+            return Host.MapToHive(hive, "/" + page) ?? host.MapToFarm(url, "/" + page) ?? Path.Combine(GetAppPathTranslated(), page);
         }
 
         public override string GetUnknownRequestHeader(string name)

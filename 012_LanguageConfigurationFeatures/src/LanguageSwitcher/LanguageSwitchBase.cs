@@ -166,6 +166,16 @@ namespace LanguageConfigurationSolution.LanguageSwitch
 			}
 		}
 
+		// A button in a template with CommandName="JumpLanguage" jumps to its container's web.
+		protected override bool OnBubbleEvent(object source, EventArgs args)
+		{
+			CommandEventArgs command = args as CommandEventArgs;
+			if (command == null || command.CommandName != "JumpLanguage")
+				return base.OnBubbleEvent(source, args);
+			JumpLanguage(source, args);
+			return true;
+		}
+
 		public virtual void JumpLanguage(object sender, EventArgs e)
 		{
 			for	(Control parent = sender as Control; parent!=null; parent=parent.Parent)

@@ -1,6 +1,8 @@
-// Stand-in for SharePoint's XSLT web parts: the data as XML, transformed by the part's XSL with its argument list.
+// Stand-in for SharePoint's XSLT web parts: the data as XML, transformed by the part's XSL (inline, or the file its
+// link names in the site collection, whose imports are read from the site collection too) with its argument list.
 using System;
 using System.IO;
+using System.Text;
 using System.Web.UI;
 using System.Xml;
 using System.Xml.Xsl;
@@ -35,10 +37,19 @@ namespace Microsoft.SharePoint.WebPartPages
         /// <summary>The XSL the data is rendered with.</summary>
         public string Xsl { get; set; }
 
+        /// <summary>The server-relative URL of an XSL file in the site collection, used when Xsl is empty.</summary>
+        public string XslLink { get; set; }
+
         /// <summary>The data the XSL renders.</summary>
         protected virtual string GetXmlData()
         {
             return "<dsQueryResponse/>";
+        }
+
+        /// <summary>The link of the XSL to render with.</summary>
+        protected virtual string GetXslLink()
+        {
+            return XslLink;
         }
 
         protected virtual void ModifyXsltArgumentList(ArgumentClassWrapper argList) { }
@@ -46,10 +57,32 @@ namespace Microsoft.SharePoint.WebPartPages
         protected override void RenderContents(HtmlTextWriter writer)
         {
             XslCompiledTransform transform = new XslCompiledTransform();
-            transform.Load(XmlReader.Create(new StringReader(Xsl)));
+            SiteFileResolver resolver = new SiteFileResolver(SPContext.Current.Site);
+            if (string.IsNullOrEmpty(Xsl))
+                transform.Load(GetXslLink(), XsltSettings.Default, resolver);
+            else
+                transform.Load(XmlReader.Create(new StringReader(Xsl)), XsltSettings.Default, resolver);
             ArgumentClassWrapper arguments = new ArgumentClassWrapper();
             ModifyXsltArgumentList(arguments);
             transform.Transform(XmlReader.Create(new StringReader(GetXmlData())), arguments.Arguments, writer);
+        }
+    }
+
+    // Reads XSL files (and what they import) from the site collection by their URL.
+    internal class SiteFileResolver : XmlUrlResolver
+    {
+        private readonly SPSite site;
+
+        public SiteFileResolver(SPSite site) { this.site = site; }
+
+        public override Uri ResolveUri(Uri baseUri, string relativeUri)
+        {
+            return new Uri(baseUri ?? new Uri(site.Url + "/"), relativeUri);
+        }
+
+        public override object GetEntity(Uri absoluteUri, string role, Type ofObjectToReturn)
+        {
+            return new MemoryStream(site.RootWeb.GetFile(Uri.UnescapeDataString(absoluteUri.AbsolutePath)).OpenBinary());
         }
     }
 }

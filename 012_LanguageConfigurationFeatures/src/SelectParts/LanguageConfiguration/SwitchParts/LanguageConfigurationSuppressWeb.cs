@@ -128,7 +128,7 @@ namespace LanguageConfigurationSolution.LanguageSwitch
             {
                 //we evaluate that this site has to have some property defined.
                 if (this._IsPublishingWeb.HasValue && this._IsPublishingWeb.Value == false) match = true;
-                else nomatch = true;
+                else if (this._IsPublishingWeb.HasValue) nomatch = true;
 
             }
     
