@@ -84,6 +84,17 @@ namespace Microsoft.SharePoint
             }
         }
 
+        public SPField this[Guid id]
+        {
+            get
+            {
+                SPField field = Find(delegate(SPField f) { return f.Id == id; });
+                if (field == null)
+                    throw new ArgumentException("Value does not fall within the expected range.");
+                return field;
+            }
+        }
+
         public string Add(string displayName, SPFieldType type, bool required)
         {
             SPField field = new SPField(displayName, type, required);

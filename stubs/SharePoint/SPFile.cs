@@ -5,6 +5,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Text;
 using System.Web;
 using System.Xml.Linq;
@@ -14,8 +15,11 @@ namespace Microsoft.SharePoint
     public class SPUser
     {
         internal SPUser(string name) { Name = name; }
+        internal SPUser(string name, int id) { Name = name; ID = id; }
 
+        public int ID { get; private set; }
         public string Name { get; private set; }
+        public string LoginName { get { return Name; } }
         public SPUserToken UserToken { get { return new SPUserToken(); } }
 
         /// <summary>The user of the current request, or the system account outside one.</summary>
@@ -91,14 +95,11 @@ namespace Microsoft.SharePoint
         public byte[] OpenBinary() { EnsureExists(); return (byte[])Content.Clone(); }
 
         /// <summary>The file's id: the same for every object of this file.</summary>
-        public Guid UniqueId
-        {
-            get
-            {
-                using (System.Security.Cryptography.MD5 md5 = System.Security.Cryptography.MD5.Create())
-                    return new Guid(md5.ComputeHash(Encoding.UTF8.GetBytes(Web.ID + "/" + Url.ToLowerInvariant())));
-            }
-        }
+        public Guid UniqueId { get { return StableId.Of(Web.ID + "/" + Url); } }
+
+        public DateTime TimeCreated { get; internal set; }
+        public SPUser Author { get; internal set; }
+        public List<SPFileVersion> Versions { get { return new List<SPFileVersion>(); } }
 
         public void Update() { }
 
@@ -106,6 +107,7 @@ namespace Microsoft.SharePoint
         {
             SPListItem item = Item;
             if (item != null) item.Delete();
+            else SPChange.Record(Web.Site, new SPChangeFile { ObjectUniqueId = UniqueId }, SPChangeType.Delete, Web, ServerRelativeUrl, DateTime.UtcNow);
             Web.StoredFiles.Remove(Web.FindFile(Url));
         }
 
@@ -128,9 +130,11 @@ namespace Microsoft.SharePoint
         internal static SPFile Load(XElement element, SPWeb web)
         {
             SPFile file = new SPFile(web, (string)element.Attribute("Url"));
-            file.TimeLastModified = (DateTime?)element.Attribute("TimeLastModified") ?? DateTime.Now;
+            file.Content = element.Attribute("Text") != null ? Encoding.UTF8.GetBytes((string)element.Attribute("Text")) : Convert.FromBase64String(element.Nodes().OfType<XText>().First().Value);
+            file.TimeLastModified = (DateTime?)element.Attribute("TimeLastModified") ?? DateTime.UtcNow;
             file.ModifiedBy = new SPUser((string)element.Attribute("ModifiedBy") ?? "System Account");
-            file.Content = element.Attribute("Text") != null ? Encoding.UTF8.GetBytes((string)element.Attribute("Text")) : Convert.FromBase64String(element.Value);
+            file.TimeCreated = (DateTime?)element.Attribute("TimeCreated") ?? file.TimeLastModified;
+            file.Author = new SPUser((string)element.Attribute("Author") ?? file.ModifiedBy.Name);
             foreach (XElement property in element.Elements("Property"))
                 file.properties[(string)property.Attribute("Name")] = Convert.ChangeType((string)property.Attribute("Value"), Type.GetType((string)property.Attribute("Type")), CultureInfo.InvariantCulture);
             return file;
@@ -139,7 +143,7 @@ namespace Microsoft.SharePoint
         internal XElement Save()
         {
             XElement element = new XElement("File", new XAttribute("Url", Url), new XAttribute("TimeLastModified", TimeLastModified),
-                new XAttribute("ModifiedBy", ModifiedBy.Name), Convert.ToBase64String(Content));
+                new XAttribute("ModifiedBy", ModifiedBy.Name), new XAttribute("TimeCreated", TimeCreated), new XAttribute("Author", Author.Name), Convert.ToBase64String(Content));
             foreach (DictionaryEntry property in properties)
                 element.Add(new XElement("Property", new XAttribute("Name", property.Key), new XAttribute("Type", property.Value.GetType().FullName),
                     new XAttribute("Value", Convert.ToString(property.Value, CultureInfo.InvariantCulture))));
@@ -159,6 +163,23 @@ namespace Microsoft.SharePoint
         public string ServerRelativeUrl { get { return web.ServerRelativeUrl.TrimEnd('/') + "/" + Url; } }
         public SPFileCollection Files { get; private set; }
         public SPFolderCollection SubFolders { get { return new SPFolderCollection(web, Url); } }
+        public Guid UniqueId { get { return StableId.Of(web.ID + "/" + Url + "/"); } }
+
+        /// <summary>A folder's item; the stand-in keeps none for folders.</summary>
+        public SPListItem Item { get { return null; } }
+
+        /// <summary>The folder's properties: when it was last changed (its web's or list's creation here) and by whom.</summary>
+        public System.Collections.Hashtable Properties
+        {
+            get
+            {
+                System.Collections.Hashtable properties = new System.Collections.Hashtable();
+                SPList list = web.Lists.Find(delegate(SPList l) { return string.Equals(l.RootFolder.Url, Url, StringComparison.OrdinalIgnoreCase); });
+                properties["vti_timelastmodified"] = list != null ? list.Created : web.Created;
+                properties["vti_modifiedby"] = list != null ? list.Author.Name : web.Author.Name;
+                return properties;
+            }
+        }
 
         /// <summary>The page the folder opens with (the root folder's is the web's welcome page).</summary>
         public string WelcomePage
@@ -237,9 +258,12 @@ namespace Microsoft.SharePoint
             if (existing != null)
                 web.StoredFiles.Remove(existing);
             SPFile added = new SPFile(web, url);
+            DateTime now = DateTime.UtcNow;
             added.Content = (byte[])file.Clone();
-            added.TimeLastModified = DateTime.Now;
+            added.TimeLastModified = now;
             added.ModifiedBy = SPUser.Current;
+            added.TimeCreated = existing != null ? existing.TimeCreated : now;
+            added.Author = existing != null ? existing.Author : added.ModifiedBy;
             if (existing != null)
                 foreach (DictionaryEntry property in existing.Properties)
                     added.Properties[property.Key] = property.Value;
@@ -254,8 +278,10 @@ namespace Microsoft.SharePoint
                         item.FileUrl = url;
                     }
                     item["_ModerationStatus"] = list.EnableModeration ? 2 : 0;
-                    item.Update();
+                    item.Update(now);
+                    return added;
                 }
+            SPChange.Record(web.Site, new SPChangeFile { ObjectUniqueId = added.UniqueId }, existing != null ? SPChangeType.Update : SPChangeType.Add, web, added.ServerRelativeUrl, now);
             return added;
         }
 

@@ -33,6 +33,8 @@ namespace Microsoft.SharePoint
             fields.Add("Title", SPFieldType.Text, template == SPListTemplateType.GenericList);
             contentTypes.Add(new SPContentType(new SPContentTypeId(template == SPListTemplateType.DocumentLibrary ? "0x0101" : "0x01"),
                 template == SPListTemplateType.DocumentLibrary ? "Document" : "Item", web));
+            Created = DateTime.UtcNow;
+            Author = SPUser.Current;
         }
 
         public Guid ID { get; private set; }
@@ -44,6 +46,27 @@ namespace Microsoft.SharePoint
         public SPContentTypeCollection ContentTypes { get { return contentTypes; } }
         public SPFieldCollection Fields { get { return fields; } }
         public bool EnableModeration { get; set; }
+        public bool EnableVersioning { get; set; }
+        public DateTime Created { get; private set; }
+        public SPUser Author { get; private set; }
+
+        public SPViewCollection Views
+        {
+            get
+            {
+                SPViewCollection views = new SPViewCollection();
+                views.Add(new SPView(StableId.Of(ID + "/AllItems"), "All Items", DefaultViewUrl));
+                return views;
+            }
+        }
+
+        public SPListItem GetItemByUniqueId(Guid uniqueId)
+        {
+            SPListItem item = StoredItems.Find(delegate(SPListItem i) { return i.UniqueId == uniqueId; });
+            if (item == null)
+                throw new ArgumentException("Item does not exist.");
+            return item;
+        }
         public int ItemCount { get { return StoredItems.Count; } }
         public SPListItemCollection Items { get { return new SPListItemCollection(this, StoredItems); } }
 
@@ -88,6 +111,7 @@ namespace Microsoft.SharePoint
         public void Delete()
         {
             ParentWeb.Lists.Remove(this);
+            SPChange.Record(ParentWeb.Site, new SPChangeList { ObjectListId = ID }, SPChangeType.Delete, ParentWeb, DefaultViewUrl, DateTime.UtcNow);
         }
 
         internal static SPList Load(XElement element, SPWeb web)
@@ -98,6 +122,9 @@ namespace Microsoft.SharePoint
             list.Description = (string)element.Attribute("Description");
             list.BaseTemplate = (SPListTemplateType)Enum.Parse(typeof(SPListTemplateType), (string)element.Attribute("Template") ?? "GenericList");
             list.EnableModeration = (bool?)element.Attribute("EnableModeration") ?? false;
+            list.EnableVersioning = (bool?)element.Attribute("EnableVersioning") ?? false;
+            list.Created = (DateTime?)element.Attribute("Created") ?? DateTime.MinValue;
+            list.Author = new SPUser((string)element.Attribute("Author") ?? "System Account");
             list.ParentWeb = web;
             list.RootFolder = new SPFolder(web, (string)element.Attribute("Url"));
             list.contentTypes = new SPContentTypeCollection(web, list);
@@ -116,7 +143,8 @@ namespace Microsoft.SharePoint
         internal XElement Save()
         {
             XElement element = new XElement("List", new XAttribute("Id", ID), new XAttribute("Title", Title), new XAttribute("Description", Description ?? ""),
-                new XAttribute("Url", RootFolder.Url), new XAttribute("Template", BaseTemplate), new XAttribute("EnableModeration", EnableModeration));
+                new XAttribute("Url", RootFolder.Url), new XAttribute("Template", BaseTemplate), new XAttribute("EnableModeration", EnableModeration),
+                new XAttribute("EnableVersioning", EnableVersioning), new XAttribute("Created", Created), new XAttribute("Author", Author.Name));
             foreach (SPField field in fields)
                 element.Add(field.Save());
             foreach (SPContentType type in contentTypes)
@@ -159,6 +187,7 @@ namespace Microsoft.SharePoint
         {
             SPList list = new SPList(web, title, description, templateType);
             Add(list);
+            SPChange.Record(web.Site, new SPChangeList { ObjectListId = list.ID }, SPChangeType.Add, web, list.DefaultViewUrl, list.Created);
             return list.ID;
         }
     }
@@ -178,6 +207,11 @@ namespace Microsoft.SharePoint
         public SPList ParentList { get; private set; }
         public string Title { get { return (string)this["Title"]; } }
         public SPFieldCollection Fields { get { return ParentList.Fields; } }
+        public Guid UniqueId { get { return StableId.Of(ParentList.ID + "/" + ID); } }
+        public List<SPListItemVersion> Versions { get { return new List<SPListItemVersion>(); } }
+
+        /// <summary>The URL relative to the web: the file's, or the list folder's with ID_.000.</summary>
+        public string Url { get { return FileUrl ?? ParentList.RootFolder.Url + "/" + ID + "_.000"; } }
 
         public object this[Guid fieldId]
         {
@@ -209,17 +243,33 @@ namespace Microsoft.SharePoint
 
         public void Update()
         {
+            Update(DateTime.UtcNow);
+        }
+
+        internal void Update(DateTime time)
+        {
+            SPChangeType type = SPChangeType.Update;
             if (ID == 0)
             {
                 ID = ParentList.NextId++;
                 ParentList.StoredItems.Add(this);
+                type = SPChangeType.Add;
             }
-            values["Modified"] = DateTime.Now;
+            values["Modified"] = time.ToLocalTime();
+            Record(type, time);
+        }
+
+        private void Record(SPChangeType type, DateTime time)
+        {
+            SPWeb web = ParentList.ParentWeb;
+            SPChange.Record(web.Site, new SPChangeItem { ObjectListId = ParentList.ID, ObjectItemId = ID, ObjectUniqueId = UniqueId }, type, web,
+                web.ServerRelativeUrl.TrimEnd('/') + "/" + Url, time);
         }
 
         public void Delete()
         {
             ParentList.StoredItems.Remove(this);
+            Record(SPChangeType.Delete, DateTime.UtcNow);
         }
 
         internal static SPListItem Load(XElement element, SPList list)

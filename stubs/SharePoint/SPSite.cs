@@ -21,6 +21,7 @@ namespace Microsoft.SharePoint
         private SPWebApplication webApplication;
         private string requestPath;
         internal List<SPWeb> Webs;
+        internal List<SPChange> ChangeLog;
 
         private SPSite() { }
 
@@ -61,6 +62,7 @@ namespace Microsoft.SharePoint
             serverRelativeUrl = site.serverRelativeUrl;
             webApplication = site.webApplication;
             Webs = site.Webs;
+            ChangeLog = site.ChangeLog;
         }
 
         internal static bool IsBelow(string path, string folder)
@@ -105,6 +107,13 @@ namespace Microsoft.SharePoint
             return null;
         }
 
+        /// <summary>The changes of the log that the query selects, oldest first, at most FetchLimit.</summary>
+        public SPChangeCollection GetChanges(SPChangeQuery query)
+        {
+            List<SPChange> changes = ChangeLog.FindAll(query.Selects);
+            return new SPChangeCollection(changes.GetRange(0, Math.Min(changes.Count, query.FetchLimit)));
+        }
+
         public void Dispose() { }
 
         internal static SPSite Load(XElement element, SPWebApplication webApp)
@@ -114,8 +123,11 @@ namespace Microsoft.SharePoint
             site.serverRelativeUrl = (string)element.Attribute("Url");
             site.webApplication = webApp;
             site.Webs = new List<SPWeb>();
+            site.ChangeLog = new List<SPChange>();
             foreach (XElement web in element.Elements("Web"))
                 site.Webs.Add(SPWeb.Load(web, site));
+            foreach (XElement change in element.Elements("Change"))
+                site.ChangeLog.Add(SPChange.Load(change, site.id));
             return site;
         }
 
@@ -124,6 +136,8 @@ namespace Microsoft.SharePoint
             XElement element = new XElement("Site", new XAttribute("Id", id), new XAttribute("Url", serverRelativeUrl));
             foreach (SPWeb web in Webs)
                 element.Add(web.Save());
+            foreach (SPChange change in ChangeLog)
+                element.Add(change.Save());
             return element;
         }
     }

@@ -43,6 +43,43 @@ namespace Microsoft.SharePoint
         public string Name { get { return ServerRelativeUrl.TrimEnd('/').Substring(ServerRelativeUrl.TrimEnd('/').LastIndexOf('/') + 1); } }
         public bool Exists { get { return Site != null; } }
         public bool AllowAnonymousAccess { get; set; }
+        public DateTime Created { get; private set; }
+        public SPUser Author { get; private set; }
+
+        /// <summary>The site collection's groups.</summary>
+        public SPGroupCollection Groups { get { return Site.RootWeb.SiteGroups; } }
+        public SPGroupCollection SiteGroups { get { return Site.RootWeb.groups; } }
+        private readonly SPGroupCollection groups = new SPGroupCollection();
+
+        public SPUserCollection AllUsers
+        {
+            get
+            {
+                SPUserCollection users = new SPUserCollection();
+                foreach (SPGroup group in SiteGroups)
+                    foreach (SPUser user in group.Users)
+                        if (!users.Exists(delegate(SPUser u) { return u.ID == user.ID; }))
+                            users.Add(user);
+                return users;
+            }
+        }
+
+        public SPFolder GetFolder(Guid uniqueId)
+        {
+            foreach (SPList list in lists)
+                if (list.RootFolder.UniqueId == uniqueId) return list.RootFolder;
+            foreach (string folder in Folders)
+                if (new SPFolder(this, folder).UniqueId == uniqueId) return new SPFolder(this, folder);
+            throw new FileNotFoundException("The folder does not exist.");
+        }
+
+        public SPFile GetFile(Guid uniqueId)
+        {
+            SPFile file = StoredFiles.Find(delegate(SPFile f) { return f.UniqueId == uniqueId; });
+            if (file == null)
+                throw new FileNotFoundException("The file does not exist.");
+            return file;
+        }
 
         /// <summary>The authentication mode of the web application's web.config.</summary>
         public System.Web.Configuration.AuthenticationMode AuthenticationMode
@@ -169,6 +206,10 @@ namespace Microsoft.SharePoint
             web.Title = (string)element.Attribute("Title");
             web.WelcomePage = (string)element.Attribute("WelcomePage");
             web.AllowAnonymousAccess = (bool?)element.Attribute("AllowAnonymousAccess") ?? false;
+            web.Created = (DateTime?)element.Attribute("Created") ?? DateTime.MinValue;
+            web.Author = new SPUser((string)element.Attribute("Author") ?? "System Account");
+            foreach (XElement group in element.Elements("Group"))
+                web.groups.Add(SPGroup.Load(group));
             if (element.Attribute("Locale") != null)
                 web.locale = new CultureInfo((int)element.Attribute("Locale"));
             foreach (XElement property in element.Elements("Property"))
@@ -196,6 +237,8 @@ namespace Microsoft.SharePoint
                 element.Add(new XAttribute("WelcomePage", WelcomePage));
             if (AllowAnonymousAccess)
                 element.Add(new XAttribute("AllowAnonymousAccess", true));
+            foreach (SPGroup group in groups)
+                element.Add(group.Save());
             foreach (DictionaryEntry property in allProperties)
                 element.Add(new XElement("Property", new XAttribute("Name", property.Key), new XAttribute("Value", property.Value ?? "")));
             foreach (DictionaryEntry property in properties)

@@ -40,7 +40,7 @@ namespace Solutions.Tests
             Assert.Contains("<File Url=\"RootLandingPage.aspx\"", host.Farm);
             host.Run("stsadm", "-o", "deactivatefeature", "-name", "LanguageConfigurationRootLandingPage", "-url", "http://localhost/");
             Assert.DoesNotContain("WelcomePage=", host.Farm);
-            Assert.DoesNotContain("RootLandingPage.aspx", host.Farm);
+            Assert.DoesNotContain("<File Url=\"RootLandingPage.aspx\"", host.Farm);
         }
 
         [Fact]

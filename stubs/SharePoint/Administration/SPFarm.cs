@@ -15,6 +15,7 @@ namespace Microsoft.SharePoint.Administration
 
         public SPServerCollection Servers { get { return servers; } }
         public SPSolutionCollection Solutions { get { return solutions; } }
+        internal readonly Microsoft.SharePoint.Publishing.Administration.ContentDeploymentPathCollection DeploymentPaths = new Microsoft.SharePoint.Publishing.Administration.ContentDeploymentPathCollection();
 
         public static SPFarm Local
         {
@@ -49,6 +50,8 @@ namespace Microsoft.SharePoint.Administration
                 server.Name = (string)element.Attribute("Name");
                 farm.servers.Add(server);
             }
+            foreach (XElement element in root.Elements("ContentDeploymentPath"))
+                farm.DeploymentPaths.Add(Microsoft.SharePoint.Publishing.Administration.ContentDeploymentPath.Load(element));
             foreach (XElement element in root.Elements("Solution"))
                 farm.solutions.Add(SPSolution.Load(element));
             foreach (XElement element in root.Elements("WebApplication"))
@@ -62,6 +65,8 @@ namespace Microsoft.SharePoint.Administration
             XElement root = new XElement("Farm");
             foreach (SPServer server in servers)
                 root.Add(new XElement("Server", new XAttribute("Id", server.Id), new XAttribute("Name", server.Name)));
+            foreach (Microsoft.SharePoint.Publishing.Administration.ContentDeploymentPath path in DeploymentPaths)
+                root.Add(path.Save());
             foreach (SPSolution solution in solutions)
                 root.Add(solution.Save());
             foreach (SPWebApplication webApp in SPWebService.ContentService.WebApplications)

@@ -65,7 +65,9 @@ namespace Microsoft.SharePoint.Administration
     </SafeMode>
     <SafeControls />
   </SharePoint>
-  <system.web />
+  <system.web>
+    <pages enableEventValidation=""false"" />
+  </system.web>
 </configuration>";
 
         /// <summary>Makes a zone's folder as SharePoint makes it for a new web application: web.config, App_Browsers, bin,

@@ -176,7 +176,7 @@ namespace Weltevik.Moss2007.ContentChangesOverviewSolution
                                                     if (String.IsNullOrEmpty(name)) name = "/";
 
                                                     node = new TreeNode(name, item);
-                                                    node.NavigateUrl = changeInfo.objectUrl;
+                                                    node.NavigateUrl = "/" + urlToFind.TrimStart('/');
                                                     if (parentNode != null)
                                                     {
                                                         parentNode.ChildNodes.Add(node);
