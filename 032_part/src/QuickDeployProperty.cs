@@ -23,6 +23,7 @@ namespace QuickDeployEnhancements
             switch (command)
             {
                 case "quickdeployproperty":
+                case "quickdeployproperty2":
                     return DoQuickDeployProperty(keyValues, out output);
             }
 

@@ -63,7 +63,7 @@ namespace Weltevik.Host
             List<string> rest = new List<string>();
             foreach (string arg in args)
             {
-                Match header = Regex.Match(arg, "^([A-Za-z][A-Za-z-]*): (.*)$");
+                Match header = Regex.Match(arg, "^([A-Za-z][A-Za-z_-]*): (.*)$");
                 if (header.Success) headers[header.Groups[1].Value] = header.Groups[2].Value;
                 else rest.Add(arg);
             }
@@ -178,7 +178,17 @@ namespace Weltevik.Host
                     {
                         ISPStsadmCommand extension = (ISPStsadmCommand)Activator.CreateInstance(Type.GetType((string)command.Attribute("class"), true));
                         string output;
-                        int result = extension.Run(operation, keyValues, out output);
+                        int result;
+                        try
+                        {
+                            result = extension.Run(operation, keyValues, out output);
+                        }
+                        catch (Exception e)
+                        {
+                            // stsadm prints what went wrong and fails.
+                            output = e.Message;
+                            result = -1;
+                        }
                         Console.WriteLine(output);
                         Console.WriteLine("Return code: " + result);
                         farm.Save();
@@ -455,6 +465,15 @@ namespace Weltevik.Host
             return Host.MapToHive(hive, "/" + page) ?? host.MapToFarm(url, "/" + page) ?? Path.Combine(GetAppPathTranslated(), page);
         }
 
+        // The user IIS authenticated, from the pseudo-header LOGON_USER.
+        public override string GetServerVariable(string name)
+        {
+            string value;
+            if (name == "LOGON_USER" || name == "AUTH_USER")
+                return body.Headers.TryGetValue("LOGON_USER", out value) ? value : "";
+            return base.GetServerVariable(name);
+        }
+
         public override string GetUnknownRequestHeader(string name)
         {
             string value;
@@ -465,7 +484,7 @@ namespace Weltevik.Host
         {
             List<string[]> headers = new List<string[]>();
             foreach (KeyValuePair<string, string> header in body.Headers)
-                if (GetKnownRequestHeaderIndex(header.Key) < 0)
+                if (GetKnownRequestHeaderIndex(header.Key) < 0 && header.Key != "LOGON_USER")
                     headers.Add(new[] { header.Key, header.Value });
             return headers.ToArray();
         }

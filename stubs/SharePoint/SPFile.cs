@@ -30,7 +30,8 @@ namespace Microsoft.SharePoint
                 HttpContext context = HttpContext.Current;
                 if (context != null && context.User != null && context.User.Identity.IsAuthenticated)
                     return new SPUser(context.User.Identity.Name);
-                return new SPUser("System Account");
+                string logonUser = context == null ? null : context.Request.ServerVariables["LOGON_USER"];
+                return new SPUser(string.IsNullOrEmpty(logonUser) ? "System Account" : logonUser);
             }
         }
     }

@@ -13,6 +13,15 @@ namespace Microsoft.SharePoint
         public string Name { get; internal set; }
         public SPUserCollection Users { get { return users; } }
 
+        public bool ContainsCurrentUser
+        {
+            get
+            {
+                string name = SPUser.Current.Name;
+                return users.Exists(delegate(SPUser user) { return string.Equals(user.Name, name, StringComparison.OrdinalIgnoreCase); });
+            }
+        }
+
         internal static SPGroup Load(XElement element)
         {
             SPGroup group = new SPGroup();

@@ -195,6 +195,34 @@ namespace Microsoft.SharePoint
 
         public void Update() { }
 
+        /// <summary>The item of the file or list item at the URL.</summary>
+        public SPListItem GetListItem(string strUrl)
+        {
+            SPFile file = GetFile(strUrl);
+            if (!file.Exists || file.Item == null)
+                throw new FileNotFoundException("No item at " + strUrl + ".");
+            return file.Item;
+        }
+
+        /// <summary>Runs a batch of methods; the stand-in knows Cmd Delete of an item (SetList, SetVar ID).</summary>
+        public string ProcessBatchData(string strBatchData)
+        {
+            XElement batch = XElement.Parse(strBatchData);
+            StringBuilder result = new StringBuilder("<Results>");
+            foreach (XElement method in batch.Elements("Method"))
+            {
+                SPList list = lists[new Guid(method.Element("SetList").Value)];
+                string id = null, command = null;
+                foreach (XElement variable in method.Elements("SetVar"))
+                    if ((string)variable.Attribute("Name") == "ID") id = variable.Value;
+                    else if ((string)variable.Attribute("Name") == "Cmd") command = variable.Value;
+                if (command == "Delete")
+                    list.StoredItems.Find(delegate(SPListItem item) { return item.ID.ToString() == id; }).Delete();
+                result.Append("<Result Code=\"0\" />");
+            }
+            return result.Append("</Results>").ToString();
+        }
+
         public void Dispose() { }
 
         internal static SPWeb Load(XElement element, SPSite site)
@@ -280,5 +308,6 @@ namespace Microsoft.SharePoint
         }
 
         public void Update() { }
+
     }
 }

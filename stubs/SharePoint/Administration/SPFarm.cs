@@ -16,6 +16,7 @@ namespace Microsoft.SharePoint.Administration
         public SPServerCollection Servers { get { return servers; } }
         public SPSolutionCollection Solutions { get { return solutions; } }
         internal readonly Microsoft.SharePoint.Publishing.Administration.ContentDeploymentPathCollection DeploymentPaths = new Microsoft.SharePoint.Publishing.Administration.ContentDeploymentPathCollection();
+        internal readonly Microsoft.SharePoint.Publishing.Administration.ContentDeploymentJobCollection DeploymentJobs = new Microsoft.SharePoint.Publishing.Administration.ContentDeploymentJobCollection();
 
         public static SPFarm Local
         {
@@ -52,6 +53,8 @@ namespace Microsoft.SharePoint.Administration
             }
             foreach (XElement element in root.Elements("ContentDeploymentPath"))
                 farm.DeploymentPaths.Add(Microsoft.SharePoint.Publishing.Administration.ContentDeploymentPath.Load(element));
+            foreach (XElement element in root.Elements("ContentDeploymentJob"))
+                farm.DeploymentJobs.Add(Microsoft.SharePoint.Publishing.Administration.ContentDeploymentJob.Load(element));
             foreach (XElement element in root.Elements("Solution"))
                 farm.solutions.Add(SPSolution.Load(element));
             foreach (XElement element in root.Elements("WebApplication"))
@@ -67,6 +70,8 @@ namespace Microsoft.SharePoint.Administration
                 root.Add(new XElement("Server", new XAttribute("Id", server.Id), new XAttribute("Name", server.Name)));
             foreach (Microsoft.SharePoint.Publishing.Administration.ContentDeploymentPath path in DeploymentPaths)
                 root.Add(path.Save());
+            foreach (Microsoft.SharePoint.Publishing.Administration.ContentDeploymentJob job in DeploymentJobs)
+                root.Add(job.Save());
             foreach (SPSolution solution in solutions)
                 root.Add(solution.Save());
             foreach (SPWebApplication webApp in SPWebService.ContentService.WebApplications)

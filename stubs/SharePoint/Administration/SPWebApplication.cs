@@ -44,6 +44,8 @@ namespace Microsoft.SharePoint.Administration
 
         public Collection<SPWebConfigModification> WebConfigModifications { get { return webConfigModifications; } }
         public SPSiteCollection Sites { get { return new SPSiteCollection(SiteCollections); } }
+        private readonly SPFormDigestSettings formDigestSettings = new SPFormDigestSettings();
+        public SPFormDigestSettings FormDigestSettings { get { return formDigestSettings; } }
 
         /// <summary>The URL of the Default zone.</summary>
         public string Url { get; private set; }
@@ -106,6 +108,13 @@ namespace Microsoft.SharePoint.Administration
                 element.Add(job.Save());
             return element;
         }
+    }
+
+    /// <summary>Whether pages check the form digest; the stand-in's pages do not.</summary>
+    public class SPFormDigestSettings
+    {
+        private bool enabled = true;
+        public bool Enabled { get { return enabled; } set { enabled = value; } }
     }
 
     public class SPSiteCollection : List<SPSite>

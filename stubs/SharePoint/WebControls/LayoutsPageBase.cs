@@ -12,6 +12,21 @@ namespace Microsoft.SharePoint.WebControls
 
     public class LayoutsPageBase : UnsecuredLayoutsPageBase
     {
+        /// <summary>The rights a user needs for the page; the stand-in checks none.</summary>
+        protected virtual SPBasePermissions RightsRequired
+        {
+            get { return SPBasePermissions.ViewPages; }
+        }
+    }
+}
+
+namespace Microsoft.SharePoint
+{
+    [System.Flags]
+    public enum SPBasePermissions : long
+    {
+        EmptyMask = 0, ViewListItems = 0x1, AddListItems = 0x2, EditListItems = 0x4, DeleteListItems = 0x8, ApproveItems = 0x10,
+        OpenItems = 0x20, ViewVersions = 0x40, ManageLists = 0x800, ViewPages = 0x20000
     }
 }
 
