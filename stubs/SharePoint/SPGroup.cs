@@ -90,6 +90,14 @@ namespace Microsoft.SharePoint
 
     public class SPListItemVersion
     {
+        internal SPListItemVersion(DateTime created, string createdBy, string label)
+        {
+            Created = created;
+            CreatedBy = new SPFieldLookupValue("0;#" + createdBy);
+            VersionLabel = label;
+            Level = SPFileLevel.Published;
+        }
+
         public DateTime Created { get; internal set; }
         public SPFieldLookupValue CreatedBy { get; internal set; }
         public SPFileLevel Level { get; internal set; }

@@ -11,6 +11,20 @@ namespace Microsoft.SharePoint
 {
     public enum SPListTemplateType { GenericList = 100, DocumentLibrary = 101 }
 
+    /// <summary>A custom list template: a .stp file in the root web's list template gallery (_catalogs/lt), whose item
+    /// holds its name, description and base type. The stand-in does not unpack the file.</summary>
+    public class SPListTemplate
+    {
+        public string InternalName { get; internal set; }
+        public string Name { get; internal set; }
+        public string Description { get; internal set; }
+        public SPListTemplateType BaseType { get; internal set; }
+    }
+
+    public class SPListTemplateCollection : List<SPListTemplate>
+    {
+    }
+
     public class SPList
     {
         private SPContentTypeCollection contentTypes;
@@ -47,6 +61,10 @@ namespace Microsoft.SharePoint
         public SPFieldCollection Fields { get { return fields; } }
         public bool EnableModeration { get; set; }
         public bool EnableVersioning { get; set; }
+        public bool NoCrawl { get; set; }
+
+        /// <summary>What anonymous users may do in the list.</summary>
+        public SPBasePermissions AnonymousPermMask64 { get; set; }
         public DateTime Created { get; private set; }
         public SPUser Author { get; private set; }
 
@@ -123,6 +141,8 @@ namespace Microsoft.SharePoint
             list.BaseTemplate = (SPListTemplateType)Enum.Parse(typeof(SPListTemplateType), (string)element.Attribute("Template") ?? "GenericList");
             list.EnableModeration = (bool?)element.Attribute("EnableModeration") ?? false;
             list.EnableVersioning = (bool?)element.Attribute("EnableVersioning") ?? false;
+            list.NoCrawl = (bool?)element.Attribute("NoCrawl") ?? false;
+            list.AnonymousPermMask64 = (SPBasePermissions)Enum.Parse(typeof(SPBasePermissions), (string)element.Attribute("AnonymousPermMask64") ?? "EmptyMask");
             list.Created = (DateTime?)element.Attribute("Created") ?? DateTime.MinValue;
             list.Author = new SPUser((string)element.Attribute("Author") ?? "System Account");
             list.ParentWeb = web;
@@ -144,7 +164,8 @@ namespace Microsoft.SharePoint
         {
             XElement element = new XElement("List", new XAttribute("Id", ID), new XAttribute("Title", Title), new XAttribute("Description", Description ?? ""),
                 new XAttribute("Url", RootFolder.Url), new XAttribute("Template", BaseTemplate), new XAttribute("EnableModeration", EnableModeration),
-                new XAttribute("EnableVersioning", EnableVersioning), new XAttribute("Created", Created), new XAttribute("Author", Author.Name));
+                new XAttribute("EnableVersioning", EnableVersioning), new XAttribute("Created", Created), new XAttribute("Author", Author.Name),
+                new XAttribute("NoCrawl", NoCrawl), new XAttribute("AnonymousPermMask64", AnonymousPermMask64));
             foreach (SPField field in fields)
                 element.Add(field.Save());
             foreach (SPContentType type in contentTypes)
@@ -183,6 +204,12 @@ namespace Microsoft.SharePoint
             }
         }
 
+        /// <summary>A list from a custom list template: its base type.</summary>
+        public Guid Add(string title, string description, SPListTemplate template)
+        {
+            return Add(title, description, template.BaseType);
+        }
+
         public Guid Add(string title, string description, SPListTemplateType templateType)
         {
             SPList list = new SPList(web, title, description, templateType);
@@ -207,8 +234,12 @@ namespace Microsoft.SharePoint
         public SPList ParentList { get; private set; }
         public string Title { get { return (string)this["Title"]; } }
         public SPFieldCollection Fields { get { return ParentList.Fields; } }
-        public Guid UniqueId { get { return StableId.Of(ParentList.ID + "/" + ID); } }
-        public List<SPListItemVersion> Versions { get { return new List<SPListItemVersion>(); } }
+        /// <summary>The item's id; a document's is its file's.</summary>
+        public Guid UniqueId { get { return FileUrl != null ? StableId.Of(ParentList.ParentWeb.ID + "/" + FileUrl) : StableId.Of(ParentList.ID + "/" + ID); } }
+        private readonly List<SPListItemVersion> versions = new List<SPListItemVersion>();
+
+        /// <summary>The item's versions, newest first; a list with versioning gets one at each update.</summary>
+        public List<SPListItemVersion> Versions { get { return versions; } }
 
         /// <summary>The URL relative to the web: the file's, or the list folder's with ID_.000.</summary>
         public string Url { get { return FileUrl ?? ParentList.RootFolder.Url + "/" + ID + "_.000"; } }
@@ -256,6 +287,8 @@ namespace Microsoft.SharePoint
                 type = SPChangeType.Add;
             }
             values["Modified"] = time.ToLocalTime();
+            if (ParentList.EnableVersioning)
+                versions.Insert(0, new SPListItemVersion(time, SPUser.Current.Name, (versions.Count + 1) + ".0"));
             Record(type, time);
         }
 
@@ -277,6 +310,8 @@ namespace Microsoft.SharePoint
             SPListItem item = new SPListItem(list);
             item.ID = (int)element.Attribute("ID");
             item.FileUrl = (string)element.Attribute("File");
+            foreach (XElement version in element.Elements("Version"))
+                item.versions.Add(new SPListItemVersion((DateTime)version.Attribute("Created"), (string)version.Attribute("CreatedBy") ?? "System Account", (string)version.Attribute("Label")));
             foreach (XElement value in element.Elements("Value"))
                 item.values[(string)value.Attribute("Name")] = Convert.ChangeType((string)value, Type.GetType((string)value.Attribute("Type") ?? "System.String"), CultureInfo.InvariantCulture);
             return item;
@@ -287,6 +322,8 @@ namespace Microsoft.SharePoint
             XElement element = new XElement("Item", new XAttribute("ID", ID));
             if (FileUrl != null)
                 element.Add(new XAttribute("File", FileUrl));
+            foreach (SPListItemVersion version in versions)
+                element.Add(new XElement("Version", new XAttribute("Created", version.Created), new XAttribute("CreatedBy", version.CreatedBy.LookupValue), new XAttribute("Label", version.VersionLabel)));
             foreach (KeyValuePair<string, object> value in values)
                 if (value.Value != null)
                     element.Add(new XElement("Value", new XAttribute("Name", value.Key), new XAttribute("Type", value.Value.GetType().FullName),

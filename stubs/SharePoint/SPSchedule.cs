@@ -15,6 +15,13 @@ namespace Microsoft.SharePoint
             switch (parts[0])
             {
                 case "OneTime": return new SPOneTimeSchedule(DateTime.Parse(parts[1], CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind));
+                case "Daily":
+                    SPDailySchedule daily = new SPDailySchedule();
+                    daily.BeginHour = int.Parse(parts[1], CultureInfo.InvariantCulture);
+                    daily.BeginMinute = int.Parse(parts[2], CultureInfo.InvariantCulture);
+                    daily.EndHour = int.Parse(parts[3], CultureInfo.InvariantCulture);
+                    daily.EndMinute = int.Parse(parts[4], CultureInfo.InvariantCulture);
+                    return daily;
                 case "Minute":
                     SPMinuteSchedule schedule = new SPMinuteSchedule();
                     schedule.Interval = int.Parse(parts[1], CultureInfo.InvariantCulture);
@@ -56,6 +63,26 @@ namespace Microsoft.SharePoint
         public override string ToString()
         {
             return "Minute|" + Interval.ToString(CultureInfo.InvariantCulture);
+        }
+    }
+
+    /// <summary>Once a day, between the begin and end time.</summary>
+    public class SPDailySchedule : SPSchedule
+    {
+        public int BeginHour { get; set; }
+        public int BeginMinute { get; set; }
+        public int EndHour { get; set; }
+        public int EndMinute { get; set; }
+
+        public override bool IsDue(DateTime lastRun, DateTime now)
+        {
+            TimeSpan time = now.TimeOfDay;
+            return lastRun.Date < now.Date && time >= new TimeSpan(BeginHour, BeginMinute, 0) && time <= new TimeSpan(EndHour, EndMinute, 0);
+        }
+
+        public override string ToString()
+        {
+            return string.Format(CultureInfo.InvariantCulture, "Daily|{0}|{1}|{2}|{3}", BeginHour, BeginMinute, EndHour, EndMinute);
         }
     }
 }

@@ -114,6 +114,35 @@ namespace Microsoft.SharePoint
             return new SPChangeCollection(changes.GetRange(0, Math.Min(changes.Count, query.FetchLimit)));
         }
 
+        /// <summary>Every web of the site collection.</summary>
+        public SPWebCollection AllWebs
+        {
+            get
+            {
+                SPWebCollection webs = new SPWebCollection(RootWeb);
+                webs.AddRange(Webs);
+                return webs;
+            }
+        }
+
+        /// <summary>The templates in the root web's list template gallery.</summary>
+        public SPListTemplateCollection GetCustomListTemplates(SPWeb web)
+        {
+            SPListTemplateCollection templates = new SPListTemplateCollection();
+            SPList gallery = RootWeb.Lists.Find(delegate(SPList list) { return list.RootFolder.Url == "_catalogs/lt"; });
+            if (gallery != null)
+                foreach (SPListItem item in gallery.Items)
+                {
+                    SPListTemplate template = new SPListTemplate();
+                    template.InternalName = item.Url.Substring(item.Url.LastIndexOf('/') + 1);
+                    template.Name = item.Title;
+                    template.Description = (string)item["Description"];
+                    template.BaseType = (SPListTemplateType)Enum.Parse(typeof(SPListTemplateType), (string)item["BaseType"] ?? "GenericList");
+                    templates.Add(template);
+                }
+            return templates;
+        }
+
         public void Dispose() { }
 
         internal static SPSite Load(XElement element, SPWebApplication webApp)

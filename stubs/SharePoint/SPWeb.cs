@@ -38,6 +38,7 @@ namespace Microsoft.SharePoint
         public SPFieldCollection Fields { get { return fields; } }
         public bool AllowUnsafeUpdates { get; set; }
         public SPFolder RootFolder { get { return new SPFolder(this, ""); } }
+        public SPFileCollection Files { get { return RootFolder.Files; } }
 
         /// <summary>The last part of the web's URL; "" for the root web.</summary>
         public string Name { get { return ServerRelativeUrl.TrimEnd('/').Substring(ServerRelativeUrl.TrimEnd('/').LastIndexOf('/') + 1); } }

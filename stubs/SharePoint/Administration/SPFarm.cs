@@ -16,6 +16,7 @@ namespace Microsoft.SharePoint.Administration
         public SPServerCollection Servers { get { return servers; } }
         public SPSolutionCollection Solutions { get { return solutions; } }
         internal readonly Microsoft.SharePoint.Publishing.Administration.ContentDeploymentPathCollection DeploymentPaths = new Microsoft.SharePoint.Publishing.Administration.ContentDeploymentPathCollection();
+        internal readonly Microsoft.Office.Server.Search.Administration.CrawlRuleCollection CrawlRules = new Microsoft.Office.Server.Search.Administration.CrawlRuleCollection();
         internal readonly Microsoft.SharePoint.Publishing.Administration.ContentDeploymentJobCollection DeploymentJobs = new Microsoft.SharePoint.Publishing.Administration.ContentDeploymentJobCollection();
 
         public static SPFarm Local
@@ -55,6 +56,8 @@ namespace Microsoft.SharePoint.Administration
                 farm.DeploymentPaths.Add(Microsoft.SharePoint.Publishing.Administration.ContentDeploymentPath.Load(element));
             foreach (XElement element in root.Elements("ContentDeploymentJob"))
                 farm.DeploymentJobs.Add(Microsoft.SharePoint.Publishing.Administration.ContentDeploymentJob.Load(element));
+            foreach (XElement element in root.Elements("CrawlRule"))
+                farm.CrawlRules.Load(element);
             foreach (XElement element in root.Elements("Solution"))
                 farm.solutions.Add(SPSolution.Load(element));
             foreach (XElement element in root.Elements("WebApplication"))
@@ -72,6 +75,8 @@ namespace Microsoft.SharePoint.Administration
                 root.Add(path.Save());
             foreach (Microsoft.SharePoint.Publishing.Administration.ContentDeploymentJob job in DeploymentJobs)
                 root.Add(job.Save());
+            foreach (Microsoft.Office.Server.Search.Administration.CrawlRule rule in CrawlRules)
+                root.Add(rule.Save());
             foreach (SPSolution solution in solutions)
                 root.Add(solution.Save());
             foreach (SPWebApplication webApp in SPWebService.ContentService.WebApplications)

@@ -62,6 +62,12 @@ namespace Microsoft.SharePoint.Publishing
         internal PublishingPage(SPListItem item) { ListItem = item; }
 
         public SPListItem ListItem { get; private set; }
+        public string Url { get { return ListItem.Url; } }
+
+        public DateTime LastModifiedDate
+        {
+            get { return ListItem["Modified"] is DateTime ? (DateTime)ListItem["Modified"] : ListItem.File.TimeLastModified; }
+        }
     }
 
     public class PublishingPageCollection : List<PublishingPage>
