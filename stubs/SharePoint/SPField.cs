@@ -6,7 +6,7 @@ using System.Xml.Linq;
 
 namespace Microsoft.SharePoint
 {
-    public enum SPFieldType { Text, Note, Number, Boolean, DateTime, URL, Choice, Lookup }
+    public enum SPFieldType { Invalid, Text, Note, Number, Boolean, DateTime, URL, Choice, MultiChoice, Lookup, User, GridChoice, MultiColumn }
 
     public class SPField
     {
@@ -18,6 +18,7 @@ namespace Microsoft.SharePoint
             Title = title;
             InternalName = title.Replace(" ", "_x0020_");
             Type = type;
+            TypeAsString = type.ToString();
             Required = required;
         }
 
@@ -25,6 +26,9 @@ namespace Microsoft.SharePoint
         public string Title { get; set; }
         public string InternalName { get; internal set; }
         public SPFieldType Type { get; internal set; }
+
+        /// <summary>The type's name; for a custom field type (Publishing's Image, Link, SummaryLinks...) its own.</summary>
+        public string TypeAsString { get; internal set; }
         public bool Required { get; set; }
 
         public virtual string GetFieldValueAsHtml(object value)
@@ -34,8 +38,10 @@ namespace Microsoft.SharePoint
 
         internal static SPField Load(XElement element)
         {
-            SPFieldType type = (SPFieldType)Enum.Parse(typeof(SPFieldType), (string)element.Attribute("Type") ?? "Text");
+            string typeName = (string)element.Attribute("Type") ?? "Text";
+            SPFieldType type = Enum.IsDefined(typeof(SPFieldType), typeName) ? (SPFieldType)Enum.Parse(typeof(SPFieldType), typeName) : SPFieldType.Invalid;
             SPField field = type == SPFieldType.Lookup ? new SPFieldLookup() : new SPField();
+            field.TypeAsString = typeName;
             field.Title = (string)element.Attribute("DisplayName") ?? (string)element.Attribute("Name");
             field.InternalName = (string)element.Attribute("Name");
             field.Type = type;
@@ -47,7 +53,7 @@ namespace Microsoft.SharePoint
         internal virtual XElement Save()
         {
             return new XElement("Field", new XAttribute("ID", Id), new XAttribute("Name", InternalName), new XAttribute("DisplayName", Title),
-                new XAttribute("Type", Type), new XAttribute("Required", Required));
+                new XAttribute("Type", TypeAsString), new XAttribute("Required", Required));
         }
     }
 
@@ -67,6 +73,7 @@ namespace Microsoft.SharePoint
 
         public int LookupId { get; private set; }
         public string LookupValue { get; private set; }
+        public override string ToString() { return LookupId + ";#" + LookupValue; }
     }
 
     public class SPFieldCollection : List<SPField>

@@ -246,7 +246,11 @@ namespace Microsoft.SharePoint
 
         public object this[Guid fieldId]
         {
-            get { return this[ParentList.Fields.Find(delegate(SPField f) { return f.Id == fieldId; }).InternalName]; }
+            get
+            {
+                SPField field = ParentList.Fields.Find(delegate(SPField f) { return f.Id == fieldId; });
+                return SPFieldValues.Typed(field.TypeAsString, this[field.InternalName]);
+            }
             set { this[ParentList.Fields.Find(delegate(SPField f) { return f.Id == fieldId; }).InternalName] = value; }
         }
 

@@ -60,6 +60,12 @@ namespace Microsoft.SharePoint.Administration
                 farm.CrawlRules.Load(element);
             foreach (XElement element in root.Elements("Solution"))
                 farm.solutions.Add(SPSolution.Load(element));
+            foreach (XElement element in root.Elements("Service"))
+            {
+                SPService service = (SPService)Activator.CreateInstance(Type.GetType((string)element.Attribute("Type"), true), true);
+                service.Provision();
+                farm.services.Add(service);
+            }
             foreach (XElement element in root.Elements("WebApplication"))
                 contentService.WebApplications.Add(SPWebApplication.Load(element, contentService));
             return farm;
@@ -79,6 +85,9 @@ namespace Microsoft.SharePoint.Administration
                 root.Add(rule.Save());
             foreach (SPSolution solution in solutions)
                 root.Add(solution.Save());
+            foreach (SPService service in services)
+                if (!(service is SPWebService))
+                    root.Add(new XElement("Service", new XAttribute("Type", service.GetType().AssemblyQualifiedName), new XAttribute("Name", service.Name ?? "")));
             foreach (SPWebApplication webApp in SPWebService.ContentService.WebApplications)
                 root.Add(webApp.Save());
             root.Save(ContentFile);

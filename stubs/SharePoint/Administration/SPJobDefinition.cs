@@ -12,6 +12,8 @@ namespace Microsoft.SharePoint.Administration
     /// <summary>A server of the farm.</summary>
     public class SPServer : SPPersistedObject
     {
+        /// <summary>The server's network address: its name.</summary>
+        public string Address { get { return Name; } }
     }
 
     public class SPServerCollection : List<SPServer>

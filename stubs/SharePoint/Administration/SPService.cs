@@ -7,6 +7,19 @@ namespace Microsoft.SharePoint.Administration
     {
         protected SPService() { }
         protected SPService(string name, SPFarm farm) : base(name, farm) { }
+
+        public SPObjectStatus Status { get; private set; }
+
+        /// <summary>Saves the service in the farm.</summary>
+        public override void Update()
+        {
+            if (!Farm.Services.Contains(this))
+                Farm.Services.Add(this);
+        }
+
+        public void Provision() { Status = SPObjectStatus.Online; }
+
+        public void Delete() { Farm.Services.Remove(this); }
     }
 
     public class SPServiceCollection : List<SPService>

@@ -41,6 +41,7 @@ namespace Weltevik.Spf2010.ResourceListSolution.Features.Feature1 {
             webAppln.Update();
 
             webAppln.Farm.Services.GetValue<SPWebService>().ApplyWebConfigModifications();
+            LoggingService.RegisterLoggingService(webAppln.Farm);
         }
 
         /// <summary>
@@ -65,6 +66,7 @@ namespace Weltevik.Spf2010.ResourceListSolution.Features.Feature1 {
             // single transaction
             webAppln.Update();
             webAppln.Farm.Services.GetValue<SPWebService>().ApplyWebConfigModifications();
+            LoggingService.UnRegisterLoggingService(webAppln.Farm);
         }
 	}
 }
