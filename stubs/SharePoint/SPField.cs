@@ -4,6 +4,15 @@ using System.Collections.Generic;
 using System.Web;
 using System.Xml.Linq;
 
+namespace Microsoft.SharePoint.Publishing
+{
+    /// <summary>The ids of SharePoint's built-in fields.</summary>
+    public static class FieldId
+    {
+        public static readonly Guid Title = new Guid("fa564e0f-0c70-4ab9-b863-0177e6ddd247");
+    }
+}
+
 namespace Microsoft.SharePoint
 {
     public enum SPFieldType { Invalid, Text, Note, Number, Boolean, DateTime, URL, Choice, MultiChoice, Lookup, User, GridChoice, MultiColumn }
@@ -14,7 +23,7 @@ namespace Microsoft.SharePoint
 
         internal SPField(string title, SPFieldType type, bool required)
         {
-            Id = Guid.NewGuid();
+            Id = title == "Title" ? Microsoft.SharePoint.Publishing.FieldId.Title : Guid.NewGuid();
             Title = title;
             InternalName = title.Replace(" ", "_x0020_");
             Type = type;
@@ -31,6 +40,8 @@ namespace Microsoft.SharePoint
         public string TypeAsString { get; internal set; }
         public bool Required { get; set; }
 
+        public void Update() { }
+
         public virtual string GetFieldValueAsHtml(object value)
         {
             return value == null ? "" : HttpUtility.HtmlEncode(value.ToString());
@@ -46,7 +57,8 @@ namespace Microsoft.SharePoint
             field.InternalName = (string)element.Attribute("Name");
             field.Type = type;
             field.Required = string.Equals((string)element.Attribute("Required"), "true", StringComparison.OrdinalIgnoreCase);
-            field.Id = element.Attribute("ID") != null ? new Guid((string)element.Attribute("ID")) : Guid.NewGuid();
+            field.Id = element.Attribute("ID") != null ? new Guid((string)element.Attribute("ID"))
+                : field.InternalName == "Title" ? Microsoft.SharePoint.Publishing.FieldId.Title : Guid.NewGuid();
             return field;
         }
 

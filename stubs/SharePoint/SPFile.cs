@@ -95,6 +95,19 @@ namespace Microsoft.SharePoint
 
         public byte[] OpenBinary() { EnsureExists(); return (byte[])Content.Clone(); }
 
+        public Stream OpenBinaryStream() { return new MemoryStream(OpenBinary()); }
+
+        /// <summary>Replaces the file's bytes with what the stream holds from its position on.</summary>
+        public void SaveBinary(Stream file)
+        {
+            EnsureExists();
+            MemoryStream content = new MemoryStream();
+            file.CopyTo(content);
+            Content = content.ToArray();
+            TimeLastModified = DateTime.UtcNow;
+            ModifiedBy = SPUser.Current;
+        }
+
         /// <summary>The file's id: the same for every object of this file.</summary>
         public Guid UniqueId { get { return StableId.Of(Web.ID + "/" + Url); } }
 
@@ -195,7 +208,7 @@ namespace Microsoft.SharePoint
         {
             get
             {
-                if (Url.Length == 0 || web.Folders.Contains(Url.ToLowerInvariant())) return true;
+                if (Url.Length == 0 || web.Folders_.Contains(Url.ToLowerInvariant())) return true;
                 foreach (SPList list in web.Lists)
                     if (string.Equals(list.RootFolder.Url, Url, StringComparison.OrdinalIgnoreCase)) return true;
                 return false;
@@ -208,7 +221,7 @@ namespace Microsoft.SharePoint
         }
     }
 
-    public class SPFolderCollection
+    public class SPFolderCollection : List<SPFolder>
     {
         private readonly SPWeb web;
         private readonly string folder;
@@ -218,7 +231,7 @@ namespace Microsoft.SharePoint
         public SPFolder Add(string url)
         {
             string added = (folder.Length > 0 ? folder + "/" : "") + url;
-            web.Folders.Add(added.ToLowerInvariant());
+            web.Folders_.Add(added.ToLowerInvariant());
             return new SPFolder(web, added);
         }
     }

@@ -108,14 +108,31 @@ namespace Microsoft.SharePoint
     public class SPView
     {
         internal SPView(Guid id, string title, string serverRelativeUrl) { ID = id; Title = title; ServerRelativeUrl = serverRelativeUrl; }
+        internal SPView(Guid id, string title, string serverRelativeUrl, string query) : this(id, title, serverRelativeUrl) { Query = query; }
 
         public Guid ID { get; private set; }
         public string Title { get; private set; }
         public string ServerRelativeUrl { get; private set; }
+        public string Query { get; private set; }
     }
 
     public class SPViewCollection : List<SPView>
     {
+        public enum SPViewType { Html, Grid, Calendar, Recurrence, Chart, Gantt }
+
+        private readonly SPList list;
+
+        internal SPViewCollection(SPList list) { this.list = list; }
+
+        /// <summary>Adds a view with its query (fields, row limit and paging are the stand-in's to ignore).</summary>
+        public SPView Add(string strViewName, System.Collections.Specialized.StringCollection strCollViewFields, string strQuery, uint iRowLimit,
+            bool bPaged, bool bMakeViewDefault, SPViewType type, bool bPersonalView)
+        {
+            SPView view = new SPView(Guid.NewGuid(), strViewName, list.RootFolder.ServerRelativeUrl + "/" + strViewName.Replace(" ", "") + ".aspx", strQuery);
+            list.AddedViews.Add(view);
+            return view;
+        }
+
         public SPView this[Guid id]
         {
             get

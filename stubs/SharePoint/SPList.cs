@@ -68,12 +68,16 @@ namespace Microsoft.SharePoint
         public DateTime Created { get; private set; }
         public SPUser Author { get; private set; }
 
+        internal readonly List<SPView> AddedViews = new List<SPView>();
+
+        /// <summary>The default view, then the views added to the list.</summary>
         public SPViewCollection Views
         {
             get
             {
-                SPViewCollection views = new SPViewCollection();
+                SPViewCollection views = new SPViewCollection(this);
                 views.Add(new SPView(StableId.Of(ID + "/AllItems"), "All Items", DefaultViewUrl));
+                views.AddRange(AddedViews);
                 return views;
             }
         }
@@ -155,6 +159,8 @@ namespace Microsoft.SharePoint
                 list.contentTypes.Load(type);
             foreach (XElement item in element.Elements("Item"))
                 list.StoredItems.Add(SPListItem.Load(item, list));
+            foreach (XElement view in element.Elements("View"))
+                list.AddedViews.Add(new SPView(new Guid((string)view.Attribute("Id")), (string)view.Attribute("Title"), (string)view.Attribute("Url"), (string)view.Attribute("Query")));
             foreach (SPListItem item in list.StoredItems)
                 list.NextId = Math.Max(list.NextId, item.ID + 1);
             return list;
@@ -172,6 +178,8 @@ namespace Microsoft.SharePoint
                 element.Add(type.Save());
             foreach (SPListItem item in StoredItems)
                 element.Add(item.Save());
+            foreach (SPView view in AddedViews)
+                element.Add(new XElement("View", new XAttribute("Id", view.ID), new XAttribute("Title", view.Title), new XAttribute("Url", view.ServerRelativeUrl), new XAttribute("Query", view.Query ?? "")));
             return element;
         }
     }
@@ -281,6 +289,17 @@ namespace Microsoft.SharePoint
             Update(DateTime.UtcNow);
         }
 
+        /// <summary>Saves the item without a new version or a new Modified time.</summary>
+        public void SystemUpdate()
+        {
+            object modified = values.ContainsKey("Modified") ? values["Modified"] : null;
+            bool versioning = ParentList.EnableVersioning;
+            ParentList.EnableVersioning = false;
+            Update(DateTime.UtcNow);
+            ParentList.EnableVersioning = versioning;
+            if (modified != null) values["Modified"] = modified;
+        }
+
         internal void Update(DateTime time)
         {
             SPChangeType type = SPChangeType.Update;
@@ -352,6 +371,14 @@ namespace Microsoft.SharePoint
 
         /// <summary>A new item, in the list once it is updated.</summary>
         public SPListItem Add() { return new SPListItem(list); }
+
+        public void DeleteItemById(int id)
+        {
+            SPListItem item = list.StoredItems.Find(delegate(SPListItem i) { return i.ID == id; });
+            if (item == null)
+                throw new ArgumentException("Item does not exist.");
+            item.Delete();
+        }
 
         public IEnumerator<SPListItem> GetEnumerator() { return items.GetEnumerator(); }
         IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }

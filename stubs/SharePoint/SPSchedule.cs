@@ -69,6 +69,8 @@ namespace Microsoft.SharePoint
     /// <summary>Once a day, between the begin and end time.</summary>
     public class SPDailySchedule : SPSchedule
     {
+        public int BeginSecond { get; set; }
+        public int EndSecond { get; set; }
         public int BeginHour { get; set; }
         public int BeginMinute { get; set; }
         public int EndHour { get; set; }

@@ -35,7 +35,8 @@ namespace Microsoft.SharePoint
                 foreach (SPSite site in webApp.SiteCollections)
                     if (IsBelow(uri.AbsolutePath, site.serverRelativeUrl) && (found == null || site.serverRelativeUrl.Length > found.serverRelativeUrl.Length))
                         found = site;
-            if (found == null)
+            // "sites/" is a wildcard managed path: below it only its own site collections answer.
+            if (found == null || found.serverRelativeUrl == "/" && IsBelow(uri.AbsolutePath, "/sites") && uri.AbsolutePath.Length > 7)
                 throw new FileNotFoundException("The site " + requestUrl + " could not be found in the Web application.");
             CopyFrom(found);
             requestPath = uri.AbsolutePath;
@@ -55,6 +56,9 @@ namespace Microsoft.SharePoint
                     }
             throw new FileNotFoundException("The site with the id " + id + " could not be found.");
         }
+
+        /// <summary>The site collection at the URL, opened as the token's user.</summary>
+        public SPSite(string requestUrl, SPUserToken userToken) : this(requestUrl) { }
 
         private void CopyFrom(SPSite site)
         {
@@ -88,6 +92,19 @@ namespace Microsoft.SharePoint
             foreach (SPWeb web in Webs)
                 if (requestPath != null && IsBelow(requestPath, web.ServerRelativeUrl) && web.ServerRelativeUrl.Length > found.ServerRelativeUrl.Length)
                     found = web;
+            return found;
+        }
+
+        /// <summary>The web at the URL (absolute or server-relative): the deepest web holding it unless requireExactUrl.</summary>
+        public SPWeb OpenWeb(string strUrl, bool requireExactUrl)
+        {
+            string path = strUrl.StartsWith("/") ? strUrl : new Uri(strUrl).AbsolutePath;
+            SPWeb found = RootWeb;
+            foreach (SPWeb web in Webs)
+                if (IsBelow(path, web.ServerRelativeUrl) && web.ServerRelativeUrl.Length > found.ServerRelativeUrl.Length)
+                    found = web;
+            if (requireExactUrl && found.ServerRelativeUrl.TrimEnd('/') != path.TrimEnd('/'))
+                throw new FileNotFoundException("There is no web at " + strUrl + ".");
             return found;
         }
 
@@ -141,6 +158,12 @@ namespace Microsoft.SharePoint
                     templates.Add(template);
                 }
             return templates;
+        }
+
+        /// <summary>The absolute URL of a server-relative one, in the site collection's web application.</summary>
+        public string MakeFullUrl(string strUrl)
+        {
+            return webApplication.Url.TrimEnd('/') + strUrl;
         }
 
         public void Dispose() { }

@@ -18,7 +18,7 @@ namespace Microsoft.SharePoint
         private readonly SPListCollection lists;
         private readonly SPFieldCollection fields = new SPFieldCollection();
         internal readonly List<SPFile> StoredFiles = new List<SPFile>();
-        internal readonly List<string> Folders = new List<string>();
+        internal readonly List<string> Folders_ = new List<string>();
 
         internal SPWeb()
         {
@@ -65,11 +65,35 @@ namespace Microsoft.SharePoint
             }
         }
 
+        /// <summary>The folder at the URL (web-relative or server-relative).</summary>
+        public SPFolder GetFolder(string strUrl)
+        {
+            return new SPFolder(this, WebRelative(strUrl).TrimEnd('/'));
+        }
+
+        /// <summary>The web's top-level folders.</summary>
+        public SPFolderCollection Folders
+        {
+            get
+            {
+                SPFolderCollection folders = new SPFolderCollection(this, "");
+                List<string> names = new List<string>();
+                foreach (SPList list in lists) names.Add(list.RootFolder.Url.Split('/')[0]);
+                foreach (string folder in Folders_) names.Add(folder.Split('/')[0]);
+                foreach (SPFile file in StoredFiles)
+                    if (file.Url.Contains("/")) names.Add(file.Url.Split('/')[0]);
+                foreach (string name in names)
+                    if (!folders.Exists(delegate(SPFolder f) { return string.Equals(f.Url, name, StringComparison.OrdinalIgnoreCase); }))
+                        folders.Add(new SPFolder(this, name));
+                return folders;
+            }
+        }
+
         public SPFolder GetFolder(Guid uniqueId)
         {
             foreach (SPList list in lists)
                 if (list.RootFolder.UniqueId == uniqueId) return list.RootFolder;
-            foreach (string folder in Folders)
+            foreach (string folder in Folders_)
                 if (new SPFolder(this, folder).UniqueId == uniqueId) return new SPFolder(this, folder);
             throw new FileNotFoundException("The folder does not exist.");
         }
@@ -179,6 +203,8 @@ namespace Microsoft.SharePoint
         // A web-relative URL from a web-relative or server-relative one.
         internal string WebRelative(string url)
         {
+            if (url.Contains("://"))
+                url = Uri.UnescapeDataString(new Uri(url).AbsolutePath);
             string web = ServerRelativeUrl.TrimEnd('/') + "/";
             return url.StartsWith(web, StringComparison.OrdinalIgnoreCase) ? url.Substring(web.Length) : url.TrimStart('/');
         }
@@ -250,7 +276,7 @@ namespace Microsoft.SharePoint
             foreach (XElement type in element.Elements("ContentType"))
                 web.contentTypes.Load(type);
             foreach (XElement folder in element.Elements("Folder"))
-                web.Folders.Add(((string)folder.Attribute("Url")).ToLowerInvariant());
+                web.Folders_.Add(((string)folder.Attribute("Url")).ToLowerInvariant());
             foreach (XElement list in element.Elements("List"))
                 web.lists.Add(SPList.Load(list, web));
             foreach (XElement file in element.Elements("File"))
@@ -276,7 +302,7 @@ namespace Microsoft.SharePoint
                 element.Add(field.Save());
             foreach (SPContentType type in contentTypes)
                 element.Add(type.Save());
-            foreach (string folder in Folders)
+            foreach (string folder in Folders_)
                 element.Add(new XElement("Folder", new XAttribute("Url", folder)));
             foreach (SPList list in lists)
                 element.Add(list.Save());

@@ -59,6 +59,7 @@ namespace Weltevik.Wss3.DependencySpiderSolution
             var writer = new StreamWriter(stream, Encoding.ASCII);
             doc_customquickaccess.Save(writer);
             writer.Flush();
+            stream.Position = 0;
 
             customquickaccess.CheckOut();
             customquickaccess.SaveBinary(stream);
@@ -92,6 +93,8 @@ namespace Weltevik.Wss3.DependencySpiderSolution
             stream = new MemoryStream();
             var writer = new StreamWriter(stream, Encoding.ASCII);
             doc_customquickaccess.Save(writer);
+            writer.Flush();
+            stream.Position = 0;
 
             customquickaccess.CheckOut();
             customquickaccess.SaveBinary(stream);

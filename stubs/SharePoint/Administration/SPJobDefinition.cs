@@ -75,6 +75,7 @@ namespace Microsoft.SharePoint.Administration
                 job.m_Server = SPFarm.Local.Servers[new Guid((string)element.Attribute("Server"))];
             if (element.Attribute("Schedule") != null)
                 job.Schedule = SPSchedule.FromString((string)element.Attribute("Schedule"));
+            job.LoadPersistedFields(element);
             foreach (XElement property in element.Elements("Property"))
                 job.Properties[(string)property.Attribute("Name")] = Convert.ChangeType((string)property.Attribute("Value"), Type.GetType((string)property.Attribute("Type")), CultureInfo.InvariantCulture);
             return job;
@@ -88,6 +89,7 @@ namespace Microsoft.SharePoint.Administration
                 element.Add(new XAttribute("Schedule", Schedule.ToString()));
             if (m_Server != null)
                 element.Add(new XAttribute("Server", m_Server.Id));
+            SavePersistedFields(element);
             foreach (DictionaryEntry property in Properties)
                 element.Add(new XElement("Property", new XAttribute("Name", property.Key), new XAttribute("Type", property.Value.GetType().FullName),
                     new XAttribute("Value", Convert.ToString(property.Value, CultureInfo.InvariantCulture))));

@@ -87,6 +87,8 @@ namespace Microsoft.SharePoint.Administration
                 webApp.SiteCollections.Add(SPSite.Load(site, webApp));
             foreach (XElement job in element.Elements("JobDefinition"))
                 webApp.jobDefinitions.Add(SPJobDefinition.Load(job, webApp));
+            foreach (XElement child in element.Elements("PersistedObject"))
+                webApp.Children.Add(LoadChild(child, webApp));
             return webApp;
         }
 
@@ -106,6 +108,8 @@ namespace Microsoft.SharePoint.Administration
                 element.Add(site.Save());
             foreach (SPJobDefinition job in jobDefinitions)
                 element.Add(job.Save());
+            foreach (SPPersistedObject child in Children)
+                element.Add(child.SaveChild());
             return element;
         }
     }
