@@ -31,6 +31,8 @@ namespace Weltevik.Host
                 return 2;
             }
             string contentFile = Path.GetFullPath(args[0]);
+            // The stand-in reads the field types registered in the hive (TEMPLATE/XML/fldtypes*.xml).
+            Environment.SetEnvironmentVariable("SHAREPOINT_HIVE", Path.Combine(HostFolder, "hive"));
             SPFarm farm = SPFarm.Open(contentFile);
             switch (args[1])
             {
@@ -365,8 +367,9 @@ namespace Weltevik.Host
         {
             try
             {
-                SPFile file = new SPSite(new Uri(url, virtualPath).ToString()).OpenWeb().GetFile(virtualPath);
-                if (!file.Exists) return null;
+                SPWeb web = new SPSite(new Uri(url, virtualPath).ToString()).OpenWeb();
+                SPFile file = web.GetFile(virtualPath);
+                if (!file.Exists) return ListForm(web, virtualPath);
                 string path = Path.Combine(Path.Combine(Path.GetTempPath(), "weltevik-farm-pages"), (HttpRuntime.AppDomainAppPath.GetHashCode() & 0x7fffffff) + virtualPath);
                 byte[] content = file.OpenBinary();
                 if (!File.Exists(path) || !((System.Collections.IStructuralEquatable)content).Equals(File.ReadAllBytes(path), EqualityComparer<byte>.Default))
@@ -380,6 +383,18 @@ namespace Weltevik.Host
             {
                 return null;
             }
+        }
+
+        // A list's NewForm.aspx, EditForm.aspx and DispForm.aspx: the hive's TEMPLATE/Pages/form.aspx, as SharePoint provisions them
+        // (unless the web application's folder has a page of its own there).
+        string ListForm(SPWeb web, string virtualPath)
+        {
+            if (!Regex.IsMatch(virtualPath, "/(New|Edit|Disp)Form\\.aspx$", RegexOptions.IgnoreCase)
+                || File.Exists(Path.Combine(HttpRuntime.AppDomainAppPath, virtualPath.TrimStart('/')))) return null;
+            foreach (SPList list in web.Lists)
+                if (virtualPath.StartsWith(list.RootFolder.ServerRelativeUrl + "/", StringComparison.OrdinalIgnoreCase))
+                    return Path.Combine(hive, "TEMPLATE/Pages/form.aspx");
+            return null;
         }
 
         // Maps a virtual path to the hive, as SharePoint's /_layouts/, /_controltemplates/, /_admin/ and /_vti_bin/ virtual folders do.

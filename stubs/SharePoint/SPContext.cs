@@ -1,5 +1,5 @@
 // Stand-in for SharePoint's request context: one per request, the site collection and web of the request's URL;
-// the form mode comes from the ControlMode query parameter.
+// the form mode comes from the list form (NewForm, EditForm, DispForm) or the ControlMode query parameter.
 using System;
 using System.Web;
 using Microsoft.SharePoint.WebControls;
@@ -56,6 +56,10 @@ namespace Microsoft.SharePoint
                 if (SPSite.IsBelow(path, list.RootFolder.ServerRelativeUrl))
                 {
                     List = list;
+                    // The list forms: NewForm.aspx makes a new item; EditForm.aspx and DispForm.aspx show the item ?ID=.
+                    string form = path.Substring(path.LastIndexOf('/') + 1).ToLowerInvariant();
+                    if (form == "newform.aspx") { formContext.FormMode = SPControlMode.New; ListItem = list.Items.Add(); }
+                    if (form == "editform.aspx") formContext.FormMode = SPControlMode.Edit;
                     SPFile file = web.GetFile(path);
                     if (file.Exists)
                         ListItem = file.Item;

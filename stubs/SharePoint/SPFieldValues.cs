@@ -72,7 +72,6 @@ namespace Microsoft.SharePoint
                 case "MultiColumn": return new SPFieldMultiColumnValue(raw);
                 case "GridChoice": return new SPFieldRatingScaleValue(raw);
                 case "User": return new SPFieldUserValue(null, raw);
-                case "Lookup": return new SPFieldLookupValue(raw);
                 case "Image": return new Microsoft.SharePoint.Publishing.Fields.ImageFieldValue(raw);
                 case "Link": return new Microsoft.SharePoint.Publishing.Fields.LinkFieldValue(raw);
                 case "SummaryLinks": return new Microsoft.SharePoint.Publishing.Fields.SummaryLinkFieldValue(raw);

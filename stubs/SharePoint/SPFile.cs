@@ -20,7 +20,7 @@ namespace Microsoft.SharePoint
         public int ID { get; private set; }
         public string Name { get; private set; }
         public string LoginName { get { return Name; } }
-        public SPUserToken UserToken { get { return new SPUserToken(); } }
+        public SPUserToken UserToken { get { return new SPUserToken { Name = Name }; } }
 
         /// <summary>The user of the current request, or the system account outside one.</summary>
         internal static SPUser Current
@@ -38,6 +38,9 @@ namespace Microsoft.SharePoint
 
     public class SPUserToken
     {
+        internal string Name;
+
+        public bool CompareUser(SPUserToken userTokenCheck) { return string.Equals(Name, userTokenCheck.Name, StringComparison.OrdinalIgnoreCase); }
     }
 
     public class SPFile
@@ -125,9 +128,11 @@ namespace Microsoft.SharePoint
             Web.StoredFiles.Remove(Web.FindFile(Url));
         }
 
-        public void CheckOut() { CheckOutStatus = SPCheckOutStatus.LongTerm; }
+        public void CheckOut() { CheckOutStatus = SPCheckOutStatus.LongTerm; CheckedOutBy = SPUser.Current; }
 
-        public void CheckIn(string comment) { CheckOutStatus = SPCheckOutStatus.None; }
+        public void CheckIn(string comment) { CheckOutStatus = SPCheckOutStatus.None; CheckedOutBy = null; }
+
+        public SPUser CheckedOutBy { get; private set; }
 
         public void Approve(string comment)
         {
@@ -149,6 +154,11 @@ namespace Microsoft.SharePoint
             file.ModifiedBy = new SPUser((string)element.Attribute("ModifiedBy") ?? "System Account");
             file.TimeCreated = (DateTime?)element.Attribute("TimeCreated") ?? file.TimeLastModified;
             file.Author = new SPUser((string)element.Attribute("Author") ?? file.ModifiedBy.Name);
+            if (element.Attribute("CheckedOutBy") != null)
+            {
+                file.CheckOutStatus = SPCheckOutStatus.LongTerm;
+                file.CheckedOutBy = new SPUser((string)element.Attribute("CheckedOutBy"));
+            }
             foreach (XElement property in element.Elements("Property"))
                 file.properties[(string)property.Attribute("Name")] = Convert.ChangeType((string)property.Attribute("Value"), Type.GetType((string)property.Attribute("Type")), CultureInfo.InvariantCulture);
             return file;
@@ -158,6 +168,7 @@ namespace Microsoft.SharePoint
         {
             XElement element = new XElement("File", new XAttribute("Url", Url), new XAttribute("TimeLastModified", TimeLastModified),
                 new XAttribute("ModifiedBy", ModifiedBy.Name), new XAttribute("TimeCreated", TimeCreated), new XAttribute("Author", Author.Name), Convert.ToBase64String(Content));
+            if (CheckedOutBy != null) element.Add(new XAttribute("CheckedOutBy", CheckedOutBy.Name));
             foreach (DictionaryEntry property in properties)
                 element.Add(new XElement("Property", new XAttribute("Name", property.Key), new XAttribute("Type", property.Value.GetType().FullName),
                     new XAttribute("Value", Convert.ToString(property.Value, CultureInfo.InvariantCulture))));
@@ -314,5 +325,6 @@ namespace Microsoft.SharePoint
     public class SPException : Exception
     {
         public SPException(string message) : base(message) { }
+        public SPException(string message, Exception innerException) : base(message, innerException) { }
     }
 }

@@ -43,7 +43,7 @@ namespace Microsoft.SharePoint
             ParentWeb = web;
             RootFolder = new SPFolder(web, (template == SPListTemplateType.DocumentLibrary ? "" : "Lists/") + title);
             contentTypes = new SPContentTypeCollection(web, this);
-            fields = new SPFieldCollection();
+            fields = new SPFieldCollection(this);
             fields.Add("Title", SPFieldType.Text, template == SPListTemplateType.GenericList);
             contentTypes.Add(new SPContentType(new SPContentTypeId(template == SPListTemplateType.DocumentLibrary ? "0x0101" : "0x01"),
                 template == SPListTemplateType.DocumentLibrary ? "Document" : "Item", web));
@@ -80,6 +80,24 @@ namespace Microsoft.SharePoint
                 views.AddRange(AddedViews);
                 return views;
             }
+        }
+
+        /// <summary>A signed-in user (LOGON_USER) or code outside a request may do anything; an anonymous visitor what AnonymousPermMask64 allows.</summary>
+        public bool DoesUserHavePermissions(SPBasePermissions permissionMask)
+        {
+            System.Web.HttpContext context = System.Web.HttpContext.Current;
+            return context == null || !string.IsNullOrEmpty(context.Request.ServerVariables["LOGON_USER"]) || (AnonymousPermMask64 & permissionMask) == permissionMask;
+        }
+
+        /// <summary>The list's forms: NewForm.aspx, EditForm.aspx and DispForm.aspx in its folder (a library's in Forms).</summary>
+        public SPFormCollection Forms { get { return new SPFormCollection(RootFolder.ServerRelativeUrl + (BaseTemplate == SPListTemplateType.DocumentLibrary ? "/Forms/" : "/")); } }
+
+        public SPListItem GetItemById(int id)
+        {
+            SPListItem item = StoredItems.Find(delegate(SPListItem i) { return i.ID == id; });
+            if (item == null)
+                throw new ArgumentException("Item does not exist.");
+            return item;
         }
 
         public SPListItem GetItemByUniqueId(Guid uniqueId)
@@ -124,6 +142,8 @@ namespace Microsoft.SharePoint
             }
             object value = item[(string)condition.Element("FieldRef").Attribute("Name")];
             string text = value is bool ? ((bool)value ? "1" : "0") : Convert.ToString(value, CultureInfo.InvariantCulture);
+            // LookupId="TRUE" compares a lookup's id ("id;#text").
+            if ((bool?)condition.Element("FieldRef").Attribute("LookupId") == true && text != null) text = text.Split(';')[0];
             bool equal = string.Equals(text ?? "", (string)condition.Element("Value") ?? "", StringComparison.OrdinalIgnoreCase);
             return condition.Name.LocalName == "Eq" ? equal : !equal;
         }
@@ -152,9 +172,9 @@ namespace Microsoft.SharePoint
             list.ParentWeb = web;
             list.RootFolder = new SPFolder(web, (string)element.Attribute("Url"));
             list.contentTypes = new SPContentTypeCollection(web, list);
-            list.fields = new SPFieldCollection();
+            list.fields = new SPFieldCollection(list);
             foreach (XElement field in element.Elements("Field"))
-                list.fields.Add(SPField.Load(field));
+                list.fields.Load(field);
             foreach (XElement type in element.Elements("ContentType"))
                 list.contentTypes.Load(type);
             foreach (XElement item in element.Elements("Item"))
@@ -181,6 +201,25 @@ namespace Microsoft.SharePoint
             foreach (SPView view in AddedViews)
                 element.Add(new XElement("View", new XAttribute("Id", view.ID), new XAttribute("Title", view.Title), new XAttribute("Url", view.ServerRelativeUrl), new XAttribute("Query", view.Query ?? "")));
             return element;
+        }
+    }
+
+    public enum PAGETYPE { PAGE_DISPLAYFORM = 4, PAGE_EDITFORM = 6, PAGE_NEWFORM = 8 }
+
+    public class SPForm
+    {
+        public string ServerRelativeUrl { get; internal set; }
+    }
+
+    public class SPFormCollection
+    {
+        private readonly string folder;
+
+        internal SPFormCollection(string folder) { this.folder = folder; }
+
+        public SPForm this[PAGETYPE type]
+        {
+            get { return new SPForm { ServerRelativeUrl = folder + (type == PAGETYPE.PAGE_DISPLAYFORM ? "DispForm.aspx" : type == PAGETYPE.PAGE_EDITFORM ? "EditForm.aspx" : "NewForm.aspx") }; }
         }
     }
 
@@ -257,7 +296,8 @@ namespace Microsoft.SharePoint
             get
             {
                 SPField field = ParentList.Fields.Find(delegate(SPField f) { return f.Id == fieldId; });
-                return SPFieldValues.Typed(field.TypeAsString, this[field.InternalName]);
+                object value = this[field.InternalName];
+                return value is string ? field.GetFieldValue((string)value) : value;
             }
             set { this[ParentList.Fields.Find(delegate(SPField f) { return f.Id == fieldId; }).InternalName] = value; }
         }
@@ -321,6 +361,8 @@ namespace Microsoft.SharePoint
             SPChange.Record(web.Site, new SPChangeItem { ObjectListId = ParentList.ID, ObjectItemId = ID, ObjectUniqueId = UniqueId }, type, web,
                 web.ServerRelativeUrl.TrimEnd('/') + "/" + Url, time);
         }
+
+        public bool DoesUserHavePermissions(SPBasePermissions permissionMask) { return ParentList.DoesUserHavePermissions(permissionMask); }
 
         public void Delete()
         {

@@ -116,11 +116,17 @@ namespace Microsoft.SharePoint
             return web;
         }
 
+        /// <summary>The web at the URL (server- or site-relative), or the web of the list, view or item at it; null when there is none.</summary>
         public SPWeb OpenWeb(string serverRelativeWebUrl)
         {
+            if (!serverRelativeWebUrl.StartsWith("/")) serverRelativeWebUrl = serverRelativeUrl.TrimEnd('/') + "/" + serverRelativeWebUrl;
             foreach (SPWeb web in Webs)
                 if (string.Equals(web.ServerRelativeUrl.TrimEnd('/'), serverRelativeWebUrl.TrimEnd('/'), StringComparison.OrdinalIgnoreCase))
                     return web;
+            foreach (SPWeb web in Webs)
+                foreach (SPList list in web.Lists)
+                    if (IsBelow(serverRelativeWebUrl, list.RootFolder.ServerRelativeUrl))
+                        return web;
             return null;
         }
 

@@ -16,7 +16,7 @@ namespace Microsoft.SharePoint
         private readonly SPPropertyBag properties = new SPPropertyBag();
         private readonly SPContentTypeCollection contentTypes;
         private readonly SPListCollection lists;
-        private readonly SPFieldCollection fields = new SPFieldCollection();
+        private readonly SPFieldCollection fields = new SPFieldCollection(null);
         internal readonly List<SPFile> StoredFiles = new List<SPFile>();
         internal readonly List<string> Folders_ = new List<string>();
 
@@ -44,6 +44,7 @@ namespace Microsoft.SharePoint
         public string Name { get { return ServerRelativeUrl.TrimEnd('/').Substring(ServerRelativeUrl.TrimEnd('/').LastIndexOf('/') + 1); } }
         public bool Exists { get { return Site != null; } }
         public bool AllowAnonymousAccess { get; set; }
+        public SPUser CurrentUser { get { return SPUser.Current; } }
         public DateTime Created { get; private set; }
         public SPUser Author { get; private set; }
 
@@ -151,11 +152,11 @@ namespace Microsoft.SharePoint
             }
         }
 
-        /// <summary>The list whose root folder is at the server-relative URL; FileNotFoundException when there is none.</summary>
+        /// <summary>The list whose root folder is at (or holds) the server-relative URL; FileNotFoundException when there is none.</summary>
         public SPList GetList(string strUrl)
         {
             foreach (SPList list in lists)
-                if (string.Equals(list.RootFolder.ServerRelativeUrl, strUrl.TrimEnd('/'), StringComparison.OrdinalIgnoreCase))
+                if (SPSite.IsBelow(strUrl.TrimEnd('/'), list.RootFolder.ServerRelativeUrl))
                     return list;
             throw new FileNotFoundException("The list " + strUrl + " does not exist.");
         }
@@ -166,7 +167,7 @@ namespace Microsoft.SharePoint
             XNamespace sp = "http://schemas.microsoft.com/sharepoint/";
             foreach (XElement field in elements.Elements(sp + "Field"))
                 if (!fields.ContainsField((string)field.Attribute("Name")))
-                    fields.Add(SPField.Load(field));
+                    fields.Load(field);
             foreach (XElement type in elements.Elements(sp + "ContentType"))
                 if (contentTypes[(string)type.Attribute("Name")] == null)
                 {
@@ -222,13 +223,15 @@ namespace Microsoft.SharePoint
 
         public void Update() { }
 
-        /// <summary>The item of the file or list item at the URL.</summary>
+        /// <summary>The item of the file or list item (Lists/X/ID_.000) at the URL.</summary>
         public SPListItem GetListItem(string strUrl)
         {
             SPFile file = GetFile(strUrl);
-            if (!file.Exists || file.Item == null)
-                throw new FileNotFoundException("No item at " + strUrl + ".");
-            return file.Item;
+            if (file.Exists && file.Item != null) return file.Item;
+            foreach (SPList list in lists)
+                foreach (SPListItem item in list.StoredItems)
+                    if (string.Equals(item.Url, WebRelative(strUrl), StringComparison.OrdinalIgnoreCase)) return item;
+            throw new FileNotFoundException("No item at " + strUrl + ".");
         }
 
         /// <summary>Runs a batch of methods; the stand-in knows Cmd Delete of an item (SetList, SetVar ID).</summary>
@@ -272,7 +275,7 @@ namespace Microsoft.SharePoint
             foreach (XElement property in element.Elements("BagProperty"))
                 web.properties[(string)property.Attribute("Name")] = (string)property.Attribute("Value");
             foreach (XElement field in element.Elements("Field"))
-                web.fields.Add(SPField.Load(field));
+                web.fields.Load(field);
             foreach (XElement type in element.Elements("ContentType"))
                 web.contentTypes.Load(type);
             foreach (XElement folder in element.Elements("Folder"))

@@ -3,23 +3,172 @@ using System;
 using System.Globalization;
 using System.Web;
 using System.Web.UI;
+using System.Web.UI.WebControls;
 
 namespace Microsoft.SharePoint.WebControls
 {
     public enum SPControlMode { Invalid, Display, Edit, New }
 
-    public class BaseFieldControl : Control
+    public class BaseFieldControl : Control, INamingContainer
     {
         private SPControlMode controlMode = SPControlMode.Display;
+        private SPField field;
+        private object itemFieldValue;
 
         public string FieldName { get; set; }
-        public SPField Field { get; protected set; }
-        public object ItemFieldValue { get; set; }
+
+        /// <summary>The field of the form's list named FieldName.</summary>
+        public SPField Field
+        {
+            get
+            {
+                if (field == null && FieldName != null && SPContext.Current != null && SPContext.Current.List != null)
+                    field = SPContext.Current.List.Fields.GetFieldByInternalName(FieldName);
+                return field;
+            }
+            protected set { field = value; }
+        }
+
+        /// <summary>The field's typed value in the form's item.</summary>
+        public object ItemFieldValue
+        {
+            get
+            {
+                if (itemFieldValue != null || Field == null || SPContext.Current.ListItem == null) return itemFieldValue;
+                return SPContext.Current.ListItem[Field.Id];
+            }
+            set { itemFieldValue = value; }
+        }
 
         public SPControlMode ControlMode
         {
             get { return controlMode; }
             set { controlMode = value; }
+        }
+
+        /// <summary>The value the control holds: what a save writes into the item.</summary>
+        public virtual object Value { get; set; }
+
+        public TemplateContainer TemplateContainer { get; private set; }
+        protected virtual string DefaultTemplateName { get { return null; } }
+        public virtual string DisplayTemplateName { get { return null; } }
+
+        /// <summary>Puts in the rendering template of the mode, from the hive's CONTROLTEMPLATES.</summary>
+        protected override void CreateChildControls()
+        {
+            TemplateContainer = new TemplateContainer();
+            Controls.Add(TemplateContainer);
+            ITemplate template = RenderingTemplate.Find(Page, ControlMode == SPControlMode.Display ? DisplayTemplateName : DefaultTemplateName);
+            if (template != null)
+                template.InstantiateIn(TemplateContainer);
+        }
+
+        /// <summary>In the Edit form, the control starts with the item's value.</summary>
+        protected override void OnLoad(EventArgs e)
+        {
+            base.OnLoad(e);
+            if (!Page.IsPostBack && ControlMode == SPControlMode.Edit && ItemFieldValue != null)
+                Value = ItemFieldValue;
+        }
+
+        public virtual void UpdateFieldValueInItem()
+        {
+            object value = Value;
+            SPContext.Current.ListItem[Field.InternalName] = value == null || value is bool ? value : value.ToString();
+        }
+    }
+
+    public class TemplateContainer : Control, INamingContainer
+    {
+    }
+
+    /// <summary>A named template in an .ascx of the hive's CONTROLTEMPLATES, as SharePoint loads them all.</summary>
+    [ParseChildren(true)]
+    public class RenderingTemplate : Control
+    {
+        [PersistenceMode(PersistenceMode.InnerProperty), TemplateContainer(typeof(TemplateContainer))]
+        public ITemplate Template { get; set; }
+
+        internal static ITemplate Find(Page page, string name)
+        {
+            if (name == null) return null;
+            foreach (string file in System.IO.Directory.GetFiles(page.Server.MapPath("/_controltemplates/"), "*.ascx"))
+            {
+                UserControl templates = (UserControl)page.LoadControl("/_controltemplates/" + System.IO.Path.GetFileName(file));
+                templates.InitializeAsUserControl(page);
+                foreach (Control control in templates.Controls)
+                    if (control is RenderingTemplate && control.ID == name)
+                        return ((RenderingTemplate)control).Template;
+            }
+            return null;
+        }
+    }
+
+    /// <summary>A text box for a plain field.</summary>
+    public class TextField : BaseFieldControl
+    {
+        private TextBox box;
+
+        protected override void CreateChildControls()
+        {
+            if (ControlMode == SPControlMode.Display)
+            {
+                Controls.Add(new LiteralControl(HttpUtility.HtmlEncode(Convert.ToString(ItemFieldValue))));
+                return;
+            }
+            box = new TextBox { ID = "TextField" };
+            Controls.Add(box);
+        }
+
+        public override object Value
+        {
+            get { EnsureChildControls(); return box == null ? null : box.Text; }
+            set { EnsureChildControls(); if (box != null) box.Text = Convert.ToString(value); }
+        }
+    }
+
+    public interface IFieldEditor
+    {
+        bool DisplayAsNewSection { get; }
+        void InitializeWithField(SPField field);
+        void OnSaveChange(SPField field, bool isNewField);
+    }
+
+    /// <summary>The fields of the form's list, each as its field control in the form's mode, with its title.</summary>
+    public class ListFieldIterator : Control, INamingContainer
+    {
+        protected override void CreateChildControls()
+        {
+            foreach (SPField field in SPContext.Current.List.Fields)
+            {
+                BaseFieldControl control = field.FieldRenderingControl;
+                control.ControlMode = SPContext.Current.FormContext.FormMode;
+                Controls.Add(new LiteralControl("<div class=\"ms-formlabel\">" + HttpUtility.HtmlEncode(field.Title) + "</div>"));
+                Controls.Add(control);
+            }
+        }
+    }
+
+    /// <summary>Saves the form's item if the page is valid, then goes to Source or the list.</summary>
+    public class SaveButton : Button
+    {
+        protected override void OnPreRender(EventArgs e)
+        {
+            Visible = SPContext.Current.FormContext.FormMode != SPControlMode.Display;
+            base.OnPreRender(e);
+        }
+
+        protected override void OnClick(EventArgs e)
+        {
+            Page.Validate();
+            if (!Page.IsValid) return;
+            foreach (Control control in Parent.Controls)
+                if (control is ListFieldIterator)
+                    foreach (Control field in control.Controls)
+                        if (field is BaseFieldControl)
+                            ((BaseFieldControl)field).UpdateFieldValueInItem();
+            SPContext.Current.ListItem.Update();
+            Page.Response.Redirect(Page.Request.QueryString["Source"] ?? SPContext.Current.List.DefaultViewUrl, false);
         }
     }
 

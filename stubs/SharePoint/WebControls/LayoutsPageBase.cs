@@ -26,7 +26,7 @@ namespace Microsoft.SharePoint
     public enum SPBasePermissions : long
     {
         EmptyMask = 0, ViewListItems = 0x1, AddListItems = 0x2, EditListItems = 0x4, DeleteListItems = 0x8, ApproveItems = 0x10,
-        OpenItems = 0x20, ViewVersions = 0x40, ManageLists = 0x800, ViewPages = 0x20000
+        OpenItems = 0x20, ViewVersions = 0x40, ViewFormPages = 0x1000, ManageLists = 0x800, ViewPages = 0x20000
     }
 }
 

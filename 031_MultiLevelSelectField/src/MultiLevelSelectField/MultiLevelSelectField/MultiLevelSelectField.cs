@@ -189,7 +189,7 @@ namespace MultiLevelSelectField {
                                 else
                                     list = lookupWeb.Lists[lfld.LookupList];
                             }
-                            levels.Add(lfld);
+                            levels.Insert(0, lfld);
                         } else list = null;
                     }
 
