@@ -12,6 +12,8 @@ namespace Microsoft.SharePoint.Publishing
     public static class FieldId
     {
         public static readonly Guid Title = new Guid("fa564e0f-0c70-4ab9-b863-0177e6ddd247");
+        public static readonly Guid StartDate = new Guid("51d39414-03dc-4bd0-b777-d3e20cb350f7");
+        public static readonly Guid ExpiryDate = new Guid("a990e64f-faa3-49c1-aafa-885fda79de62");
     }
 }
 
@@ -51,6 +53,7 @@ namespace Microsoft.SharePoint
         public string Title { get; set; }
         public string InternalName { get; internal set; }
         public SPFieldType Type { get; internal set; }
+        public string StaticName { get { return InternalName; } }
 
         /// <summary>The type's name; for a custom field type (Publishing's Image, Link, SummaryLinks...) its own.</summary>
         public string TypeAsString { get; internal set; }
@@ -69,8 +72,10 @@ namespace Microsoft.SharePoint
 
         public void SetCustomProperty(string propertyName, object propertyValue) { customProperties[propertyName] = propertyValue; }
 
-        /// <summary>Saves the field; then SharePoint calls OnUpdated.</summary>
-        public void Update() { OnUpdated(); }
+        public bool Hidden { get; set; }
+
+        /// <summary>Saves the field (outside the host's requests, into the content file at once); then SharePoint calls OnUpdated.</summary>
+        public void Update() { Administration.SPFarm.SaveOutsideHost(); OnUpdated(); }
 
         public virtual void OnAdded(SPAddFieldOptions op) { }
         public virtual void OnUpdated() { }
@@ -89,7 +94,7 @@ namespace Microsoft.SharePoint
         {
             string typeName = (string)element.Attribute("Type") ?? "Text";
             SPFieldTypeDefinition definition = SPFieldTypeDefinition.Find(typeName);
-            string baseType = definition == null ? typeName : definition.ParentType;
+            string baseType = definition == null ? (typeName == "LookupMulti" ? "Lookup" : typeName) : definition.ParentType;
             SPFieldType type = Enum.IsDefined(typeof(SPFieldType), baseType) ? (SPFieldType)Enum.Parse(typeof(SPFieldType), baseType) : SPFieldType.Invalid;
             // A registered type is created as its class.
             SPField field = definition != null ? (SPField)Activator.CreateInstance(System.Type.GetType(definition.FieldTypeClass, true), fields, (string)element.Attribute("Name"))
@@ -99,6 +104,7 @@ namespace Microsoft.SharePoint
             field.InternalName = (string)element.Attribute("Name");
             field.Type = type;
             field.Required = string.Equals((string)element.Attribute("Required"), "true", StringComparison.OrdinalIgnoreCase);
+            field.Hidden = string.Equals((string)element.Attribute("Hidden"), "true", StringComparison.OrdinalIgnoreCase);
             field.Id = element.Attribute("ID") != null ? new Guid((string)element.Attribute("ID"))
                 : field.InternalName == "Title" ? Microsoft.SharePoint.Publishing.FieldId.Title : Guid.NewGuid();
             // Custom properties, typed as the type's PropertySchema says.
@@ -111,6 +117,7 @@ namespace Microsoft.SharePoint
         {
             XElement element = new XElement("Field", new XAttribute("ID", Id), new XAttribute("Name", InternalName), new XAttribute("DisplayName", Title),
                 new XAttribute("Type", TypeAsString), new XAttribute("Required", Required));
+            if (Hidden) element.Add(new XAttribute("Hidden", true));
             foreach (KeyValuePair<string, object> property in customProperties)
                 if (property.Value != null)
                     element.Add(new XElement("Property", new XAttribute("Name", property.Key), property.Value.ToString()));
@@ -148,6 +155,13 @@ namespace Microsoft.SharePoint
         public string LookupList { get; private set; }
         public Guid LookupWebId { get { return lookupWebId ?? ParentList.ParentWeb.ID; } }
         public string LookupField { get; private set; }
+
+        /// <summary>The looked-up values, one after another.</summary>
+        public override string GetFieldValueAsHtml(object value)
+        {
+            SPFieldLookupValueCollection values = value as SPFieldLookupValueCollection ?? new SPFieldLookupValueCollection(Convert.ToString(value));
+            return HttpUtility.HtmlEncode(string.Join("; ", values.ConvertAll(delegate(SPFieldLookupValue v) { return v.LookupValue; }).ToArray()));
+        }
 
         internal override XElement Save()
         {
@@ -216,6 +230,21 @@ namespace Microsoft.SharePoint
         public int LookupId { get; private set; }
         public string LookupValue { get; private set; }
         public override string ToString() { return LookupId + ";#" + LookupValue; }
+    }
+
+    /// <summary>The values of a lookup with multiple values: "id;#text;#id;#text".</summary>
+    public class SPFieldLookupValueCollection : List<SPFieldLookupValue>
+    {
+        public SPFieldLookupValueCollection() { }
+
+        public SPFieldLookupValueCollection(string fieldValue)
+        {
+            string[] parts = (fieldValue ?? "").Split(new[] { ";#" }, StringSplitOptions.None);
+            for (int i = 0; i + 1 < parts.Length; i += 2)
+                Add(new SPFieldLookupValue(parts[i] + ";#" + parts[i + 1]));
+        }
+
+        public override string ToString() { return string.Join(";#", ConvertAll(delegate(SPFieldLookupValue v) { return v.ToString(); }).ToArray()); }
     }
 
     public class SPFieldCollection : List<SPField>

@@ -68,6 +68,7 @@ namespace Microsoft.SharePoint
             switch (typeAsString)
             {
                 case "URL": return new SPFieldUrlValue(raw);
+                case "LookupMulti": return new SPFieldLookupValueCollection(raw);
                 case "MultiChoice": return new SPFieldMultiChoiceValue(raw);
                 case "MultiColumn": return new SPFieldMultiColumnValue(raw);
                 case "GridChoice": return new SPFieldRatingScaleValue(raw);

@@ -182,6 +182,8 @@ namespace Microsoft.SharePoint
 
         internal SPFolder(SPWeb web, string url) { this.web = web; Files = new SPFileCollection(web, url); Url = url; }
 
+        public SPWeb ParentWeb { get { return web; } }
+
         /// <summary>The URL relative to its web; "" for the root folder.</summary>
         public string Url { get; private set; }
         public string Name { get { return Url.Substring(Url.LastIndexOf('/') + 1); } }

@@ -61,6 +61,11 @@ namespace Microsoft.SharePoint
         public SPFieldCollection Fields { get { return fields; } }
         public bool EnableModeration { get; set; }
         public bool EnableVersioning { get; set; }
+        public bool EnableMinorVersions { get; set; }
+        private readonly SPEventReceiverDefinitionCollection eventReceivers = new SPEventReceiverDefinitionCollection();
+
+        /// <summary>The event receivers registered on the list (kept; the stand-in raises no list events).</summary>
+        public SPEventReceiverDefinitionCollection EventReceivers { get { return eventReceivers; } }
         public bool NoCrawl { get; set; }
 
         /// <summary>What anonymous users may do in the list.</summary>
@@ -148,7 +153,8 @@ namespace Microsoft.SharePoint
             return condition.Name.LocalName == "Eq" ? equal : !equal;
         }
 
-        public void Update() { }
+        /// <summary>Saves the list's settings: outside the host's requests, into the content file at once.</summary>
+        public void Update() { Administration.SPFarm.SaveOutsideHost(); }
 
         public void Delete()
         {
@@ -165,6 +171,10 @@ namespace Microsoft.SharePoint
             list.BaseTemplate = (SPListTemplateType)Enum.Parse(typeof(SPListTemplateType), (string)element.Attribute("Template") ?? "GenericList");
             list.EnableModeration = (bool?)element.Attribute("EnableModeration") ?? false;
             list.EnableVersioning = (bool?)element.Attribute("EnableVersioning") ?? false;
+            list.EnableMinorVersions = (bool?)element.Attribute("EnableMinorVersions") ?? false;
+            foreach (XElement receiver in element.Elements("EventReceiver"))
+                list.eventReceivers.Add(new SPEventReceiverDefinition { Name = (string)receiver.Attribute("Name"), Assembly = (string)receiver.Attribute("Assembly"), Class = (string)receiver.Attribute("Class"),
+                    Type = (SPEventReceiverType)Enum.Parse(typeof(SPEventReceiverType), (string)receiver.Attribute("Type")) });
             list.NoCrawl = (bool?)element.Attribute("NoCrawl") ?? false;
             list.AnonymousPermMask64 = (SPBasePermissions)Enum.Parse(typeof(SPBasePermissions), (string)element.Attribute("AnonymousPermMask64") ?? "EmptyMask");
             list.Created = (DateTime?)element.Attribute("Created") ?? DateTime.MinValue;
@@ -190,10 +200,13 @@ namespace Microsoft.SharePoint
         {
             XElement element = new XElement("List", new XAttribute("Id", ID), new XAttribute("Title", Title), new XAttribute("Description", Description ?? ""),
                 new XAttribute("Url", RootFolder.Url), new XAttribute("Template", BaseTemplate), new XAttribute("EnableModeration", EnableModeration),
-                new XAttribute("EnableVersioning", EnableVersioning), new XAttribute("Created", Created), new XAttribute("Author", Author.Name),
+                new XAttribute("EnableVersioning", EnableVersioning), new XAttribute("EnableMinorVersions", EnableMinorVersions), new XAttribute("Created", Created), new XAttribute("Author", Author.Name),
                 new XAttribute("NoCrawl", NoCrawl), new XAttribute("AnonymousPermMask64", AnonymousPermMask64));
             foreach (SPField field in fields)
                 element.Add(field.Save());
+            foreach (SPEventReceiverDefinition receiver in eventReceivers)
+                element.Add(new XElement("EventReceiver", new XAttribute("Name", receiver.Name ?? ""), new XAttribute("Type", receiver.Type),
+                    new XAttribute("Assembly", receiver.Assembly ?? ""), new XAttribute("Class", receiver.Class ?? "")));
             foreach (SPContentType type in contentTypes)
                 element.Add(type.Save());
             foreach (SPListItem item in StoredItems)
@@ -201,6 +214,29 @@ namespace Microsoft.SharePoint
             foreach (SPView view in AddedViews)
                 element.Add(new XElement("View", new XAttribute("Id", view.ID), new XAttribute("Title", view.Title), new XAttribute("Url", view.ServerRelativeUrl), new XAttribute("Query", view.Query ?? "")));
             return element;
+        }
+    }
+
+    public enum SPEventReceiverType { ItemAdding = 1, ItemUpdating = 2, ItemAdded = 10001, ItemUpdated = 10002 }
+
+    public class SPEventReceiverDefinition
+    {
+        public string Name { get; set; }
+        public SPEventReceiverType Type { get; set; }
+        public string Assembly { get; set; }
+        public string Class { get; set; }
+
+        public void Update() { Administration.SPFarm.SaveOutsideHost(); }
+    }
+
+    public class SPEventReceiverDefinitionCollection : List<SPEventReceiverDefinition>
+    {
+        /// <summary>A new definition in the collection, to be filled in and updated.</summary>
+        public new SPEventReceiverDefinition Add()
+        {
+            SPEventReceiverDefinition definition = new SPEventReceiverDefinition();
+            base.Add(definition);
+            return definition;
         }
     }
 

@@ -20,6 +20,10 @@ namespace Microsoft.SharePoint
         private string serverRelativeUrl;
         private SPWebApplication webApplication;
         private string requestPath;
+        private Administration.SPUrlZone zone = Administration.SPUrlZone.Default;
+
+        /// <summary>The zone of the URL the site collection was opened with (its alternate access mapping).</summary>
+        public Administration.SPUrlZone Zone { get { return zone; } }
         internal List<SPWeb> Webs;
         internal List<SPChange> ChangeLog;
 
@@ -40,6 +44,8 @@ namespace Microsoft.SharePoint
                 throw new FileNotFoundException("The site " + requestUrl + " could not be found in the Web application.");
             CopyFrom(found);
             requestPath = uri.AbsolutePath;
+            foreach (Administration.SPAlternateUrl alternateUrl in found.webApplication.AlternateUrls)
+                if (alternateUrl.Uri.Authority == uri.Authority) zone = alternateUrl.UrlZone;
         }
 
         public SPSite(Guid id) : this(id, null) { }

@@ -44,7 +44,15 @@ namespace Microsoft.SharePoint
         public string Name { get { return ServerRelativeUrl.TrimEnd('/').Substring(ServerRelativeUrl.TrimEnd('/').LastIndexOf('/') + 1); } }
         public bool Exists { get { return Site != null; } }
         public bool AllowAnonymousAccess { get; set; }
-        public SPUser CurrentUser { get { return SPUser.Current; } }
+        /// <summary>The request's user; null for an anonymous visitor (no LOGON_USER).</summary>
+        public SPUser CurrentUser
+        {
+            get
+            {
+                System.Web.HttpContext context = System.Web.HttpContext.Current;
+                return context != null && string.IsNullOrEmpty(context.Request.ServerVariables["LOGON_USER"]) && !context.User.Identity.IsAuthenticated ? null : SPUser.Current;
+            }
+        }
         public DateTime Created { get; private set; }
         public SPUser Author { get; private set; }
 
@@ -140,6 +148,8 @@ namespace Microsoft.SharePoint
         }
 
         /// <summary>The web this one is below; null for the root web.</summary>
+        public Guid ParentWebId { get { return ParentWeb == null ? Guid.Empty : ParentWeb.ID; } }
+
         public SPWeb ParentWeb
         {
             get

@@ -91,7 +91,7 @@ namespace CQWPWtihEditLinks
                         {
                             string editUrl = string.Empty;
 
-                            if (renderListItem.File.CheckOutStatus != SPFile.SPCheckOutStatus.None &&
+                            if (renderListItem.File != null && renderListItem.File.CheckOutStatus != SPFile.SPCheckOutStatus.None &&
                                 renderListItem.File.CheckedOutBy.UserToken.CompareUser(renderListWeb.CurrentUser.UserToken))
                             {
                                 editUrl = listToCheck.Forms[PAGETYPE.PAGE_EDITFORM].ServerRelativeUrl;

@@ -23,7 +23,7 @@ namespace XSLTListitemWebPart
     [Guid("ed3e302f-dd66-420f-910b-1a2254a4651e")]
     [SupportsAttributeMarkup(true)]
     [ParseChildren(true)]
-    public class XSLTListitemWebPartFeature : WebPart
+    public class XSLTListitemWebPartFeature : Microsoft.SharePoint.WebPartPages.WebPart
     {
         private string _partContent;
 

@@ -24,9 +24,18 @@ namespace Microsoft.SharePoint.Administration
             get
             {
                 if (local == null)
-                    Open(Environment.GetEnvironmentVariable("SHAREPOINT_CONTENT"));
+                    Open(Environment.GetEnvironmentVariable("SHAREPOINT_CONTENT")).savesOnUpdate = true;
                 return local;
             }
+        }
+
+        private bool savesOnUpdate;
+
+        /// <summary>A program that found the farm through SHAREPOINT_CONTENT (not the host, which saves after each request
+        /// and command) has each update written to the content file, as SharePoint writes it to its database.</summary>
+        internal static void SaveOutsideHost()
+        {
+            if (local != null && local.savesOnUpdate) local.Save();
         }
 
         /// <summary>The content file this farm was loaded from.</summary>

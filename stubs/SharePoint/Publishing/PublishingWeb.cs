@@ -26,6 +26,9 @@ namespace Microsoft.SharePoint.Publishing
 
         public SPList PagesList { get { return Web.Lists["Pages"]; } }
 
+        /// <summary>The variation label whose web holds this web; null outside the variations.</summary>
+        public VariationLabel Label { get { return Variations.LabelOf(Web); } }
+
         /// <summary>Whether the web shows in its parent's navigation (web property, on unless "False").</summary>
         public bool IncludeInCurrentNavigation
         {

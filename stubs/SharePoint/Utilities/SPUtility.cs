@@ -17,6 +17,14 @@ namespace Microsoft.SharePoint.Utilities
         {
             return System.Web.HttpUtility.HtmlEncode(value);
         }
+
+        public static string NoEncode(string value) { return value; }
+
+        /// <summary>The text as the inside of a JavaScript string literal.</summary>
+        public static string EcmaScriptStringLiteralEncode(string value)
+        {
+            return (value ?? "").Replace("\\", "\\\\").Replace("'", "\\'").Replace("\"", "\\\"").Replace("\r", "\\r").Replace("\n", "\\n");
+        }
     }
 
     public enum SPRedirectFlags { Default = 0, UseSource = 1 }
@@ -27,6 +35,18 @@ namespace Microsoft.SharePoint.Utilities
         public static string CombineUrl(string baseUrlPath, string additionalNodes)
         {
             return baseUrlPath.TrimEnd('/') + "/" + (additionalNodes ?? "").TrimStart('/');
+        }
+    }
+}
+
+namespace Microsoft.SharePoint
+{
+    /// <summary>SharePoint's localized strings. The stand-in has no resource files: a string is its name.</summary>
+    public static class SPResource
+    {
+        public static string GetString(string name, params object[] values)
+        {
+            return values.Length == 0 ? name : string.Format(name, values);
         }
     }
 }

@@ -63,6 +63,20 @@ namespace Microsoft.SharePoint.WebControls
                 template.InstantiateIn(TemplateContainer);
         }
 
+        /// <summary>In display mode the control renders through RenderFieldForDisplay.</summary>
+        protected override void Render(HtmlTextWriter writer)
+        {
+            if (ControlMode == SPControlMode.Display) RenderFieldForDisplay(writer);
+            else base.Render(writer);
+        }
+
+        /// <summary>The display template, as CreateChildControls put it in; without one, the field's value as HTML.</summary>
+        protected virtual void RenderFieldForDisplay(HtmlTextWriter output)
+        {
+            if (DisplayTemplateName == null && Field != null) output.Write(Field.GetFieldValueAsHtml(ItemFieldValue));
+            else base.Render(output);
+        }
+
         /// <summary>In the Edit form, the control starts with the item's value.</summary>
         protected override void OnLoad(EventArgs e)
         {
@@ -172,19 +186,31 @@ namespace Microsoft.SharePoint.WebControls
         }
     }
 
-    /// <summary>Lookup field: in New/Edit a plain select for accessible users (the WSS_AccessibilityFeature cookie), else the autocomplete box.</summary>
+    /// <summary>Lookup field: in New/Edit a plain select for accessible users (the WSS_AccessibilityFeature cookie), else the
+    /// autocomplete box; in display the looked-up values.</summary>
     public class LookupField : BaseFieldControl
     {
+        protected override void RenderFieldForDisplay(HtmlTextWriter output)
+        {
+            SPFieldLookupValueCollection values = ItemFieldValue as SPFieldLookupValueCollection ?? new SPFieldLookupValueCollection(Convert.ToString(ItemFieldValue));
+            output.Write("<span>" + HttpUtility.HtmlEncode(string.Join("; ", values.ConvertAll(delegate(SPFieldLookupValue v) { return v.LookupValue; }).ToArray())) + "</span>");
+        }
+
         protected override void CreateChildControls()
         {
             HttpCookie accessibility = Context.Request.Cookies["WSS_AccessibilityFeature"];
             if (ControlMode == SPControlMode.Display)
-                Controls.Add(new LiteralControl("<span></span>"));
+                return;
             else if (accessibility != null && accessibility.Value == "true")
                 Controls.Add(new LiteralControl("<select name=\"" + FieldName + "\"></select>"));
             else
                 Controls.Add(new LiteralControl("<input type=\"text\" name=\"" + FieldName + "\" autocomplete=\"on\" />"));
         }
+    }
+
+    /// <summary>Lookup field with multiple values.</summary>
+    public class MultipleLookupField : LookupField
+    {
     }
 
     /// <summary>Date picker: today's date in the format of its locale.</summary>

@@ -54,6 +54,12 @@ namespace Microsoft.SharePoint.WebPartPages
 
         protected virtual void ModifyXsltArgumentList(ArgumentClassWrapper argList) { }
 
+        /// <summary>Binds the part to its data again; the XSL reads the data as it renders. (Mono's Part.DataBind throws.)</summary>
+        public override void DataBind()
+        {
+            OnDataBinding(EventArgs.Empty);
+        }
+
         protected override void RenderContents(HtmlTextWriter writer)
         {
             XslCompiledTransform transform = new XslCompiledTransform();

@@ -9,9 +9,25 @@ using System.Web.UI.WebControls.WebParts;
 
 namespace Microsoft.SharePoint.WebPartPages
 {
+    /// <summary>Marks a web part whose properties may be set as attributes of its markup.</summary>
+    [AttributeUsage(AttributeTargets.Class)]
+    public sealed class SupportsAttributeMarkupAttribute : Attribute
+    {
+        public SupportsAttributeMarkupAttribute(bool supportsAttributeMarkup) { }
+    }
+
     public class WebPart : System.Web.UI.WebControls.WebParts.WebPart
     {
         private ContentDirection direction = ContentDirection.NotSet;
+
+        /// <summary>The part's key in the page's storage: stable for its ID.</summary>
+        public Guid StorageKey { get { return StableId.Of("webpart/" + ID); } }
+        public string ZoneID { get; set; }
+        public new string Width { get; set; }
+        public new string Height { get; set; }
+
+        /// <summary>The part's own editor parts. (Mono's WebPart has no CreateEditorParts.)</summary>
+        public new virtual EditorPartCollection CreateEditorParts() { return EditorPartCollection.Empty; }
 
         public override ContentDirection Direction
         {

@@ -22,8 +22,13 @@ namespace Microsoft.SharePoint.Publishing.WebControls
             Page.RegisterRequiresPostBack(this);
         }
 
+        /// <summary>Whether the selector shows its own text box; without it, the picker fills the box AssetUrlClientID names.</summary>
+        public bool AssetUrlTextBoxVisible { get; set; } = true;
+        public string AssetUrlClientID { get; set; }
+
         protected override void Render(HtmlTextWriter writer)
         {
+            if (!AssetUrlTextBoxVisible) return;
             writer.Write("<input type=\"text\" name=\"" + UniqueID + "\" value=\"" + System.Web.HttpUtility.HtmlAttributeEncode(AssetUrl) + "\" />");
         }
 

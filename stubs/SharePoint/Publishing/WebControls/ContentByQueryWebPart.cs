@@ -1,4 +1,4 @@
-// Stand-in for MOSS Publishing's Content Query Web Part: the items of a list (ListName, in the web WebUrl or the
+// Stand-in for MOSS Publishing's Content Query Web Part: the items of a list (ListGuid or ListName, in the web WebUrl or the
 // current one) as rows of its Data table, rendered by the XSL of MainXslLink, which may import the header and item XSL.
 using System;
 using System.Data;
@@ -10,13 +10,26 @@ namespace Microsoft.SharePoint.Publishing.WebControls
 {
     public class ContentByQueryWebPart : DataFormWebPart
     {
+        private string headerXslLink, itemXslLink, mainXslLink;
+
         public virtual string CommonViewFields { get; set; }
         public virtual string QueryOverride { get; set; }
-        public virtual string HeaderXslLink { get; set; }
-        public virtual string ItemXslLink { get; set; }
-        public virtual string MainXslLink { get; set; }
+        public virtual string HeaderXslLink { get { return headerXslLink; } set { headerXslLink = ManagedLink(value); } }
+        public virtual string ItemXslLink { get { return itemXslLink; } set { itemXslLink = ManagedLink(value); } }
+        public virtual string MainXslLink { get { return mainXslLink; } set { mainXslLink = ManagedLink(value); } }
         public string ListName { get; set; }
+
+        /// <summary>The id of the list to query; it wins over ListName.</summary>
+        public string ListGuid { get; set; }
         public string WebUrl { get; set; }
+
+        /// <summary>SharePoint fixes up a managed link against the current site collection, so without a request the setter throws.</summary>
+        internal static string ManagedLink(string value)
+        {
+            if (SPContext.Current == null)
+                throw new InvalidOperationException("A managed link needs the current site collection.");
+            return value;
+        }
 
         /// <summary>The rows of the query: WebId, ListId, ID, Title and the common view fields of each item.</summary>
         public DataTable Data { get; private set; }
@@ -26,9 +39,10 @@ namespace Microsoft.SharePoint.Publishing.WebControls
             return MainXslLink;
         }
 
-        protected override void OnLoad(EventArgs e)
+        // The query runs before rendering, after the part's own load.
+        protected override void OnPreRender(EventArgs e)
         {
-            base.OnLoad(e);
+            base.OnPreRender(e);
             Data = new DataTable();
             foreach (string column in new[] { "WebId", "ListId", "ID", "Title" })
                 Data.Columns.Add(column);
@@ -36,9 +50,9 @@ namespace Microsoft.SharePoint.Publishing.WebControls
             foreach (string field in fields)
                 if (field.Length > 0)
                     Data.Columns.Add(field.Split(',')[0]);
-            if (string.IsNullOrEmpty(ListName)) return;
+            if (string.IsNullOrEmpty(ListName) && string.IsNullOrEmpty(ListGuid)) return;
             SPWeb web = string.IsNullOrEmpty(WebUrl) ? SPContext.Current.Web : SPContext.Current.Site.OpenWeb(WebUrl);
-            SPList list = web.Lists[ListName];
+            SPList list = string.IsNullOrEmpty(ListGuid) ? web.Lists[ListName] : web.Lists[new Guid(ListGuid)];
             foreach (SPListItem item in list.Items)
             {
                 DataRow row = Data.NewRow();
@@ -64,6 +78,32 @@ namespace Microsoft.SharePoint.Publishing.WebControls
                         element.Add(new XAttribute(column.ColumnName, row[column]));
                 rows.Add(element);
             }
+            return new XElement("dsQueryResponse", rows).ToString();
+        }
+    }
+}
+
+namespace Microsoft.SharePoint.Publishing.WebControls
+{
+    /// <summary>MOSS Publishing's Table of Contents Web Part: the current web's sub-webs (Title, Url) as rows, rendered by MainXslLink.</summary>
+    public class TableOfContentsWebPart : DataFormWebPart
+    {
+        private string headerXslLink, itemXslLink, mainXslLink;
+
+        public virtual string HeaderXslLink { get { return headerXslLink; } set { headerXslLink = ContentByQueryWebPart.ManagedLink(value); } }
+        public virtual string ItemXslLink { get { return itemXslLink; } set { itemXslLink = ContentByQueryWebPart.ManagedLink(value); } }
+        public virtual string MainXslLink { get { return mainXslLink; } set { mainXslLink = ContentByQueryWebPart.ManagedLink(value); } }
+
+        protected override string GetXslLink()
+        {
+            return MainXslLink;
+        }
+
+        protected override string GetXmlData()
+        {
+            XElement rows = new XElement("Rows");
+            foreach (SPWeb web in SPContext.Current.Web.Webs)
+                rows.Add(new XElement("Row", new XAttribute("Title", web.Title ?? ""), new XAttribute("Url", web.ServerRelativeUrl)));
             return new XElement("dsQueryResponse", rows).ToString();
         }
     }

@@ -61,7 +61,7 @@ namespace VariationsEnabledContentByQueryWebPart.WebPartCode
                                     string newWebUrl = GetVariationLabelWebUrl(publishingWeb.Label);
                                     SPWeb newWeb = SPContext.Current.Site.OpenWeb(newWebUrl);
                                     SPList newList = null;
-                                    try { newList = newWeb.Lists[base.ListGuid]; }
+                                    try { newList = newWeb.Lists[new Guid(base.ListGuid)]; }
                                     catch (Exception) { }
                                     if (newList == null)
                                     {
