@@ -66,7 +66,8 @@ namespace Microsoft.SharePoint.Administration
     <SafeControls />
   </SharePoint>
   <system.web>
-    <pages enableEventValidation=""false"" />
+    <pages enableEventValidation=""false"" validateRequest=""false"" />
+    <httpRuntime requestValidationMode=""2.0"" />
   </system.web>
 </configuration>";
 

@@ -137,7 +137,7 @@ namespace UserControlHostingWebPartSolution
                             Type t = hostedcontrol.GetType();
                             PropertyInfo pi = t.GetProperty(kvp.Key);
 
-                            object o = Convert.ChangeType(kvp.Value, pi.PropertyType);
+                            object o = pi.PropertyType.IsEnum ? Enum.Parse(pi.PropertyType, kvp.Value) : Convert.ChangeType(kvp.Value, pi.PropertyType);
 
                             pi.SetValue(hostedcontrol, o, null);
                         }
