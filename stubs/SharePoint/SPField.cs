@@ -97,7 +97,7 @@ namespace Microsoft.SharePoint
             string baseType = definition == null ? (typeName == "LookupMulti" ? "Lookup" : typeName) : definition.ParentType;
             SPFieldType type = Enum.IsDefined(typeof(SPFieldType), baseType) ? (SPFieldType)Enum.Parse(typeof(SPFieldType), baseType) : SPFieldType.Invalid;
             // A registered type is created as its class.
-            SPField field = definition != null ? (SPField)Activator.CreateInstance(System.Type.GetType(definition.FieldTypeClass, true), fields, (string)element.Attribute("Name"))
+            SPField field = definition != null ? definition.CreateField(fields, (string)element.Attribute("Name"))
                 : type == SPFieldType.Lookup ? new SPFieldLookup((string)element.Attribute("List"), (Guid?)element.Attribute("WebId"), (string)element.Attribute("ShowField")) : new SPField();
             field.TypeAsString = typeName;
             field.Title = (string)element.Attribute("DisplayName") ?? (string)element.Attribute("Name");
@@ -159,6 +159,12 @@ namespace Microsoft.SharePoint
         /// <summary>The looked-up values, one after another.</summary>
         public override string GetFieldValueAsHtml(object value)
         {
+            return ValuesAsHtml(value);
+        }
+
+        /// <summary>The looked-up texts of a value ("id;#text..." or a collection), one after another.</summary>
+        internal static string ValuesAsHtml(object value)
+        {
             SPFieldLookupValueCollection values = value as SPFieldLookupValueCollection ?? new SPFieldLookupValueCollection(Convert.ToString(value));
             return HttpUtility.HtmlEncode(string.Join("; ", values.ConvertAll(delegate(SPFieldLookupValue v) { return v.LookupValue; }).ToArray()));
         }
@@ -189,6 +195,12 @@ namespace Microsoft.SharePoint
             foreach (XElement field in element.Elements("Field"))
                 if ((string)field.Attribute("Name") == name) return field.Value;
             return null;
+        }
+
+        /// <summary>A field of this type, as its FieldTypeClass, made with the constructor that takes the arguments.</summary>
+        internal SPField CreateField(params object[] arguments)
+        {
+            return (SPField)Activator.CreateInstance(System.Type.GetType(FieldTypeClass, true), arguments);
         }
 
         internal string PropertyType(string propertyName)
@@ -257,7 +269,7 @@ namespace Microsoft.SharePoint
         public SPField CreateNewField(string typeName, string displayName)
         {
             SPFieldTypeDefinition definition = SPFieldTypeDefinition.Find(typeName);
-            SPField field = definition != null ? (SPField)Activator.CreateInstance(System.Type.GetType(definition.FieldTypeClass, true), this, typeName, displayName)
+            SPField field = definition != null ? definition.CreateField(this, typeName, displayName)
                 : new SPField(displayName, (SPFieldType)Enum.Parse(typeof(SPFieldType), typeName), false);
             field.TypeAsString = typeName;
             return field;

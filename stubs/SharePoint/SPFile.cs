@@ -22,6 +22,16 @@ namespace Microsoft.SharePoint
         public string LoginName { get { return Name; } }
         public SPUserToken UserToken { get { return new SPUserToken { Name = Name }; } }
 
+        /// <summary>Whether the current request comes from an anonymous visitor: not authenticated and no LOGON_USER.</summary>
+        internal static bool Anonymous
+        {
+            get
+            {
+                HttpContext context = HttpContext.Current;
+                return context != null && !(context.User != null && context.User.Identity.IsAuthenticated) && string.IsNullOrEmpty(context.Request.ServerVariables["LOGON_USER"]);
+            }
+        }
+
         /// <summary>The user of the current request, or the system account outside one.</summary>
         internal static SPUser Current
         {

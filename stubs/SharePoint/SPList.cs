@@ -90,8 +90,7 @@ namespace Microsoft.SharePoint
         /// <summary>A signed-in user (LOGON_USER) or code outside a request may do anything; an anonymous visitor what AnonymousPermMask64 allows.</summary>
         public bool DoesUserHavePermissions(SPBasePermissions permissionMask)
         {
-            System.Web.HttpContext context = System.Web.HttpContext.Current;
-            return context == null || !string.IsNullOrEmpty(context.Request.ServerVariables["LOGON_USER"]) || (AnonymousPermMask64 & permissionMask) == permissionMask;
+            return !SPUser.Anonymous || (AnonymousPermMask64 & permissionMask) == permissionMask;
         }
 
         /// <summary>The list's forms: NewForm.aspx, EditForm.aspx and DispForm.aspx in its folder (a library's in Forms).</summary>

@@ -47,11 +47,7 @@ namespace Microsoft.SharePoint
         /// <summary>The request's user; null for an anonymous visitor (no LOGON_USER).</summary>
         public SPUser CurrentUser
         {
-            get
-            {
-                System.Web.HttpContext context = System.Web.HttpContext.Current;
-                return context != null && string.IsNullOrEmpty(context.Request.ServerVariables["LOGON_USER"]) && !context.User.Identity.IsAuthenticated ? null : SPUser.Current;
-            }
+            get { return SPUser.Anonymous ? null : SPUser.Current; }
         }
         public DateTime Created { get; private set; }
         public SPUser Author { get; private set; }

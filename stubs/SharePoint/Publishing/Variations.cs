@@ -36,7 +36,8 @@ namespace Microsoft.SharePoint.Publishing
         /// <summary>The label whose web holds the web.</summary>
         internal static VariationLabel LabelOf(SPWeb web)
         {
-            string top = web.ServerRelativeUrl.Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries).Length > 0 ? web.ServerRelativeUrl.Split('/')[1] : null;
+            string[] segments = web.ServerRelativeUrl.Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
+            string top = segments.Length > 0 ? segments[0] : null;
             return new Variations(web.Site).UserAccessibleLabels.Find(delegate(VariationLabel l) { return string.Equals(l.Title, top, StringComparison.OrdinalIgnoreCase); });
         }
     }

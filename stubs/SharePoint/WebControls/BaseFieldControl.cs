@@ -1,5 +1,6 @@
 // Stand-in for SharePoint's field controls that the parts adapt: plain controls whose output shows what the adapters set.
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.Web;
 using System.Web.UI;
@@ -106,15 +107,23 @@ namespace Microsoft.SharePoint.WebControls
         internal static ITemplate Find(Page page, string name)
         {
             if (name == null) return null;
-            foreach (string file in System.IO.Directory.GetFiles(page.Server.MapPath("/_controltemplates/"), "*.ascx"))
+            // The templates of every .ascx, read once a request.
+            Dictionary<string, ITemplate> templates = (Dictionary<string, ITemplate>)page.Items[typeof(RenderingTemplate)];
+            if (templates == null)
             {
-                UserControl templates = (UserControl)page.LoadControl("/_controltemplates/" + System.IO.Path.GetFileName(file));
-                templates.InitializeAsUserControl(page);
-                foreach (Control control in templates.Controls)
-                    if (control is RenderingTemplate && control.ID == name)
-                        return ((RenderingTemplate)control).Template;
+                templates = new Dictionary<string, ITemplate>();
+                foreach (string file in System.IO.Directory.GetFiles(page.Server.MapPath("/_controltemplates/"), "*.ascx"))
+                {
+                    UserControl loaded = (UserControl)page.LoadControl("/_controltemplates/" + System.IO.Path.GetFileName(file));
+                    loaded.InitializeAsUserControl(page);
+                    foreach (Control control in loaded.Controls)
+                        if (control is RenderingTemplate && !templates.ContainsKey(control.ID))
+                            templates[control.ID] = ((RenderingTemplate)control).Template;
+                }
+                page.Items[typeof(RenderingTemplate)] = templates;
             }
-            return null;
+            ITemplate template;
+            return templates.TryGetValue(name, out template) ? template : null;
         }
     }
 
@@ -192,8 +201,7 @@ namespace Microsoft.SharePoint.WebControls
     {
         protected override void RenderFieldForDisplay(HtmlTextWriter output)
         {
-            SPFieldLookupValueCollection values = ItemFieldValue as SPFieldLookupValueCollection ?? new SPFieldLookupValueCollection(Convert.ToString(ItemFieldValue));
-            output.Write("<span>" + HttpUtility.HtmlEncode(string.Join("; ", values.ConvertAll(delegate(SPFieldLookupValue v) { return v.LookupValue; }).ToArray())) + "</span>");
+            output.Write("<span>" + SPFieldLookup.ValuesAsHtml(ItemFieldValue) + "</span>");
         }
 
         protected override void CreateChildControls()
