@@ -275,6 +275,7 @@ namespace Weltevik.Host
                         else if (pair[0] == "Location") context.Response.RedirectLocation = pair[1];
                         else if (pair[0] != "Content-Length") context.Response.Headers.Add(pair[0], pair[1]);
                     }
+                    context.Response.ContentLength64 = response.Data.Length;
                     context.Response.OutputStream.Write(response.Data, 0, response.Data.Length);
                 }
                 catch (Exception e)
@@ -472,7 +473,11 @@ namespace Weltevik.Host
 
         public override string MapPath(string virtualPath)
         {
-            return Host.MapToHive(hive, virtualPath) ?? host.MapToFarm(url, virtualPath) ?? base.MapPath(virtualPath);
+            // Mono names a page outside the application's folder "~/<file name>", and resolves its relative links from the root:
+            // a hive path is given from the application's folder, so a page keeps its own virtual path.
+            string path = Host.MapToHive(hive, virtualPath);
+            if (path != null) return HttpRuntime.AppDomainAppPath + Uri.UnescapeDataString(new Uri(HttpRuntime.AppDomainAppPath).MakeRelativeUri(new Uri(path)).ToString());
+            return host.MapToFarm(url, virtualPath) ?? base.MapPath(virtualPath);
         }
 
         public override string GetFilePathTranslated()

@@ -301,6 +301,10 @@ namespace Microsoft.SharePoint
                 element.Add(new XAttribute("WelcomePage", WelcomePage));
             if (AllowAnonymousAccess)
                 element.Add(new XAttribute("AllowAnonymousAccess", true));
+            if (Created != DateTime.MinValue)
+                element.Add(new XAttribute("Created", Created));
+            if (Author.Name != "System Account")
+                element.Add(new XAttribute("Author", Author.Name));
             foreach (SPGroup group in groups)
                 element.Add(group.Save());
             foreach (DictionaryEntry property in allProperties)

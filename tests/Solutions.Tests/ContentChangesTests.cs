@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Text.RegularExpressions;
+using System.Xml.Linq;
 using Xunit;
 
 namespace Solutions.Tests
@@ -11,6 +12,7 @@ namespace Solutions.Tests
         const string Grid = "http://localhost/_layouts/Weltevik.Moss2007.ContentChangesOverview/ChangesOverview.aspx";
         const string Tree = "http://localhost/_layouts/Weltevik.Moss2007.ContentChangesOverview/ChangesOverviewTree.aspx";
         static readonly Guid SiteId = Guid.NewGuid(), WebId = Guid.NewGuid(), ListId = Guid.NewGuid(), PathId = Guid.NewGuid();
+        static readonly string Created = DateTime.UtcNow.ToString("o");
 
         // An item changed three days ago and deleted since (an old change in the log), then today a new list and a file.
         static HostRun Farm()
@@ -18,7 +20,7 @@ namespace Solutions.Tests
             HostRun host = new HostRun("<ContentDeploymentPath Id='" + PathId + "' Name='To production' SourceServerUri='http://localhost/' SourceSiteCollection='/'>"
                 + "<DeploymentStatus ObjectType='Site' Id='" + SiteId + "' LastExportChangeToken='1;1;" + SiteId + ";0;2' /></ContentDeploymentPath>"
                 + "<WebApplication Id='" + Guid.NewGuid() + "' Url='http://localhost/'><IisSettings Zone='Default' Path='web' /><Site Id='" + SiteId + "' Url='/'>"
-                + "<Web Id='" + WebId + "' Url='/' Title='Home'><List Id='" + ListId + "' Title='Old' Url='Lists/Old'><Field Name='Title' /></List></Web>"
+                + "<Web Id='" + WebId + "' Url='/' Title='Home' Created='" + Created + "' Author='carol'><List Id='" + ListId + "' Title='Old' Url='Lists/Old'><Field Name='Title' /></List></Web>"
                 + "<Change Number='1' Object='Item' Type='Update' Time='" + DateTime.UtcNow.AddDays(-3).ToString("o") + "' WebId='" + WebId + "' ListId='" + ListId + "' ItemId='1' Url='/Lists/Old/1_.000' /></Site></WebApplication>");
             host.Run("stsadm", "-o", "activatefeature", "-name", "DeadLinkChecker", "-url", "http://localhost/");
             host.Run("post", "http://localhost/_layouts/Weltevik.Moss2007.RobotsTxtSolution/RobotsTxtModify.aspx", "tbContent=User-agent: *", "btnSave=Save");
@@ -39,6 +41,8 @@ namespace Solutions.Tests
             Assert.Equal("Add List BrokenLinks /Lists/BrokenLinks/AllItems.aspx,Add File Robots.txt /Robots.txt", Rows(page));
             Assert.Contains("<span id=\"gvChanges_ctl03_lblUser_1\">System Account (Created)</span>", page);
             Assert.Contains("title=\"1;1;" + SiteId + ";", page);
+            host.Change(farm => farm.Descendants("Site").Single().Add(XElement.Parse("<Change Number='100' Object='Web' Type='Add' Time='" + Created + "' WebId='" + WebId + "' Url='/' />")));
+            Assert.Contains("carol (Created)</span>", host.Run("get", Grid));
         }
 
         [Fact]

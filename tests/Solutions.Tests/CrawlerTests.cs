@@ -79,8 +79,8 @@ namespace Solutions.Tests
             HostRun host = new HostRun("<WebApplication Id='" + Guid.NewGuid() + "' Url='http://127.0.0.1:" + port + "/'><IisSettings Zone='Default' Path='source' />"
                 + "<Site Id='" + Guid.NewGuid() + "' Url='/'><Web Id='" + Guid.NewGuid() + "' Url='/'>"
                 + "<List Id='" + Guid.NewGuid() + "' Title='Docs' Url='Docs' Template='DocumentLibrary' EnableModeration='true'>"
-                + Item(1, "Docs/a.txt", 0) + Item(2, "Docs/draft.txt", 3) + Item(3, "Docs/sub/b.txt", 0) + "</List><Folder Url='Docs/sub' />"
-                + "<File Url='Docs/a.txt' Text='Alpha' /><File Url='Docs/draft.txt' Text='Draft' /><File Url='Docs/sub/b.txt' Text='Beta' /></Web></Site></WebApplication>"
+                + Item(1, "Docs/a.txt", 0) + Item(2, "Docs/draft.txt", 3) + Item(3, "Docs/sub/b.txt", 0) + Item(4, "Docs/c.png", 0) + "</List><Folder Url='Docs/sub' />"
+                + "<File Url='Docs/a.txt' Text='Alpha' /><File Url='Docs/draft.txt' Text='Draft' /><File Url='Docs/sub/b.txt' Text='Beta' /><File Url='Docs/c.png'>iVBORw0KGgr//g==</File></Web></Site></WebApplication>"
                 + "<WebApplication Id='" + Guid.NewGuid() + "' Url='http://localhost/'><IisSettings Zone='Default' Path='web' />"
                 + "<Site Id='" + Guid.NewGuid() + "' Url='/'><Web Id='" + Guid.NewGuid() + "' Url='/'><List Id='" + Guid.NewGuid() + "' Title='Docs' Url='Docs' Template='DocumentLibrary' /></Web></Site></WebApplication>");
             host.Run("stsadm", "-o", "activatefeature", "-name", "ContentCopy", "-url", "http://localhost/");
@@ -128,6 +128,7 @@ namespace Solutions.Tests
                 Assert.Equal("Alpha", Copied(host, "Docs/a.txt"));
                 Assert.Equal("Beta", Copied(host, "Docs/sub/b.txt"));
                 Assert.Null(Copied(host, "Docs/draft.txt"));
+                Assert.Equal("iVBORw0KGgr//g==", XElement.Parse(host.Farm).Elements("WebApplication").Last().Descendants("File").Single(f => (string)f.Attribute("Url") == "Docs/c.png").Nodes().OfType<XText>().First().Value);
                 Assert.Contains("<Folder Url=\"docs/sub\" />", host.Farm);
 
                 host.Change(farm =>

@@ -73,6 +73,7 @@ namespace Solutions.Tests
             string root = "http://127.0.0.1:" + port + "/Pages/";
             XElement map = XElement.Parse(host.Farm).Descendants("PersistedObject").Single();
             Assert.Equal("6", map.Elements("Field").Single(f => (string)f.Attribute("Name") == "SpideredItemCount").Value);
+            Assert.Equal("193", map.Elements("Field").Single(f => (string)f.Attribute("Name") == "SpideredData").Value);
             Assert.Equal(new[] { root + "missing.htm", root + "pic.png" }, Reported(host));
             XElement list = XElement.Parse(host.Farm).Descendants("List").Single(l => (string)l.Attribute("Title") == "DependencyReport");
             Assert.Contains(list.Elements("Field"), f => (string)f.Attribute("Name") == "ErrorFileType");
@@ -100,7 +101,7 @@ namespace Solutions.Tests
                 string status = host.Run("get", site + Layouts + "DependencySpiderJobStatus.aspx");
                 Assert.Contains("<span id=\"lblSpiderCount\">6</span>", status);
                 Assert.Contains(root + "lonely.htm", status);
-                Assert.Contains("href=\"/" + Layouts + "UrlReferers.aspx?Url=http%3a%2f%2f127.0.0.1%3a" + port + "%2fPages%2fmissing.htm\">Referers", status);
+                Assert.Contains("href=\"UrlReferers.aspx?Url=http%3a%2f%2f127.0.0.1%3a" + port + "%2fPages%2fmissing.htm\">Referers", status);
 
                 string referer = "<a id=\"rptReferers_ctl01_hyperlink_0\" href=\"" + root + "home.htm\">";
                 Assert.Contains(referer, host.Run("get", site + Layouts + "UrlReferers.aspx?Url=" + root + "missing.htm"));

@@ -87,6 +87,11 @@ namespace Solutions.Tests
             string shown = host.Run("get", "http://localhost/edit.aspx");
             Assert.Contains("Flash Movie Settings", shown);
             Assert.Contains("Flash Fallback Settings", shown);
+            foreach (string help in new[] { "/_layouts/Contoso.Moss2007.FlashSolution/FlashMovieSettings.htm", "/_layouts/Contoso.Moss2007.FlashSolution/FlashFallbackSettings.htm" })
+            {
+                Assert.Contains("window.open(&#39;" + help + "&#39;", shown);
+                Assert.StartsWith("HTTP 200", host.Run("get", "http://localhost" + help));
+            }
             Assert.Contains("[/movie.swf][/install.swf][6.0.29.0][<b>no flash</b>]", shown);
             Assert.Contains("a=1\nb=2\n</textarea>", shown.Replace("\r", ""));
 

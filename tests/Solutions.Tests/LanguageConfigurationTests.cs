@@ -59,8 +59,8 @@ namespace Solutions.Tests
             HostRun host = Farm();
             Feature(host, "activatefeature", "LanguageConfigurationExpressionBuilder");
             File.WriteAllText(host.Web("nl/page.aspx"), "<%@ Page Language=\"C#\" %>[<asp:Literal runat=\"server\" Text=\"<%$ LanguageConfiguration:Greeting %>\" />]"
-                + "[<asp:Literal runat=\"server\" Text=\"<%$ LC:Other,Greeting %>\" />][<asp:Literal runat=\"server\" Text=\"<%$ LC:Missing %>\" />]");
-            Assert.Contains("[Hallo][Hoi][]", host.Run("get", "http://localhost/nl/page.aspx"));
+                + "[<asp:Literal runat=\"server\" Text=\"<%$ LC:Other,Greeting %>\" />][<asp:Literal runat=\"server\" Text=\"<%$ LC:Missing %>\" />][<asp:Literal runat=\"server\" Text=\"<%$ LC: %>\" />]");
+            Assert.Contains("[Hallo][Hoi][][nl]", host.Run("get", "http://localhost/nl/page.aspx"));
             File.Copy(host.Web("nl/page.aspx"), host.Web("en.aspx"));
             Assert.Contains("[Hello][Hi there][]", host.Run("get", "http://localhost/en.aspx"));
         }

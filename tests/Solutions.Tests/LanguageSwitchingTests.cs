@@ -80,10 +80,13 @@ namespace Solutions.Tests
                 + "<CurrentTemplate><b><%# " + container + " %></b></CurrentTemplate><SeperatorTemplate>|</SeperatorTemplate><FooterTemplate>]</FooterTemplate>"
                 + "<Suppress><ls:SuppressWeb runat=\"server\" Name=\"de\" /></Suppress></ls:LanguageSwitch>"
                 + "<ls:WSSLanguageSwitch runat=\"server\" ID=\"wss\"><LanguageTemplate>(<%# " + container + " %>)</LanguageTemplate>"
-                + "<Suppress><ls:SuppressWeb runat=\"server\" LocaleId=\"1043\" /></Suppress></ls:WSSLanguageSwitch></form></body></html>");
+                + "<Suppress><ls:SuppressWeb runat=\"server\" LocaleId=\"1043\" /></Suppress></ls:WSSLanguageSwitch>"
+                + "<ls:WSSLanguageSwitch runat=\"server\" ID=\"hierarchy\"><LanguageTemplate>(<%# " + container + " %>)</LanguageTemplate>"
+                + "<Suppress><ls:SuppressWeb runat=\"server\" CurrentHierarchy=\"false\" /></Suppress></ls:WSSLanguageSwitch></form></body></html>");
             string page = host.Run("get", "http://localhost/en/switch.aspx");
             Assert.Contains("<span id=\"moss\">[<b>en</b>|<a href=\"javascript:__doPostBack(&#39;moss$ctl01$ctl00&#39;,&#39;&#39;)\">nederlands</a>]</span>", page);
             Assert.Contains("<span id=\"wss\">(de)(en)(archive)</span>", page);
+            Assert.Contains("<span id=\"hierarchy\">(en)</span>", page);
 
             string jumped = host.Run("post", "http://localhost/en/switch.aspx", "__EVENTTARGET=moss$ctl01$ctl00");
             Assert.Contains("Location: /nederlands", jumped);

@@ -170,12 +170,10 @@ namespace Weltevik.Moss2007.ContentCopySolution
 					try
 					{
 						System.IO.Stream stream = wc.OpenRead(url);
-						System.IO.StreamReader reader = new System.IO.StreamReader(stream);
 
 						System.IO.MemoryStream memoryStream = new System.IO.MemoryStream();
-						System.IO.StreamWriter writer = new System.IO.StreamWriter(memoryStream);
-						writer.Write(reader.ReadToEnd());
-						writer.Flush();
+						stream.CopyTo(memoryStream);
+						stream.Close();
 						memoryStream.Position = 0;
 
 						SPFile spfile = destWeb.GetFile(ows_FileRef_parts[1]);

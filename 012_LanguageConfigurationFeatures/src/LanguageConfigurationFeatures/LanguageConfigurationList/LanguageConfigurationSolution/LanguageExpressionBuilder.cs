@@ -105,7 +105,7 @@ namespace LanguageConfigurationSolution
             }
             else
             {
-                parts = expression.Split(new char[] { ',' });
+                parts = expression.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
                 switch (parts.Length)
                 {
                     case 0:

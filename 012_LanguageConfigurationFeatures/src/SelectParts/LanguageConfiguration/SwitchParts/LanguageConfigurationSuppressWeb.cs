@@ -95,11 +95,14 @@ namespace LanguageConfigurationSolution.LanguageSwitch
                 if (this._CurrentHierarchy.HasValue)
                 {
                     SPWeb currentWeb = SPContext.Current.Web;
+                    bool inHierarchy = false;
                     while (currentWeb != null)
                     {
-                        if (web.ID.Equals(currentWeb.ID) == this._CurrentHierarchy.Value) match = true;
+                        if (web.ID.Equals(currentWeb.ID)) inHierarchy = true;
                         currentWeb = currentWeb.ParentWeb;
                     }
+                    if (inHierarchy == this._CurrentHierarchy.Value) match = true;
+                    else nomatch = true;
 
                 }
 

@@ -99,7 +99,7 @@ namespace Weltevik.Wss3.DependencySpiderSolution
                 DependencyMap.ResourceRow dataItem = (DependencyMap.ResourceRow)e.Item.DataItem;
                 if (ReferedUrl != null && dataItem != null)
                 {
-                    ReferedUrl.NavigateUrl = "/_layouts/Weltevik.Wss3.DependencySpiderSolution/UrlReferers.aspx?Url=" + HttpUtility.UrlEncode(dataItem.Url);
+                    ReferedUrl.NavigateUrl = "UrlReferers.aspx?Url=" + HttpUtility.UrlEncode(dataItem.Url);
                 }
             }
         }
