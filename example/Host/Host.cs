@@ -322,7 +322,9 @@ namespace Weltevik.Host
 
         public void Start(string contentFile, string hiveFolder)
         {
-            hive = hiveFolder;
+            // Mono names a page outside the application's folder "~/<file name>", and resolves its relative links from the root:
+            // the hive is named from the application's folder, so a page from it keeps its own virtual path.
+            hive = HttpRuntime.AppDomainAppPath + Uri.UnescapeDataString(new Uri(HttpRuntime.AppDomainAppPath).MakeRelativeUri(new Uri(hiveFolder + "/")).ToString());
             this.contentFile = contentFile;
             // Mono's own provider drops the control adapters of App_Browsers; this one keeps them.
             HttpCapabilitiesBase.BrowserCapabilitiesProvider = new BrowserCapabilities();
@@ -473,11 +475,7 @@ namespace Weltevik.Host
 
         public override string MapPath(string virtualPath)
         {
-            // Mono names a page outside the application's folder "~/<file name>", and resolves its relative links from the root:
-            // a hive path is given from the application's folder, so a page keeps its own virtual path.
-            string path = Host.MapToHive(hive, virtualPath);
-            if (path != null) return HttpRuntime.AppDomainAppPath + Uri.UnescapeDataString(new Uri(HttpRuntime.AppDomainAppPath).MakeRelativeUri(new Uri(path)).ToString());
-            return host.MapToFarm(url, virtualPath) ?? base.MapPath(virtualPath);
+            return Host.MapToHive(hive, virtualPath) ?? host.MapToFarm(url, virtualPath) ?? base.MapPath(virtualPath);
         }
 
         public override string GetFilePathTranslated()
