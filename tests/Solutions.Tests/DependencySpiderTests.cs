@@ -20,7 +20,7 @@ namespace Solutions.Tests
                 + "<Item ID='1' File='Pages/home.htm' /><Item ID='2' File='Pages/lonely.htm' /><Item ID='3' File='Pages/style.css' /><Item ID='4' File='Pages/page.aspx' /></List>"
                 + "<Folder Url='_catalogs/masterpage/Editing Menu' /><File Url='_catalogs/masterpage/Editing Menu/CustomQuickAccess.xml' Text='&lt;Console /&gt;' />"
                 + "<File Url='Pages/home.htm' Text=\"&lt;html&gt;&lt;head&gt;&lt;link rel='stylesheet' href='style.css'/&gt;&lt;/head&gt;&lt;body&gt;&lt;a href='missing.htm'&gt;gone&lt;/a&gt;&lt;img src='pic.png'/&gt;&lt;/body&gt;&lt;/html&gt;\" />"
-                + "<File Url='Pages/lonely.htm' Text='&lt;html&gt;&lt;body&gt;alone&lt;/body&gt;&lt;/html&gt;' /><File Url='Pages/style.css' Text='body{}' />"
+                + "<File Url='Pages/lonely.htm' Text='&lt;html&gt;&lt;body&gt;alone" + new string(' ', 2048) + "&lt;/body&gt;&lt;/html&gt;' /><File Url='Pages/style.css' Text='body{}' />"
                 + "<File Url='Pages/page.aspx' Text='" + WebUtility.HtmlEncode(page) + "' /></Web></Site></WebApplication>");
             host.Run("stsadm", "-o", "activatefeature", "-name", "DependencySpiderJob", "-url", "http://127.0.0.1:" + port + "/");
             host.Run("stsadm", "-o", "activatefeature", "-name", "DependencySpider", "-url", "http://127.0.0.1:" + port + "/");
@@ -73,7 +73,7 @@ namespace Solutions.Tests
             string root = "http://127.0.0.1:" + port + "/Pages/";
             XElement map = XElement.Parse(host.Farm).Descendants("PersistedObject").Single();
             Assert.Equal("6", map.Elements("Field").Single(f => (string)f.Attribute("Name") == "SpideredItemCount").Value);
-            Assert.Equal("193", map.Elements("Field").Single(f => (string)f.Attribute("Name") == "SpideredData").Value);
+            Assert.Equal("2241", map.Elements("Field").Single(f => (string)f.Attribute("Name") == "SpideredData").Value);
             Assert.Equal(new[] { root + "missing.htm", root + "pic.png" }, Reported(host));
             XElement list = XElement.Parse(host.Farm).Descendants("List").Single(l => (string)l.Attribute("Title") == "DependencyReport");
             Assert.Contains(list.Elements("Field"), f => (string)f.Attribute("Name") == "ErrorFileType");
@@ -100,6 +100,7 @@ namespace Solutions.Tests
             {
                 string status = host.Run("get", site + Layouts + "DependencySpiderJobStatus.aspx");
                 Assert.Contains("<span id=\"lblSpiderCount\">6</span>", status);
+                Assert.Contains("<span id=\"lblSpiderData\">2</span>", status);
                 Assert.Contains(root + "lonely.htm", status);
                 Assert.Contains("href=\"UrlReferers.aspx?Url=http%3a%2f%2f127.0.0.1%3a" + port + "%2fPages%2fmissing.htm\">Referers", status);
 
