@@ -69,8 +69,11 @@ namespace Weltevik.Moss2007.TimerJobServerSelectorSolution
                     {
                         throw new Exception("Unable to read the resourcefile");
                     }
-                    StreamReader reader = new StreamReader(resourceStream);
-                    string content = reader.ReadToEnd();
+                    string content;
+                    using (StreamReader reader = new StreamReader(resourceStream))
+                    {
+                        content = reader.ReadToEnd();
+                    }
 
                     content = content.Replace("{707D9AE2-D892-448f-8DC4-4BBC2C95770D}", typeof(JobEditControlAdapter).FullName + ", " + typeof(JobEditControlAdapter).Assembly.FullName);
 

@@ -81,8 +81,11 @@ namespace Weltevik.Moss2007.PublishingScheduleFieldControlAdapterSolution
                         throw new Exception("Unable to read the resourcefile");
                     }
 
-                    System.IO.StreamReader reader = new System.IO.StreamReader(resourceStream);
-                    string content = reader.ReadToEnd();
+                    string content;
+                    using (System.IO.StreamReader reader = new System.IO.StreamReader(resourceStream))
+                    {
+                        content = reader.ReadToEnd();
+                    }
 
                     content = content.Replace("{707D9AE2-D892-448f-8DC4-4BBC2C95770D}",
                         typeof(PublishingScheduleFieldControlAdapter).FullName + ", " + typeof(PublishingScheduleFieldControlAdapter).Assembly.FullName);
@@ -126,9 +129,9 @@ namespace Weltevik.Moss2007.PublishingScheduleFieldControlAdapterSolution
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-
+                System.Diagnostics.Trace.WriteLine(string.Format("{1}: Error running the Job.\r\n{0}", ex.ToString(), GetType().FullName));
             }
             finally
             {

@@ -29,7 +29,7 @@ namespace RequiredCheckboxFieldTypeSolution
 
         protected void ClearNamedThreadData(string propertyName)
         {
-            System.Threading.Thread.FreeNamedDataSlot(propertyName);
+            System.Threading.Thread.SetData(System.Threading.Thread.GetNamedDataSlot(propertyName), null);
         }
 
         protected object GetNamedThreadData(string propertyName)

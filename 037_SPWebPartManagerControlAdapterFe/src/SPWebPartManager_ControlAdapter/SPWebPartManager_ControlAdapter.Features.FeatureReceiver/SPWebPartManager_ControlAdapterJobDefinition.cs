@@ -48,16 +48,18 @@ namespace SPWebPartManager_ControlAdapter
 									{
 										EventLog.WriteEntry(this.GetType().FullName, String.Format("Writing the file \"{0}\"", fullfilename));
 									});
-									FileStream fileStream = new FileStream(fullfilename, FileMode.Create, FileAccess.Write);
-									StreamWriter w = new StreamWriter(fileStream);
-									Stream dataStream = this.GetType().Assembly.GetManifestResourceStream("SPWebPartManager_ControlAdapter.FeatureCode.SPWebPartManager_ControlAdapter.browser");
-									StreamReader reader = new StreamReader(dataStream);
-									string content = reader.ReadToEnd();
-									content = content.Replace("{707D9AE2-D892-448f-8DC4-4BBC2C95770D}", typeof(SPWebPartManager_ControlAdapter).FullName + ", " + typeof(SPWebPartManager_ControlAdapter).Assembly.FullName);
-									w.Write(content);
-									w.Flush();
-									w.Close();
-									reader.Close();
+									using (FileStream fileStream = new FileStream(fullfilename, FileMode.Create, FileAccess.Write))
+									using (StreamWriter w = new StreamWriter(fileStream))
+									using (Stream dataStream = this.GetType().Assembly.GetManifestResourceStream("SPWebPartManager_ControlAdapter.FeatureCode.SPWebPartManager_ControlAdapter.browser"))
+									using (StreamReader reader = new StreamReader(dataStream))
+									{
+										string content = reader.ReadToEnd();
+										content = content.Replace("{707D9AE2-D892-448f-8DC4-4BBC2C95770D}", typeof(SPWebPartManager_ControlAdapter).FullName + ", " + typeof(SPWebPartManager_ControlAdapter).Assembly.FullName);
+										w.Write(content);
+										w.Flush();
+										w.Close();
+										reader.Close();
+									}
 									foreach (string filename in System.IO.Directory.GetFiles(browsersPath, "*.browser"))
 									{
 										System.IO.File.SetLastWriteTime(filename, DateTime.Now);
@@ -86,8 +88,8 @@ namespace SPWebPartManager_ControlAdapter
 							}
 							
 							base.Execute(targetInstanceId);
-							Delete();
 							Update();
+							Delete();
 						}
 			}
 }

@@ -80,8 +80,11 @@ namespace Weltevik.Moss2007.SeoSlugsSolution
 					}
 
 					//read the browser file contents
-					StreamReader sr = new StreamReader(resourceStream);
-					string browserFileContents = sr.ReadToEnd();
+					string browserFileContents;
+					using (StreamReader sr = new StreamReader(resourceStream))
+					{
+						browserFileContents = sr.ReadToEnd();
+					}
 					//Replace some strings to have the browser file point to the correct source
 					browserFileContents = browserFileContents.Replace("{707D9AE2-D892-448f-8DC4-4BBC2C95770D}", typeof(SeoSlugsCreatePage_Adapter).FullName + ", " + typeof(SeoSlugsCreatePage_Adapter).Assembly.FullName);
 
