@@ -65,10 +65,11 @@ namespace Solutions.Tests
                 + "<%@ Register Assembly=\"Weltevik.Solutions\" Namespace=\"Weltevik.Moss2007.FieldContentPanelSolution\" TagPrefix=\"m\" %>"
                 + "[<w:FieldContentPanel runat=\"server\" FieldName=\"Link\">link</w:FieldContentPanel>][<w:FieldContentPlaceholder runat=\"server\" FieldName=\"Tags\">tags</w:FieldContentPlaceholder>]"
                 + "[<w:FieldContentPlaceholder runat=\"server\" FieldName=\"Notes\">notes</w:FieldContentPlaceholder>][<w:FieldContentPlaceholder runat=\"server\" FieldName=\"Picture\">wss</w:FieldContentPlaceholder>]"
-                + "[<m:FieldContentPlaceholder runat=\"server\" FieldName=\"Picture\">picture</m:FieldContentPlaceholder>][<m:FieldContentPanel runat=\"server\" FieldName=\"Notes\" AlwaysShowInEditMode=\"false\">strict</m:FieldContentPanel>]");
+                + "[<m:FieldContentPlaceholder runat=\"server\" FieldName=\"Picture\">picture</m:FieldContentPlaceholder>][<m:FieldContentPanel runat=\"server\" FieldName=\"Notes\" AlwaysShowInEditMode=\"false\">strict</m:FieldContentPanel>]"
+                + "[<w:FieldContentPanel runat=\"server\" FieldName=\"Gone\">gone</w:FieldContentPanel>][<w:FieldContentPlaceholder runat=\"server\" FieldName=\"Gone\">gone</w:FieldContentPlaceholder>]");
             string url = "http://localhost/Lists/Things/DispForm.aspx?ID=";
             Assert.Contains("[<div>\n\tlink\n</div>][tags][notes][wss][picture][<div>\n\tstrict\n</div>]", host.Run("get", url + "1").Replace("\r", ""));
-            Assert.Contains("[<div>\n\n</div>][][][wss][][<div>\n\n</div>]", host.Run("get", url + "2").Replace("\r", ""));
+            Assert.Contains("[<div>\n\n</div>][][][wss][][<div>\n\n</div>][<div>\n\tgone\n</div>][gone]", host.Run("get", url + "2").Replace("\r", ""));
             Assert.Contains("[<div>\n\tlink\n</div>][tags][notes][wss][picture][<div>\n\n</div>]", host.Run("get", url + "2&ControlMode=Edit").Replace("\r", ""));
         }
     }

@@ -59,8 +59,12 @@ namespace Weltevik.Wss3.FieldContentPanelSolution {
             //check if all needed properties are filled
             if (SPContext.Current != null && SPContext.Current.ListItem != null && !string.IsNullOrEmpty(FieldName)) {
 
-                //find field in the collection
-                var field = SPContext.Current.ListItem.Fields.GetFieldByInternalName(FieldName);
+                //find field in the collection (the lookup throws when the list has no such field)
+                SPField field = null;
+                try {
+                    field = SPContext.Current.ListItem.Fields.GetFieldByInternalName(FieldName);
+                } catch (System.ArgumentException) {
+                }
 
                 if (field != null) {
                     //if field exists, check if it's has any value
