@@ -32,6 +32,7 @@ namespace LanguageConfigurationSolution
 					{
 						string defaultSubWeb = site.RootWeb.Properties["LanguageConfigurationDefaultSubWeb"];
 						foreach( SPWeb subweb in site.RootWeb.Webs)
+						using (subweb)
 						{
 							ListItem item = new ListItem(subweb.Name, subweb.Name);
 							if ( defaultSubWeb != null && String.Compare(subweb.Name, defaultSubWeb, true) == 0 )
@@ -58,6 +59,7 @@ namespace LanguageConfigurationSolution
 				using (SPSite site = new SPSite(SPContext.Current.Site.ID))
 				{
 					foreach( SPWeb subweb in site.RootWeb.Webs)
+					using (subweb)
 					{
 						DataRow row = dtRootWebSubWebs.NewRow();
 						row[dcId] = subweb.ID;
@@ -98,7 +100,7 @@ namespace LanguageConfigurationSolution
 			
 			if (SPContext.Current != null)
 			{
-				using (SPSite site = SPContext.Current.Site)
+				using (SPSite site = new SPSite(SPContext.Current.Site.ID))
 				{
 					using (SPWeb rootWeb = site.OpenWeb(site.RootWeb.ID))
 					{

@@ -33,7 +33,8 @@ namespace LanguageConfigurationSolution.LanguageSwitch
 		
 		private void CreateLanguageSwitch(SPSite site, PortalSiteMapNode node, ref int count)
 		{
-			using (SPWeb subweb = site.OpenWeb(node.WebId))
+			// the container keeps the web for the postback events and closes it when it is disposed
+			SPWeb subweb = site.OpenWeb(node.WebId);
 			{
 				bool ignorethis = false;
 				if (!subweb.Properties.ContainsKey("LanguageSubWeb"))
@@ -101,14 +102,15 @@ namespace LanguageConfigurationSolution.LanguageSwitch
 					
 					count++;
 				}
-
+				else
+					subweb.Dispose();
 			}
 		}
 
 		
 		protected override void CreateLanguageSwitches()
 		{
-			using (SPSite site = new SPSite(SPContext.Current.Site.ID))
+			SPSite site = SPContext.Current.Site;
 			{			
 				int count = 0;
 				

@@ -48,6 +48,13 @@ namespace LanguageConfigurationSolution.LanguageSwitch
 			get { return _publishingweb; }
 		}
 
+		// The switch opened the web for this container: it is closed with the container, when the page is done.
+		public override void Dispose()
+		{
+			_rootweb.Dispose();
+			base.Dispose();
+		}
+
 		public void JumpLanguage(object sender, EventArgs e)
 		{
 		}

@@ -132,7 +132,7 @@ namespace LanguageConfigurationSolution {
                     //If this is not deleted the SPWeb object (site.RootWeb) will fail if you re-activate the feature
                     file.Delete();
                 }
-            }catch{}
+            }catch{ if (file != null) throw; }
         }
 
 

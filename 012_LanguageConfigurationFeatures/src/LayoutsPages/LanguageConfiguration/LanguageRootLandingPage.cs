@@ -124,6 +124,7 @@ namespace LanguageConfigurationSolution
                     catch { }
 
                     foreach (SPWeb web in site.RootWeb.Webs)
+                    using (web)
                     {
                         if (web.Properties.ContainsKey("LanguageSubWeb"))
                         {
@@ -172,6 +173,7 @@ namespace LanguageConfigurationSolution
             try
             {
                 foreach (SPWeb web in site.RootWeb.Webs)
+                using (web)
                 {
                     if (web.Properties.ContainsKey("LanguageSubWeb"))
                     {

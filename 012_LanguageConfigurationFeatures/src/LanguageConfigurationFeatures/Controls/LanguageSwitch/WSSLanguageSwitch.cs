@@ -83,6 +83,8 @@ namespace LanguageConfigurationSolution.LanguageSwitch
                 count++;
 
             }
+            else
+                web.Dispose();
         }
 
         /// <summary>
@@ -90,7 +92,7 @@ namespace LanguageConfigurationSolution.LanguageSwitch
         /// </summary>
         protected override void CreateLanguageSwitches()
         {
-            SPSite web_site = new SPSite(SPContext.Current.Site.ID);
+            SPSite web_site = SPContext.Current.Site;
             int count = 0;
             foreach (SPWeb web in web_site.RootWeb.Webs)
             {
