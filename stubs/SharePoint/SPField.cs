@@ -234,6 +234,7 @@ namespace Microsoft.SharePoint
     {
         public SPFieldLookupValue(string fieldValue)
         {
+            if (fieldValue == null) return; // an empty lookup: LookupId 0, as SharePoint gives
             string[] parts = fieldValue.Split(new[] { ";#" }, 2, StringSplitOptions.None);
             LookupId = int.Parse(parts[0]);
             LookupValue = parts.Length > 1 ? parts[1] : "";

@@ -14,7 +14,7 @@ namespace Solutions.Tests
         const string Trips = "11111111-0000-0000-0000-000000000004";
         const string Tree = "Fields_ctl01_ctl00_TreeView1_cs_";
 
-        // Regions <- Countries <- Cities, each looking up its parent; Trips has a multi-level select over Cities and a required checkbox.
+        // Regions <- Countries <- Cities, each looking up its parent; Areas looks itself up; Trips has a multi-level select over Cities and a required checkbox.
         static HostRun Site()
         {
             return new HostRun("<WebApplication Id='" + Guid.NewGuid() + "' Url='http://localhost/'><IisSettings Zone='Default' Path='web' />"
@@ -24,6 +24,8 @@ namespace Solutions.Tests
                 + Item(1, "Netherlands", "Region", "1;#Europe") + Item(2, "Japan", "Region", "2;#Asia") + "</List>"
                 + "<List Id='11111111-0000-0000-0000-000000000003' Title='Cities' Url='Lists/Cities'><Field Name='Title' /><Field Name='Country' Type='Lookup' List='{11111111-0000-0000-0000-000000000002}' />"
                 + Item(1, "Amsterdam", "Country", "1;#Netherlands") + Item(2, "Utrecht", "Country", "1;#Netherlands") + Item(3, "Tokyo", "Country", "2;#Japan") + "</List>"
+                + "<List Id='11111111-0000-0000-0000-000000000005' Title='Areas' Url='Lists/Areas'><Field Name='Title' /><Field Name='Parent' Type='Lookup' List='Areas' />"
+                + Item(1, "Europe") + Item(2, "Benelux", "Parent", "1;#Europe") + Item(3, "Netherlands", "Parent", "2;#Benelux") + "</List>"
                 + "<List Id='" + Trips + "' Title='Trips' Url='Lists/Trips'><Field Name='Title' />"
                 + "<Field Name='Places' Type='MultiLevelSelect'><Property Name='ListUrl'>/Lists/Cities</Property></Field>"
                 + "<Field Name='Agree' Type='RequiredCheckbox'><Property Name='Text'>I agree</Property><Property Name='ErrorMessage'>Please agree</Property></Field>"
@@ -108,6 +110,9 @@ namespace Solutions.Tests
             Assert.DoesNotContain(">Amsterdam</span>", host.Run("get", "http://localhost/Lists/Trips/NewForm.aspx"));
             Assert.Contains("Is the list &quot;/Lists/Nothing&quot; valid and/or accessible?", host.Run("post", edit, "FieldEditor$ausList=/Lists/Nothing", "Save=OK"));
             Assert.Equal("/Lists/Countries", Property(host, "Places", "ListUrl"));
+
+            host.Run("post", edit, "FieldEditor$ausList=/Lists/Areas/AllItems.aspx", "Save=OK");
+            Assert.Contains("<span id=\"Fields_ctl01_ctl00_TreeView1_0_0_0_txt\" class=\"Fields_ctl01_ctl00_TreeView1_0\">Netherlands</span>", host.Run("get", "http://localhost/Lists/Trips/NewForm.aspx"));
         }
 
         [Fact]
@@ -126,6 +131,12 @@ namespace Solutions.Tests
             Assert.Equal("Tokyo", field.FindValue(site, "Tokyo").Title);
             Assert.Null(field.FindValue(site, "Atlantis"));
             Assert.Equal("Amsterdam;Tokyo", ((MultiLevelSelectField.MultiLevelSelectFieldValue)field.GetFieldValue("Lists/Cities/1_.000\nLists/Cities/3_.000")).ToText(site));
+
+            field.Required = true;
+            field.Update();
+            Assert.Equal("/Lists/Cities", ((SPFieldUrlValue)field.GetCustomProperty("ListUrl")).Url);
+            field.ListUrl = "/Lists/Areas";
+            Assert.Null(field.FindValue(site, "Atlantis"));
         }
     }
 }

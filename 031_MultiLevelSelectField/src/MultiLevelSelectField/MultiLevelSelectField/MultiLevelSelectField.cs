@@ -77,8 +77,9 @@ namespace MultiLevelSelectField {
         public override void OnAdded(SPAddFieldOptions op) {
             _preventUpdate = true;
             SPFieldUrlValue updateListValue = (SPFieldUrlValue)GetNamedThreadData("ListUrl");
-            base.SetCustomProperty("ListUrl", updateListValue);
+            if (updateListValue != null) base.SetCustomProperty("ListUrl", updateListValue);
             this.Update();
+            _preventUpdate = false;
             ClearNamedThreadData("ListUrl");
         }
 
@@ -89,8 +90,9 @@ namespace MultiLevelSelectField {
             if (!_preventUpdate) {
                 _preventUpdate = true;
                 SPFieldUrlValue updateListValue = (SPFieldUrlValue)GetNamedThreadData("ListUrl");
-                base.SetCustomProperty("ListUrl", updateListValue);
+                if (updateListValue != null) base.SetCustomProperty("ListUrl", updateListValue);
                 this.Update();
+                _preventUpdate = false;
                 ClearNamedThreadData("ListUrl");
             }
         }
@@ -151,7 +153,8 @@ namespace MultiLevelSelectField {
                                 } else {
                                     lookupList = lookupWeb.Lists[field.LookupList];
                                 }
-                                listUrl = lookupList.DefaultViewUrl;
+                                // a list that looks itself up has been searched already
+                                if (lookupList.ID != list.ID) listUrl = lookupList.DefaultViewUrl;
                             }
                         }
                     }
@@ -213,6 +216,7 @@ namespace MultiLevelSelectField {
                             }
 
                             SPFieldLookupValue fldval = new SPFieldLookupValue((string)litem[lfld.Id]);
+                            if (fldval.LookupId == 0) break;
                             litem = list.GetItemById(fldval.LookupId);
                             curpath = litem.Title + seperator + curpath;
                         } else
@@ -284,7 +288,7 @@ namespace MultiLevelSelectField {
                                 lookupList = lookupWeb.Lists[new Guid(fld.LookupList)];
                             else
                                 lookupList = lookupWeb.Lists[fld.LookupList];
-                            item = lookupList.GetItemById(value.LookupId);
+                            item = value.LookupId == 0 ? null : lookupList.GetItemById(value.LookupId);
                         }
                     } else item = null;
                 }

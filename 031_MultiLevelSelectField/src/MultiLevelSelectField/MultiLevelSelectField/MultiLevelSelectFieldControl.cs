@@ -137,19 +137,21 @@ namespace MultiLevelSelectField {
                             SPSecurity.RunWithElevatedPrivileges(election);
                             throw;
                         }
-                        ProcessList(llist.DefaultViewUrl);
+                        // a list that looks itself up holds its own parents
+                        if (llist.ID != list.ID) ProcessList(llist.DefaultViewUrl);
 
                         foreach (SPListItem item in list.Items) {
                             TreeNode newnode = new TreeNode(item.Title, item.Url);
                             SPFieldLookupValue value = new SPFieldLookupValue((string)item[sfl.Id]);
-                            SPListItem parentitem = llist.GetItemById(value.LookupId);
-                            TreeNode parentnode = FindNode(TreeView1, parentitem.Url);
-                            if (parentnode == null) {
+                            // an item without a parent is a top node
+                            SPListItem parentitem = value.LookupId == 0 ? null : llist.GetItemById(value.LookupId);
+                            TreeNode parentnode = parentitem == null ? null : FindNode(TreeView1, parentitem.Url);
+                            if (parentnode == null && parentitem != null) {
                                 throw new Exception(string.Format("Unable to find parentnode with value \"{0}\"", value.LookupValue));
                             }
                             newnode.SelectAction = TreeNodeSelectAction.None;
                             newnode.PopulateOnDemand = false;
-                            parentnode.ChildNodes.Add(newnode);
+                            (parentnode == null ? TreeView1.Nodes : parentnode.ChildNodes).Add(newnode);
                         }
                     }
                 } else {

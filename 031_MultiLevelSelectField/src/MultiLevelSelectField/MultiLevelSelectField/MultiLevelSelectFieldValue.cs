@@ -43,9 +43,9 @@ namespace MultiLevelSelectField {
                 if (string.IsNullOrEmpty(Url)) {
                     return null;
                 } else {
-                    using (SPWeb web = SPContext.Current.Site.OpenWeb(Url)) {
-                        return web.GetListItem(Url);
-                    }
+                    // the item's web stays open for the caller, who disposes the item's ParentList.ParentWeb
+                    SPWeb web = SPContext.Current.Site.OpenWeb(Url);
+                    return web.GetListItem(Url);
                 }
             }
         }
@@ -59,9 +59,9 @@ namespace MultiLevelSelectField {
             if (string.IsNullOrEmpty(Url)) {
                 return null;
             } else {
-                using (SPWeb web = site.OpenWeb(Url)) {
-                    return web.GetListItem(Url);
-                }
+                // the item's web stays open for the caller, who disposes the item's ParentList.ParentWeb
+                SPWeb web = site.OpenWeb(Url);
+                return web.GetListItem(Url);
             }
         }
 
