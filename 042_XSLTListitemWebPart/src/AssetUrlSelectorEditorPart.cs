@@ -87,7 +87,7 @@ namespace XSLTListitemWebPart {
                 {
                     int index = assetUrl.IndexOf(pattern);
                     string listUrl = assetUrl.Substring(0, index);
-                    int id = int.Parse(assetUrl.Substring(pattern.Length + index));
+                    int id = int.Parse(assetUrl.Substring(pattern.Length + index).Split('&')[0]);
 
                     try
                     {

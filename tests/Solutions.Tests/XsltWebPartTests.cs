@@ -127,7 +127,7 @@ namespace Solutions.Tests
             string shown = host.Run("get", page);
             Assert.Contains("<option value=\"Short\">Short</option>", shown);
             Assert.Contains("<option value=\"Control\">Control</option>", shown);
-            Assert.Contains("[/Lists/Tasks/1_.000]", host.Run("post", page, "item_ListItemUrl$ausepc$Selector=/Lists/Tasks/DispForm.aspx?ID=1"));
+            Assert.Contains("[/Lists/Tasks/1_.000]", host.Run("post", page, "item_ListItemUrl$ausepc$Selector=/Lists/Tasks/DispForm.aspx?ID=1&Source=/edit.aspx"));
         }
 
         [Fact]

@@ -91,7 +91,7 @@ namespace XSLTListitemWebPart
                 }
                 HyperLink rightHyperLink = new HyperLink();
                 rightHyperLink.NavigateUrl = "javascript:HelpWindowKey('" + helpTopic + "');";
-                rightHyperLink.Text = SPHttpUtility.NoEncode("MultiPagesHelpLinkText");
+                rightHyperLink.Text = SPHttpUtility.NoEncode(SPResource.GetString("MultiPagesHelpLinkText"));
 
                 rightDiv.Controls.Add(rightHyperLink);
             }

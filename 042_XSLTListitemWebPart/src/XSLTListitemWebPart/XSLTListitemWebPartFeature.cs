@@ -169,6 +169,8 @@ namespace XSLTListitemWebPart
             if ((!string.IsNullOrEmpty(XSLTLink)) && (!(SPContext.Current == null)))
             {
                 SPListItem listitem = null;
+                SPSite parentSite = null;
+                SPWeb parentWeb = null;
                 
                 // with relative url in SharePoint, direct access is not always possible; the current user might not 
                 // have access to the given url while the web part still has to show it. Therefore we run this part
@@ -182,13 +184,10 @@ namespace XSLTListitemWebPart
                             string Url = SPUrlUtility.CombineUrl(site.RootWeb.Url, ListItemUrl);
                             try
                             {
-                                using (SPSite parentSite = new SPSite(Url))
-                                {
-                                    using (SPWeb parentWeb = parentSite.OpenWeb())
-                                    {
-                                        listitem = parentWeb.GetListItem(ListItemUrl);
-                                    }
-                                }
+                                // the item's site and web stay open until it is transformed
+                                parentSite = new SPSite(Url);
+                                parentWeb = parentSite.OpenWeb();
+                                listitem = parentWeb.GetListItem(ListItemUrl);
                             }
                             catch (Exception ex) { HandleError(string.Format("Error when retrieving ListItem from Url '{0}' ({1})", ListItemUrl, Url), ex); }
                         }
@@ -202,6 +201,8 @@ namespace XSLTListitemWebPart
                 {
                     CreateOutputControl(listitem);
                 });
+                if (parentWeb != null) parentWeb.Dispose();
+                if (parentSite != null) parentSite.Dispose();
 
                 if (this._partContent == null)
                     return;
