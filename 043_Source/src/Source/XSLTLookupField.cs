@@ -65,7 +65,7 @@ namespace XSLTLookupField
 				//Retrieve item(s)
 				List<SPListItem> listitems = new List<SPListItem>();
 				SPFieldLookup field = (SPFieldLookup)this.Field;
-				using (SPWeb LookupWeb = SPContext.Current.Site.OpenWeb(field.LookupWebId))
+				using (SPWeb LookupWeb = elevatedSite.OpenWeb(field.LookupWebId))
 				{
 					SPList Lookuplist = null;
 
