@@ -199,7 +199,7 @@ namespace Microsoft.SharePoint
         public string Name { get { return Url.Substring(Url.LastIndexOf('/') + 1); } }
         public string ServerRelativeUrl { get { return web.ServerRelativeUrl.TrimEnd('/') + "/" + Url; } }
         public SPFileCollection Files { get; private set; }
-        public SPFolderCollection SubFolders { get { return new SPFolderCollection(web, Url); } }
+        public SPFolderCollection SubFolders { get { return web.FoldersIn(Url); } }
         public Guid UniqueId { get { return StableId.Of(web.ID + "/" + Url + "/"); } }
 
         /// <summary>A folder's item; the stand-in keeps none for folders.</summary>

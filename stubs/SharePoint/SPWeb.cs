@@ -77,21 +77,25 @@ namespace Microsoft.SharePoint
         }
 
         /// <summary>The web's top-level folders.</summary>
-        public SPFolderCollection Folders
+        public SPFolderCollection Folders { get { return FoldersIn(""); } }
+
+        /// <summary>The folders right below a folder ("" for the web's top level).</summary>
+        internal SPFolderCollection FoldersIn(string parent)
         {
-            get
-            {
-                SPFolderCollection folders = new SPFolderCollection(this, "");
-                List<string> names = new List<string>();
-                foreach (SPList list in lists) names.Add(list.RootFolder.Url.Split('/')[0]);
-                foreach (string folder in Folders_) names.Add(folder.Split('/')[0]);
-                foreach (SPFile file in StoredFiles)
-                    if (file.Url.Contains("/")) names.Add(file.Url.Split('/')[0]);
-                foreach (string name in names)
+            SPFolderCollection folders = new SPFolderCollection(this, parent);
+            string prefix = parent.Length > 0 ? parent + "/" : "";
+            List<string> paths = new List<string>();
+            foreach (SPList list in lists) paths.Add(list.RootFolder.Url);
+            paths.AddRange(Folders_);
+            foreach (SPFile file in StoredFiles) paths.Add(file.Url.Substring(0, Math.Max(0, file.Url.LastIndexOf('/'))));
+            foreach (string path in paths)
+                if (path.Length > prefix.Length && path.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
+                {
+                    string name = path.Substring(0, prefix.Length) + path.Substring(prefix.Length).Split('/')[0];
                     if (!folders.Exists(delegate(SPFolder f) { return string.Equals(f.Url, name, StringComparison.OrdinalIgnoreCase); }))
                         folders.Add(new SPFolder(this, name));
-                return folders;
-            }
+                }
+            return folders;
         }
 
         public SPFolder GetFolder(Guid uniqueId)

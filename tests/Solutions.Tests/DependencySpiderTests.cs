@@ -27,9 +27,11 @@ namespace Solutions.Tests
             return host;
         }
 
-        static HostRun Spidered(int port)
+        static HostRun Spidered(int port, Action<XElement> change = null)
         {
             HostRun host = Site(port);
+            if (change != null)
+                host.Change(change);
             host.Run("post", "http://127.0.0.1:" + port + "/" + Layouts + "DependencySpiderConfiguration.aspx", "cbEnabled=on", "cbStoreMap=on", "cbSpiderEnabled=on",
                 "selReportingList=http://127.0.0.1:" + port + "/", "btnSave=Save");
             using (host.Serve(port))
@@ -113,6 +115,37 @@ namespace Solutions.Tests
                 Assert.Contains("<LI class=\"Css\">Link: <a href=\"" + root + "style.css\">", dependencies);
                 Assert.Contains("<LI class=\"Image\">Link: <a class=\"error\" href=\"" + root + "pic.png\">", dependencies);
                 Assert.Contains("<LI class=\"Hyperlink\">Link: <a class=\"error\" href=\"" + root + "missing.htm\">", dependencies);
+            }
+        }
+
+        [Fact]
+        public void AFailingSiteCollectionLeavesTheOthersToTheJob()
+        {
+            int port = HostRun.FreePort();
+            HostRun host = Spidered(port, farm => farm.Descendants("Site").First().AddAfterSelf(XElement.Parse("<Site Id='" + Guid.NewGuid() + "' Url='/sites/two'><Web Id='" + Guid.NewGuid()
+                + "' Url='/sites/two'><BagProperty Name='dependencyspider.enabled' Value='True' /><BagProperty Name='dependencyspider.report' Value='http://127.0.0.1:" + port + "/sites/gone' /></Web></Site>")));
+            Assert.Equal(new[] { "http://127.0.0.1:" + port + "/Pages/missing.htm", "http://127.0.0.1:" + port + "/Pages/pic.png" }, Reported(host));
+        }
+
+        [Fact]
+        public void FilesInSubfoldersAreMappedAndCrawledUrlsShownAsText()
+        {
+            int port = HostRun.FreePort();
+            HostRun host = Spidered(port, farm =>
+            {
+                farm.Descendants("List").First().Add(new XElement("Item", new XAttribute("ID", "5"), new XAttribute("File", "Pages/sub/deep.htm")));
+                farm.Descendants("Web").First().Add(new XElement("File", new XAttribute("Url", "Pages/sub/deep.htm"), new XAttribute("Text", "<a href='new<b>.htm'>new</a><a href='mailto:web@example.com'>mail</a>")));
+            });
+            string site = "http://127.0.0.1:" + port + "/", sub = site + "Pages/sub/";
+            using (host.Serve(port))
+            {
+                string status = host.Run("get", site + Layouts + "DependencySpiderJobStatus.aspx");
+                Assert.Contains("<span id=\"lblIndexerCount\">5</span>", status);
+                Assert.Contains("<li>" + sub + "deep.htm</li>", status);
+                Assert.Contains("<li>" + sub + "new&lt;b&gt;.htm (", status);
+                string dependencies = host.Run("get", site + Layouts + "PageDependencies.aspx?ItemUrl=/Pages/sub/deep.htm");
+                Assert.Contains("\">" + sub + "new&lt;b&gt;.htm (", dependencies);
+                Assert.Contains("<LI class=\"Hyperlink\">Link: <a class=\"unknown\">mailto:web@example.com</a>", dependencies);
             }
         }
 

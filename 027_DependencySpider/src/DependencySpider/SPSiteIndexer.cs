@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
@@ -37,14 +38,27 @@ namespace Weltevik.Wss3.DependencySpiderSolution
             }
         }
 
+        internal static IEnumerable<SPFolder> AllFolders(SPFolderCollection folders)
+        {
+            foreach (SPFolder folder in folders)
+            {
+                yield return folder;
+                foreach (SPFolder subfolder in AllFolders(folder.SubFolders))
+                    yield return subfolder;
+            }
+        }
+
         public void Index(SPSite sitecollection)
         {
             foreach (SPWeb web in sitecollection.AllWebs)
             {
                 if (web.AllowAnonymousAccess == false)
+                {
+                    web.Dispose();
                     continue;
+                }
 
-                foreach (SPFolder folder in web.Folders)
+                foreach (SPFolder folder in AllFolders(web.Folders))
                 {
                     foreach (SPFile file in folder.Files)
                     {
@@ -64,6 +78,7 @@ namespace Weltevik.Wss3.DependencySpiderSolution
                         }
                     }
                 }
+                web.Dispose();
             }
         }
 

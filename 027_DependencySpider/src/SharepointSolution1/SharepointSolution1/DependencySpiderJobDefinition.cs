@@ -184,6 +184,7 @@ namespace Weltevik.Wss3.DependencySpiderSolution
                 System.Diagnostics.Trace.WriteLine("Not OK");
                 System.Diagnostics.Trace.WriteLine(ex.Message);
                 System.Diagnostics.Trace.WriteLine(ex.ToString());
+                throw;
             }
 
             System.Diagnostics.Trace.WriteLine(string.Format("Remembering the ID's of '{0}' listitems", currentitems.Count));
@@ -312,10 +313,10 @@ namespace Weltevik.Wss3.DependencySpiderSolution
                             System.IO.StringWriter writer = new System.IO.StringWriter();
                             dependencymap.WriteXml(writer);
                             storage.dependencymap = writer.GetStringBuilder().ToString();
-                            storage.Update();
                         }
                     }
                 }
+                storage.Update();
 
 
                 using (Microsoft.SharePoint.SPWeb web = site.OpenWeb(site.RootWeb.ID))
@@ -383,6 +384,10 @@ namespace Weltevik.Wss3.DependencySpiderSolution
                         {
                             System.Diagnostics.Trace.WriteLine(string.Format("{0}: DependencySpider is not enabled for Sitecollection '{1}'.", this.GetType().FullName, site.MakeFullUrl(site.ServerRelativeUrl)));
                         }
+                    }
+                    catch (Exception ex)
+                    {
+                        System.Diagnostics.Trace.WriteLine(string.Format("{0}: Error\r\n{1}", this.GetType().FullName, ex.ToString()));
                     }
                     finally
                     {

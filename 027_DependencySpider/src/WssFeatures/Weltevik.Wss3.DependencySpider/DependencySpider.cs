@@ -30,7 +30,7 @@ namespace Weltevik.Wss3.DependencySpiderSolution
             DependencyMapStorage d = GetValue<DependencyMapStorage>(site.ID);
             if (d == null)
             {
-                d = new DependencyMapStorage("DependencyMap", this.Parent, site.ID);
+                d = new DependencyMapStorage(site.ID.ToString(), this.Parent, site.ID);
             }
             return d;
 

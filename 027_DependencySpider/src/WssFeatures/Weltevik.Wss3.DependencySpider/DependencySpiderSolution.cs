@@ -213,7 +213,7 @@ namespace Weltevik.Wss3.DependencySpiderSolution
         private void IndexSharePointPage(SPFile file, string responseurl, WebResponse response, Queue<string> spiderqueue, List<string> spideredurls, DependencyMap dependencymap)
         {
             Trace.WriteLine(String.Format("{0}: Indexing page: \"{1}\"",GetType().FullName,responseurl));
-            DependencyMap.ResourceRow resource = addorgetresource(dependencymap, response.ResponseUri.ToString());
+            DependencyMap.ResourceRow resource = addorgetresource(dependencymap, responseurl);
             HtmlDocument document = new HtmlDocument();
             document.Load(response.GetResponseStream());
             List<SPSiteSpider.Reference> icons = GetIconReferences(responseurl, document);
@@ -303,9 +303,9 @@ namespace Weltevik.Wss3.DependencySpiderSolution
 
         private bool AllowIndex(string url)
         {
-            bool result = true;
+            bool result = url.StartsWith(Uri.UriSchemeHttp, StringComparison.InvariantCultureIgnoreCase);
 
-            if (!String.IsNullOrEmpty(IncludeRules))
+            if (result && !String.IsNullOrEmpty(IncludeRules))
             {
                 result = false;
                 foreach (string rule in IncludeRules.Split(new string[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries))
@@ -350,7 +350,7 @@ namespace Weltevik.Wss3.DependencySpiderSolution
             {
                 if (web.AllowAnonymousAccess)
                 {
-                    foreach (SPFolder folder in web.Folders)
+                    foreach (SPFolder folder in SPSiteIndexer.AllFolders(web.Folders))
                     {
                         foreach (SPFile file in folder.Files)
                         {
@@ -375,6 +375,7 @@ namespace Weltevik.Wss3.DependencySpiderSolution
                         }
                     }
                 }
+                web.Dispose();
             }
             Trace.Write(String.Format("Number or urls fed to the spider: {0}", spiderqueue.Count));
             while (spiderqueue.Count > 0)

@@ -144,7 +144,7 @@ namespace Weltevik.Wss3.DependencySpiderSolution
              base.CreateChildControls();
         }
 
-        private void CheckCrawlRules(string rules)
+        private bool CheckCrawlRules(string rules)
         {
             foreach (string rule in rules.Split(new string[] { "\r\n" },StringSplitOptions.RemoveEmptyEntries))
 	        {
@@ -156,9 +156,10 @@ namespace Weltevik.Wss3.DependencySpiderSolution
                 catch (Exception ex)
                 {
                     lblStatus.Text = String.Format("Failed parsing CrawlRule: {0}.\r\nError: {1}", rule, ex.Message);
-                    return;
+                    return false;
                 }
 	        }
+            return true;
         }
 
         protected void btnSave_Click(object sender, EventArgs e)
@@ -201,7 +202,8 @@ namespace Weltevik.Wss3.DependencySpiderSolution
                             }
                         }
                         
-                    rootWeb.Properties[DependencySpiderFeatureReceiver.DEPENDENCYSPIDERREPORTKEY] = selReportingList.AssetUrl;
+                    if (lblStatus.Text.Length == 0)
+                        rootWeb.Properties[DependencySpiderFeatureReceiver.DEPENDENCYSPIDERREPORTKEY] = selReportingList.AssetUrl;
                 }
 
                 if (cbStoreMap != null)
@@ -216,14 +218,14 @@ namespace Weltevik.Wss3.DependencySpiderSolution
 
                 if (tbExcludeCrawlRules != null)
                 {
-                    CheckCrawlRules(tbExcludeCrawlRules.Text);
-                    rootWeb.Properties[DependencySpiderFeatureReceiver.DEPENDENCYSPIDEREXCLUDERULESKEY] = tbExcludeCrawlRules.Text;
+                    if (CheckCrawlRules(tbExcludeCrawlRules.Text))
+                        rootWeb.Properties[DependencySpiderFeatureReceiver.DEPENDENCYSPIDEREXCLUDERULESKEY] = tbExcludeCrawlRules.Text;
                 }
 
                 if (tbIncludeCrawlRules != null)
                 {
-                    CheckCrawlRules(tbIncludeCrawlRules.Text);
-                    rootWeb.Properties[DependencySpiderFeatureReceiver.DEPENDENCYSPIDERINCLUDERULESKEY] = tbIncludeCrawlRules.Text;
+                    if (CheckCrawlRules(tbIncludeCrawlRules.Text))
+                        rootWeb.Properties[DependencySpiderFeatureReceiver.DEPENDENCYSPIDERINCLUDERULESKEY] = tbIncludeCrawlRules.Text;
                 }
 
                 rootWeb.Properties.Update();

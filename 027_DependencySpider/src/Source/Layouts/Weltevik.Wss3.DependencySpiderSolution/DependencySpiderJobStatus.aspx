@@ -9,9 +9,9 @@
 <tr><td>Data (KB)</td><td><asp:Label ID="lblSpiderData" runat="server" /></td><td>Map (KB)</td><td><asp:Label ID="lblDatasetSize" runat="server" /></td></tr>
 </table>
 <h3>SharePoint files nothing links to</h3>
-<asp:Repeater ID="rptUnlinkedSPObjects" runat="server"><HeaderTemplate><ul></HeaderTemplate><ItemTemplate><li><%# Eval("Url") %></li></ItemTemplate><FooterTemplate></ul></FooterTemplate></asp:Repeater>
+<asp:Repeater ID="rptUnlinkedSPObjects" runat="server"><HeaderTemplate><ul></HeaderTemplate><ItemTemplate><li><%# HttpUtility.HtmlEncode(Eval("Url")) %></li></ItemTemplate><FooterTemplate></ul></FooterTemplate></asp:Repeater>
 <h3>Resources with errors</h3>
-<asp:Repeater ID="rptErrors" runat="server"><HeaderTemplate><ul></HeaderTemplate><ItemTemplate><li><%# Eval("Url") %> (<%# Eval("ContentType") %>) <asp:HyperLink ID="Referer" runat="server" Text="Referers" /></li></ItemTemplate><FooterTemplate></ul></FooterTemplate></asp:Repeater>
+<asp:Repeater ID="rptErrors" runat="server"><HeaderTemplate><ul></HeaderTemplate><ItemTemplate><li><%# HttpUtility.HtmlEncode(Eval("Url")) %> (<%# HttpUtility.HtmlEncode(Eval("ContentType")) %>) <asp:HyperLink ID="Referer" runat="server" Text="Referers" /></li></ItemTemplate><FooterTemplate></ul></FooterTemplate></asp:Repeater>
 </asp:PlaceHolder>
 </form></body>
 </html>

@@ -76,7 +76,7 @@ namespace Weltevik.Wss3.DependencySpiderSolution
                         HyperLink sr = new HyperLink();
                         if (IsLinkableUrl(d.ResourceRowByFK_Resource_Source_Dependency.Url))
                             sr.NavigateUrl = d.ResourceRowByFK_Resource_Source_Dependency.Url;
-                        sr.Text = d.ResourceRowByFK_Resource_Source_Dependency.Url;
+                        sr.Text = HttpUtility.HtmlEncode(d.ResourceRowByFK_Resource_Source_Dependency.Url);
                         src.Controls.Add(sr);
                     }
 
@@ -95,7 +95,7 @@ namespace Weltevik.Wss3.DependencySpiderSolution
                         dependency.Controls.Add(d);
                         if (IsLinkableUrl(depres.Url))
                             d.NavigateUrl = depres.Url;
-                        d.Text = depres.Url;
+                        d.Text = HttpUtility.HtmlEncode(depres.Url);
                         if (!dep.IsTypeNull())
                             dependency.Attributes.Add("class", dep.Type);
                         if (depres.IsErrorNull())
@@ -106,7 +106,7 @@ namespace Weltevik.Wss3.DependencySpiderSolution
                         else if (depres.Error==true)
                         {
                             d.Attributes.Add("class", "error");
-                            d.Text += " ("+depres.ContentType+")";
+                            d.Text += " ("+HttpUtility.HtmlEncode(depres.ContentType)+")";
                         }
                     }
                 }

@@ -97,7 +97,7 @@ namespace Weltevik.Wss3.DependencySpiderSolution
                     DependencyMap.ResourceRow res = dataItem.ResourceRowByFK_Resource_Source_Dependency;
                     if (IsLinkableUrl(res.Url))
                         ReferedUrl.NavigateUrl = res.Url;
-                    ReferedUrl.Text = res.Url;
+                    ReferedUrl.Text = HttpUtility.HtmlEncode(res.Url);
                 }
             }
         }
