@@ -98,7 +98,7 @@ namespace FlashSolution
                 {
                     string key = splitLine[0].Trim();
                     string value = splitLine[1].Trim();
-                    dictionary.Add(key, value);
+                    dictionary[key] = value;
                 }
                 line = reader.ReadLine();
             }

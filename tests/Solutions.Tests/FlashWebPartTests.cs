@@ -55,6 +55,12 @@ namespace Solutions.Tests
             textbox.Text = "x=2\ny = 3\nnot a pair";
             Assert.True(editor.ApplyChanges());
             Assert.Equal("x=2\r\ny=3\r\n", part.flashvars);
+            // A key on two lines keeps its last value, in the editor part and in the stored property.
+            textbox.Text = "x=2\nx=4";
+            Assert.True(editor.ApplyChanges());
+            Assert.Equal("x=4\r\n", part.flashvars);
+            part.flashvars = "y=1\ny=5";
+            Assert.Equal("y=5\r\n", part.flashvars);
         }
     }
 

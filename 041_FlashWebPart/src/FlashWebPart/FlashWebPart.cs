@@ -357,7 +357,7 @@ namespace FlashSolution
                         {
                             string k = kv[0].Trim();
                             string v = kv[1].Trim();
-                            flashattributes.flashvars.Add(k, v);
+                            flashattributes.flashvars[k] = v;
                         }
                         l = sr.ReadLine();
                     }
