@@ -74,6 +74,7 @@ namespace VariationsEnabledContentByQueryWebPart.WebPartCode
                                         base.ListGuid = newList.ID.ToString();
                                         base.WebUrl = newWebUrl;
                                     }
+                                    newWeb.Dispose();
                                 }
                             }
                             publishingWeb.Close();
