@@ -88,15 +88,15 @@ namespace Solutions.Tests
     // Part 024: XML sitemaps of the anonymously visible publishing pages.
     public class XmlSitemapTests
     {
-        static HostRun Farm()
+        static HostRun Farm(string site = "/")
         {
-            return new HostRun("<WebApplication Id='" + Guid.NewGuid() + "' Url='http://localhost/'><IisSettings Zone='Default' Path='web' /><Site Id='" + Guid.NewGuid() + "' Url='/'>"
-                + "<Web Id='" + Guid.NewGuid() + "' Url='/' AllowAnonymousAccess='true' WelcomePage='Pages/default.aspx'><Property Name='__PublishingFeatureActivated' Value='True' />"
+            return new HostRun("<WebApplication Id='" + Guid.NewGuid() + "' Url='http://localhost/'><IisSettings Zone='Default' Path='web' /><Site Id='" + Guid.NewGuid() + "' Url='" + site + "'>"
+                + "<Web Id='" + Guid.NewGuid() + "' Url='" + site + "' AllowAnonymousAccess='true' WelcomePage='Pages/default.aspx'><Property Name='__PublishingFeatureActivated' Value='True' />"
                 + "<List Id='" + Guid.NewGuid() + "' Title='Pages' Url='Pages' Template='DocumentLibrary' AnonymousPermMask64='ViewListItems, OpenItems'>"
                 + "<Item ID='1' File='Pages/default.aspx'><Version Created='2026-03-02T00:00:00Z' Label='2.0' /><Version Created='2026-03-01T12:00:00Z' Label='1.0' /><Value Name='Modified' Type='System.DateTime'>03/02/2026 00:00:00</Value></Item>"
                 + "<Item ID='2' File='Pages/news.aspx'><Value Name='Modified' Type='System.DateTime'>04/05/2026 00:00:00</Value></Item></List>"
                 + "<File Url='Pages/default.aspx' Text='home' /><File Url='Pages/news.aspx' Text='news' /></Web>"
-                + "<Web Id='" + Guid.NewGuid() + "' Url='/private'><Property Name='__PublishingFeatureActivated' Value='True' /><List Id='" + Guid.NewGuid() + "' Title='Pages' Url='Pages' Template='DocumentLibrary'>"
+                + "<Web Id='" + Guid.NewGuid() + "' Url='" + site.TrimEnd('/') + "/private'><Property Name='__PublishingFeatureActivated' Value='True' /><List Id='" + Guid.NewGuid() + "' Title='Pages' Url='Pages' Template='DocumentLibrary'>"
                 + "<Item ID='1' File='Pages/secret.aspx' /></List><File Url='Pages/secret.aspx' Text='secret' /></Web></Site></WebApplication>");
         }
 
@@ -134,6 +134,18 @@ namespace Solutions.Tests
 
             host.Run("stsadm", "-o", "deactivatefeature", "-name", "XmlSitemapJob", "-url", "http://localhost/");
             Assert.DoesNotContain("<JobDefinition", host.Farm);
+        }
+
+        [Fact]
+        public void JobWithoutAHostLinksFromTheSiteCollectionsUrl()
+        {
+            HostRun host = Farm("/sites/a");
+            host.Run("stsadm", "-o", "activatefeature", "-name", "XmlSitemapJob", "-url", "http://localhost/");
+            host.Run("stsadm", "-o", "setxmlsitemap", "-url", "http://localhost/sites/a", "-enable");
+            host.Run("stsadm", "-o", "startxmlsitemap", "-url", "http://localhost/sites/a");
+            host.Run("timer");
+            Assert.Contains("<loc>http://localhost/sites/a/Pages/news.aspx</loc>", host.Run("get", "http://localhost/sites/a/sitemap.0.xml"));
+            Assert.Contains("<loc>http://localhost/sites/a/sitemap.0.xml</loc>", host.Run("get", "http://localhost/sites/a/sitemapindex.xml"));
         }
     }
 }

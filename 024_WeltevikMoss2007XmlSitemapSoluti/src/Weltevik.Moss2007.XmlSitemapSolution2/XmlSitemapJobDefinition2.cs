@@ -37,7 +37,7 @@ namespace Weltevik.Moss2007.XmlSitemapSolution2
                 XmlElement url = (XmlElement)urlset.AppendChild(sitemapdocument.CreateElement("url", SITEMAPNAMESPACE));
 
                 XmlElement loc = (XmlElement)url.AppendChild(sitemapdocument.CreateElement("loc", SITEMAPNAMESPACE));
-                loc.InnerText = SPUrlUtility.CombineUrl(XmlSitemapHostname, page.ListItem.File.ServerRelativeUrl);
+                loc.InnerText = SPUrlUtility.CombineUrl(XmlSitemapHostname, page.ListItem.File.ServerRelativeUrl.Substring(web.Web.Site.ServerRelativeUrl.TrimEnd('/').Length));
 
                 XmlElement lastmod = (XmlElement)url.AppendChild(sitemapdocument.CreateElement("lastmod", SITEMAPNAMESPACE));
                 lastmod.InnerText = page.LastModifiedDate.ToString("yyyy-MM-dd");
@@ -120,6 +120,7 @@ namespace Weltevik.Moss2007.XmlSitemapSolution2
         private void ProcessSiteCollection(SPSite siteCollection)
         {
             string XmlSitemapHostname = siteCollection.RootWeb.Properties["XmlSitemapUrl"];
+            if (string.IsNullOrEmpty(XmlSitemapHostname)) XmlSitemapHostname = siteCollection.Url;
 
             int count = 0;
             XmlDocument CompleteSitemapIndexdocument = new XmlDocument();
@@ -131,6 +132,7 @@ namespace Weltevik.Moss2007.XmlSitemapSolution2
                 XmlElement urlset = null;
 
                 foreach (SPWeb subsite in site.AllWebs)
+                using (subsite)
                 {
                     if (!subsite.AllowAnonymousAccess)
                     {
@@ -232,6 +234,7 @@ namespace Weltevik.Moss2007.XmlSitemapSolution2
                     {
                         System.Diagnostics.Trace.WriteLine(string.Format("{0}: Error on SiteCollection \"{1}\":\r\n{2}", GetType().FullName, siteCollection.ServerRelativeUrl, error.ToString()));
                     }
+                    siteCollection.Dispose();
                 }
             }
             catch (Exception error)
