@@ -118,6 +118,17 @@ namespace Solutions.Tests
         }
 
         [Fact]
+        public void FeatureAndPageFindTheListOfASiteCollectionBelowTheRoot()
+        {
+            HostRun host = new HostRun("<WebApplication Id='" + Guid.NewGuid() + "' Url='http://localhost/'><IisSettings Zone='Default' Path='web' />"
+                + "<Site Id='" + Guid.NewGuid() + "' Url='/sites/a'><Web Id='" + Guid.NewGuid() + "' Url='/sites/a' /></Site></WebApplication>");
+            host.Run("stsadm", "-o", "activatefeature", "-name", "ContentCopy", "-url", "http://localhost/sites/a");
+            host.Run("stsadm", "-o", "activatefeature", "-name", "ContentCopy", "-url", "http://localhost/sites/a");
+            Assert.Single(XElement.Parse(host.Farm).Descendants("List"), l => (string)l.Attribute("Title") == "ContentCopy");
+            Assert.Contains("<a id=\"hlBrokenLinks\" href=\"/sites/a/Lists/ContentCopy/AllItems.aspx\">", host.Run("get", "http://localhost/sites/a/_layouts/ContentCopy/ContentCopy.aspx"));
+        }
+
+        [Fact]
         public void JobCopiesApprovedFilesAndPageCopiesNewerOnesAgain()
         {
             int port = HostRun.FreePort();
@@ -144,6 +155,18 @@ namespace Solutions.Tests
             }
             Assert.Equal("Alpha 2", Copied(host, "Docs/a.txt"));
             Assert.Equal("Beta", Copied(host, "Docs/sub/b.txt"));
+        }
+
+        [Fact]
+        public void JobGoesOnPastARowWhoseCopyFails()
+        {
+            int port = HostRun.FreePort();
+            HostRun host = Farms(port);
+            host.Change(farm => List(farm, "ContentCopy").Add(new XElement("Item", new XAttribute("ID", 2), Value("Title", "Gone"),
+                Value("ContentCopy_SourceFullSiteUrl", "http://127.0.0.1:" + port + "/"), Value("ContentCopy_SourceListName", "Gone"), Value("ContentCopy_DestSiteUrl", "/"))));
+            using (host.Serve(port))
+                host.Run("timer");
+            Assert.Equal("Alpha", Copied(host, "Docs/a.txt"));
         }
     }
 }

@@ -57,7 +57,7 @@ namespace Weltevik.Moss2007.ContentCopySolution
 		{
 			try
 			{
-				SPList list = SPContext.Current.Site.RootWeb.GetList("/Lists/ContentCopy");
+				SPList list = SPContext.Current.Site.RootWeb.GetList(SPContext.Current.Site.RootWeb.ServerRelativeUrl.TrimEnd('/') + "/Lists/ContentCopy");
 				hlBrokenLinks.NavigateUrl = list.DefaultViewUrl;
 			}
 			catch (Exception e)

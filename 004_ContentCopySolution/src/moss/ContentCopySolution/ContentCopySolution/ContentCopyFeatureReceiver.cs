@@ -14,7 +14,7 @@ namespace Weltevik.Moss2007.ContentCopySolution
 
 			try
 			{
-				list = site.RootWeb.GetList("/Lists/ContentCopy");
+				list = site.RootWeb.GetList(site.RootWeb.ServerRelativeUrl.TrimEnd('/') + "/Lists/ContentCopy");
 			}
 			catch
 			{

@@ -66,6 +66,10 @@ namespace Weltevik.Moss2007.ContentCopySolution
 						EventLog.WriteEntry(this.GetType().FullName, string.Format("Error occured processing Site Collection \"{0}\":\r\n{1}", site.Url, ex.ToString()), EventLogEntryType.Error);
 					});
 				}
+				finally
+				{
+					if (site != null) site.Dispose();
+				}
 			}
 		}
 
@@ -114,7 +118,17 @@ namespace Weltevik.Moss2007.ContentCopySolution
 					string ContentCopy_SourceDomain = (string)list.Items[i]["ContentCopy_SourceDomain"];
 					string ContentCopy_SourceListName = (string)list.Items[i]["ContentCopy_SourceListName"];
 					string ContentCopy_DestSiteUrl = (string)list.Items[i]["ContentCopy_DestSiteUrl"];
-					ContentCopy(site, ContentCopy_SourceFullSiteUrl, ContentCopy_SourceUserName, ContentCopy_SourcePassword, ContentCopy_SourceDomain, ContentCopy_SourceListName, ContentCopy_DestSiteUrl);
+					try
+					{
+						ContentCopy(site, ContentCopy_SourceFullSiteUrl, ContentCopy_SourceUserName, ContentCopy_SourcePassword, ContentCopy_SourceDomain, ContentCopy_SourceListName, ContentCopy_DestSiteUrl);
+					}
+					catch (Exception ex)
+					{
+						SPSecurity.RunWithElevatedPrivileges(delegate
+						{
+							EventLog.WriteEntry(this.GetType().FullName, string.Format("Error occured copying list \"{0}\" of \"{1}\":\r\n{2}", ContentCopy_SourceListName, ContentCopy_SourceFullSiteUrl, ex.ToString()), EventLogEntryType.Error);
+						});
+					}
 				}
 			}
 			catch { }
@@ -249,6 +263,7 @@ namespace Weltevik.Moss2007.ContentCopySolution
 					}
 				}
 			}
+			destWeb.Dispose();
 		}
 	}
 }
