@@ -168,8 +168,10 @@ namespace Weltevik.Spf2010.ResourceListSolution {
                                 // Set message file if it does not exist.
                                 rkAppName.SetValue("EventMessageFile", @"C:\Windows\Microsoft.NET\Framework\v2.0.50727\EventLogMessages.dll", RegistryValueKind.String);
                             }
-
+                            rkAppName.Close();
+                            rkEventLogService.Close();
                         }
+                        rkBaseRemote.Close();
                     }
                 }
             }
@@ -193,9 +195,13 @@ namespace Weltevik.Spf2010.ResourceListSolution {
                         if (rkEventLogService != null) {
                             RegistryKey rkAppName = rkEventLogService.OpenSubKey(AreaName);
                             // Delete registry key if it exists.
-                            if (rkAppName != null)
+                            if (rkAppName != null) {
+                                rkAppName.Close();
                                 rkEventLogService.DeleteSubKey(AreaName);
+                            }
+                            rkEventLogService.Close();
                         }
+                        rkBaseRemote.Close();
                     }
                 }
             }

@@ -70,8 +70,8 @@ namespace Weltevik.Spf2010.ResourceListSolution {
                     key = args[0];
                     return ResourceListReader.GetValue(key, string.Empty, "");
                 case 2: // <ListName>,<Key>
-                    string listName = args[0];
-                    key = args[1];
+                    string listName = args[0].Trim();
+                    key = args[1].Trim();
                     return ResourceListReader.GetValue(key,listName, "");
                 default:
                     throw new ArgumentException("Expected parameter in the format '<ListName>,<Key>' or '<Key>'");
