@@ -45,7 +45,10 @@ namespace QuickDeployEnhancements
                 webUrl = siteUrl.Remove(0, webUrl.Length);
                 AddToQuickDeployment(siteUrl, webUrl, itemUrl);
 
-                ClientScript.RegisterClientScriptBlock(GetType(), "GoBack", "function GoBack(){document.location='" + HttpUtility.JavaScriptStringEncode(Request["returnurl"].ToString()) + "';}", true);
+                // go back to the return url only when it is on this server, else to the web
+                Uri returnUrl = new Uri(Request.Url, Request["returnurl"] ?? SPContext.Current.Web.Url);
+                if (returnUrl.GetLeftPart(UriPartial.Authority) != Request.Url.GetLeftPart(UriPartial.Authority)) returnUrl = new Uri(SPContext.Current.Web.Url);
+                ClientScript.RegisterClientScriptBlock(GetType(), "GoBack", "function GoBack(){document.location='" + HttpUtility.JavaScriptStringEncode(returnUrl.AbsoluteUri) + "';}", true);
             }
             catch (Exception ex)
             {

@@ -102,6 +102,7 @@ namespace QuickDeployEnhancements
                         Guid jobid = (Guid)drow["Id"];
 
                         object oldctx = System.Web.HttpContext.Current.Items["HttpHandlerSPRequestContext"];
+                        bool digestEnabled = SPContext.Current.Site.WebApplication.FormDigestSettings.Enabled;
                         try
                         {
                             System.Web.HttpContext.Current.Items["HttpHandlerSPRequestContext"] = null;
@@ -114,6 +115,7 @@ namespace QuickDeployEnhancements
                         finally
                         {
                             System.Web.HttpContext.Current.Items["HttpHandlerSPRequestContext"] = oldctx;
+                            SPContext.Current.Site.WebApplication.FormDigestSettings.Enabled = digestEnabled;
                         }
 
                        

@@ -95,7 +95,10 @@ namespace Weltevik.Moss2007.QuickDeployEnhancements
                 {
                     this.Label1.Text = "You are not part of the Quick Deploy Users group. Please ask your Site Administrator to make you member of this group.";
                 }
-                ClientScript.RegisterClientScriptBlock(this.GetType(), "GoBack", "function GoBack(){document.location='" + Request["returnurl"].ToString() + "';}", true);
+                //Go back to the return url only when it is on this server, else to the web.
+                Uri returnUrl = new Uri(Request.Url, Request["returnurl"] ?? SPContext.Current.Web.Url);
+                if (returnUrl.GetLeftPart(UriPartial.Authority) != Request.Url.GetLeftPart(UriPartial.Authority)) returnUrl = new Uri(SPContext.Current.Web.Url);
+                ClientScript.RegisterClientScriptBlock(this.GetType(), "GoBack", "function GoBack(){document.location='" + HttpUtility.JavaScriptStringEncode(returnUrl.AbsoluteUri) + "';}", true);
             }
             catch (Exception ex)
             {

@@ -148,6 +148,7 @@ namespace Weltevik.Moss2007.QuickDeployEnhancements
                             DataRow row = jrdata.Rows[repeat.ItemIndex];
                             Guid jobguid = (Guid)row["Id"];
                             var iteka = HttpContext.Current.Items["HttpHandlerSPRequestContext"]; //ugly workaround for an apparent bug in SharePoint that fails when the request context is present in the HttpContext
+                            bool digestEnabled = SPContext.Current.Site.WebApplication.FormDigestSettings.Enabled;
                             try
                             {
                                 SPSecurity.RunWithElevatedPrivileges(delegate()
@@ -162,6 +163,7 @@ namespace Weltevik.Moss2007.QuickDeployEnhancements
                             finally
                             {
                                 HttpContext.Current.Items["HttpHandlerSPRequestContext"] = iteka;
+                                SPContext.Current.Site.WebApplication.FormDigestSettings.Enabled = digestEnabled;
                             }
                         }
                         catch (Exception ex)
