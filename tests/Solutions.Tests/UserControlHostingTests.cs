@@ -26,7 +26,11 @@ namespace Solutions.Tests
             File.WriteAllText(host.Web("hosted.aspx"), Register + "<html><body><form runat=\"server\">" + string.Format(Part, "Greeting") + "</form></body></html>");
             Assert.Contains("[ADA on Friday]", host.Run("get", "http://localhost/hosted.aspx"));
             File.WriteAllText(host.Web("missing.aspx"), Register + "<html><body><form runat=\"server\">" + string.Format(Part, "Missing") + "</form></body></html>");
-            Assert.Contains("/UserControls/Missing.ascx", host.Run("get", "http://localhost/missing.aspx"));
+            string missing = host.Run("get", "http://localhost/missing.aspx");
+            Assert.Contains("/UserControls/Missing.ascx", missing);
+            // The error's message is shown as text, without its stack trace.
+            Assert.Contains("&#39;/UserControls/Missing.ascx&#39;", missing);
+            Assert.DoesNotContain(" at System.", missing);
         }
 
         [Fact]

@@ -151,7 +151,7 @@ namespace UserControlHostingWebPartSolution
                 catch (Exception ex)
                 {
                     Label xx = new Label();
-                    xx.Text = ex.ToString();
+                    xx.Text = HttpUtility.HtmlEncode(ex.Message);
                     this.Controls.Add(xx);
                 }
             }
