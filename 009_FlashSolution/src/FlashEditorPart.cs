@@ -72,7 +72,7 @@ namespace FlashSolution
                 if (keyvalue.Length == 2) { 
                     string key = keyvalue[0].Trim();
                     string value = keyvalue[1].Trim();
-                    dict.Add(key, value);
+                    dict[key] = value;
                 }
             }
             return dict;

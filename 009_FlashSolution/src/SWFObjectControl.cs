@@ -145,12 +145,12 @@ namespace FlashSolution {
             sbFlash.Append(sbFlashvars);
             sbFlash.Append(sbAttributes);
             sbFlash.Append("swfobject.embedSWF(");
-            sbFlash.Append("\"" + Attributes.movie + "\",");
+            sbFlash.Append("\"" + HttpUtility.JavaScriptStringEncode(Attributes.movie) + "\",");
             sbFlash.Append("\"" + container.ClientID + "\",");
-            sbFlash.Append("\"" + Attributes.width + "\",");
-            sbFlash.Append("\"" + Attributes.height + "\",");
-            sbFlash.Append("\"" + Attributes.version + "\",");
-            sbFlash.Append("\"" + ximovie + "\",flashvars,params,attributes);");
+            sbFlash.Append("\"" + HttpUtility.JavaScriptStringEncode(Attributes.width) + "\",");
+            sbFlash.Append("\"" + HttpUtility.JavaScriptStringEncode(Attributes.height) + "\",");
+            sbFlash.Append("\"" + HttpUtility.JavaScriptStringEncode(Attributes.version) + "\",");
+            sbFlash.Append("\"" + HttpUtility.JavaScriptStringEncode(ximovie) + "\",flashvars,params,attributes);");
 
             script.Controls.Add(new LiteralControl(sbFlash.ToString()));
         }
@@ -158,7 +158,7 @@ namespace FlashSolution {
         private void AddParameter(StringBuilder sb, string param, string value)
         {
             if (sb.Length > 0) sb.Append(", ");
-            sb.AppendFormat("{0}:\"{1}\"", param, HttpContext.Current.Server.UrlPathEncode(value));
+            sb.AppendFormat("\"{0}\":\"{1}\"", HttpUtility.JavaScriptStringEncode(param), HttpUtility.JavaScriptStringEncode(HttpContext.Current.Server.UrlPathEncode(value)));
         }
     }
 

@@ -71,6 +71,9 @@ namespace Solutions.Tests
             string response = host.Run("get", "http://localhost/flash.aspx");
             Assert.Contains("<div id=\"flash_SWFObjectContainer\"><b>no flash</b></div>", response);
             Assert.Contains("swfobject.embedSWF(\"/movie.swf\",\"flash_SWFObjectContainer\",\"300\",\"200\",\"6.0.29.0\",\"/install.swf\",flashvars,params,attributes);", response);
+            // A quote in the movie's URL stays inside the script's string.
+            File.WriteAllText(host.Web("quoted.aspx"), FlashWebPartTests.FlashPage("Weltevik.Solutions", "MovieUrl=/\"Intro\".swf"));
+            Assert.Contains("swfobject.embedSWF(\"/\\\"Intro\\\".swf\",", host.Run("get", "http://localhost/quoted.aspx"));
         }
 
         [Fact]
@@ -95,7 +98,7 @@ namespace Solutions.Tests
             Assert.Contains("[/movie.swf][/install.swf][6.0.29.0][<b>no flash</b>]", shown);
             Assert.Contains("a=1\nb=2\n</textarea>", shown.Replace("\r", ""));
 
-            string saved = host.Run("post", "http://localhost/edit.aspx", "FlashEditorPart$ctl11=/new.swf", "FlashEditorPart$MinimalVersion_EDITOR=9.0.0", "FlashEditorPart$FlashVariables=x=5",
+            string saved = host.Run("post", "http://localhost/edit.aspx", "FlashEditorPart$ctl11=/new.swf", "FlashEditorPart$MinimalVersion_EDITOR=9.0.0", "FlashEditorPart$FlashVariables=x=4\nx=5",
                 "FlashEditorPart$althtml_EDITOR=<i>old</i>", "FlashEditorPart$ctl39=/xi.swf");
             Assert.Contains("[/new.swf][/xi.swf][9.0.0][<i>old</i>]", saved);
             Assert.Contains("\tx=5\n</textarea>", saved.Replace("\r", ""));

@@ -461,7 +461,7 @@ namespace FlashSolution
                         {
                             string n = nv[0].Trim();
                             string v = nv[1].Trim();
-                            flashattributes.flashvars.Add(n, v);
+                            flashattributes.flashvars[n] = v;
                         }
                         t = rdr.ReadLine();
                     }
