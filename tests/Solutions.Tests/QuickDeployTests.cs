@@ -38,26 +38,26 @@ namespace Solutions.Tests
             HostRun host = Farm(0);
             string added = host.Run("get", Weltevik + Document, "LOGON_USER: jan");
             Assert.Contains("The item has been added to the next Quick Deploy job.", added);
-            Assert.Contains("function GoBack(){document.location='http://localhost/Pages/a.aspx';}", added);
+            Assert.Contains("function GoBack(){document.location='/Pages/a.aspx';}", added);
             Assert.Contains("<div class=\"ms-titlearea\"><a href=\"/\">Home</a> > <a href=\"/Pages/Forms/AllItems.aspx\">Pages</a></div>", added);
             Assert.Equal(1, Waiting(host));
             Assert.Contains("You are not part of the Quick Deploy Users group.", host.Run("get", Weltevik + Document, "LOGON_USER: piet"));
             Assert.Equal(1, Waiting(host));
             // A return address with a quote is a string in the script; without one the page still says the item was added.
-            Assert.Contains("document.location='http://localhost/Pages/Ann\\u0027s.aspx';", host.Run("get", Weltevik + Document.Replace("returnurl=/Pages/a.aspx", "returnurl=/Pages/Ann's.aspx"), "LOGON_USER: jan"));
+            Assert.Contains("document.location='/Pages/Ann\\u0027s.aspx';", host.Run("get", Weltevik + Document.Replace("returnurl=/Pages/a.aspx", "returnurl=/Pages/Ann's.aspx"), "LOGON_USER: jan"));
             string noReturn = host.Run("get", Weltevik + Document.Replace("&returnurl=/Pages/a.aspx", ""), "LOGON_USER: jan");
             Assert.Contains("The item has been added to the next Quick Deploy job.", noReturn);
-            Assert.Contains("document.location='http://localhost/';", noReturn);
+            Assert.Contains("document.location='/';", noReturn);
         }
 
         [Fact]
         public void PlainVersionAddsTheDocument()
         {
             HostRun host = Farm(0);
-            Assert.Contains("function GoBack(){document.location='http://localhost/Pages/a.aspx';}", host.Run("get", Plain + Document));
+            Assert.Contains("function GoBack(){document.location='/Pages/a.aspx';}", host.Run("get", Plain + Document));
             Assert.Equal(1, Waiting(host));
             // A return address on another host goes back to the web instead.
-            Assert.Contains("document.location='http://localhost/';", host.Run("get", Plain + Document.Replace("returnurl=/Pages/a.aspx", "returnurl=http://www.example.com/")));
+            Assert.Contains("document.location='/';", host.Run("get", Plain + Document.Replace("returnurl=/Pages/a.aspx", "returnurl=http://www.example.com/")));
         }
 
         [Fact]

@@ -98,7 +98,7 @@ namespace Weltevik.Moss2007.QuickDeployEnhancements
                 //Go back to the return url only when it is on this server, else to the web.
                 Uri returnUrl = new Uri(Request.Url, Request["returnurl"] ?? SPContext.Current.Web.Url);
                 if (returnUrl.GetLeftPart(UriPartial.Authority) != Request.Url.GetLeftPart(UriPartial.Authority)) returnUrl = new Uri(SPContext.Current.Web.Url);
-                ClientScript.RegisterClientScriptBlock(this.GetType(), "GoBack", "function GoBack(){document.location='" + HttpUtility.JavaScriptStringEncode(returnUrl.AbsoluteUri) + "';}", true);
+                ClientScript.RegisterClientScriptBlock(this.GetType(), "GoBack", "function GoBack(){document.location='" + HttpUtility.JavaScriptStringEncode(returnUrl.PathAndQuery + returnUrl.Fragment) + "';}", true);
             }
             catch (Exception ex)
             {

@@ -92,7 +92,7 @@ namespace UserControlHostingWebPartSolution
 
                 HyperLink helpLink = new HyperLink();
                 helpLink.NavigateUrl = "javascript:HelpWindowKey('" + helpTopic + "');";
-                helpLink.Text = SPHttpUtility.NoEncode("MultiPagesHelpLinkText");
+                helpLink.Text = SPHttpUtility.NoEncode(SPResource.GetString("MultiPagesHelpLinkText"));
 
                 helpDiv.Controls.Add(helpLink);
             }
