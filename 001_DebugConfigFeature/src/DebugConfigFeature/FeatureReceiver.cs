@@ -76,6 +76,7 @@ namespace DebugConfigFeature
             }
 
             webConfigModifications.Clear();
+            app.Update();
 
             // Have SharePoint Apply the Web Config Modifications
             SPWebService contentService = SPFarm.Local.Services.GetValue<SPWebService>();
