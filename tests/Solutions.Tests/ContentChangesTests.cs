@@ -43,6 +43,11 @@ namespace Solutions.Tests
             Assert.Contains("title=\"1;1;" + SiteId + ";", page);
             host.Change(farm => farm.Descendants("Site").Single().Add(XElement.Parse("<Change Number='100' Object='Web' Type='Add' Time='" + Created + "' WebId='" + WebId + "' Url='/' />")));
             Assert.Contains("carol (Created)</span>", host.Run("get", Grid));
+            // A title and a user name are text, not markup.
+            host.Change(farm => { farm.Descendants("Web").Single().SetAttributeValue("Title", "<b>Home</b>"); farm.Descendants("Web").Single().SetAttributeValue("Author", "carol & co"); });
+            page = host.Run("get", Grid);
+            Assert.Contains(">&lt;b&gt;Home&lt;/b&gt;</a>", page);
+            Assert.Contains("carol &amp; co (Created)</span>", page);
         }
 
         [Fact]

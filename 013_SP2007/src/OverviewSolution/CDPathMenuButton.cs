@@ -24,18 +24,24 @@ namespace Weltevik.Moss2007.ContentChangesOverviewSolution
                 ContentDeploymentPathCollection cdpaths = ContentDeploymentPath.GetAllPaths();
                 foreach (ContentDeploymentPath p in cdpaths)
                 {
-                    Uri path = new Uri(p.SourceServerUri, p.SourceSiteCollection);
-                    using (SPSite site = new SPSite(path.ToString()))
-                        if (site.ID.Equals(Microsoft.SharePoint.SPContext.Current.Site.ID))
-                        {
-                            string itemId = "Path_" + p.Id.ToString("N");
-                            AddMenuItem(itemId,
-                                    p.Name,
-                                    "/_layouts/images/EMPTY.GIF",
-                                    string.Format("Select the Path \"{0}\" to display changes since last successful Content Deployment via this Path", p.Name),
-                                    null,
-                                    "__doPostBack('" + this.UniqueID + "','" + p.Id.ToString("N") + "')");
-                        }
+                    try
+                    {
+                        Uri path = new Uri(p.SourceServerUri, p.SourceSiteCollection);
+                        using (SPSite site = new SPSite(path.ToString()))
+                            if (site.ID.Equals(Microsoft.SharePoint.SPContext.Current.Site.ID))
+                            {
+                                string itemId = "Path_" + p.Id.ToString("N");
+                                AddMenuItem(itemId,
+                                        p.Name,
+                                        "/_layouts/images/EMPTY.GIF",
+                                        string.Format("Select the Path \"{0}\" to display changes since last successful Content Deployment via this Path", p.Name),
+                                        null,
+                                        "__doPostBack('" + this.UniqueID + "','" + p.Id.ToString("N") + "')");
+                            }
+                    }
+                    catch
+                    {
+                    }
                 }
             }
             catch

@@ -95,7 +95,7 @@ namespace Weltevik.Moss2007.ContentChangesOverviewSolution
                 qry.Add = (menuChangeTypes.CheckedMenuItemIds & ChangeTypesMenuButton.enumChangeTypes.Add) != 0;
                 qry.Delete = (menuChangeTypes.CheckedMenuItemIds & ChangeTypesMenuButton.enumChangeTypes.Delete) != 0;
                 qry.Move = (menuChangeTypes.CheckedMenuItemIds & ChangeTypesMenuButton.enumChangeTypes.Move) != 0;
-                qry.Navigation = (menuChangeTypes.CheckedMenuItemIds & ChangeTypesMenuButton.enumChangeTypes.Navigation) != 0;
+                qry.Navigation &= (menuChangeTypes.CheckedMenuItemIds & ChangeTypesMenuButton.enumChangeTypes.Navigation) != 0;
                 qry.GroupMembershipAdd = (menuChangeTypes.CheckedMenuItemIds & ChangeTypesMenuButton.enumChangeTypes.GroupMembershipAdd) != 0;
                 qry.GroupMembershipDelete = (menuChangeTypes.CheckedMenuItemIds & ChangeTypesMenuButton.enumChangeTypes.GroupMembershipDelete) != 0;
                 qry.RoleAssignmentAdd = (menuChangeTypes.CheckedMenuItemIds & ChangeTypesMenuButton.enumChangeTypes.RoleAssignmentAdd) != 0;
@@ -123,11 +123,13 @@ namespace Weltevik.Moss2007.ContentChangesOverviewSolution
                     }
                     catch
                     {
-                        if (qry.ChangeTokenStart != null)
+                        if (qry.ChangeTokenStart != null && data == null)
                         {
                             qry.ChangeTokenStart = null;
                             data = site.GetChanges(qry);
                         }
+                        else
+                            throw;
                     }
 
                     if (data != null && data.Count > 0)

@@ -488,6 +488,12 @@ namespace Weltevik.Moss2007.ContentChangesOverviewSolution
                     }
                 catch
                     {
+                    String url = GetHiddenObjectUrl(change);
+                    if (!String.IsNullOrEmpty(url))
+                        {
+                        information.objectTitle = SPUrlUtility.CombineUrl(site.ServerRelativeUrl, url);
+                        information.objectUrl = SPUrlUtility.CombineUrl(site.ServerRelativeUrl, url);
+                        }
                     }
                 }
             else if (change is SPChangeSecurityPolicy)
