@@ -9,15 +9,17 @@ namespace Solutions.Tests
     // Part 007: the dead link checker crawls the site collection served by the host and keeps the broken links in a list.
     public class DeadLinkCheckerTests
     {
-        static HostRun Site(int port)
+        // The site collection at the path ("" the root, or e.g. "sites/a/") with its pages.
+        static HostRun Site(int port, string path = "")
         {
             HostRun host = new HostRun("<WebApplication Id='" + Guid.NewGuid() + "' Url='http://127.0.0.1:" + port + "/'><IisSettings Zone='Default' Path='web' />"
-                + "<Site Id='" + Guid.NewGuid() + "' Url='/'><Web Id='" + Guid.NewGuid() + "' Url='/' /></Site></WebApplication>");
-            File.WriteAllText(host.Web("default.aspx"), "<%@ Page Language=\"C#\" %><html><body><a href=\"ok.aspx\">ok</a> <a href=\"missing.aspx\">missing</a> <img src=\"http://127.0.0.1:" + port + "/odd.aspx\" /></body></html>");
-            File.WriteAllText(host.Web("ok.aspx"), "<%@ Page Language=\"C#\" %><html><body>fine</body></html>");
-            File.WriteAllText(host.Web("odd.aspx"), "<%@ Page Language=\"C#\" %><% Response.StatusCode = 203; Response.StatusDescription = \"Non-Authoritative Information\"; %>odd");
-            host.Run("stsadm", "-o", "activatefeature", "-name", "DeadLinkChecker", "-url", "http://127.0.0.1:" + port + "/");
-            host.Run("stsadm", "-o", "activatefeature", "-name", "DeadLinkCheckerJob", "-url", "http://127.0.0.1:" + port + "/");
+                + "<Site Id='" + Guid.NewGuid() + "' Url='/" + path.TrimEnd('/') + "'><Web Id='" + Guid.NewGuid() + "' Url='/" + path.TrimEnd('/') + "' /></Site></WebApplication>");
+            Directory.CreateDirectory(host.Web(path));
+            File.WriteAllText(host.Web(path + "default.aspx"), "<%@ Page Language=\"C#\" %><html><body><a href=\"ok.aspx\">ok</a> <a href=\"missing.aspx\">missing</a> <img src=\"http://127.0.0.1:" + port + "/" + path + "odd.aspx\" /></body></html>");
+            File.WriteAllText(host.Web(path + "ok.aspx"), "<%@ Page Language=\"C#\" %><html><body>fine</body></html>");
+            File.WriteAllText(host.Web(path + "odd.aspx"), "<%@ Page Language=\"C#\" %><% Response.StatusCode = 203; Response.StatusDescription = \"Non-Authoritative Information\"; %>odd");
+            host.Run("stsadm", "-o", "activatefeature", "-name", "DeadLinkChecker", "-url", "http://127.0.0.1:" + port + "/" + path);
+            host.Run("stsadm", "-o", "activatefeature", "-name", "DeadLinkCheckerJob", "-url", "http://127.0.0.1:" + port + "/" + path);
             return host;
         }
 
@@ -68,6 +70,19 @@ namespace Solutions.Tests
             }
             string root = "http://127.0.0.1:" + port + "/";
             Assert.Equal(new[] { root + "odd.aspx|" + root + "|Non-Authoritative Information", root + "ok.aspx|" + root + "|The remote server returned an error: (404) Not Found." }, BrokenLinks(host));
+        }
+
+        [Fact]
+        public void SiteCollectionBelowTheRootGetsItsListOnceItsPageAndItsBrokenLinks()
+        {
+            int port = HostRun.FreePort();
+            HostRun host = Site(port, "sites/a/");
+            string site = "http://127.0.0.1:" + port + "/sites/a/";
+            host.Run("stsadm", "-o", "activatefeature", "-name", "DeadLinkChecker", "-url", site);
+            Assert.Contains("<a id=\"hlBrokenLinks\" href=\"/sites/a/Lists/BrokenLinks/AllItems.aspx\">", host.Run("get", site + "_layouts/DeadLinkChecker/CheckForDeadLinks.aspx"));
+            using (host.Serve(port))
+                host.Run("timer");
+            Assert.Equal(new[] { site + "missing.aspx|" + site + "|The remote server returned an error: (404) Not Found.", site + "odd.aspx|" + site + "|Non-Authoritative Information" }, BrokenLinks(host));
         }
     }
 

@@ -15,7 +15,7 @@ namespace DeadLinkChecker
             SPList bllist = null;
             try
             {
-                bllist = site.RootWeb.GetList("/Lists/BrokenLinks");
+                bllist = site.RootWeb.GetList(site.RootWeb.ServerRelativeUrl.TrimEnd('/') + "/Lists/BrokenLinks");
             }
             catch
             {

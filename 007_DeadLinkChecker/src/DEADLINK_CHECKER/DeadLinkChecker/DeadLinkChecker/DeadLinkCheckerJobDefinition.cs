@@ -259,7 +259,7 @@ namespace DeadLinkChecker
             SPList bllist = null;
             try
             {
-                bllist = site.RootWeb.GetList("/Lists/BrokenLinks");
+                bllist = site.RootWeb.GetList(site.RootWeb.ServerRelativeUrl.TrimEnd('/') + "/Lists/BrokenLinks");
                 bllist.ParentWeb.AllowUnsafeUpdates = true;
             }
             catch
@@ -310,7 +310,8 @@ namespace DeadLinkChecker
                         }
 
                         DocumentLink[] links = GetReferences(refererresponse);
-                        DeleteFixedBrokenLinks(refererlinks, links);
+                        if (links != null)
+                            DeleteFixedBrokenLinks(refererlinks, links);
                     }
                     finally
                     {
@@ -456,14 +457,14 @@ namespace DeadLinkChecker
             Queue<LinkToCheck> linkstocheck = new Queue<LinkToCheck>();
 
             // Retrieve the Broken Links-list
-            SPList bllist = site.RootWeb.GetList("/Lists/BrokenLinks");
+            SPList bllist = site.RootWeb.GetList(site.RootWeb.ServerRelativeUrl.TrimEnd('/') + "/Lists/BrokenLinks");
             bllist.ParentWeb.AllowUnsafeUpdates = true;
 
             if (bllist != null)
             {
                 foreach (SPAlternateUrl altUrl in site.WebApplication.AlternateUrls)
                 {
-                    Uri url = altUrl.Uri;
+                    Uri url = new Uri(altUrl.Uri, site.ServerRelativeUrl.TrimEnd('/') + "/");
 
                     LinkToCheck startlink = new LinkToCheck(url, url);
                     linkstocheck.Enqueue(startlink);
@@ -507,6 +508,11 @@ namespace DeadLinkChecker
                     SPSecurity.RunWithElevatedPrivileges(delegate()
                     {
                     });
+                }
+                finally
+                {
+                    if (currentSite != null)
+                        currentSite.Dispose();
                 }
             }
         }

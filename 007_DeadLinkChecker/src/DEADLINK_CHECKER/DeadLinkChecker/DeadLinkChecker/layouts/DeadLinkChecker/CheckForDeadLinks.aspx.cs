@@ -45,7 +45,7 @@ namespace DeadLinkChecker
 
         protected override void CreateChildControls()
         {
-            SPList bllist = SPContext.Current.Site.RootWeb.GetList("/Lists/BrokenLinks");
+            SPList bllist = SPContext.Current.Site.RootWeb.GetList(SPContext.Current.Site.RootWeb.ServerRelativeUrl.TrimEnd('/') + "/Lists/BrokenLinks");
             hlBrokenLinks.NavigateUrl = bllist.DefaultViewUrl;
 
             base.CreateChildControls();
