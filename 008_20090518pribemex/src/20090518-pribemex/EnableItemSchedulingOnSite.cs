@@ -54,25 +54,33 @@ namespace EnableItemSchedulingOnSite
 
                             SPEventReceiverDefinitionCollection erdc = pageslist.EventReceivers;
 
-                            // Requried for scheduled item publishing                            
-                            SPEventReceiverDefinition addedEventReceiverDefinition = erdc.Add();
-                            addedEventReceiverDefinition.Name = "Item Updating Event Handler For Scheduling";
-                            addedEventReceiverDefinition.Type = SPEventReceiverType.ItemUpdating;
-                            addedEventReceiverDefinition.Assembly = assembly;
-                            addedEventReceiverDefinition.Class = clazz;
+                            // Registered by an earlier run?
+                            bool registered = false;
+                            foreach (SPEventReceiverDefinition definition in erdc)
+                                if (definition.Class == clazz) registered = true;
 
-                            // Update
-                            addedEventReceiverDefinition.Update();                            
+                            if (!registered)
+                            {
+                                // Requried for scheduled item publishing                            
+                                SPEventReceiverDefinition addedEventReceiverDefinition = erdc.Add();
+                                addedEventReceiverDefinition.Name = "Item Updating Event Handler For Scheduling";
+                                addedEventReceiverDefinition.Type = SPEventReceiverType.ItemUpdating;
+                                addedEventReceiverDefinition.Assembly = assembly;
+                                addedEventReceiverDefinition.Class = clazz;
 
-                            // Required for scheduled item retirement
-                            SPEventReceiverDefinition aer2 = erdc.Add();
-                            aer2.Name = "Item Added Event Handler For Scheduling";
-                            aer2.Type = SPEventReceiverType.ItemAdded;
-                            aer2.Assembly = assembly;
-                            aer2.Class = clazz;
+                                // Update
+                                addedEventReceiverDefinition.Update();                            
 
-                            // Update
-                            aer2.Update();
+                                // Required for scheduled item retirement
+                                SPEventReceiverDefinition aer2 = erdc.Add();
+                                aer2.Name = "Item Added Event Handler For Scheduling";
+                                aer2.Type = SPEventReceiverType.ItemAdded;
+                                aer2.Assembly = assembly;
+                                aer2.Class = clazz;
+
+                                // Update
+                                aer2.Update();
+                            }
 
                             // Get StartDate field
                             Guid startDate = FieldId.StartDate;
