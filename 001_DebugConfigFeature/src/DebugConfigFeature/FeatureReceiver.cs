@@ -120,16 +120,16 @@ namespace DebugConfigFeature
 
         private void RemoveWebConfigEntries(SPWebApplication oWebApp, string owner)
         {
-            Collection<SPWebConfigModification> configMobs = oWebApp.WebConfigModifications;
-            int iNumModsBefore = configMobs.Count;
-            for (int count = configMobs.Count - 1; count >= 0; count--)
+            Collection<SPWebConfigModification> configMods = oWebApp.WebConfigModifications;
+            int iNumModsBefore = configMods.Count;
+            for (int count = configMods.Count - 1; count >= 0; count--)
             {
-                SPWebConfigModification configMod = configMobs[count];
+                SPWebConfigModification configMod = configMods[count];
                 if (configMod.Owner == owner)
-                    configMobs.Remove(configMod);
+                    configMods.Remove(configMod);
             }
 
-            if (iNumModsBefore > configMobs.Count)
+            if (iNumModsBefore > configMods.Count)
             {
                 // Update the web application
                 oWebApp.Update();
