@@ -57,7 +57,7 @@ namespace CQWPWtihEditLinks
 
             if (null != this.Data)
             {
-                DataColumn nextEditLinkColumn = this.Data.Columns.Add("ListItemEditUrl", typeof(string));
+                DataColumn editLinkColumn = this.Data.Columns.Add("ListItemEditUrl", typeof(string));
                 DataColumn listItemUrlColumn = this.Data.Columns.Add("ListItemDisplayUrl", typeof(string));
 
                 foreach (DataRow row in this.Data.Rows)
@@ -101,7 +101,7 @@ namespace CQWPWtihEditLinks
                                 editUrl = listToCheck.Forms[PAGETYPE.PAGE_DISPLAYFORM].ServerRelativeUrl;
                             }
 
-                            row[nextEditLinkColumn] = string.Format(
+                            row[editLinkColumn] = string.Format(
                                 "{0}?ID={1}&Source={2}",
                                 editUrl,
                                 listItemId,
