@@ -179,9 +179,9 @@ namespace DeadLinkChecker
             bool siteincollection = false;
             try
             {
-                using (SPSite otheritecollection = new SPSite(url))
+                using (SPSite othersitecollection = new SPSite(url))
                 {
-                    if (otheritecollection.ID.Equals(site.ID))
+                    if (othersitecollection.ID.Equals(site.ID))
                         siteincollection = true;
                 }
             }
