@@ -280,10 +280,8 @@ namespace DeadLinkChecker
                 }
 
                 // Now, check all the referers
-                foreach(string r in referers)
+                foreach(string referer in referers)
                 {
-                    string referer = r;
-                    
                     // Retrieve all brokenlink-items for the current referer
                     SPQuery query = new SPQuery();
                     query.Query = String.Format("<Where><Eq><FieldRef Name=\"Referer\" /><Value Type=\"Text\">{0}</Value></Eq></Where>", System.Security.SecurityElement.Escape(referer));
