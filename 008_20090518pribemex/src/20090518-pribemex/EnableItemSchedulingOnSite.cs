@@ -49,7 +49,7 @@ namespace EnableItemSchedulingOnSite
 
                             // Get types to assign event receivers
                             Type schedulerType = typeof(ScheduledItemEventReceiver);
-                            string assembly = schedulerType.Assembly.FullName.ToString();
+                            string assembly = schedulerType.Assembly.FullName;
                             string clazz = schedulerType.FullName;
 
                             SPEventReceiverDefinitionCollection erdc = pageslist.EventReceivers;
