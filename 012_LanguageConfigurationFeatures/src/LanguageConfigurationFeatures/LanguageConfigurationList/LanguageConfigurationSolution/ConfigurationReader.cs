@@ -33,12 +33,11 @@ namespace LanguageConfigurationSolution
                 {
                     if (string.IsNullOrEmpty(configurationListName) && SPContext.Current != null)
                     {
-                        string list_name = null;
-                        list_name = SPUrlUtility.CombineUrl(
+                        string listUrl = SPUrlUtility.CombineUrl(
                             SPContext.Current.Site.ServerRelativeUrl,
                             SPContext.Current.Site.RootWeb.Properties["LanguageConfigurationList"]
                         );
-                        spList = SPContext.Current.Site.RootWeb.GetList(list_name);
+                        spList = SPContext.Current.Site.RootWeb.GetList(listUrl);
                     }
                     else
                     {
