@@ -60,22 +60,22 @@ namespace LanguageConfigurationSolution.LanguageSwitch
                         SeperatorTemplate.InstantiateIn(this);
                 }
 
-                LanguageSwitchContainer ltc = new LanguageSwitchContainer(this, web,null);
+                LanguageSwitchContainer container = new LanguageSwitchContainer(this, web,null);
 
                 //current layout
                 if (CurrentTemplate != null &&
                     SPContext.Current.Web.ID.Equals(web.ID))
                 {
-                    CurrentTemplate.InstantiateIn(ltc);
+                    CurrentTemplate.InstantiateIn(container);
                }
                 else
                 {
                     //normal display layout
                     if (LanguageTemplate != null)
-                        LanguageTemplate.InstantiateIn(ltc);
+                        LanguageTemplate.InstantiateIn(container);
                 }
 
-                Controls.Add(ltc);
+                Controls.Add(container);
                 DataBind();
 
                 //This count is used to seperate the items with the seperator.
@@ -92,9 +92,9 @@ namespace LanguageConfigurationSolution.LanguageSwitch
         /// </summary>
         protected override void CreateLanguageSwitches()
         {
-            SPSite web_site = SPContext.Current.Site;
+            SPSite site = SPContext.Current.Site;
             int count = 0;
-            foreach (SPWeb web in web_site.RootWeb.Webs)
+            foreach (SPWeb web in site.RootWeb.Webs)
             {
                 CreateLanguageSwitch(web,ref count);
             }
