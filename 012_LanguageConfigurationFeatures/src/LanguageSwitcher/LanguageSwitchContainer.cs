@@ -19,11 +19,11 @@ namespace LanguageConfigurationSolution.LanguageSwitch
 		private SPWeb _rootweb;
 		private PublishingWeb _publishingweb;
 
-		public LanguageSwitchContainer(LanguageSwitchBase s, SPWeb r, PublishingWeb p)
+		public LanguageSwitchContainer(LanguageSwitchBase languageSwitch, SPWeb rootWeb, PublishingWeb publishingWeb)
 		{
-			_switch = s;
-			_rootweb = r;
-			_publishingweb = p;
+			_switch = languageSwitch;
+			_rootweb = rootWeb;
+			_publishingweb = publishingWeb;
 		}
 		
 		
