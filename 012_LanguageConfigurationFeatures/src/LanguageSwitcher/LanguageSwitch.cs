@@ -44,8 +44,8 @@ namespace LanguageConfigurationSolution.LanguageSwitch
 				{
 					if ( suppress is SuppressWeb )
 					{
-						SuppressWeb web = (SuppressWeb)suppress;
-						if ( web.Match(subweb) )
+						SuppressWeb suppressWeb = (SuppressWeb)suppress;
+						if ( suppressWeb.Match(subweb) )
 						{
 							ignorethis = true;
 							break;
