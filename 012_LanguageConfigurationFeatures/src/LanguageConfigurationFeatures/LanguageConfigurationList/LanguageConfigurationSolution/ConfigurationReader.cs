@@ -82,19 +82,19 @@ namespace LanguageConfigurationSolution
                         retval = null;
                         if (SPContext.Current != null)
                         {
-                            object return_obj = null;
+                            object columnValue = null;
 
                             if (string.IsNullOrEmpty(ColName))
                             {
-                                return_obj = spListItems[0][SPContext.Current.Web.Locale.TwoLetterISOLanguageName];
+                                columnValue = spListItems[0][SPContext.Current.Web.Locale.TwoLetterISOLanguageName];
                             }
                             else
                             {
-                                return_obj = spListItems[0][ColName];
+                                columnValue = spListItems[0][ColName];
                             }
                             
 
-                            if (return_obj != null) retval = return_obj.ToString();
+                            if (columnValue != null) retval = columnValue.ToString();
 
 
                         }
