@@ -161,8 +161,7 @@ namespace LanguageConfigurationSolution.LanguageSwitch
 		public string StyleLibraryUrl
 		{
 			get {
-				string url = SPUrlUtility.CombineUrl(SPContext.Current.Site.ServerRelativeUrl, "/Style Library/");
-				return url;
+				return SPUrlUtility.CombineUrl(SPContext.Current.Site.ServerRelativeUrl, "/Style Library/");
 			}
 		}
 
