@@ -24,7 +24,7 @@ namespace Weltevik.Moss2007.UploadSolution
             lblErrorMessage.ForeColor = Color.Red;
             try
             {
-                if ((TextFileName.Value == ""))
+                if (TextFileName.Value == "")
                 {
                     lblErrorMessage.Text = "Please select the solution file";
                 }
