@@ -38,18 +38,18 @@ namespace Weltevik.Moss2007.XmlSitemapSolution2
                     }
                 }
 
-                string bEnabledMapUrl = string.Empty;
+                string sitemapUrl = string.Empty;
                 if (mySite.Properties.ContainsKey(XMLSITEMAPURL))
                 {
-                    bEnabledMapUrl = mySite.Properties[XMLSITEMAPURL];
+                    sitemapUrl = mySite.Properties[XMLSITEMAPURL];
                 }
-                if (string.IsNullOrEmpty(bEnabledMapUrl))
+                if (string.IsNullOrEmpty(sitemapUrl))
                 {
-                    bEnabledMapUrl = SPContext.Current.Site.Url;
+                    sitemapUrl = SPContext.Current.Site.Url;
                 }
 
                 cbEnabled.Checked = bEnabled;
-                tbSiteUrl.Text = bEnabledMapUrl;
+                tbSiteUrl.Text = sitemapUrl;
             }
         }
 
