@@ -119,7 +119,7 @@ namespace Weltevik.Moss2007.XmlSitemapSolution2
 
         private void ProcessSiteCollection(SPSite siteCollection)
         {
-            string XmlSitemapHostname = siteCollection.RootWeb.Properties["XmlSitemapUrl"];
+            string XmlSitemapHostname = siteCollection.RootWeb.Properties[ManageXmlSitemap.XMLSITEMAPURL];
             if (string.IsNullOrEmpty(XmlSitemapHostname)) XmlSitemapHostname = siteCollection.Url;
 
             int count = 0;
