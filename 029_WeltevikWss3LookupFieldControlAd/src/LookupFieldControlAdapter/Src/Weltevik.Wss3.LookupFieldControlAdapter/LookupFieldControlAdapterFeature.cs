@@ -8,7 +8,7 @@ namespace Weltevik.Wss3.LookupFieldControlAdapter {
 			SPWebApplication webApp = properties.Feature.Parent as SPWebApplication;
 				if(webApp == null)
 					return;
-				LookupFieldControlAdapterJobDefinition job = new LookupFieldControlAdapterJobDefinition("LookupFieldControlAdapterJob", webApp);
+				LookupFieldControlAdapterJobDefinition job = new LookupFieldControlAdapterJobDefinition(LookupFieldControlAdapterJobDefinition.JobName, webApp);
 				job.Installing = true;
 				job.Schedule = new SPOneTimeSchedule(DateTime.Now);
 				job.Update();
@@ -18,7 +18,7 @@ namespace Weltevik.Wss3.LookupFieldControlAdapter {
 			SPWebApplication webApp = properties.Feature.Parent as SPWebApplication;
 				if(webApp == null)
 					return;
-				LookupFieldControlAdapterJobDefinition job = new LookupFieldControlAdapterJobDefinition("LookupFieldControlAdapterJob", webApp);
+				LookupFieldControlAdapterJobDefinition job = new LookupFieldControlAdapterJobDefinition(LookupFieldControlAdapterJobDefinition.JobName, webApp);
 				job.Installing = false;
 				job.Schedule = new SPOneTimeSchedule(DateTime.Now);
 				job.Update();
