@@ -33,15 +33,15 @@ namespace Weltevik.Wss3.PageViewerWebPartNoFrames
             string appBrowsersDir = Path.Combine(webAppDir, "App_Browsers");
             FileStream fileStream = new FileStream(Path.Combine(appBrowsersDir, @"PageViewerWebPartAdapter.browser"), FileMode.Create, FileAccess.Write);
             StreamWriter strWriter = new StreamWriter(fileStream);
-            Stream stream2 = base.GetType().Assembly.GetManifestResourceStream("Weltevik.Wss3.PageViewerWebPartNoFrames.FeatureCode.PageViewerWebPartAdapter.browser");
-            StreamReader stream2Reader = new StreamReader(stream2);
-            string text2 = stream2Reader.ReadToEnd();
-            text2 = text2.Replace(@"{707D9AE2-D892-448f-8DC4-4BBC2C95770D}",
+            Stream resourceStream = GetType().Assembly.GetManifestResourceStream("Weltevik.Wss3.PageViewerWebPartNoFrames.FeatureCode.PageViewerWebPartAdapter.browser");
+            StreamReader resourceReader = new StreamReader(resourceStream);
+            string content = resourceReader.ReadToEnd();
+            content = content.Replace(@"{707D9AE2-D892-448f-8DC4-4BBC2C95770D}",
                typeof(PageViewerWebPart_Adapter).FullName + ", " + typeof(PageViewerWebPart_Adapter).Assembly.FullName);
-            strWriter.Write(text2);
+            strWriter.Write(content);
             strWriter.Flush();
             strWriter.Close();
-            stream2Reader.Close();
+            resourceReader.Close();
             
             // Touch all browser files in order to refresh the asp.net browser capabilities cache. 
             string[] browserFiles = Directory.GetFiles(appBrowsersDir, @"*.browser");
