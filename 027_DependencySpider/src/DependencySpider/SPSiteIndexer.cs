@@ -65,7 +65,7 @@ namespace Weltevik.Wss3.DependencySpiderSolution
                         // If file acesible as anonymous add to indexing
                         try
                         {
-                            if (file.Item != null && file.Item.ParentList != null && (file.Item.ParentList.AnonymousPermMask64 & (SPBasePermissions)1) == (SPBasePermissions)1)
+                            if (file.Item != null && file.Item.ParentList != null && (file.Item.ParentList.AnonymousPermMask64 & SPBasePermissions.ViewListItems) == SPBasePermissions.ViewListItems)
                             {
                                 IndexSiteCollectionFile(sitecollection, file);
 
