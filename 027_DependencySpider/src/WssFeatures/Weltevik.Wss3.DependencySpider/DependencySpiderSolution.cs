@@ -356,7 +356,7 @@ namespace Weltevik.Wss3.DependencySpiderSolution
                         {
                             try
                             {
-                                if (file.Item != null && file.Item.ParentList != null && ((long)file.Item.ParentList.AnonymousPermMask64 & (long)SPBasePermissions.ViewListItems) == (long)SPBasePermissions.ViewListItems)
+                                if (file.Item != null && file.Item.ParentList != null && (file.Item.ParentList.AnonymousPermMask64 & SPBasePermissions.ViewListItems) == SPBasePermissions.ViewListItems)
                                 {
                                     foreach (SPAlternateUrl alternateurl in sitecollection.WebApplication.AlternateUrls)
                                     {
