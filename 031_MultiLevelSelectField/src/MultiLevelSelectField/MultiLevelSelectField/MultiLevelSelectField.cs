@@ -103,8 +103,7 @@ namespace MultiLevelSelectField {
         /// <param name="value"></param>
         /// <returns></returns>
         public override object GetFieldValue(string value) {
-            MultiLevelSelectFieldValue multiLevelSelectFieldValue = new MultiLevelSelectFieldValue(value);
-            return multiLevelSelectFieldValue;
+            return new MultiLevelSelectFieldValue(value);
         }
 
 
