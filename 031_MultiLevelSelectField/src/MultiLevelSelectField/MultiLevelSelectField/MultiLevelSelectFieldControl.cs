@@ -114,7 +114,7 @@ namespace MultiLevelSelectField {
                 }
 
                 if (sfl != null) {
-                    using (SPWeb sitecollection = SPContext.Current.Site.OpenWeb(sfl.LookupWebId)) {
+                    using (SPWeb lookupWeb = SPContext.Current.Site.OpenWeb(sfl.LookupWebId)) {
                         Guid lguid = Guid.Empty;
                         try {
                             lguid = new Guid(sfl.LookupList);
@@ -125,9 +125,9 @@ namespace MultiLevelSelectField {
                         SPSecurity.CodeToRunElevated election = null;
                         try {
                             if (!lguid.Equals(Guid.Empty)) {
-                                llist = sitecollection.Lists[lguid];
+                                llist = lookupWeb.Lists[lguid];
                             }
-                            else llist = sitecollection.Lists[sfl.LookupList];
+                            else llist = lookupWeb.Lists[sfl.LookupList];
                         } catch (ArgumentException) {
                             if (election == null) election = delegate() {
                                 System.Diagnostics.EventLog.WriteEntry(this.GetType().FullName, string.Format("Unable to retrieve list '{0}'", sfl.LookupList), System.Diagnostics.EventLogEntryType.Error);
