@@ -122,19 +122,17 @@ namespace MultiLevelSelectField {
                             // this is expected behaviour, it will fail if it isn't a guid..
                         }
                         SPList llist = null;
-                        SPSecurity.CodeToRunElevated election = null;
                         try {
                             if (!lguid.Equals(Guid.Empty)) {
                                 llist = lookupWeb.Lists[lguid];
                             }
                             else llist = lookupWeb.Lists[sfl.LookupList];
                         } catch (ArgumentException) {
-                            if (election == null) election = delegate() {
-                                System.Diagnostics.EventLog.WriteEntry(this.GetType().FullName, string.Format("Unable to retrieve list '{0}'", sfl.LookupList), System.Diagnostics.EventLogEntryType.Error);
-                            };
                             // write an event log entry with the exception details
                             // because we are running elevated
-                            SPSecurity.RunWithElevatedPrivileges(election);
+                            SPSecurity.RunWithElevatedPrivileges(delegate() {
+                                System.Diagnostics.EventLog.WriteEntry(this.GetType().FullName, string.Format("Unable to retrieve list '{0}'", sfl.LookupList), System.Diagnostics.EventLogEntryType.Error);
+                            });
                             throw;
                         }
                         // a list that looks itself up holds its own parents
