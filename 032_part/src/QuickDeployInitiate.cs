@@ -150,20 +150,20 @@ namespace QuickDeployEnhancements
                         {
 
                             var list = siteCollection.RootWeb.Lists["Quick Deploy Items"];
-                            var bsb = new System.Text.StringBuilder();
+                            var batch = new System.Text.StringBuilder();
 
-                            bsb.Append(@"<?xml version=""1.0"" encoding=""UTF-8""?><Batch>");
+                            batch.Append(@"<?xml version=""1.0"" encoding=""UTF-8""?><Batch>");
                             var batchFormat = "<Method><SetList Scope=\"Request\">" + list.ID + "</SetList><SetVar Name=\"ID\">{0}</SetVar><SetVar Name=\"Cmd\">Delete</SetVar></Method>";
                             foreach (SPListItem item in list.Items)
                             {
-                                string iid = item.Title.ToLower();
-                                if (iid.Equals(job.Id.ToString().ToLower(), StringComparison.InvariantCultureIgnoreCase))
+                                string title = item.Title.ToLower();
+                                if (title.Equals(job.Id.ToString().ToLower(), StringComparison.InvariantCultureIgnoreCase))
                                 {
-                                    bsb.Append(string.Format(batchFormat, item.ID.ToString()));
+                                    batch.Append(string.Format(batchFormat, item.ID.ToString()));
                                 }
                             }
-                            bsb.Append(@"</Batch>");
-                            siteCollection.RootWeb.ProcessBatchData(bsb.ToString()); 
+                            batch.Append(@"</Batch>");
+                            siteCollection.RootWeb.ProcessBatchData(batch.ToString()); 
                         }
                     }
                     catch (Exception ex)
