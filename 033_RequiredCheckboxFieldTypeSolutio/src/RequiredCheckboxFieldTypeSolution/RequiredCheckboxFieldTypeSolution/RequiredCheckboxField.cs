@@ -53,8 +53,7 @@ namespace RequiredCheckboxFieldTypeSolution
             {
                 if (_text == null)
                 {
-                    string text = (string)GetCustomProperty(THREADDATANAME_TEXT);
-                    _text = text != null ? text : null;
+                    _text = (string)GetCustomProperty(THREADDATANAME_TEXT);
                 }
 
                 return _text;
@@ -78,8 +77,7 @@ namespace RequiredCheckboxFieldTypeSolution
             {
                 if (_errormessage == null)
                 {
-                    string text = (string)GetCustomProperty(THREADDATANAME_ERRORMESSAGE);
-                    _errormessage = text != null ? text : null;
+                    _errormessage = (string)GetCustomProperty(THREADDATANAME_ERRORMESSAGE);
                 }
 
                 return _errormessage;
