@@ -99,11 +99,11 @@ namespace RequiredCheckboxFieldTypeSolution
         public override void OnAdded(SPAddFieldOptions op)
         {
             _preventUpdate = true;
-            string _thread_value = (string)GetNamedThreadData(THREADDATANAME_TEXT);
-            SetCustomProperty(THREADDATANAME_TEXT, _thread_value);
+            string text = (string)GetNamedThreadData(THREADDATANAME_TEXT);
+            SetCustomProperty(THREADDATANAME_TEXT, text);
 
-            string _thread_value2 = (string)GetNamedThreadData(THREADDATANAME_ERRORMESSAGE);
-            SetCustomProperty(THREADDATANAME_ERRORMESSAGE, _thread_value2);
+            string errorMessage = (string)GetNamedThreadData(THREADDATANAME_ERRORMESSAGE);
+            SetCustomProperty(THREADDATANAME_ERRORMESSAGE, errorMessage);
 
             Update();
             ClearNamedThreadData(THREADDATANAME_TEXT);
@@ -115,11 +115,11 @@ namespace RequiredCheckboxFieldTypeSolution
             if (_preventUpdate == false)
             {
                 _preventUpdate = true;
-                string _thread_value = (string)GetNamedThreadData(THREADDATANAME_TEXT);
-                SetCustomProperty(THREADDATANAME_TEXT, _thread_value);
+                string text = (string)GetNamedThreadData(THREADDATANAME_TEXT);
+                SetCustomProperty(THREADDATANAME_TEXT, text);
 
-                string _thread_value2 = (string)GetNamedThreadData(THREADDATANAME_ERRORMESSAGE);
-                SetCustomProperty(THREADDATANAME_ERRORMESSAGE, _thread_value2);
+                string errorMessage = (string)GetNamedThreadData(THREADDATANAME_ERRORMESSAGE);
+                SetCustomProperty(THREADDATANAME_ERRORMESSAGE, errorMessage);
 
                 Update();
                 ClearNamedThreadData(THREADDATANAME_TEXT);
