@@ -53,13 +53,13 @@ namespace RichImageField_ControlAdapter
                 StreamWriter sw = new StreamWriter(fs);
                 System.IO.Stream controlAdapterStream = this.GetType().Assembly.GetManifestResourceStream("RichImageField_ControlAdapter.FeatureCode.RichImageFieldControlAdapter.browser");
 
-                StreamReader resultReader = new StreamReader(controlAdapterStream);
-                string fresult = resultReader.ReadToEnd();
-                fresult = fresult.Replace("{6F1D68EA-D81F-4fb4-B360-16D1B0BB879F}", typeof(RichImageFieldControlAdapter).FullName + ", " + typeof(RichImageFieldControlAdapter).Assembly.FullName);
-                sw.Write(fresult);
+                StreamReader resourceReader = new StreamReader(controlAdapterStream);
+                string content = resourceReader.ReadToEnd();
+                content = content.Replace("{6F1D68EA-D81F-4fb4-B360-16D1B0BB879F}", typeof(RichImageFieldControlAdapter).FullName + ", " + typeof(RichImageFieldControlAdapter).Assembly.FullName);
+                sw.Write(content);
                 sw.Flush();
                 sw.Close();
-                resultReader.Close();
+                resourceReader.Close();
 
                 // Touch .browser files.
                 string[] files = System.IO.Directory.GetFiles(browserFilesPath, "*.browser");
