@@ -36,12 +36,10 @@ namespace SPWebPartManager_ControlAdapter
 							SPWebApplication webApplication = WebApplication;
 							foreach (SPUrlZone zone in webApplication.IisSettings.Keys)
 							{
-								SPUrlZone localZone = zone;
-								string fullfilename;
-								SPIisSettings settings = webApplication.IisSettings[localZone];
+								SPIisSettings settings = webApplication.IisSettings[zone];
 								string path = settings.Path.ToString();
 								string browsersPath = System.IO.Path.Combine(path, "App_Browsers");
-								fullfilename = System.IO.Path.Combine(browsersPath, "SPWebPartManager_ControlAdapter.browser");
+								string fullfilename = System.IO.Path.Combine(browsersPath, "SPWebPartManager_ControlAdapter.browser");
 								if (Installing)
 								{
 									SPSecurity.RunWithElevatedPrivileges(delegate()
