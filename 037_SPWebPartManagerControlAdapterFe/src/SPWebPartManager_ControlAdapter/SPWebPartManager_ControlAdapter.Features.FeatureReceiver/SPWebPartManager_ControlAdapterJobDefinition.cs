@@ -66,16 +66,12 @@ namespace SPWebPartManager_ControlAdapter
 								else
 								{
 									// Remove the file
-									SPSecurity.CodeToRunElevated removeFileDelegate = null;
 									if (System.IO.File.Exists(fullfilename))
 									{
-										if (removeFileDelegate == null)
-											removeFileDelegate = delegate()
-											{
-												EventLog.WriteEntry(this.GetType().FullName, String.Format("Removing the file \"{0}\"", fullfilename));
-											};
-												
-										SPSecurity.RunWithElevatedPrivileges(removeFileDelegate);
+										SPSecurity.RunWithElevatedPrivileges(delegate()
+										{
+											EventLog.WriteEntry(this.GetType().FullName, String.Format("Removing the file \"{0}\"", fullfilename));
+										});
 										System.IO.File.Delete(fullfilename);
 									}
 									foreach (string filename in System.IO.Directory.GetFiles(browsersPath, "*.browser"))
