@@ -19,7 +19,7 @@ namespace SPWebPartManager_ControlAdapter
 						{
 						}
 						
-						public SPWebPartManager_ControlAdapterJobDefinition(string jobName, SPService service, SPServer server, SPJobLockType targetType)
+						public SPWebPartManager_ControlAdapterJobDefinition(string jobName, SPService service, SPServer server, SPJobLockType lockType)
 						: base(jobName, service, server, SPJobLockType.None)
 						{
 						}
