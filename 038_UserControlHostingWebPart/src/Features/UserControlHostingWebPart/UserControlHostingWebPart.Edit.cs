@@ -11,7 +11,7 @@ namespace UserControlHostingWebPartSolution
 {
     public class UserControlHostingParametersEditorPart : EditorPart
     {
-        Dictionary<string, Control> pvtbs = new Dictionary<string, Control>();
+        Dictionary<string, Control> propertyControls = new Dictionary<string, Control>();
 
         public UserControlHostingParametersEditorPart()
         {
@@ -65,7 +65,7 @@ namespace UserControlHostingWebPartSolution
                             icbox.Checked = (bool)pi.GetValue(theWebpart.hostedcontrol, null);
 
                             EditorPartHelper.addToolPaneControl(tabUserControlProperties, pi.Name + " (" + pi.PropertyType.Name + ")", icbox, false);
-                            pvtbs.Add(pi.Name, icbox);
+                            propertyControls.Add(pi.Name, icbox);
 
                             try
                             {
@@ -90,7 +90,7 @@ namespace UserControlHostingWebPartSolution
                             }
 
                             EditorPartHelper.addToolPaneControl(tabUserControlProperties, pi.Name + " (" + pi.PropertyType.Name + ")", idd, false);
-                            pvtbs.Add(pi.Name, idd);
+                            propertyControls.Add(pi.Name, idd);
 
                             try
                             {
@@ -115,7 +115,7 @@ namespace UserControlHostingWebPartSolution
 
                             itb.Text = null;
                             EditorPartHelper.addToolPaneControl(tabUserControlProperties, pi.Name + " (" + pi.PropertyType.Name + ")", itb, false);
-                            pvtbs.Add(pi.Name, itb);
+                            propertyControls.Add(pi.Name, itb);
 
                             try
                             {
@@ -145,7 +145,7 @@ namespace UserControlHostingWebPartSolution
             {
                 try
                 {
-                    Control ctrl = pvtbs[kvp.Key];
+                    Control ctrl = propertyControls[kvp.Key];
                     if (ctrl.GetType() == typeof(TextBox))
                     {
                         ((TextBox)ctrl).Text = kvp.Value;
@@ -169,7 +169,7 @@ namespace UserControlHostingWebPartSolution
 
             theWebpart.PropertyValuesCollection.Clear();
 
-            foreach (KeyValuePair<string, Control> kvp in pvtbs)
+            foreach (KeyValuePair<string, Control> kvp in propertyControls)
             {
                 try
                 {
