@@ -150,9 +150,9 @@ namespace UserControlHostingWebPartSolution
                 }
                 catch (Exception ex)
                 {
-                    Label xx = new Label();
-                    xx.Text = HttpUtility.HtmlEncode(ex.Message);
-                    this.Controls.Add(xx);
+                    Label errorLabel = new Label();
+                    errorLabel.Text = HttpUtility.HtmlEncode(ex.Message);
+                    this.Controls.Add(errorLabel);
                 }
             }
         }
