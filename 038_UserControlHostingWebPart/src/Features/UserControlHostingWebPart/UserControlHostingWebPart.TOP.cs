@@ -53,8 +53,8 @@ namespace UserControlHostingWebPartSolution
 
             Table tb2 = new Table();
             TableRow tb2_row1 = new TableRow();
-            TableCell tb2_row2_cell1 = new TableCell();
-            TableCell tb2_row2_cell2 = new TableCell();
+            TableCell tb2_row1_cell1 = new TableCell();
+            TableCell tb2_row1_cell2 = new TableCell();
 
             tb2.Width = Unit.Percentage(100);
             tb2.CellSpacing = 0;
@@ -62,12 +62,12 @@ namespace UserControlHostingWebPartSolution
 
             tb1_row1_cell1.Controls.Add(tb2);
             tb2.Controls.Add(tb2_row1);
-            tb2_row1.Controls.Add(tb2_row2_cell1);
-            tb2_row1.Controls.Add(tb2_row2_cell2);
+            tb2_row1.Controls.Add(tb2_row1_cell1);
+            tb2_row1.Controls.Add(tb2_row1_cell2);
 
             HtmlGenericControl anchDiv = new HtmlGenericControl("div");
             anchDiv.Attributes.Add("class", "UserSectionTitle");
-            tb2_row2_cell1.Controls.Add(anchDiv);
+            tb2_row1_cell1.Controls.Add(anchDiv);
 
             anchDiv.Controls.Add(imageAnchor);
             imageAnchor.Controls.Add(new LiteralControl("&nbsp;"));
@@ -79,15 +79,15 @@ namespace UserControlHostingWebPartSolution
             {
                 HtmlGenericControl helpDiv = new HtmlGenericControl("div");
                 helpDiv.Attributes.Add("class", "UserSectionTitle");
-                tb2_row2_cell2.Controls.Add(helpDiv);
+                tb2_row1_cell2.Controls.Add(helpDiv);
 
                 if (String.Compare(SPResource.GetString("AlignRight"), "Right", StringComparison.OrdinalIgnoreCase) != 0)
                 {
-                    tb2_row2_cell2.HorizontalAlign = HorizontalAlign.Left;
+                    tb2_row1_cell2.HorizontalAlign = HorizontalAlign.Left;
                 }
                 else
                 {
-                    tb2_row2_cell2.HorizontalAlign = HorizontalAlign.Right;
+                    tb2_row1_cell2.HorizontalAlign = HorizontalAlign.Right;
                 }
 
                 HyperLink helpLink = new HyperLink();
