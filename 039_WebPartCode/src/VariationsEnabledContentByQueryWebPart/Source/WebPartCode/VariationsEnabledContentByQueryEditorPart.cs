@@ -24,14 +24,14 @@ namespace VariationsEnabledContentByQueryWebPart.WebPartCode
             webUrlHeaderCell.Text = "Variation Url";
             headerRow.Cells.Add(webUrlHeaderCell);
             table.Rows.Add(headerRow);
-            foreach (Microsoft.SharePoint.Publishing.VariationLabel tempLabel in Microsoft.SharePoint.Publishing.Variations.Current.UserAccessibleLabels)
+            foreach (Microsoft.SharePoint.Publishing.VariationLabel variationLabel in Microsoft.SharePoint.Publishing.Variations.Current.UserAccessibleLabels)
             {
                 TableRow dataRow = new TableRow();
                 TableCell titleCell = new TableCell();
-                titleCell.Text = tempLabel.DisplayName;
+                titleCell.Text = variationLabel.DisplayName;
                 dataRow.Cells.Add(titleCell);
                 TableCell webUrlCell = new TableCell();
-                webUrlCell.Text = webpart.GetVariationLabelWebUrl(tempLabel);
+                webUrlCell.Text = webpart.GetVariationLabelWebUrl(variationLabel);
                 dataRow.Cells.Add(webUrlCell);
                 table.Rows.Add(dataRow);
             }

@@ -106,17 +106,17 @@ namespace VariationsEnabledContentByQueryWebPart.WebPartCode
 
         public string GetVariationLabelWebUrl(VariationLabel label)
         {
-            VariationLabel currentLabel = null;
-            foreach (VariationLabel sourceLabel in Variations.Current.UserAccessibleLabels)
+            VariationLabel sourceLabel = null;
+            foreach (VariationLabel variationLabel in Variations.Current.UserAccessibleLabels)
             {
-                if (sourceLabel.IsSource)
-                    currentLabel = sourceLabel;
+                if (variationLabel.IsSource)
+                    sourceLabel = variationLabel;
             }
 
-            if (currentLabel != null)
+            if (sourceLabel != null)
             {
                 string[] parts = base.WebUrl.Split('/');
-                if (parts.Length >= 2 && string.Compare(currentLabel.Title, parts[1], true) == 0)
+                if (parts.Length >= 2 && string.Compare(sourceLabel.Title, parts[1], true) == 0)
                 {
                     parts[1] = label.Title;
                     return string.Join("/", parts);
