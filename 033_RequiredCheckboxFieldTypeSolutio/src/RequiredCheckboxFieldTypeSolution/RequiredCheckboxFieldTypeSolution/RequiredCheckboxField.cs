@@ -53,8 +53,7 @@ namespace RequiredCheckboxFieldTypeSolution
             {
                 if (_text == null)
                 {
-                    string text = (string)GetCustomProperty(THREADDATANAME_TEXT);
-                    _text = text != null ? text : null;
+                    _text = (string)GetCustomProperty(THREADDATANAME_TEXT);
                 }
 
                 return _text;
@@ -78,8 +77,7 @@ namespace RequiredCheckboxFieldTypeSolution
             {
                 if (_errormessage == null)
                 {
-                    string text = (string)GetCustomProperty(THREADDATANAME_ERRORMESSAGE);
-                    _errormessage = text != null ? text : null;
+                    _errormessage = (string)GetCustomProperty(THREADDATANAME_ERRORMESSAGE);
                 }
 
                 return _errormessage;
@@ -101,11 +99,11 @@ namespace RequiredCheckboxFieldTypeSolution
         public override void OnAdded(SPAddFieldOptions op)
         {
             _preventUpdate = true;
-            string _thread_value = (string)GetNamedThreadData(THREADDATANAME_TEXT);
-            SetCustomProperty(THREADDATANAME_TEXT, _thread_value);
+            string text = (string)GetNamedThreadData(THREADDATANAME_TEXT);
+            SetCustomProperty(THREADDATANAME_TEXT, text);
 
-            string _thread_value2 = (string)GetNamedThreadData(THREADDATANAME_ERRORMESSAGE);
-            SetCustomProperty(THREADDATANAME_ERRORMESSAGE, _thread_value2);
+            string errorMessage = (string)GetNamedThreadData(THREADDATANAME_ERRORMESSAGE);
+            SetCustomProperty(THREADDATANAME_ERRORMESSAGE, errorMessage);
 
             Update();
             ClearNamedThreadData(THREADDATANAME_TEXT);
@@ -117,11 +115,11 @@ namespace RequiredCheckboxFieldTypeSolution
             if (_preventUpdate == false)
             {
                 _preventUpdate = true;
-                string _thread_value = (string)GetNamedThreadData(THREADDATANAME_TEXT);
-                SetCustomProperty(THREADDATANAME_TEXT, _thread_value);
+                string text = (string)GetNamedThreadData(THREADDATANAME_TEXT);
+                SetCustomProperty(THREADDATANAME_TEXT, text);
 
-                string _thread_value2 = (string)GetNamedThreadData(THREADDATANAME_ERRORMESSAGE);
-                SetCustomProperty(THREADDATANAME_ERRORMESSAGE, _thread_value2);
+                string errorMessage = (string)GetNamedThreadData(THREADDATANAME_ERRORMESSAGE);
+                SetCustomProperty(THREADDATANAME_ERRORMESSAGE, errorMessage);
 
                 Update();
                 ClearNamedThreadData(THREADDATANAME_TEXT);

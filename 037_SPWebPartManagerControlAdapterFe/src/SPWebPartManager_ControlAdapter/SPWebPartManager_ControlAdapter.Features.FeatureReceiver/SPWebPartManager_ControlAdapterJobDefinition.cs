@@ -19,7 +19,7 @@ namespace SPWebPartManager_ControlAdapter
 						{
 						}
 						
-						public SPWebPartManager_ControlAdapterJobDefinition(string jobName, SPService service, SPServer server, SPJobLockType targetType)
+						public SPWebPartManager_ControlAdapterJobDefinition(string jobName, SPService service, SPServer server, SPJobLockType lockType)
 						: base(jobName, service, server, SPJobLockType.None)
 						{
 						}
@@ -36,12 +36,10 @@ namespace SPWebPartManager_ControlAdapter
 							SPWebApplication webApplication = WebApplication;
 							foreach (SPUrlZone zone in webApplication.IisSettings.Keys)
 							{
-								SPUrlZone localZone = zone;
-								string fullfilename;
-								SPIisSettings settings = webApplication.IisSettings[localZone];
+								SPIisSettings settings = webApplication.IisSettings[zone];
 								string path = settings.Path.ToString();
 								string browsersPath = System.IO.Path.Combine(path, "App_Browsers");
-								fullfilename = System.IO.Path.Combine(browsersPath, "SPWebPartManager_ControlAdapter.browser");
+								string fullfilename = System.IO.Path.Combine(browsersPath, "SPWebPartManager_ControlAdapter.browser");
 								if (Installing)
 								{
 									SPSecurity.RunWithElevatedPrivileges(delegate()
@@ -68,16 +66,12 @@ namespace SPWebPartManager_ControlAdapter
 								else
 								{
 									// Remove the file
-									SPSecurity.CodeToRunElevated removeFileDelegate = null;
 									if (System.IO.File.Exists(fullfilename))
 									{
-										if (removeFileDelegate == null)
-											removeFileDelegate = delegate()
-											{
-												EventLog.WriteEntry(this.GetType().FullName, String.Format("Removing the file \"{0}\"", fullfilename));
-											};
-												
-										SPSecurity.RunWithElevatedPrivileges(removeFileDelegate);
+										SPSecurity.RunWithElevatedPrivileges(delegate()
+										{
+											EventLog.WriteEntry(this.GetType().FullName, String.Format("Removing the file \"{0}\"", fullfilename));
+										});
 										System.IO.File.Delete(fullfilename);
 									}
 									foreach (string filename in System.IO.Directory.GetFiles(browsersPath, "*.browser"))
