@@ -84,7 +84,7 @@ namespace FlashSolution
         {
             if (Attributes.movie == null) return;
 
-            string v_div = StringValueAttribute.StringFromEnum((System.Enum)FlashContainerTag);
+            string v_div = StringValueAttribute.StringFromEnum(FlashContainerTag);
             HtmlGenericControl div = new HtmlGenericControl(v_div);
             if (!string.IsNullOrEmpty(ContainerCssClass))
                 div.Attributes.Add("class", ContainerCssClass);
@@ -111,24 +111,24 @@ namespace FlashSolution
 
             StringBuilder sb = new StringBuilder();
             if (Attributes.play != FlashAttributes.enumBoolean.Default)
-                AddParameter(sb, "play", StringValueAttribute.StringFromEnum((System.Enum)Attributes.play));
+                AddParameter(sb, "play", StringValueAttribute.StringFromEnum(Attributes.play));
             if (Attributes.loop != FlashAttributes.enumBoolean.Default)
-                AddParameter(sb, "loop", StringValueAttribute.StringFromEnum((System.Enum)Attributes.loop));
+                AddParameter(sb, "loop", StringValueAttribute.StringFromEnum(Attributes.loop));
 
             if (Attributes.menu != FlashAttributes.enumBoolean.Default)
-                AddParameter(sb, "menu", StringValueAttribute.StringFromEnum((System.Enum)Attributes.menu));
+                AddParameter(sb, "menu", StringValueAttribute.StringFromEnum(Attributes.menu));
 
             if (Attributes.quality != FlashAttributes.enumQuality.Default)
-                AddParameter(sb, "quality", StringValueAttribute.StringFromEnum((System.Enum)Attributes.quality));
+                AddParameter(sb, "quality", StringValueAttribute.StringFromEnum(Attributes.quality));
 
             if (Attributes.scale != FlashAttributes.enumScale.Default)
-                AddParameter(sb, "scale", StringValueAttribute.StringFromEnum((System.Enum)Attributes.scale));
+                AddParameter(sb, "scale", StringValueAttribute.StringFromEnum(Attributes.scale));
 
             if (Attributes.salign != FlashAttributes.enumSAlign.Default)
-                AddParameter(sb, "salign", StringValueAttribute.StringFromEnum((System.Enum)Attributes.salign));
+                AddParameter(sb, "salign", StringValueAttribute.StringFromEnum(Attributes.salign));
 
             if (Attributes.wmode != FlashAttributes.enumWMode.Default)
-                AddParameter(sb, "wmode", StringValueAttribute.StringFromEnum((System.Enum)Attributes.wmode));
+                AddParameter(sb, "wmode", StringValueAttribute.StringFromEnum(Attributes.wmode));
 
             if (!string.IsNullOrEmpty(Attributes.bgcolor))
                 AddParameter(sb, "bgcolor", Attributes.bgcolor);
@@ -137,22 +137,22 @@ namespace FlashSolution
                 AddParameter(sb, "base", Attributes.basepath);
 
             if (Attributes.swliveconnect != FlashAttributes.enumBoolean.Default)
-                AddParameter(sb, "swliveconnect", StringValueAttribute.StringFromEnum((System.Enum)Attributes.swliveconnect));
+                AddParameter(sb, "swliveconnect", StringValueAttribute.StringFromEnum(Attributes.swliveconnect));
 
             if (Attributes.devicefont != FlashAttributes.enumBoolean.Default)
-                AddParameter(sb, "devicefont", StringValueAttribute.StringFromEnum((System.Enum)Attributes.devicefont));
+                AddParameter(sb, "devicefont", StringValueAttribute.StringFromEnum(Attributes.devicefont));
 
             if (Attributes.allowscriptaccess != FlashAttributes.enumAllowScriptAccess.Default)
-                AddParameter(sb, "allowscriptaccess", StringValueAttribute.StringFromEnum((System.Enum)Attributes.allowscriptaccess));
+                AddParameter(sb, "allowscriptaccess", StringValueAttribute.StringFromEnum(Attributes.allowscriptaccess));
 
             if (Attributes.allowfullscreen != FlashAttributes.enumBoolean.Default)
-                AddParameter(sb, "allowfullscreen", StringValueAttribute.StringFromEnum((System.Enum)Attributes.allowfullscreen));
+                AddParameter(sb, "allowfullscreen", StringValueAttribute.StringFromEnum(Attributes.allowfullscreen));
 
             if (Attributes.seamlesstabbing != FlashAttributes.enumBoolean.Default)
-                AddParameter(sb, "seamlesstabbing", StringValueAttribute.StringFromEnum((System.Enum)Attributes.seamlesstabbing));
+                AddParameter(sb, "seamlesstabbing", StringValueAttribute.StringFromEnum(Attributes.seamlesstabbing));
 
             if (Attributes.allownetworking != FlashAttributes.enumNetworking.Default)
-                AddParameter(sb, "allownetworking", StringValueAttribute.StringFromEnum((System.Enum)Attributes.allownetworking));
+                AddParameter(sb, "allownetworking", StringValueAttribute.StringFromEnum(Attributes.allownetworking));
 
 
             sb.Insert(0, "var params = {");
@@ -175,7 +175,7 @@ namespace FlashSolution
                 AddParameter(sbattrs, "name", Attributes.name);
 
             if (Attributes.align != FlashAttributes.enumAlign.Default)
-                AddParameter(sbattrs, "align", StringValueAttribute.StringFromEnum((System.Enum)Attributes.align));
+                AddParameter(sbattrs, "align", StringValueAttribute.StringFromEnum(Attributes.align));
 
             if (!string.IsNullOrEmpty(FlashCssClass))
                 AddParameter(sbattrs, "styleclass", FlashCssClass);
