@@ -84,23 +84,23 @@ namespace FlashSolution
         {
             if (Attributes.movie == null) return;
 
-            string v_div = StringValueAttribute.StringFromEnum(FlashContainerTag);
-            HtmlGenericControl div = new HtmlGenericControl(v_div);
+            string containerTagName = StringValueAttribute.StringFromEnum(FlashContainerTag);
+            HtmlGenericControl container = new HtmlGenericControl(containerTagName);
             if (!string.IsNullOrEmpty(ContainerCssClass))
-                div.Attributes.Add("class", ContainerCssClass);
+                container.Attributes.Add("class", ContainerCssClass);
 
-            div.ID = "SWFObjectContainer";
+            container.ID = "SWFObjectContainer";
 
             if (AltHtml != null)
             {
-                div.InnerHtml = AltHtml;
+                container.InnerHtml = AltHtml;
             }
             else
             {
-                div.InnerHtml = DefaultAltHtml;
+                container.InnerHtml = DefaultAltHtml;
             }
 
-            this.Controls.Add(div);
+            this.Controls.Add(container);
 
             HtmlGenericControl script = new HtmlGenericControl("script");
 
@@ -191,7 +191,7 @@ namespace FlashSolution
 
             sb_swfobject.Append("swfobject.embedSWF(");
             sb_swfobject.Append("\"" + JsStringEncode(Attributes.movie) + "\",");
-            sb_swfobject.Append("\"" + JsStringEncode(div.ClientID) + "\",");
+            sb_swfobject.Append("\"" + JsStringEncode(container.ClientID) + "\",");
             sb_swfobject.Append("\"" + JsStringEncode(Attributes.width) + "\",");
             sb_swfobject.Append("\"" + JsStringEncode(Attributes.height) + "\",");
             sb_swfobject.Append("\"" + JsStringEncode(Attributes.version) + "\",");
