@@ -61,9 +61,9 @@ namespace FlashSolution
                 _stringValues[key] = attribs;
             }
 
-            string len = null;
-            if (attribs != null && attribs.Length > 0) len = attribs[0].Value;
-            return len;
+            string stringValue = null;
+            if (attribs != null && attribs.Length > 0) stringValue = attribs[0].Value;
+            return stringValue;
         }
     }
 
