@@ -43,16 +43,15 @@ namespace FlashSolution
         public override EditorPartCollection CreateEditorParts()
         {
 
-            List<EditorPart> k = new List<EditorPart>();
+            List<EditorPart> editorParts = new List<EditorPart>();
             foreach (EditorPart item in base.CreateEditorParts())
             {
-                k.Add(item);
+                editorParts.Add(item);
             }
 
-            FlashVarsEditorPart f = new FlashVarsEditorPart();
-            k.Add(f);
+            editorParts.Add(new FlashVarsEditorPart());
 
-            return new EditorPartCollection(k);
+            return new EditorPartCollection(editorParts);
         }
 
         protected override void OnPreRender(EventArgs e)
