@@ -300,11 +300,11 @@ namespace FlashSolution {
             imageAnchor.Attributes.Add("name", imageAnchor.ClientID);
             image.Attributes.Add("name", image.ClientID);
 
-            string functionName = "mso_onclick{0}";
+            string functionNameFormat = "mso_onclick{0}";
 
-            CultureInfo currentCulture = CultureInfo.InvariantCulture;
+            CultureInfo invariantCulture = CultureInfo.InvariantCulture;
 
-            string onClickFunctionCode = string.Format(currentCulture, 
+            string onClickFunctionCode = string.Format(invariantCulture, 
                 "function mso_onclick{0}() {{ MSOTlPn_ToggleDisplay('{1}', '{2}', '{3}', '{4}', '{5}', '{6}'); }}", 
                 id, 
                 SPHttpUtility.EcmaScriptStringLiteralEncode(control.ClientID), 
@@ -314,9 +314,9 @@ namespace FlashSolution {
                 SPHttpUtility.EcmaScriptStringLiteralEncode(collapseToolTip), 
                 SPHttpUtility.EcmaScriptStringLiteralEncode(imageAnchor.ClientID));
 
-            toolPart.Page.ClientScript.RegisterClientScriptBlock(GetType(), string.Format(currentCulture, functionName, id), onClickFunctionCode, true);
-            imageAnchor.Attributes.Add("onclick", "javascript:" + string.Format(currentCulture, functionName, id) + "();");
-            anchor.Attributes.Add("onclick", "javascript:" + string.Format(currentCulture, functionName, id) + "();");
+            toolPart.Page.ClientScript.RegisterClientScriptBlock(GetType(), string.Format(invariantCulture, functionNameFormat, id), onClickFunctionCode, true);
+            imageAnchor.Attributes.Add("onclick", "javascript:" + string.Format(invariantCulture, functionNameFormat, id) + "();");
+            anchor.Attributes.Add("onclick", "javascript:" + string.Format(invariantCulture, functionNameFormat, id) + "();");
             anchor.Attributes.Add("title", expandToolTip);
             image.Attributes.Add("alt", expandToolTip);
             image.ImageUrl = "/_layouts/images/TPMax2.gif";
