@@ -11,17 +11,17 @@ namespace WebPartZoneAdapter
   {
     protected override void Render(HtmlTextWriter writer)
     {
-      bool control = false;
+      bool allowPageDesign = false;
       Microsoft.SharePoint.WebPartPages.WebPartZone wpz = this.Control as Microsoft.SharePoint.WebPartPages.WebPartZone;
       if (wpz != null)
       {
         SPWebPartManager webPartManager =
         (SPWebPartManager)WebPartManager.GetCurrentWebPartManager(wpz.Page);
 
-        control = (webPartManager.GetDisplayMode().AllowPageDesign);
+        allowPageDesign = (webPartManager.GetDisplayMode().AllowPageDesign);
       }
 
-      if(control != true)
+      if(allowPageDesign != true)
       {
         foreach (System.Web.UI.WebControls.WebParts.WebPart webPart in wpz.WebParts)
         {
