@@ -17,10 +17,10 @@ namespace WebPartZoneAdapter
       if (webApp == null)
         return;
 
-      WebPartZoneAdapterJobDefinition wpzColor = new WebPartZoneAdapterJobDefinition(WebPartZoneAdapterJobDefinition.JobName, webApp);
-      wpzColor.Installing = true;
-      wpzColor.Schedule = new SPOneTimeSchedule(DateTime.Now); // Start immediately
-      wpzColor.Update();
+      WebPartZoneAdapterJobDefinition job = new WebPartZoneAdapterJobDefinition(WebPartZoneAdapterJobDefinition.JobName, webApp);
+      job.Installing = true;
+      job.Schedule = new SPOneTimeSchedule(DateTime.Now); // Start immediately
+      job.Update();
     }
 
     public override void FeatureDeactivating(SPFeatureReceiverProperties properties)
@@ -30,10 +30,10 @@ namespace WebPartZoneAdapter
       if (webApp == null)
         return;
 
-      WebPartZoneAdapterJobDefinition wpzColor = new WebPartZoneAdapterJobDefinition(WebPartZoneAdapterJobDefinition.JobName, webApp);
-      wpzColor.Installing = false;
-      wpzColor.Schedule = new SPOneTimeSchedule(DateTime.Now); // Start immediately
-      wpzColor.Update();
+      WebPartZoneAdapterJobDefinition job = new WebPartZoneAdapterJobDefinition(WebPartZoneAdapterJobDefinition.JobName, webApp);
+      job.Installing = false;
+      job.Schedule = new SPOneTimeSchedule(DateTime.Now); // Start immediately
+      job.Update();
     }
 
     public override void FeatureInstalled(SPFeatureReceiverProperties properties)
