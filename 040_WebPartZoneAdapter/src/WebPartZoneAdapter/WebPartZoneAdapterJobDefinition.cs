@@ -49,8 +49,7 @@ namespace WebPartZoneAdapter
     private string ConstructAppBrowserPath(SPIisSettings settings)
     {
       string root = settings.Path.ToString();
-      string path = Path.Combine(root, APPBROWSER_FOLDER); 
-      return path;
+      return Path.Combine(root, APPBROWSER_FOLDER);
     }
 
     public override void Execute(Guid targetInstanceId)
