@@ -87,11 +87,11 @@ namespace XSLTLookupField
 					{
 						Lookuplist = LookupWeb.Lists[field.LookupList];
 					}
-					SPFieldLookupValueCollection ItemWithLookupValue = new SPFieldLookupValueCollection((string)this.ItemFieldValue);
+					SPFieldLookupValueCollection lookupValues = new SPFieldLookupValueCollection((string)this.ItemFieldValue);
 
-					foreach (SPFieldLookupValue ItemWithLookupValue_currentValue in ItemWithLookupValue)
+					foreach (SPFieldLookupValue lookupValue in lookupValues)
 					{
-						listitems.Add(Lookuplist.GetItemById(ItemWithLookupValue_currentValue.LookupId));
+						listitems.Add(Lookuplist.GetItemById(lookupValue.LookupId));
 					}
 				}
 

@@ -100,20 +100,20 @@ namespace XSLTLookupField
 						Lookuplist = LookupWeb.Lists[field.LookupList];
 					}
 
-					SPFieldLookupValueCollection ItemWithLookupValue = null;
+					SPFieldLookupValueCollection lookupValues = null;
 
 					if (this.ItemFieldValue is SPFieldLookupValueCollection)
 					{
-						ItemWithLookupValue = (SPFieldLookupValueCollection)this.ItemFieldValue;
+						lookupValues = (SPFieldLookupValueCollection)this.ItemFieldValue;
 					}
 					else
 					{
-						ItemWithLookupValue = new SPFieldLookupValueCollection((string)this.ItemFieldValue);
+						lookupValues = new SPFieldLookupValueCollection((string)this.ItemFieldValue);
 					}
 
-					foreach (SPFieldLookupValue ItemWithLookupValue_currentValue in ItemWithLookupValue)
+					foreach (SPFieldLookupValue lookupValue in lookupValues)
 					{
-						listitems.Add(Lookuplist.GetItemById(ItemWithLookupValue_currentValue.LookupId));
+						listitems.Add(Lookuplist.GetItemById(lookupValue.LookupId));
 					}
 				}
 

@@ -126,11 +126,11 @@ namespace XSLTLookupField
 					}
 					#endregion
 
-					SPFieldLookupValueCollection ItemWithLookupValue = (SPFieldLookupValueCollection)this.ItemFieldValue;
+					SPFieldLookupValueCollection lookupValues = (SPFieldLookupValueCollection)this.ItemFieldValue;
 
-					foreach (SPFieldLookupValue ItemWithLookupValue_currentValue in ItemWithLookupValue)
+					foreach (SPFieldLookupValue lookupValue in lookupValues)
 					{
-						listitems.Add(Lookuplist.GetItemById(ItemWithLookupValue_currentValue.LookupId));
+						listitems.Add(Lookuplist.GetItemById(lookupValue.LookupId));
 					}
 					#endregion
 				}
