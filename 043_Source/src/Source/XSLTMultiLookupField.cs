@@ -141,12 +141,12 @@ namespace XSLTLookupField
 				{
 					StringWriter output = new StringWriter();
 					XsltArgumentList args = new XsltArgumentList();
-					IOrderedDictionary param = Parameters.GetValues(HttpContext.Current, this);
-					foreach (Parameter param_parameter in Parameters)
+					IOrderedDictionary values = Parameters.GetValues(HttpContext.Current, this);
+					foreach (Parameter parameter in Parameters)
 					{
-						if ((param_parameter.Direction == ParameterDirection.InputOutput) || (param_parameter.Direction == ParameterDirection.Input))
+						if ((parameter.Direction == ParameterDirection.InputOutput) || (parameter.Direction == ParameterDirection.Input))
 						{
-							args.AddParam(param_parameter.Name, string.Empty, param[param_parameter.Name]);
+							args.AddParam(parameter.Name, string.Empty, values[parameter.Name]);
 						}
 					}
 					XSLTHelper.Transform(XSLT, listitems, args, output);
