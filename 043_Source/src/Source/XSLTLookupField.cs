@@ -131,7 +131,6 @@ namespace XSLTLookupField
 			if (!String.IsNullOrEmpty(XSLTLink) && (this.Field != null) && (SPContext.Current != null) && (this.ItemFieldValue != null))
 			{
 				displayoutput = null;
-				SPSecurity.CodeToRunElevated elevated = new SPSecurity.CodeToRunElevated(GetOutput);
 				SPSecurity.RunWithElevatedPrivileges(new SPSecurity.CodeToRunElevated(GetOutput));
 
 				if (displayoutput != null) { output.Write(displayoutput); }

@@ -154,7 +154,6 @@ namespace XSLTLookupField
 			if (!String.IsNullOrEmpty(XSLTLink) && (this.Field != null) && (this.ItemFieldValue != null) && (SPContext.Current != null))
 			{
 				displayoutput = null;
-				SPSecurity.CodeToRunElevated elevated = new SPSecurity.CodeToRunElevated(GetOutput);
 				SPSecurity.RunWithElevatedPrivileges(new SPSecurity.CodeToRunElevated(GetOutput));
 
 				if (displayoutput != null) { output.Write(displayoutput); }
