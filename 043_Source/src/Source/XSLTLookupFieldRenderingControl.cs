@@ -100,20 +100,20 @@ namespace XSLTLookupField
 						Lookuplist = LookupWeb.Lists[field.LookupList];
 					}
 
-					SPFieldLookupValueCollection ItemWithLookupValue = null;
+					SPFieldLookupValueCollection lookupValues = null;
 
 					if (this.ItemFieldValue is SPFieldLookupValueCollection)
 					{
-						ItemWithLookupValue = (SPFieldLookupValueCollection)this.ItemFieldValue;
+						lookupValues = (SPFieldLookupValueCollection)this.ItemFieldValue;
 					}
 					else
 					{
-						ItemWithLookupValue = new SPFieldLookupValueCollection((string)this.ItemFieldValue);
+						lookupValues = new SPFieldLookupValueCollection((string)this.ItemFieldValue);
 					}
 
-					foreach (SPFieldLookupValue ItemWithLookupValue_currentValue in ItemWithLookupValue)
+					foreach (SPFieldLookupValue lookupValue in lookupValues)
 					{
-						listitems.Add(Lookuplist.GetItemById(ItemWithLookupValue_currentValue.LookupId));
+						listitems.Add(Lookuplist.GetItemById(lookupValue.LookupId));
 					}
 				}
 
@@ -123,12 +123,12 @@ namespace XSLTLookupField
 				{
 					StringWriter output = new StringWriter();
 					XsltArgumentList args = new XsltArgumentList();
-					IOrderedDictionary param = Parameters.GetValues(HttpContext.Current, this);
-					foreach (Parameter param_parameter in Parameters)
+					IOrderedDictionary values = Parameters.GetValues(HttpContext.Current, this);
+					foreach (Parameter parameter in Parameters)
 					{
-						if ((param_parameter.Direction == ParameterDirection.InputOutput) || (param_parameter.Direction == ParameterDirection.Input))
+						if ((parameter.Direction == ParameterDirection.InputOutput) || (parameter.Direction == ParameterDirection.Input))
 						{
-							args.AddParam(param_parameter.Name, string.Empty, param[param_parameter.Name]);
+							args.AddParam(parameter.Name, string.Empty, values[parameter.Name]);
 						}
 					}
 					XSLTHelper.Transform(XSLT, listitems, args, output);
@@ -154,7 +154,6 @@ namespace XSLTLookupField
 			if (!String.IsNullOrEmpty(XSLTLink) && (this.Field != null) && (this.ItemFieldValue != null) && (SPContext.Current != null))
 			{
 				displayoutput = null;
-				SPSecurity.CodeToRunElevated elevated = new SPSecurity.CodeToRunElevated(GetOutput);
 				SPSecurity.RunWithElevatedPrivileges(new SPSecurity.CodeToRunElevated(GetOutput));
 
 				if (displayoutput != null) { output.Write(displayoutput); }
