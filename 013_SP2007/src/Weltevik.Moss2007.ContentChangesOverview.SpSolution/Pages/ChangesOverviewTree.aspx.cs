@@ -147,7 +147,7 @@ namespace Weltevik.Moss2007.ContentChangesOverviewSolution
                                     if (changeInfo == null)
                                     {
                                         //Get the attributes from the change.
-                                        changeInfo = (RetrievedChangeInfo)SPChangeHelper.GetChangeInfo(change, contentSite);
+                                        changeInfo = SPChangeHelper.GetChangeInfo(change, contentSite);
                                         cache.Add(key, changeInfo, null, DateTime.MaxValue, new TimeSpan(0, 10, 0), System.Web.Caching.CacheItemPriority.Low, null);
                                     }
 
