@@ -38,7 +38,6 @@ namespace Weltevik.Moss2007.QuickDeployEnhancements
             SPSecurity.RunWithElevatedPrivileges(delegate()
             {
                 ContentDeploymentJobCollection _jobs = ContentDeploymentJob.GetAllQuickDeployJobs();
-                Boolean antieka = false;
                 jrdata = new DataTable();
                 DataColumn _name = jrdata.Columns.Add("Name", typeof(String));
                 DataColumn _isEnabled = jrdata.Columns.Add("IsEnabled", typeof(Boolean));
@@ -147,7 +146,7 @@ namespace Weltevik.Moss2007.QuickDeployEnhancements
                         {
                             DataRow row = jrdata.Rows[repeat.ItemIndex];
                             Guid jobguid = (Guid)row["Id"];
-                            var iteka = HttpContext.Current.Items["HttpHandlerSPRequestContext"]; //ugly workaround for an apparent bug in SharePoint that fails when the request context is present in the HttpContext
+                            var requestContext = HttpContext.Current.Items["HttpHandlerSPRequestContext"]; //ugly workaround for an apparent bug in SharePoint that fails when the request context is present in the HttpContext
                             bool digestEnabled = SPContext.Current.Site.WebApplication.FormDigestSettings.Enabled;
                             try
                             {
@@ -162,7 +161,7 @@ namespace Weltevik.Moss2007.QuickDeployEnhancements
                             }
                             finally
                             {
-                                HttpContext.Current.Items["HttpHandlerSPRequestContext"] = iteka;
+                                HttpContext.Current.Items["HttpHandlerSPRequestContext"] = requestContext;
                                 SPContext.Current.Site.WebApplication.FormDigestSettings.Enabled = digestEnabled;
                             }
                         }
