@@ -22,8 +22,7 @@ namespace Weltevik.Moss2007.QuickDeployEnhancements
         {
             get
             {
-                SPBasePermissions sPBasePermissions = base.RightsRequired | SPBasePermissions.EditListItems;
-                return sPBasePermissions;
+                return base.RightsRequired | SPBasePermissions.EditListItems;
             }
 
         }
