@@ -48,8 +48,6 @@ namespace Weltevik.Moss2007.StsadmExtensionsSolution
 
         private int SetRegionalSettings(StringDictionary keyValues, out string output)
         {
-            SPSecurity.CodeToRunElevated elevatedAction = null;
-
             output = "Something went wrong!";
 
             if (!keyValues.ContainsKey("url"))
@@ -70,19 +68,16 @@ namespace Weltevik.Moss2007.StsadmExtensionsSolution
 
             try
             {
-                if (elevatedAction == null)
-                    elevatedAction = new SPSecurity.CodeToRunElevated(delegate()
+                SPSecurity.RunWithElevatedPrivileges(delegate()
+                {
+                    using (SPSite siteCollection = new SPSite(url))
                     {
-                        using (SPSite siteCollection = new SPSite(url))
+                        using (SPWeb rootWeb = siteCollection.OpenWeb())
                         {
-                            using (SPWeb rootWeb = siteCollection.OpenWeb())
-                            {
-                                SetRegionalSettingsOnWeb(rootWeb, locale);
-                            }
+                            SetRegionalSettingsOnWeb(rootWeb, locale);
                         }
-                    });
-
-                SPSecurity.RunWithElevatedPrivileges(elevatedAction);
+                    }
+                });
                 output = "done";
 
                 if (updatecount == 0)
