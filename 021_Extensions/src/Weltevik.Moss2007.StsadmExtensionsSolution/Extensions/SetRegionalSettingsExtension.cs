@@ -72,9 +72,9 @@ namespace Weltevik.Moss2007.StsadmExtensionsSolution
                 {
                     using (SPSite siteCollection = new SPSite(url))
                     {
-                        using (SPWeb rootWeb = siteCollection.OpenWeb())
+                        using (SPWeb web = siteCollection.OpenWeb())
                         {
-                            SetRegionalSettingsOnWeb(rootWeb, locale);
+                            SetRegionalSettingsOnWeb(web, locale);
                         }
                     }
                 });
