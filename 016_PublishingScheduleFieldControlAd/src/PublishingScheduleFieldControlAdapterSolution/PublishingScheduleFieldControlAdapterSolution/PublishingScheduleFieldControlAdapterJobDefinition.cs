@@ -60,8 +60,7 @@ namespace Weltevik.Moss2007.PublishingScheduleFieldControlAdapterSolution
         private string ConstructAppBrowserPath(SPIisSettings settings)
         {
             string root = settings.Path.ToString();
-            string appBrowser = System.IO.Path.Combine(root, APPBROWSER_FOLDER);
-            return appBrowser;
+            return System.IO.Path.Combine(root, APPBROWSER_FOLDER);
         }
 
         const string BROWSERFILENAME = "Weltevik.Moss2007.PublishingScheduleFieldControlAdapterSolution.browser";
