@@ -61,8 +61,7 @@ namespace Weltevik.Moss2007.SeoSlugsSolution
 		private string ConstructAppBrowserPath(SPIisSettings settings)
 		{
 			string fysPath = settings.Path.ToString();
-			string appBrowserFolder = Path.Combine(fysPath, APPBROWSER_FOLDER);
-			return appBrowserFolder;
+			return Path.Combine(fysPath, APPBROWSER_FOLDER);
 		}
 
 		public override void Execute(Guid targetInstanceId)
