@@ -49,8 +49,7 @@ namespace Weltevik.Moss2007.SeoSlugsSolution
 		/// </summary>
 		private void TouchBrowserFiles(string path)
 		{
-			string[] browserFiles;
-			browserFiles = Directory.GetFiles(path, "*.browser");
+			string[] browserFiles = Directory.GetFiles(path, "*.browser");
 			for (int i = 0; i < browserFiles.Length; i++)
 			{
 				string browser = browserFiles[i];
